@@ -1,0 +1,909 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data.OleDb;
+using System.Web;
+using System.Web.Services;
+using System.Web.Services.Protocols;
+using System.Xml.Linq;
+
+using RenmeDor;
+using RenmeDor.Adapter.StdInterface;
+using RenmeDor.DataLayer;
+using RenmeDor.Dashboard;
+using RenmeDor.Globalization;
+using RenmeDor.Dashboard.StdInterface;
+using System.Runtime.Serialization;
+using SortOrder = RenmeDor.DataLayer.SortOrder;
+using System.Data;
+using System.Text;
+/// <summary>
+/// Analyzer2005 Web Services
+/// </summary>
+namespace RenmeDor.OEMServices
+{
+	public enum ExportSnapshotFormat { Excel, PDF, PowerPoint }
+	public enum ReportViewState { Design, Runtime, Presentation }
+	public enum PresentationViewMenuItem { ExportToExcel, ExportToPDF, ExportToPowerPoint, RefreshReport };
+
+	public partial class Analyzer2005 : BaseService
+	{
+		public enum ExportReportType { Binary, JSON, Trace }
+
+		[global::System.Web.Services.WebMethod(true)]
+		public BaseState[] GetObjectsByOwnerId(SecurityContext context, int userId)
+		{
+			ArrayList objList = new ArrayList();
+			try {
+				SecurityContext.Validate(context);
+				PreCheck();
+				CheckLicense();
+				CheckAdmin();
+
+				string clause = "OwnerId = " + userId;
+				using(OleDbConnection conn = GOC.GetConnection())
+				{
+					if(conn.State != ConnectionState.Open)
+					{
+						conn.Open();
+					}
+
+					foreach (CatalogItemType catalogItemType in Enum.GetValues(typeof(CatalogItemType))) 
+					{
+						objList.AddRange( MetaHelper.LoadCatalogItem(catalogItemType, clause, conn, false) );
+					}
+
+					objList.AddRange( MetaHelper.LoadSubscription(clause, conn) );
+					objList.AddRange( MetaHelper.LoadAnalyticalPattern(clause, conn) );
+					objList.AddRange( MetaHelper.LoadDisplayFolder(clause, conn) );
+					objList.AddRange( MetaHelper.LoadBookmark(clause, conn) );
+					objList.AddRange( MetaHelper.LoadDataPackage(clause, conn) );
+					objList.AddRange( MetaHelper.LoadUserObject(clause, conn) );
+				}
+
+				return (BaseState[])objList.ToArray(typeof(BaseState));
+			} catch (Exception ex) {
+				return new BaseState[] { new BaseState(ex) };
+			} 
+		}
+
+		[global::System.Web.Services.WebMethod(true)]
+		public RenmeDor.ExportOptions GetExportOptions(SecurityContext context, int reportId)
+		{
+			OleDbConnection conn = null;
+
+			try
+			{
+				SecurityContext.Validate(context);
+				PreCheck();
+				CheckLicense();
+
+				conn = GOC.GetConnection();
+
+				Report report = new Report();
+				report.Connection = conn;
+				report.Id = reportId;
+				report.Binder = new DeserializationBinder();
+
+				if (!report.Load())
+				{
+					throw new Exception("Report not found.");
+				}
+
+				if (report.OwnerId != CurrentSession.Profile.Id)
+				{
+					if (GOC.IsDescendFrom(reportId, typeof(Report), Folder.PersonalRootId, conn))
+					{
+						throw new Exception("Access denied: Incorrect permission.");
+					}
+					else
+					{
+						UserPermissions up = GOC.GetUserPermissions(CurrentSession.Profile, reportId, typeof(Report), conn);
+						if (up.Execute != PermissionState.Yes)
+						{
+							throw new Exception("Access denied: Incorrect permission.");
+						}
+					}
+				}
+
+				var dc = (DashboardContainer)report.Container;
+				RenmeDor.ExportOptions result = null;
+
+				if (dc != null)
+				{
+					result = new ExportOptions(dc);					
+					dc.Close();
+					CurrentSession.Designers.Remove(dc.Id);
+				}
+
+				CurrentSession.Reports.Remove(reportId);
+
+				if(report.NewCreated)
+				{
+					CurrentSession.UsedNames.Remove(report.Name);
+				}
+
+				return result;
+			}
+			finally
+			{
+				if (conn != null)
+				{
+					RenmeDor.Utility.CloseConnection(conn);
+				}
+			}
+		}
+
+		[global::System.Web.Services.WebMethod(true)]
+		public BinaryResult ExportReportSnapshotEffective(SecurityContext context, int reportId, SystemLanguages language, ExportSnapshotFormat format, RenmeDor.ExportOptions options, string effectiveUserName)
+		{
+			if (options == null)
+			{
+				options = new RenmeDor.ExportOptions();
+				options.UseReportOption = true;
+			}
+			options.EffectiveUserName = effectiveUserName;
+
+			string username = string.Empty;
+			string password = string.Empty;
+
+			ImpersonationContext impersonationContext = (ImpersonationContext)HttpContext.Current.Cache[SecurityContext.GetCacheKey(context.Id)];
+			if (impersonationContext != null)
+			{
+				if (impersonationContext.Domain != null && impersonationContext.Domain.Length > 0)
+				{
+					username = string.Format("{0}\\{1}", impersonationContext.Domain, impersonationContext.Username);
+					impersonationContext.Domain = string.Empty;
+				}
+				else
+				{
+					username = impersonationContext.Username;
+				}
+				password = impersonationContext.Password;
+			}
+
+			return ExportReportSnapshot(context, username, password, reportId, language, format, options);
+		}
+
+		[global::System.Web.Services.WebMethod(true)]
+		public BinaryResult ExportReportSnapshot(SecurityContext context, string username, string password, int reportId, SystemLanguages language, ExportSnapshotFormat format, RenmeDor.ExportOptions options )
+		{
+			try
+			{
+				SecurityContext.Validate(context);
+				PreCheck();
+				CheckLicense();
+
+				Services services = new Services();
+				return (new BinaryResult(services.ExportReport(username, password, reportId, language.ToString(), format.ToString().ToLower(), options)));
+			}
+			catch (Exception ex)
+			{
+				return (new BinaryResult(ex));
+			}
+		}
+
+
+		public class ReportComponent
+		{
+			public string PartId;
+			public string Name="";
+			public ReportComponent() { 
+			}
+			public ReportComponent(string error) {
+				PartId = "error";
+				Name = error;
+			}
+			public ReportComponent(string partId, string name) {
+				PartId = partId;
+				Name = name;
+			}
+		}
+
+		[global::System.Web.Services.WebMethod(true)]
+		public ReportComponent[] ListReportComponentsCsv(SecurityContext context, int reportId)
+		{
+			try
+			{
+				SecurityContext.Validate(context);
+				PreCheck();
+				CheckLicense();
+
+				Report report = new Report();
+				report.Binder = new DeserializationBinder();
+				report.Id = reportId;
+				
+				using (OleDbConnection conn = GOC.GetConnection()) 
+				{
+					conn.Open();
+					report.Connection = conn;										
+					report.Load();
+
+					try
+					{
+						var dc = (DashboardContainer)report.Container;
+
+						var ret = new List<ReportComponent>();						
+							
+						foreach ( ContainerColumn col in dc.ColumnsInContainer ) {
+							DashboardComponent comp = col.InnerComponent;
+							if (comp != null)
+							{
+								string ctype = comp.GetType().Name;
+								if (ctype == "Analyzer" ||ctype =="GroupTable" || ctype == "Scorecard")
+								{
+
+									ret.Add( new ReportComponent("part" + col.Id, comp.Name));
+								}
+							}							
+						}
+
+						return ret.ToArray();
+					}
+					finally
+					{
+						CurrentSession.Designers.Remove(((DashboardContainer)report.Container).Id);
+						CurrentSession.Reports.Remove(report.Id);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				return new ReportComponent[] { new ReportComponent(ex.Message) };
+			}
+		}
+
+		[global::System.Web.Services.WebMethod(true)]
+		public BinaryResult ExportReportCSV(SecurityContext context, int reportId, string partId, SystemLanguages language, RenmeDor.ExportCSVOptions options) 
+		{
+			if (options == null)
+			{
+				options = new RenmeDor.ExportCSVOptions();
+			}
+
+			string username = string.Empty;
+			string password = string.Empty;
+
+			ImpersonationContext impersonationContext = (ImpersonationContext)HttpContext.Current.Cache[SecurityContext.GetCacheKey(context.Id)];
+			if (impersonationContext != null)
+			{
+				if (impersonationContext.Domain != null && impersonationContext.Domain.Length > 0)
+				{
+					username = string.Format("{0}\\{1}", impersonationContext.Domain, impersonationContext.Username);
+					impersonationContext.Domain = string.Empty;
+				}
+				else
+				{
+					username = impersonationContext.Username;
+				}
+				password = impersonationContext.Password;
+			}
+
+
+			try 
+			{
+				SecurityContext.Validate(context);
+				PreCheck();
+				CheckLicense();
+
+				Services services = new Services();
+				return (new BinaryResult(services.ExportCSV(username, password, reportId, partId, language.ToString(), options)));
+			}
+			catch (Exception ex) 
+			{
+				return (new BinaryResult(ex));
+			}
+		}
+
+
+		[global::System.Web.Services.WebMethod(true)]
+		public CatalogItem[] ListAccessibleReportsForUser(SecurityContext context, int userId) {
+			PermissionInfo journeyPermission = new PermissionInfo();
+			journeyPermission.Read = PermissionState.Yes;
+			journeyPermission.Execute = PermissionState.Yes;
+
+			return ListCatalogItemsForUserByPermission(context, CatalogItemType.Report, userId, journeyPermission, true, false);
+		}
+
+		[global::System.Web.Services.WebMethod(true)]
+		public Shortcut[] ListAccessibleShortcutsForUser(SecurityContext context, int userId)
+		{
+			PermissionInfo journeyPermission = new PermissionInfo();
+			journeyPermission.Read = PermissionState.Yes;
+			journeyPermission.Execute = PermissionState.Yes;
+
+			return Array.ConvertAll<CatalogItem, Shortcut>(ListCatalogItemsForUserByPermission(context, CatalogItemType.Shortcut, userId, journeyPermission, true, false),
+				(CatalogItem item) => (Shortcut)item); // If use as in here, can't rely "(Shortcut[])"!!! Because of null object!
+		}
+
+		[global::System.Web.Services.WebMethod(true)]
+		public CatalogItem[] ListCatalogItemsForUserByPermission(SecurityContext context, CatalogItemType itemType, int userId, PermissionInfo permission, bool includeMyReports, bool includeRecycleBin)
+		{
+			Dictionary<int, CatalogItem> itemsWithPermission = new Dictionary<int, CatalogItem>();
+			List<int> noPermissionFolderIds = new List<int>();
+			OleDbConnection conn = null;
+			OleDbDataReader reader = null;
+
+			try
+			{
+				SecurityContext.Validate(context);
+				PreCheck();
+				CheckLicense();
+
+				Type type = GetDataLayerType(itemType);
+
+				conn = GOC.GetConnection();
+
+				// Load user object.
+				UserProfile user = GOC.GetUserProfile(userId, conn);
+				if (user == null)
+				{
+					throw new Exception("Cannot load UserProfile for " + userId);
+				}
+
+				// Get role ids for user.
+				ArrayList roleIds = user.GetRoles(true);
+
+				if (itemType == CatalogItemType.DataSource)
+				{
+					MetaHelper.ListCatalogItemsForUserByPermission(itemType, permission, itemsWithPermission, conn, type, user, Folder.PublicDataSrcRootId, noPermissionFolderIds, false);
+				}
+				else
+				{
+					ArrayList objIds = new ArrayList();
+					objIds.Add(userId);
+					objIds.AddRange(roleIds);
+
+					int companyId = Folder.GetCompanyFolderId(user.CompanyId, conn);
+					List<int> folderIds = new List<int>();
+					ObjectPolicy op = new ObjectPolicy();
+					op.Connection = conn;
+					string objType = string.Empty;
+					int objId = -1;
+
+					foreach (int tmpObjId in objIds)
+					{
+						reader = op.GetMemberPermissionsByType(tmpObjId, type);
+						while (reader.Read())
+						{
+							objType = (string)reader["ObjectType"];
+							objId = (int)reader["ObjectId"];
+							if (objType == itemType.ToString() && itemsWithPermission.ContainsKey(objId))
+							{
+								continue;
+							}
+
+							if (objType == "Folder" && folderIds.Contains(objId))
+							{
+								continue;
+							}
+
+							if (!(objType == "Folder" || objType == itemType.ToString()))
+							{
+								continue;
+							}
+
+							Permission p = Permission.Empty;
+							ObjectPolicy.DecodePermission((int)reader["Permission"], ref p.Read, ref p.Execute, ref p.Export, ref p.Write, ref p.Write2, ref p.Delete);
+
+							if (permission.Read != PermissionState.Any && (permission.Read == PermissionState.No && p.Read != PermissionState.No || permission.Read == PermissionState.Yes && p.Read != PermissionState.Yes))
+							{
+								continue;
+							}
+
+							if (permission.Execute != PermissionState.Any && (permission.Execute == PermissionState.No && p.Execute != PermissionState.No || permission.Execute == PermissionState.Yes && p.Execute != PermissionState.Yes))
+							{
+								continue;
+							}
+
+							if (permission.Write != PermissionState.Any && (permission.Write == PermissionState.No && p.Write != PermissionState.No || permission.Write == PermissionState.Yes && p.Write != PermissionState.Yes))
+							{
+								continue;
+							}
+
+							if (permission.Export != PermissionState.Any && (permission.Export == PermissionState.No && p.Export != PermissionState.No || permission.Export == PermissionState.Yes && p.Export != PermissionState.Yes))
+							{
+								continue;
+							}
+
+							if (objType == itemType.ToString())
+							{
+								CatalogItem item = FindCatalogItemById(context, objId);
+								if (item != null)
+								{
+									itemsWithPermission.Add(objId, item);
+								}
+							}
+
+							if (objType == "Folder")
+							{
+								if (Folder.IsKeyFolder(objId))
+								{
+									if (objId != Folder.RootId && objId != Folder.PublicRootId)
+									{
+										continue;
+									}
+
+									if (IsSkipCompanyFolderForUser(user))
+									{
+										objId = companyId;
+									}
+									else
+									{
+										objId = Folder.PublicRootId;
+									}
+								}
+
+								folderIds.Add(objId);
+							}
+						}
+					}
+
+					List<int> rmIds = new List<int>();
+
+					foreach (int tmpObjId in itemsWithPermission.Keys)
+					{
+						if (GOC.IsDescendFrom(tmpObjId, type, Folder.PersonalRootId, conn))
+						{
+							rmIds.Add(tmpObjId);
+						}
+					}
+
+					foreach (int rmId in rmIds)
+					{
+						itemsWithPermission.Remove(rmId);
+					}
+
+					for (int i = folderIds.Count - 1; i >= 0; i--)
+					{
+						if (GOC.IsDescendFrom(folderIds[i], typeof(Folder), Folder.PersonalRootId, conn))
+						{
+							folderIds.RemoveAt(i);
+						}
+					}
+
+					rmIds.Clear();
+
+					foreach (int tmpObjId in itemsWithPermission.Keys)
+					{
+						if (GOC.IsDescendFrom(tmpObjId, type, Folder.RecycleBinId, conn))
+						{
+							rmIds.Add(tmpObjId);
+						}
+					}
+
+					foreach (int rmId in rmIds)
+					{
+						itemsWithPermission.Remove(rmId);
+					}
+
+					for (int i = folderIds.Count - 1; i >= 0; i--)
+					{
+						if (GOC.IsDescendFrom(folderIds[i], typeof(Folder), Folder.RecycleBinId, conn))
+						{
+							folderIds.RemoveAt(i);
+						}
+					}
+
+					foreach (int folderId in folderIds)
+					{
+						MetaHelper.ListCatalogItemsForUserByPermission(itemType, permission, itemsWithPermission, conn, type, user, folderId, noPermissionFolderIds, false);
+					}
+
+					int skipFolderId = IsSkipCompanyFolderForUser(user) ? Folder.GetCompanyFolderId(user.CompanyId, conn) : Folder.PublicRootId;
+					MetaHelper.ListCatalogItemsForUserByPermission(itemType, permission, itemsWithPermission, conn, type, user, skipFolderId, noPermissionFolderIds, true);
+
+					if (includeMyReports)
+					{
+						MetaHelper.ListCatalogItemsForUserByPermission(itemType, permission, itemsWithPermission, conn, type, user, Folder.PersonalRootId, noPermissionFolderIds, false);
+					}
+				}
+
+				if (includeRecycleBin)
+				{
+					MetaHelper.ListCatalogItemsForUserByPermission(itemType, permission, itemsWithPermission, conn, type, user, Folder.RecycleBinId, noPermissionFolderIds, false);
+				}
+
+				List<CatalogItem> result = new List<CatalogItem>();
+				foreach (CatalogItem item in itemsWithPermission.Values)
+				{
+					result.Add(item);
+				}
+
+				result.Sort(new MetaHelper.CatalogItemComparer());
+
+				return result.ToArray();
+			}
+			catch (Exception ex)
+			{
+				return new CatalogItem[] { new CatalogItem(ex) };
+			}
+			finally
+			{
+				RenmeDor.Utility.CloseReaderAndConnection(reader, conn);
+			}
+		}
+
+		[global::System.Web.Services.WebMethod(true)]
+		public BaseState ReloadComponentObjectNames(SecurityContext context, int reportId)
+		{
+			try
+			{				
+				SecurityContext.Validate(context);
+				PreCheck();
+				CheckLicense();
+
+				Report report = new Report();
+				report.Binder = new DeserializationBinder();
+				report.Id = reportId;
+				Bookmark bookmark = new Bookmark();
+				bookmark.Binder = new DeserializationBinder();
+				bookmark.ReportId = reportId;
+
+				string msg = string.Empty;
+				using (OleDbConnection conn = GOC.GetConnection())
+				{
+					conn.Open();
+					report.Connection = conn;					
+					if (!report.Load())
+					{
+						throw new Exception("Failed to load Report! Report Id: " + reportId);
+					}
+					DashboardContainer sdcReport = (DashboardContainer)report.Container;
+					sdcReport.Report = report;
+					sdcReport.Initialize();
+
+					foreach (DashboardComponent component in sdcReport.ComponentsInContainer)
+					{
+						component.Refresh();
+
+						try
+						{
+							component.ReloadObjectNames();
+						}
+						catch (Exception ex)
+						{
+							msg += (ex.Message + "\r\n" + report.Id + " " + report.Name + " " + component.Name + " " + component.GetType().Name + " " + component.Caption + "\r\n");
+						}
+					}
+					report.Update();
+
+
+
+					bookmark.Connection = conn;
+
+					List<int> bookmarkIds = new List<int>();
+					using (OleDbDataReader reader = bookmark.ExecuteReader("BookmarkId", "ReportId=" + reportId))
+					{
+						while (reader.Read())
+						{
+							bookmarkIds.Add(reader.GetInt32(0));
+						}
+					}
+
+					foreach (int bookmarkId in bookmarkIds)
+					{
+						bookmark.BookmarkId = bookmarkId;
+						if (!bookmark.Load())
+						{
+							throw new Exception(string.Format("Failed to load Report Bookmark! Report Id: {0}, Bookmark Id: {1}.", reportId, bookmarkId));
+						}
+						DashboardContainer sdc = (DashboardContainer)bookmark.Container;
+						sdc.OpenAsBookmark = true;
+						sdc.Report = report;
+						sdc.Initialize();
+
+						foreach (DashboardComponent component in sdc.ComponentsInContainer)
+						{
+							component.Refresh();
+
+							try
+							{
+								component.ReloadObjectNames();
+							}
+							catch (Exception ex)
+							{
+								msg += ex.Message + " " + component.Name + " " + component.GetType().Name + " " + component.Caption + "\r\n";
+							}
+						}
+						bookmark.Update();
+					}
+				}
+
+				return new BaseState(true) { Message = msg };
+			}
+			catch (Exception ex)
+			{
+				return new BaseState(ex);
+			}
+		}
+	}
+
+	public class BaseService : WebService
+	{
+		public BaseService()
+		{
+		}
+
+		/// <summary>
+		/// Returns the current session object
+		/// </summary>
+		protected UserSession CurrentSession
+		{
+			get
+			{
+				string sessionKey = Global.GetUserSessionId(this.User, Context.Request);
+				object o = Context.Cache[sessionKey];
+				if (o != null)
+					return (UserSession)o;
+				else
+				{
+					string identity = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+					IDictionaryEnumerator e = Context.Cache.GetEnumerator();
+
+					while (e.MoveNext())
+					{
+						string key = e.Key.ToString();
+						int index = key.IndexOf("@");
+						if (index > 0 && identity.Equals(key.Substring(0, index)))
+						{
+							return (UserSession)e.Value;
+						}
+					}
+
+					return null;
+				}
+			}
+		}
+
+		protected int CurrentUserId
+		{
+			get { return CurrentSession.Profile.Id; }
+		}
+
+		protected GlobalCache GOC
+		{
+			get
+			{
+				if (Context.Cache == null) return null;
+
+				object objGC = Context.Cache[GlobalCache.Key];
+				return objGC == null ? null : (GlobalCache)objGC;
+			}
+		}
+
+		protected void PreCheck()
+		{
+			if (GOC == null)
+			{
+				Global.StartupSystem(Context.Session, Context.Cache, "../config");
+			}
+
+			if (Session["CurrentLanguage"] == null)
+			{
+				Global.InitUserSession(Context.User, Context.Request, Context.Session, Context.Cache);
+			}
+
+			if (Session["CurrentUserId"] == null && CurrentSession != null && CurrentSession.Profile != null)
+			{
+				Session["CurrentUserId"] = CurrentSession.Profile.Id;
+			}
+
+			CurrentSession.FromOEMClient = true;
+
+		}
+
+		protected bool IsSkipCompanyFolder
+		{
+			get
+			{
+				if (GOC.SiteConfiguration.IsMultiComp)
+				{
+					if (Session["IsITUser"] == null || (bool)Session["IsITUser"] == false)
+					{
+						return UserSession.Current.Profile.IsInRole(Role.MasterCompanyManagerId) == false;
+					}
+				}
+
+				return false;
+			}
+		}
+
+		protected bool IsSkipCompanyFolderForUser(UserProfile user)
+		{
+			if (GOC.SiteConfiguration.IsMultiComp == false)
+			{
+				return false;
+			}
+			else
+			{
+				if(user.IsITUser)
+				{
+					return false;
+				}
+
+				if(user.IsInRole(Role.MasterCompanyManagerId))
+				{
+					return false;
+				}
+
+				return true;
+			}
+		}
+
+
+		protected void CheckMobileLicense()
+		{
+			CheckLicense();
+			if (CurrentSession.Profile.IsInRole(Role.MobileUserId)==false)
+			{
+				throw new Exception(String.Format("{0} is not a member of Mobile Users(Role)!",CurrentSession.Profile.UserName));
+			}
+		}
+
+		protected void CheckOEMLicense()
+		{
+			CheckLicense();
+
+			SiteConfig sc = GOC.SiteConfiguration;
+
+			if (sc.SL == 4 || sc.SL == 5)
+				return;
+			else if (sc.SL == 13 || sc.IsPPSVersion) // Dashboard Edition, Publisher Edition
+				return;
+			else if (AppKeyReader.GetString("TesterInjection") == DateTime.Today.ToString("yyMMdd"))
+				return;
+			else
+				throw new Exception("Not a valid license type for web services invocation.");
+		}
+
+
+
+		protected void CheckLicense()
+		{
+			SiteConfig sc = GOC.SiteConfiguration;
+
+			if (Session["___LE___INFO"] != null)
+			{
+				int[] licInfo = (int[])Session["___LE___INFO"];
+				if (licInfo.Length == 2 && licInfo[1] == -23)
+				{
+					throw new Exception(string.Format("Total number of mobile users exceeds the number licensed. Number of licensed mobile users: {0} Current mobile users: {1}", sc.MobileLicense, licInfo[0]));
+				}
+				else if (licInfo.Length == 2 && licInfo[1] == -26)
+				{
+					throw new Exception(string.Format("This version of Analyzer is not licensed. Licensed version: {0} or former", licInfo[0]));
+				}
+				else if (((sc.SL == 4 || sc.SL == 5) && sc.PWS > 1) || sc.SL == 15)
+				{
+					throw new Exception(string.Format("Legal authorization for the number of User Profiles is: {0}.  Current User Profiles: {1}. {2}", sc.PWS, licInfo[0], sc.LicenseErrMsg));
+				}
+			}
+
+			if (sc.Expired)
+			{
+				throw new Exception("Your edition of Analyzer has exceeded the time limit for evaluation.");
+			} 
+
+			if (Session["___LE___"] != null)
+			{
+				throw new Exception("License Error!");
+			}
+		}
+
+		protected void CheckUserSession()
+		{
+			if (CurrentSession == null)
+			{
+				throw new Exception("session expired");
+			}
+		}
+
+		protected void CheckAdmin()
+		{
+			object o = Session["IsITUser"];
+			if (o == null || (bool)o == false)
+			{
+				throw new Exception("This web method is only for System Administrators.");
+			}
+		}
+
+		protected void CheckQueryUser(int userId)
+		{
+			if (userId != UserSession.Current.Profile.Id)
+			{
+				object o = Session["IsITUser"];
+				if (o == null || (bool)o == false)
+				{
+					throw new Exception("Querying other users is allowed only for System Administrators.");
+				}
+			}
+		}
+	}
+
+	class DashboardHelper
+	{
+		public static void CollectBinaryData(DashboardContainer container, List<BinaryData> binaryData)
+		{
+			if (container.BinaryBag != null && container.BinaryBag.Count > 0)
+			{
+				IDictionaryEnumerator e = container.BinaryBag.GetEnumerator();
+				while (e.MoveNext())
+				{
+					if (e.Value is byte[])
+					{
+						binaryData.Add(new BinaryData(BinaryDataType.Bytes, (string)e.Key, e.Value));
+					}
+					else if (e.Value is string)
+					{
+						binaryData.Add(new BinaryData(BinaryDataType.String, (string)e.Key, e.Value));
+					}
+				}
+			}
+
+			if (container.BinarySnapshots != null && container.BinarySnapshots.Count > 0)
+			{
+				IDictionaryEnumerator e = container.BinarySnapshots.GetEnumerator();
+				while (e.MoveNext())
+				{
+					if (e.Value is byte[])
+					{
+						string tmp = (string)e.Key;
+
+						tmp = tmp.Substring(tmp.LastIndexOf('\\') + 1);
+
+						BinaryData bd = new BinaryData(BinaryDataType.Bytes, tmp, e.Value);
+						if (!binaryData.Contains(bd))
+						{
+							binaryData.Add(bd);
+						}
+					}
+				}
+			}
+		}
+
+		public static void CollectImageMaps(DashboardContainer container, List<ImageMap> imageMaps)
+		{
+			if (container.ImageMaps != null && container.ImageMaps.Count > 0)
+			{
+				IDictionaryEnumerator e = container.ImageMaps.GetEnumerator();
+				while (e.MoveNext())
+				{
+					imageMaps.Add(new ImageMap((string)e.Key, (string)e.Value));
+				}
+			}
+		}
+
+
+		public static DashboardComponent RedirectToComponent(DashboardContainer container, string partId, string command, string parameters)
+		{
+			ContainerColumn cc = container.FindColumnById(partId);
+			if (cc != null && cc.InnerComponent != null)
+			{
+				DashboardComponent dc = cc.InnerComponent;
+
+				if (!command.Equals("redraw"))
+				{
+					dc.ConsumeRequest(command, parameters);
+				}
+
+				return dc;
+			}
+
+			return null;
+		}
+		
+	}
+}
+
+namespace RenmeDor
+{
+	public enum AttachmentFormat { All, Excel, PDF }
+	public enum AttachmentType { MHT, Excel, PDF, ExcelPDF }
+	public enum GeneralStatus { Unknown, Ok, Failed, NeedUpgrade }
+}
+
+namespace RenmeDor.Mobile
+{
+	public enum ContentType { HTML, XML, Exception, Empty }
+}
