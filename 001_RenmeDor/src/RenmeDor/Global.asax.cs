@@ -551,6 +551,72 @@ namespace RenmeDor
 			return InitUserSession(string.Empty, user, request, session, cache);
 		}
 
+		/// <summary>
+		/// Builds the user session of the signed-in user (or of userName when given): the profile
+		/// is read from the repository, or created for an unknown user, and the session is cached
+		/// under the user-session key. Null when the concurrent-user limit is reached.
+		/// </summary>
+		public static UserSession InitUserSession(string userName, System.Security.Principal.IPrincipal user, HttpRequest request, HttpSessionState session, System.Web.Caching.Cache cache)
+		{
+			if (string.IsNullOrEmpty(userName))
+			{
+				userName = user.Identity.Name;
+			}
+
+			GlobalCache goc = (GlobalCache)cache[GlobalCache.Key];
+			OleDbConnection cn = goc.GetConnection();
+			try
+			{
+				cn.Open();
+				UserProfile profile;
+				lock (_profileCacheLock)
+				{
+					Hashtable profileCache = InitProfileCache();
+					string profileKey = (userName + cn.Database + cn.DataSource).ToLower();
+					profile = (UserProfile)profileCache[profileKey];
+					if (profile == null)
+					{
+						profile = new UserProfile();
+						profile.Connection = cn;
+						profile.UserName = userName;
+						if (!profile.LoadByUserName())
+						{
+							profile = CreateNewProfile(goc, cn, userName);
+						}
+						profileCache[profileKey] = profile;
+					}
+				}
+				profile.Connection = cn;
+				if (profile.SecurityAdapter == null)
+				{
+					profile.SecurityAdapter = goc.GetSecurityAdapter();
+				}
+
+				if (!CheckConcurrent(cache, profile.CompanyId, cn, session, goc))
+				{
+					return null;
+				}
+
+				UserSession us = new UserSession(profile, session.SessionID);
+				LoadRequestInfo(request, session, us);
+				cache.Insert(GetUserSessionId(user, request), us, null, Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(session.Timeout));
+
+				SupportedLanguage language = (SupportedLanguage)goc.SiteConfiguration.SupportedLanguages[profile.PreferedLanguage];
+				session["CurrentLanguage"] = language.Code;
+				session["__CurrentLocaleId"] = language.LocaleId;
+				session["CurrentLangId"] = profile.PreferedLanguage;
+				session["CurrentUserId"] = profile.Id;
+				session["IsITUser"] = profile.IsITUser;
+				CacheUserRoles(cn, session, profile);
+				LogUserLogin(session, cache, cn, profile);
+				return us;
+			}
+			finally
+			{
+				Utility.CloseConnection(cn);
+			}
+		}
+
 		public bool CheckLicense(GlobalCache goc)
 		{
 			int powerUserCount, endUserCount;

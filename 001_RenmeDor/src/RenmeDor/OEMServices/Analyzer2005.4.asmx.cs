@@ -98,7 +98,7 @@ namespace RenmeDor.OEMServices
 					}
 					else
 					{
-						UserPermissions up = GOC.GetUserPermissions(CurrentSession.Profile, reportId, typeof(Report), conn);
+						Permission up = GOC.GetUserPermissions(CurrentSession.Profile, reportId, typeof(Report), conn);
 						if (up.Execute != PermissionState.Yes)
 						{
 							throw new Exception("Access denied: Incorrect permission.");
@@ -536,7 +536,7 @@ namespace RenmeDor.OEMServices
 				Report report = new Report();
 				report.Binder = new DeserializationBinder();
 				report.Id = reportId;
-				Bookmark bookmark = new Bookmark();
+				DataLayer.Bookmark bookmark = new DataLayer.Bookmark();
 				bookmark.Binder = new DeserializationBinder();
 				bookmark.ReportId = reportId;
 

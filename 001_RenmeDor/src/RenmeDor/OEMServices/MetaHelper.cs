@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using System.Data.OleDb;
+using PermissionState = RenmeDor.DataLayer.PermissionState;
 
 namespace RenmeDor.OEMServices
 {

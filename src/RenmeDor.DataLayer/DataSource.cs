@@ -1,0 +1,33 @@
+using System;
+
+namespace RenmeDor.DataLayer
+{
+    /// <summary>
+    /// A cube data source of the catalog (table DataSources).
+    /// </summary>
+    [Table("DataSources")]
+    public class DataSource : SecurityObject
+    {
+        [Column("DataSrcId", Key = true)] public int Id;
+        [Column("DataSrcName")] public string Name = string.Empty;
+        [Column("Description")] public string Description = string.Empty;
+        [Column("SourceType")] public int SourceType;
+        [Column("ServerName")] public string ServerName = string.Empty;
+        [Column("InitialCatalog")] public string InitialCatalog = string.Empty;
+        [Column("CertType")] public CertificationType CertType;
+        [Column("UserId")] public string UserId = string.Empty;
+        [Column("Password")] public string Password = string.Empty;
+        [Column("FolderId")] public int ParentId = Folder.PublicDataSrcRootId;
+        [Column("Inherited")] public bool Inherited = true;
+        [Column("CreateDate")] public DateTime CreateDate = DateTime.Now;
+        [Column("OwnerId")] public int OwnerId;
+        [Column("LastModifiedDate")] public DateTime LastModifiedDate = DateTime.Now;
+        [Column("ModifiedId")] public int ModifiedId;
+        [Column("CompanyId")] public int CompanyId;
+        [Column("RefreshToken")] public string RefreshToken = string.Empty;
+
+        public override int ObjectId { get { return Id; } }
+
+        public override int ParentFolderId { get { return ParentId; } }
+    }
+}

@@ -1,0 +1,8 @@
+namespace RenmeDor.DataLayer
+{
+    [Table("DisplayFolders")]
+    public class DisplayFolder : DataObject
+    {
+        [Column("FolderId", Key = true)] public int Id;
+    }
+}

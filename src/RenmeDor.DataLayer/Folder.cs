@@ -1,0 +1,63 @@
+using System;
+using System.Collections;
+using System.Data.OleDb;
+
+namespace RenmeDor.DataLayer
+{
+    /// <summary>
+    /// A catalog folder (table Folders).
+    /// </summary>
+    [Table("Folders")]
+    public class Folder : SecurityObject
+    {
+        public const int RootId = 1;
+        public const int PublicRootId = 2;
+        public const int PersonalRootId = 3;
+        public const int RecycleBinId = 4;
+        public const int PublicDataSrcRootId = 5;
+
+        [Column("FolderId", Key = true)] public int Id;
+        [Column("FolderName")] public string Name = string.Empty;
+        [Column("Description")] public string Description = string.Empty;
+        [Column("ParentFolderId")] public int ParentId;
+        [Column("CreateDate")] public DateTime CreateDate = DateTime.Now;
+        [Column("LastModifiedDate")] public DateTime LastModifiedDate = DateTime.Now;
+        [Column("OwnerId")] public int OwnerId;
+        [Column("ModifiedId")] public int ModifiedId;
+        [Column("CompanyId")] public int CompanyId;
+        [Column("Inherited")] public bool Inherited = true;
+
+        public override int ObjectId { get { return Id; } }
+
+        public override int ParentFolderId { get { return ParentId; } }
+
+        /// <summary>
+        /// The built-in folders that can't be renamed, moved or deleted.
+        /// </summary>
+        public static bool IsKeyFolder(int id)
+        {
+            return id >= RootId && id <= PublicDataSrcRootId;
+        }
+
+        /// <summary>
+        /// The names of the built-in folders stay as stored.
+        /// </summary>
+        public static string LocalizeFolderName(int id, string name)
+        {
+            return name;
+        }
+
+        /// <summary>
+        /// The id of a company's own folder under the public root, or -1.
+        /// </summary>
+        public static int GetCompanyFolderId(int companyId, OleDbConnection cn)
+        {
+            Folder f = new Folder();
+            f.Connection = cn;
+            using (OleDbDataReader r = f.ExecuteReader("FolderId", string.Format("ParentFolderId = {0} AND CompanyId = {1} AND CompanyId <> {2}", PublicRootId, companyId, Company.MasterId)))
+            {
+                return r.Read() ? r.GetInt32(0) : -1;
+            }
+        }
+    }
+}

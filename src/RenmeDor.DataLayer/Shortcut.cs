@@ -1,0 +1,26 @@
+using System;
+
+namespace RenmeDor.DataLayer
+{
+    /// <summary>
+    /// A shortcut to a report (table Shortcuts).
+    /// </summary>
+    [Table("Shortcuts")]
+    public class Shortcut : SecurityObject
+    {
+        [Column("ShortcutId", Key = true)] public int Id;
+        [Column("ShortcutName")] public string Name = string.Empty;
+        [Column("Description")] public string Description = string.Empty;
+        [Column("FolderId")] public int ParentId;
+        [Column("ReportId")] public int ReportId;
+        [Column("CreateDate")] public DateTime CreateDate = DateTime.Now;
+        [Column("LastModifiedDate")] public DateTime LastModifiedDate = DateTime.Now;
+        [Column("OwnerId")] public int OwnerId;
+        [Column("ModifiedId")] public int ModifiedId;
+        [Column("Inherited")] public bool Inherited = true;
+
+        public override int ObjectId { get { return Id; } }
+
+        public override int ParentFolderId { get { return ParentId; } }
+    }
+}

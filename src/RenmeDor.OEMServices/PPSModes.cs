@@ -1,0 +1,10 @@
+namespace RenmeDor.OEMServices
+{
+    /// <summary>
+    /// PerformancePoint mode of a report instance.
+    /// </summary>
+    public enum PPSModes
+    {
+        None
+    }
+}

@@ -1,0 +1,209 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data.OleDb;
+using System.IO;
+using System.Web;
+using System.Web.Caching;
+using RenmeDor.DataLayer;
+using RenmeDor.Security.StdInterface;
+
+namespace RenmeDor
+{
+    /// <summary>
+    /// The application's one cache of site settings and catalog objects, kept in the ASP.NET
+    /// cache under Key. It owns the repository connection string and the schema.
+    /// </summary>
+    public class GlobalCache
+    {
+        public const string Key = "___GlobalCache";
+
+        /// <summary>
+        /// The schema version that web/config/schema.sql creates.
+        /// </summary>
+        public const int SchemaVersion = 1;
+
+        private readonly string _configFolder;
+
+        public string BOCConnectionStringExt;
+        public SiteConfig SiteConfiguration;
+        public Hashtable DataSources = Hashtable.Synchronized(new Hashtable());
+        public Hashtable Profiles = Hashtable.Synchronized(new Hashtable());
+        public Hashtable Folders = Hashtable.Synchronized(new Hashtable());
+        public Hashtable TempInstances = Hashtable.Synchronized(new Hashtable());
+
+        public static GlobalCache Current
+        {
+            get { return HttpRuntime.Cache[Key] as GlobalCache; }
+        }
+
+        /// <summary>
+        /// Loads the site settings. The config path ("config", "../config") always names the
+        /// config folder of the application root.
+        /// </summary>
+        public GlobalCache(Cache cache, string configPath)
+        {
+            _configFolder = Path.Combine(HttpRuntime.AppDomainAppPath, "config");
+            SiteConfiguration = new SiteConfig(_configFolder);
+        }
+
+        public static void Create(GlobalCache goc)
+        {
+            HttpRuntime.Cache.Insert(Key, goc, null, Cache.NoAbsoluteExpiration, Cache.NoSlidingExpiration, CacheItemPriority.NotRemovable, null);
+        }
+
+        public string GetConnectionString()
+        {
+            return SiteConfiguration.ConnectionString + (string.IsNullOrEmpty(BOCConnectionStringExt) ? string.Empty : ";" + BOCConnectionStringExt);
+        }
+
+        /// <summary>
+        /// A new, closed connection to the repository.
+        /// </summary>
+        public OleDbConnection GetConnection()
+        {
+            return new OleDbConnection(GetConnectionString());
+        }
+
+        /// <summary>
+        /// Loads the cached catalog; throws when the repository schema is missing or older than
+        /// SchemaVersion.
+        /// </summary>
+        public void InitCache()
+        {
+            OleDbConnection cn = GetConnection();
+            try
+            {
+                cn.Open();
+                int version;
+                using (OleDbCommand cmd = new OleDbCommand("SELECT MAX(Version) FROM SchemaInfo", cn))
+                {
+                    version = Convert.ToInt32(cmd.ExecuteScalar());
+                }
+                if (version < SchemaVersion)
+                {
+                    throw new Exception("The repository schema is out of date.");
+                }
+
+                Hashtable languages = new Hashtable();
+                using (OleDbCommand cmd = new OleDbCommand("SELECT LangId, Code, LocaleId, LangName FROM Languages", cn))
+                using (OleDbDataReader r = cmd.ExecuteReader())
+                {
+                    while (r.Read())
+                    {
+                        languages[r.GetInt32(0)] = new SupportedLanguage { Id = r.GetInt32(0), Code = r.GetString(1), LocaleId = r.GetInt32(2), Name = r.GetString(3) };
+                    }
+                }
+                SiteConfiguration.SupportedLanguages = languages;
+                Profiles.Clear();
+                Folders.Clear();
+                DataSources.Clear();
+                HttpRuntime.Cache.Insert(LogController.CacheKey, SiteConfiguration.LogPolicy);
+            }
+            finally
+            {
+                Utility.CloseConnection(cn);
+            }
+        }
+
+        public void Upgrade()
+        {
+            Upgrade("config");
+        }
+
+        /// <summary>
+        /// Applies the schema script of the config folder (it creates what is missing and adds
+        /// the built-in rows) and records the outcome in UpgradeFlag and ExceptionMsg.
+        /// </summary>
+        public void Upgrade(string configPath)
+        {
+            OleDbConnection cn = GetConnection();
+            try
+            {
+                cn.Open();
+                string script = File.ReadAllText(Path.Combine(_configFolder, "schema.sql"));
+                using (OleDbCommand cmd = new OleDbCommand(script, cn))
+                {
+                    cmd.ExecuteNonQuery();
+                }
+                SiteConfiguration.UpgradeFlag = true;
+                SiteConfiguration.ExceptionMsg = string.Empty;
+            }
+            catch (Exception exc)
+            {
+                SiteConfiguration.UpgradeFlag = false;
+                SiteConfiguration.ExceptionMsg = exc.Message;
+            }
+            finally
+            {
+                Utility.CloseConnection(cn);
+            }
+        }
+
+        public void CheckLicenseDatabase()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void LoadLicenseDatabase()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void RecalculatePowerUsers(bool forced)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The number of IT users that a power-user licence permits.
+        /// </summary>
+        public int BaseNumber
+        {
+            get { throw new NotImplementedException(); }
+        }
+
+        /// <summary>
+        /// The servers named by the licence rows may not outnumber the licensed instances.
+        /// </summary>
+        public bool CheckInstances()
+        {
+            HashSet<string> servers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (LicenseInfoDb info in SiteConfiguration.LicensesDb)
+            {
+                servers.Add(info.ServerName);
+            }
+            return servers.Count <= SiteConfiguration.InstanceNumber;
+        }
+
+        public ISecurityAdapter GetSecurityAdapter()
+        {
+            return new AccountSecurityAdapter();
+        }
+
+        public void NotifyObjectChange(int objId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool IsDescendFrom(int id, Type type, int ancestorFolderId, OleDbConnection cn)
+        {
+            throw new NotImplementedException();
+        }
+
+        public Permission GetUserPermissions(UserProfile profile, int id, Type type, OleDbConnection cn)
+        {
+            throw new NotImplementedException();
+        }
+
+        public UserProfile GetUserProfile(int id)
+        {
+            throw new NotImplementedException();
+        }
+
+        public UserProfile GetUserProfile(int id, OleDbConnection cn)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

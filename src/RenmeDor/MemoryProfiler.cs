@@ -1,0 +1,12 @@
+using System;
+
+namespace RenmeDor
+{
+    public class MemoryProfiler
+    {
+        public string GetCSV(int count)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,110 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using RenmeDor.DataLayer;
+
+namespace RenmeDor
+{
+    /// <summary>
+    /// The site settings read from the config folder (system.config), and the licence state.
+    /// No licence key is registered on this site: it is an expired evaluation, and only a
+    /// registered licence changes the licence fields.
+    /// </summary>
+    public class SiteConfig
+    {
+        public const string FileName = "system.config";
+
+        private string _configFolder;
+
+        public string ConnectionString = string.Empty;
+        public bool UpgradeFlag;
+        public string ExceptionMsg = string.Empty;
+        public string LicenseErrMsg = string.Empty;
+        public string Version = "5.0";
+        public string Build = "0";
+        public string ServicePack = string.Empty;
+
+        // Licence state.
+        public int SL;
+        public int PWS = int.MaxValue;
+        public int EUL = int.MaxValue;
+        public int MobileLicense = int.MaxValue;
+        public int TotalConcurrentNumber = int.MaxValue;
+        public int ReportLimit;
+        public int SNBuildNum;
+        public int InstanceNumber = 1;
+        public bool IsValidSNBuildNum = true;
+        public bool IsPPSVersion;
+        public bool IsEvalVersion = true;
+        public bool IsBundleEval;
+        public bool IsPOCLicense;
+        public bool IsNamedUserLicense;
+        public bool IsBlockUnknownUser;
+        public bool IsSNIndPUEU;
+        public bool Expired = true;
+        public bool YearExpired;
+        public bool IsAllActivationCodeValid = true;
+        public List<LicenseInfoDb> LicensesDb = new List<LicenseInfoDb>();
+
+        // Deployment mode.
+        public bool IsSaaS;
+        public bool IsSaaSSSO;
+        public bool IsLDAP;
+        public bool IsExtAuth;
+        public bool IsMultiComp;
+        public bool IsDataPackage;
+
+        // Profile defaults.
+        public int PreferedLanguage;
+        public int DefaultCurrentFormat;
+        public int RowsPerPage = 15;
+        public int DefaultHomePage;
+
+        public Hashtable SupportedLanguages = new Hashtable();
+        public LogController LogPolicy = new LogController();
+        public IDictionary RegisteredAdapters = new Hashtable();
+
+        public bool Configured
+        {
+            get { return !string.IsNullOrEmpty(ConnectionString); }
+        }
+
+        /// <summary>
+        /// Reads the settings of the config folder; a missing file leaves the site unconfigured.
+        /// </summary>
+        public SiteConfig(string configFolder)
+        {
+            _configFolder = configFolder;
+            string path = Path.Combine(configFolder, FileName);
+            if (!File.Exists(path))
+            {
+                return;
+            }
+            XmlDocument doc = new XmlDocument();
+            doc.Load(path);
+            XmlElement root = doc.DocumentElement;
+            ConnectionString = Read(root, "ConnectionString", ConnectionString);
+            PreferedLanguage = int.Parse(Read(root, "PreferedLanguage", "0"));
+            DefaultCurrentFormat = int.Parse(Read(root, "DefaultCurrentFormat", "0"));
+            RowsPerPage = int.Parse(Read(root, "RowsPerPage", "15"));
+            DefaultHomePage = int.Parse(Read(root, "DefaultHomePage", "0"));
+            IsMultiComp = bool.Parse(Read(root, "IsMultiComp", "false"));
+        }
+
+        private static string Read(XmlElement root, string name, string defaultValue)
+        {
+            XmlNode node = root.SelectSingleNode(name);
+            return node == null ? defaultValue : node.InnerText.Trim();
+        }
+
+        /// <summary>
+        /// Reloads the registered adapters and components of the config folder.
+        /// </summary>
+        public void LoadRegisteredComponents(string configPath)
+        {
+            RegisteredAdapters = new Hashtable();
+        }
+    }
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Web;
+using RenmeDor.DataLayer;
+
+namespace RenmeDor
+{
+    /// <summary>
+    /// A signed-in user's state, cached under CurrentUserKey for as long as the ASP.NET session
+    /// lives: the profile, where the requests come from, and the open reports and designers.
+    /// </summary>
+    public class UserSession
+    {
+        public UserProfile Profile;
+        public string SessionId;
+        public bool FromThisAnalyzer;
+        public bool FromMobileDevice;
+        public bool FromOEMClient;
+        public string ClientAddress = string.Empty;
+        public string ClientBrowser = string.Empty;
+        public DateTime LogonTime = DateTime.Now;
+        public Hashtable Reports = Hashtable.Synchronized(new Hashtable());
+        public Hashtable Designers = Hashtable.Synchronized(new Hashtable());
+        public Hashtable AdditionalCubes = Hashtable.Synchronized(new Hashtable());
+        public Hashtable DesignerUIState = Hashtable.Synchronized(new Hashtable());
+        public List<string> TempInstances = new List<string>();
+        public List<string> UsedNames = new List<string>();
+
+        public UserSession(UserProfile profile, string sessionId)
+        {
+            Profile = profile;
+            SessionId = sessionId;
+        }
+
+        /// <summary>
+        /// The signed-in name of the current request.
+        /// </summary>
+        public static string CurrentUserName
+        {
+            get
+            {
+                HttpContext context = HttpContext.Current;
+                return context.User == null ? string.Empty : context.User.Identity.Name;
+            }
+        }
+
+        /// <summary>
+        /// The cache key of the current request's user session: the user name and the ASP.NET
+        /// session id.
+        /// </summary>
+        public static string CurrentUserKey
+        {
+            get
+            {
+                HttpContext context = HttpContext.Current;
+                string sessionId = context.Session == null ? string.Empty : context.Session.SessionID;
+                return CurrentUserName + "@" + sessionId;
+            }
+        }
+
+        public static UserSession Current
+        {
+            get { return HttpRuntime.Cache[CurrentUserKey] as UserSession; }
+        }
+    }
+}

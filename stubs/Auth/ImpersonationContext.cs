@@ -1,0 +1,50 @@
+// Stand-in for the Windows logon call of the OEM services: the credentials are checked against
+// config/accounts.config, and the account becomes the user of the current request.
+using System.Security.Principal;
+using System.Threading;
+using System.Web;
+
+namespace RenmeDor.Adapter.StdInterface
+{
+    public class ImpersonationContext
+    {
+        public string Domain;
+        public string Username;
+        public string Password;
+
+        public ImpersonationContext()
+        {
+        }
+
+        public ImpersonationContext(string userName, string password)
+            : this(userName, string.Empty, password)
+        {
+        }
+
+        public ImpersonationContext(string userName, string domain, string password)
+        {
+            Username = userName;
+            Domain = domain;
+            Password = password;
+        }
+
+        /// <summary>
+        /// True when the account and password are right; the account is then the request's user.
+        /// </summary>
+        public bool Impersonate()
+        {
+            string name = Accounts.Check(Username, Password);
+            if (name == null)
+            {
+                return false;
+            }
+            IPrincipal principal = new GenericPrincipal(new GenericIdentity(name, "Basic"), new string[0]);
+            Thread.CurrentPrincipal = principal;
+            if (HttpContext.Current != null)
+            {
+                HttpContext.Current.User = principal;
+            }
+            return true;
+        }
+    }
+}

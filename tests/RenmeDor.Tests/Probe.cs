@@ -1,0 +1,35 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Web;
+using System.Web.SessionState;
+
+namespace RenmeDor.Tests
+{
+    /// <summary>Reads and sets state inside the hosted application (called through SiteFixture.Invoke).</summary>
+    public static class Probe
+    {
+        /// <summary>The values of the ASP.NET session with this id, as text.</summary>
+        public static Dictionary<string, string> Session(string sessionId)
+        {
+            var tracker = SessionTracker.GetInstance();
+            var sessions = (List<HttpSessionState>)typeof(SessionTracker).GetField("_sessions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tracker);
+            var result = new Dictionary<string, string>();
+            lock (sessions)
+                foreach (HttpSessionState s in sessions)
+                    if (s.SessionID == sessionId)
+                        foreach (string key in s.Keys)
+                            result[key] = Convert.ToString(s[key]);
+            return result;
+        }
+
+        /// <summary>The profile name of the cached user session under "user@sessionId", or null.</summary>
+        public static string CachedUser(string key) => (HttpRuntime.Cache[key] as UserSession)?.Profile.UserName;
+
+        public static int GlobalCacheIdentity() => RuntimeHelpers.GetHashCode(GlobalCache.Current);
+
+        public static void SetExpired(bool expired) => GlobalCache.Current.SiteConfiguration.Expired = expired;
+    }
+}
