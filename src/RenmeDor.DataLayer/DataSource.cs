@@ -26,8 +26,10 @@ namespace RenmeDor.DataLayer
         [Column("CompanyId")] public int CompanyId;
         [Column("RefreshToken")] public string RefreshToken = string.Empty;
 
-        public override int ObjectId { get { return Id; } }
+        public override int ObjectId { get { return Id; } set { Id = value; } }
 
         public override int ParentFolderId { get { return ParentId; } }
+
+        public override bool IsInherited { get { return Inherited; } }
     }
 }

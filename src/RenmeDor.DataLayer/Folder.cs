@@ -27,9 +27,11 @@ namespace RenmeDor.DataLayer
         [Column("CompanyId")] public int CompanyId;
         [Column("Inherited")] public bool Inherited = true;
 
-        public override int ObjectId { get { return Id; } }
+        public override int ObjectId { get { return Id; } set { Id = value; } }
 
         public override int ParentFolderId { get { return ParentId; } }
+
+        public override bool IsInherited { get { return Inherited; } }
 
         /// <summary>
         /// The built-in folders that can't be renamed, moved or deleted.

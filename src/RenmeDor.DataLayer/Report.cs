@@ -30,9 +30,11 @@ namespace RenmeDor.DataLayer
         public DateTime log_openReport;
         public int log_openTime;
 
-        public override int ObjectId { get { return Id; } }
+        public override int ObjectId { get { return Id; } set { Id = value; } }
 
         public override int ParentFolderId { get { return ParentId; } }
+
+        public override bool IsInherited { get { return Inherited; } }
 
         public static int GetCount(OleDbConnection cn)
         {

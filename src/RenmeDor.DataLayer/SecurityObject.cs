@@ -13,7 +13,12 @@ namespace RenmeDor.DataLayer
     {
         public bool BlobIgnored;
 
-        public abstract int ObjectId { get; }
+        public abstract int ObjectId { get; set; }
+
+        /// <summary>
+        /// True when the object takes its permissions from its folder rather than its own policies.
+        /// </summary>
+        public abstract bool IsInherited { get; }
 
         /// <summary>
         /// The folder that holds the object, whose permissions it inherits.
@@ -23,6 +28,35 @@ namespace RenmeDor.DataLayer
         public string ObjectType
         {
             get { return GetType().Name; }
+        }
+
+        /// <summary>
+        /// A new data object of the catalog type of that name (Folder, Report, DataSource,
+        /// Shortcut, FolderShortcut).
+        /// </summary>
+        public static SecurityObject Create(string typeName, int id, OleDbConnection cn)
+        {
+            SecurityObject obj = (SecurityObject)Activator.CreateInstance(Type.GetType(typeof(SecurityObject).Namespace + "." + typeName, true));
+            obj.ObjectId = id;
+            obj.Connection = cn;
+            return obj;
+        }
+
+        /// <summary>
+        /// The OR of the permission bits that the object's own policies give the user and the roles.
+        /// </summary>
+        public int GetPermissionBits(int userId, ArrayList roleIds)
+        {
+            int bits = 0;
+            foreach (Triplet t in GetPermissions())
+            {
+                SecurityMemberType type = (SecurityMemberType)t.Second;
+                if ((type == SecurityMemberType.User && (int)t.First == userId) || (type == SecurityMemberType.Role && roleIds.Contains(t.First)))
+                {
+                    bits |= (int)t.Third;
+                }
+            }
+            return bits;
         }
 
         /// <summary>

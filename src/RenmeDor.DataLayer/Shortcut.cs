@@ -19,8 +19,10 @@ namespace RenmeDor.DataLayer
         [Column("ModifiedId")] public int ModifiedId;
         [Column("Inherited")] public bool Inherited = true;
 
-        public override int ObjectId { get { return Id; } }
+        public override int ObjectId { get { return Id; } set { Id = value; } }
 
         public override int ParentFolderId { get { return ParentId; } }
+
+        public override bool IsInherited { get { return Inherited; } }
     }
 }

@@ -181,29 +181,105 @@ namespace RenmeDor
             return new AccountSecurityAdapter();
         }
 
+        /// <summary>
+        /// Drops the cached copies of the object with that id, so they are read again.
+        /// </summary>
         public void NotifyObjectChange(int objId)
         {
-            throw new NotImplementedException();
+            DataSources.Remove(objId);
+            Folders.Remove(objId);
+            Profiles.Remove(objId);
         }
 
+        /// <summary>
+        /// True when the object of that catalog type (a folder: itself) lies in the folder
+        /// ancestorFolderId or below it.
+        /// </summary>
         public bool IsDescendFrom(int id, Type type, int ancestorFolderId, OleDbConnection cn)
         {
-            throw new NotImplementedException();
+            int folderId = id;
+            if (type.Name != "Folder")
+            {
+                SecurityObject obj = SecurityObject.Create(type.Name, id, cn);
+                if (!obj.Load())
+                {
+                    return false;
+                }
+                folderId = obj.ParentFolderId;
+            }
+            HashSet<int> seen = new HashSet<int>();
+            while (seen.Add(folderId))
+            {
+                if (folderId == ancestorFolderId)
+                {
+                    return true;
+                }
+                Folder folder = (Folder)SecurityObject.Create("Folder", folderId, cn);
+                if (!folder.Load())
+                {
+                    return false;
+                }
+                folderId = folder.ParentId;
+            }
+            return false;
         }
 
+        /// <summary>
+        /// The user's rights on the object: those its policies give the user and the user's roles
+        /// (with the roles those are members of); an inherited object has its folder's rights.
+        /// </summary>
         public Permission GetUserPermissions(UserProfile profile, int id, Type type, OleDbConnection cn)
         {
-            throw new NotImplementedException();
+            profile.Connection = cn;
+            ArrayList roles = profile.GetRoles(true);
+            SecurityObject obj = SecurityObject.Create(type.Name, id, cn);
+            HashSet<int> seen = new HashSet<int>();
+            Permission p = Permission.Empty;
+            while (obj.Load())
+            {
+                if (!obj.IsInherited || !seen.Add(obj.ParentFolderId))
+                {
+                    ObjectPolicy.DecodePermission(obj.GetPermissionBits(profile.Id, roles), ref p.Read, ref p.Execute, ref p.Export, ref p.Write, ref p.Write2, ref p.Delete);
+                    break;
+                }
+                obj = SecurityObject.Create("Folder", obj.ParentFolderId, cn);
+            }
+            return p;
         }
 
+        /// <summary>
+        /// The profile with that id, cached in Profiles; null when there is none.
+        /// </summary>
         public UserProfile GetUserProfile(int id)
         {
-            throw new NotImplementedException();
+            OleDbConnection cn = GetConnection();
+            try
+            {
+                return GetUserProfile(id, cn);
+            }
+            finally
+            {
+                Utility.CloseConnection(cn);
+            }
         }
 
         public UserProfile GetUserProfile(int id, OleDbConnection cn)
         {
-            throw new NotImplementedException();
+            UserProfile profile = (UserProfile)Profiles[id];
+            if (profile == null)
+            {
+                profile = new UserProfile();
+                profile.Id = id;
+                profile.Connection = cn;
+                if (!profile.Load())
+                {
+                    return null;
+                }
+                profile.SecurityAdapter = GetSecurityAdapter();
+                Profiles[id] = profile;
+            }
+            profile.Connection = cn;
+            return profile;
         }
     }
 }
