@@ -93,8 +93,9 @@ CREATE TABLE IF NOT EXISTS log_components (
     RenderTime integer, QueryTime integer, CellCount integer, Type citext);
 
 -- Built-in rows.
-INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-CN', 2052, 'Chinese (Simplified)'),
-    (2, 'zh-TW', 1028, 'Chinese (Traditional)'), (3, 'ja-JP', 1041, 'Japanese') ON CONFLICT DO NOTHING;
+INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-TW', 1028, 'Chinese (Traditional)'),
+    (2, 'zh-CN', 2052, 'Chinese (Simplified)'), (3, 'ja-JP', 1041, 'Japanese'), (4, 'fr-FR', 1036, 'French'),
+    (5, 'de-DE', 1031, 'German') ON CONFLICT DO NOTHING;
 INSERT INTO Companies (CompanyId, CompanyName) VALUES (0, 'Master') ON CONFLICT DO NOTHING;
 INSERT INTO Roles (RoleId, RoleName) VALUES (1, 'IT Users'), (2, 'Power Users'), (3, 'End Users'),
     (4, 'Mobile Users'), (5, 'Master Company Managers') ON CONFLICT DO NOTHING;
