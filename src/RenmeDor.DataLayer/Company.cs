@@ -35,5 +35,13 @@ namespace RenmeDor.DataLayer
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// Inserts the company with its company folder, created by that user.
+        /// </summary>
+        public void CreateCompany(UserProfile creator)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

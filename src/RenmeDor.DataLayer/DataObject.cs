@@ -272,6 +272,14 @@ namespace RenmeDor.DataLayer
             ExecuteNonQuery("DELETE FROM " + TableName);
         }
 
+        /// <summary>
+        /// Writes a system-log row for an action on a catalog object, when the log policy asks for it.
+        /// </summary>
+        public void CreateLog(int objectId, string objectName, string objectType, LogActions action, string clientAddress)
+        {
+            throw new NotImplementedException();
+        }
+
         private static object ToDb(object value)
         {
             if (value is bool)

@@ -61,5 +61,34 @@ namespace RenmeDor.DataLayer
                 return r.Read() ? r.GetInt32(0) : -1;
             }
         }
+
+        /// <summary>
+        /// The folder's path from the root, in that language.
+        /// </summary>
+        public string GetFolderPath(string language, bool includeRoot)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void MoveTo(int newParentId)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Deletes the folder with everything in it.
+        /// </summary>
+        public void DeleteCascade()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The children of one kind: "folder", "report", "datasource", "shortcut" or "foldershortcut".
+        /// </summary>
+        public ArrayList GetChildren(string kind)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

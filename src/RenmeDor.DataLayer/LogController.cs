@@ -54,5 +54,13 @@ namespace RenmeDor.DataLayer
                     return Import;
             }
         }
+
+        /// <summary>
+        /// Writes the system-log rows out to a backup file.
+        /// </summary>
+        public void BackupLog(Log log)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

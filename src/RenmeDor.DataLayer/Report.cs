@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Data.OleDb;
 using System.IO;
 using RenmeDor.Dashboard.StdInterface;
@@ -41,6 +42,42 @@ namespace RenmeDor.DataLayer
             Report r = new Report();
             r.Connection = cn;
             return r.GetRecordCount();
+        }
+
+        /// <summary>
+        /// The data sources the report's components read.
+        /// </summary>
+        public ArrayList DataSourceIdList
+        {
+            get { throw new NotImplementedException(); }
+        }
+
+        public void CheckConsistencies()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void UpdateLastAccessDate()
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Writes the report with its dashboard back to the repository.
+        /// </summary>
+        public void Save()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void SaveCompDataSrcs()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void SaveEmptyCompDataSrc()
+        {
+            throw new NotImplementedException();
         }
     }
 }

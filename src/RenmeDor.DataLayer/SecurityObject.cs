@@ -82,5 +82,22 @@ namespace RenmeDor.DataLayer
         {
             ExecuteNonQuery("INSERT INTO ObjectPolicies (ObjectId, ObjectType, MemberId, MemberType, Permission) SELECT ?, ObjectType, MemberId, MemberType, Permission FROM ObjectPolicies WHERE ObjectId = ? AND ObjectType = ?", newId, ObjectId, ObjectType);
         }
+
+        /// <summary>
+        /// Copies the object into the folder destFolderId for the owner newOwnerId; the object then
+        /// describes the copy.
+        /// </summary>
+        public virtual void CopyTo(int destFolderId, int newOwnerId, bool clonePermissions)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Renames the object when its folder already holds one of the same name and owner.
+        /// </summary>
+        public void PreventDuplicateName()
+        {
+            throw new NotImplementedException();
+        }
     }
 }

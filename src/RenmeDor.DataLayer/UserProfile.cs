@@ -34,6 +34,7 @@ namespace RenmeDor.DataLayer
         public string Company
         {
             get { return RenmeDor.DataLayer.Company.GetCompanyName(Connection, CompanyId); }
+            set { throw new NotImplementedException(); }
         }
 
         public bool IsITUser

@@ -1,8 +1,7 @@
 namespace RenmeDor.OEMServices
 {
     /// <summary>
-    /// Kind of a catalog item. Data is what InheritParentPermissions names a data source; it is a value
-    /// of its own, so the names stay unique for ToString and XML.
+    /// Kind of a catalog item; the names are the ObjectType names of the permission rows.
     /// </summary>
     public enum CatalogItemType
     {
@@ -11,7 +10,6 @@ namespace RenmeDor.OEMServices
         DataSource,
         Shortcut,
         FolderShortcut,
-        Bookmark,
-        Data
+        Bookmark
     }
 }

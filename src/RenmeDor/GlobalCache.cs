@@ -281,5 +281,26 @@ namespace RenmeDor
             profile.Connection = cn;
             return profile;
         }
+
+        /// <summary>
+        /// The profile with that user name, from the cache or the repository.
+        /// </summary>
+        public UserProfile FindProfileByUsername(string userName, bool loadFromDb)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Drops the cached roles and memberships after a change to them.
+        /// </summary>
+        public void NotifyUserChange()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void LoadUserProfilesIntoCache(ref int token, int companyId, bool forced)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

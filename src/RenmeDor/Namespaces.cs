@@ -14,3 +14,14 @@ namespace RenmeDor.UIFramework { }
 namespace RenmeDor.Globalization { }
 namespace AnalyzerMobile.Web { }
 namespace HandltSharedResource { }
+namespace RenmeDor.Snapshot { }
+namespace RenmeDor.Dashboard.Snapshot { }
+namespace RenmeDor.Dashboard.StdInterface.ReportFilters { }
+namespace RenmeDor.WebUI.WebParts.OLAP { }
+namespace RenmeDor.WebUI.PagesAnalyzerViewer { }
+namespace RenmeDor.UniversalData.Common { }
+namespace RenmeDor.Adapter.Common { }
+namespace RenmeDor.UIFramework.StdInterface.Util { }
+namespace RenmeDor.GlobalOperatingCenter { }
+namespace AnalyzerExportInterface { }
+namespace AnalyzerMobile.Web.OEMServices.Common { }

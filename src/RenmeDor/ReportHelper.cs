@@ -33,5 +33,26 @@ namespace RenmeDor
         {
             throw new NotImplementedException();
         }
+
+        /// <summary>
+        /// A new report with one cube component, opened as a temp instance (and saved when asked).
+        /// </summary>
+        public static ReportInstance InternalCreateReport(CatalogItem report, bool save, bool allowDuplicated)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The URL of the page that shows an open temp instance.
+        /// </summary>
+        public static string GetInstanceUrl(ReportInstance instance, int contextId, string serverPath, bool secured)
+        {
+            throw new NotImplementedException();
+        }
+
+        public static ReportInstance CloseReport(ReportInstance instance, bool saveBeforeClose)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -55,16 +55,20 @@ namespace RenmeDor
         public bool IsExtAuth;
         public bool IsMultiComp;
         public bool IsDataPackage;
+        public bool Mob;
 
         // Profile defaults.
         public int PreferedLanguage;
         public int DefaultCurrentFormat;
         public int RowsPerPage = 15;
         public int DefaultHomePage;
+        public bool DefaultInherited = true;
+        public int ReportAdmin = -1;
 
         public Hashtable SupportedLanguages = new Hashtable();
         public LogController LogPolicy = new LogController();
         public IDictionary RegisteredAdapters = new Hashtable();
+        public Hashtable MailConfig = new Hashtable();
 
         public bool Configured
         {
@@ -105,6 +109,14 @@ namespace RenmeDor
         public void LoadRegisteredComponents(string configPath)
         {
             RegisteredAdapters = new Hashtable();
+        }
+
+        /// <summary>
+        /// Writes the system parameters (log policy and the like) to the config folder.
+        /// </summary>
+        public void SaveSystemParameters(string configPath)
+        {
+            throw new NotImplementedException();
         }
     }
 }

@@ -63,5 +63,21 @@ namespace RenmeDor
         {
             get { return HttpRuntime.Cache[CurrentUserKey] as UserSession; }
         }
+
+        /// <summary>
+        /// Hands a changed profile to the sessions of its user.
+        /// </summary>
+        public static void NotifyProfileChange(UserProfile profile)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Ends the session: its open reports are closed and it leaves the cache.
+        /// </summary>
+        public void Logout()
+        {
+            throw new NotImplementedException();
+        }
     }
 }

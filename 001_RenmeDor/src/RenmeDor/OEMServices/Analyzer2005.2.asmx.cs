@@ -136,7 +136,7 @@ namespace RenmeDor.OEMServices
 		{
 			try 
 			{
-				UserFavorite uf = new UserFavorite();
+				DataLayer.UserFavorite uf = new DataLayer.UserFavorite();
 				uf.OwnerId = CurrentSession.Profile.Id;
 				uf.ReportId = reportId;
 				uf.Connection = cn;
@@ -150,7 +150,7 @@ namespace RenmeDor.OEMServices
 
 		private ReportInstance InternalInitializeCube(ReportInstance instance, string componentName, int dataSourceId, string databaseName, string cubeName)
 		{
-			Instance reportInstance = MetaHelper.FindComponentByClientId(instance.Id, componentName);
+			DashboardComponent reportInstance = MetaHelper.FindComponentByClientId(instance.Id, componentName);
 			ObjectProxy p = new ObjectProxy(reportInstance);
 			if(!(bool)p.Invoke("InitializeCube", new object[]{dataSourceId, databaseName, cubeName}))
 				throw new Exception("Can not assign cube.");
@@ -161,7 +161,7 @@ namespace RenmeDor.OEMServices
 
 		private ReportInstance InternalInitializePivotTable(ReportInstance instance, string componentName, PivotTable pivotTable)
 		{
-			Instance reportInstance = MetaHelper.FindComponentByClientId(instance.Id, componentName);
+			DashboardComponent reportInstance = MetaHelper.FindComponentByClientId(instance.Id, componentName);
 			ObjectProxy p = new ObjectProxy(reportInstance);
 			p.Invoke("InitializeAxes", pivotTable.ToParameter());
 			instance.Success = true;

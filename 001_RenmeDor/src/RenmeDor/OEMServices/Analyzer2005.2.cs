@@ -301,7 +301,7 @@ namespace RenmeDor.OEMServices
                 doc.DocumentElement.RemoveChild(oldBookmarkNode);
             }
 
-            Bookmark bookmark = new Bookmark();
+            DataLayer.Bookmark bookmark = new DataLayer.Bookmark();
             using (OleDbConnection conn = GOC.GetConnection())
             {
                 bookmark.Connection = conn;
@@ -464,7 +464,7 @@ namespace RenmeDor.OEMServices
             int reportId = int.Parse(bm.Attributes["ReportId"].Value);
             int bookmarkId = int.Parse(bm.Attributes["BookmarkId"].Value);
 
-            Bookmark b = new Bookmark();
+            DataLayer.Bookmark b = new DataLayer.Bookmark();
             b.Binder = new DeserializationBinder();
             b.ReportId = reportId;
             b.BookmarkId = bookmarkId;
@@ -573,7 +573,7 @@ namespace RenmeDor.OEMServices
                 reportObj.Binder = new DeserializationBinder();
                 reportObj.Id = reportId;
 
-                Bookmark bookmarkObj = new Bookmark();
+                DataLayer.Bookmark bookmarkObj = new DataLayer.Bookmark();
                 bookmarkObj.Binder = new DeserializationBinder();
                 bookmarkObj.ReportId = reportId;
 
@@ -655,7 +655,7 @@ namespace RenmeDor.OEMServices
                 newCdsItem.CatalogName = string.IsNullOrEmpty(newCds.DatabaseName) ? cds.CatalogName : newCds.DatabaseName;
                 newCdsItem.DataObjectName = string.IsNullOrEmpty(newCds.CubeName) ? cds.DataObjectName : newCds.CubeName;
 
-                global::SecurityObjectUtils.ModifyComponentDataSource(container, cds, newCdsItem);
+                RenmeDor.SecurityObjectUtils.ModifyComponentDataSource(container, cds, newCdsItem);
                 changed = true;
             }
             return changed;
@@ -675,7 +675,7 @@ namespace RenmeDor.OEMServices
                 reportObj.Binder = new DeserializationBinder();
                 reportObj.Id = reportId;
 
-                Bookmark bookmarkObj = new Bookmark();
+                DataLayer.Bookmark bookmarkObj = new DataLayer.Bookmark();
                 bookmarkObj.Binder = new DeserializationBinder();
                 bookmarkObj.ReportId = reportId;
 

@@ -269,7 +269,7 @@ namespace RenmeDor.OEMServices {
         cn = GOC.GetConnection();
 
         switch(item.ItemType) {
-          case CatalogItemType.Data:
+          case CatalogItemType.DataSource:
             DataLayer.DataSource ds = new DataLayer.DataSource();
             ds.Connection = cn;
             ds.Id = item.Id;

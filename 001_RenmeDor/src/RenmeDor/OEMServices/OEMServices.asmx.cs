@@ -20,7 +20,7 @@ namespace RenmeDor.OEMServices
 		[WebMethod(true)]
 		public BaseState ImportBookmark(SecurityContext context, int id, string name, string description, int ownerId, int reportId, bool isPublic, int handle)
 		{
-			Bookmark parent = new Bookmark();
+			DataLayer.Bookmark parent = new DataLayer.Bookmark();
 			try
 			{
 				SecurityContext.Validate(context);
@@ -99,10 +99,10 @@ namespace RenmeDor.OEMServices
 					|| asDatabaseName != string.Empty
 					|| asCubeName != string.Empty)
 				{
-					ComponentDataSource source = new ComponentDataSource(dataSourceId, asDatabaseName, asCubeName);
+					RenmeDor.Dashboard.StdInterface.ComponentDataSource source = new RenmeDor.Dashboard.StdInterface.ComponentDataSource(dataSourceId, asDatabaseName, asCubeName);
 					foreach (DashboardComponent component in container.ComponentsInContainer)
 					{
-						component.SetSources(ComponentDataSource.Empty, source);
+						component.SetSources(RenmeDor.Dashboard.StdInterface.ComponentDataSource.Empty, source);
 					}
 				}
 
@@ -146,7 +146,7 @@ namespace RenmeDor.OEMServices
 				report.Load();
 
 				ArrayList realIds = new ArrayList();
-				DataSource dataSource = new DataSource();
+				DataLayer.DataSource dataSource = new DataLayer.DataSource();
 				dataSource.Connection = connection;
 				OleDbDataReader r = dataSource.ExecuteReader("DataSrcId", string.Empty);
 				while (r.Read())
@@ -228,7 +228,7 @@ namespace RenmeDor.OEMServices
 		[WebMethod(true)]
 		public BaseState ImportDataSource(SecurityContext context, int id, string name, string description, int dataSourceType, string serverName, string initialCatalog, int certType, int ownerId, int parentId, bool inherited)
 		{
-			DataSource dataSource = new DataSource();
+			DataLayer.DataSource dataSource = new DataLayer.DataSource();
 			try
 			{
 				SecurityContext.Validate(context);
@@ -404,13 +404,13 @@ namespace RenmeDor.OEMServices
 					t = typeof(Report);
 					break;
 				case CatalogItemType.DataSource:
-					t = typeof(DataSource);
+					t = typeof(DataLayer.DataSource);
 					break;
-				case CatalogItemType.Bookmark:
-					t = typeof(Shortcut);
+				case CatalogItemType.Shortcut:
+					t = typeof(DataLayer.Shortcut);
 					break;
-				case CatalogItemType.Folder:
-					t = typeof(FolderShortcut);
+				case CatalogItemType.FolderShortcut:
+					t = typeof(DataLayer.FolderShortcut);
 					break;
 				default:
 					t = typeof(Folder);
