@@ -52,12 +52,13 @@ namespace RenmeDor.OEMServices
         }
 
         /// <summary>
-        /// Throws when the context is unknown or expired; else the request runs as its account.
+        /// Throws when the context is unknown or expired; else the request runs as the account that
+        /// signed in.
         /// </summary>
         public static void Validate(int contextId)
         {
             ImpersonationContext context = HttpRuntime.Cache[GetCacheKey(contextId)] as ImpersonationContext;
-            if (context == null || !new ImpersonationContext(context.Username, context.Password).Impersonate())
+            if (context == null || !new ImpersonationContext(context.Account, context.Password).Impersonate())
             {
                 throw new Exception("Invalid security context.");
             }

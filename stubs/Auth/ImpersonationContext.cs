@@ -12,6 +12,11 @@ namespace RenmeDor.Adapter.StdInterface
         public string Username;
         public string Password;
 
+        /// <summary>
+        /// The account name as listed, once Impersonate has succeeded.
+        /// </summary>
+        public string Account;
+
         public ImpersonationContext()
         {
         }
@@ -30,14 +35,16 @@ namespace RenmeDor.Adapter.StdInterface
 
         /// <summary>
         /// True when the account and password are right; the account is then the request's user.
+        /// With a domain the account is "domain\user", as Windows names a domain account.
         /// </summary>
         public bool Impersonate()
         {
-            string name = Accounts.Check(Username, Password);
+            string name = Accounts.Check(string.IsNullOrEmpty(Domain) ? Username : Domain + "\\" + Username, Password);
             if (name == null)
             {
                 return false;
             }
+            Account = name;
             IPrincipal principal = new GenericPrincipal(new GenericIdentity(name, "Basic"), new string[0]);
             Thread.CurrentPrincipal = principal;
             if (HttpContext.Current != null)
