@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using RenmeDor.Adapter.StdInterface;
+
 namespace RenmeDor.Dashboard.StdInterface
 {
     /// <summary>
@@ -5,5 +8,6 @@ namespace RenmeDor.Dashboard.StdInterface
     /// </summary>
     public class CubeBasedComponent : DashboardComponent
     {
+        public List<IMdxDimension> Filters = new List<IMdxDimension>();
     }
 }

@@ -32,6 +32,11 @@ namespace RenmeDor
         public Hashtable Folders = Hashtable.Synchronized(new Hashtable());
         public Hashtable TempInstances = Hashtable.Synchronized(new Hashtable());
 
+        /// <summary>
+        /// The power users counted by RecalculatePowerUsers; -1 before the first count.
+        /// </summary>
+        public int PowerUserCount = -1;
+
         public static GlobalCache Current
         {
             get { return HttpRuntime.Cache[Key] as GlobalCache; }
@@ -145,14 +150,53 @@ namespace RenmeDor
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Reads the licence rows (the servers of the site) into SiteConfiguration.LicensesDb.
+        /// </summary>
         public void LoadLicenseDatabase()
         {
-            throw new NotImplementedException();
+            List<LicenseInfoDb> licenses = new List<LicenseInfoDb>();
+            OleDbConnection cn = GetConnection();
+            try
+            {
+                cn.Open();
+                using (OleDbCommand cmd = new OleDbCommand("SELECT ServerName, Port, VirtualDir FROM Licenses", cn))
+                using (OleDbDataReader r = cmd.ExecuteReader())
+                {
+                    while (r.Read())
+                    {
+                        licenses.Add(new LicenseInfoDb { ServerName = r.GetString(0), Port = r.GetString(1), VirtualDir = r.GetString(2) });
+                    }
+                }
+            }
+            finally
+            {
+                Utility.CloseConnection(cn);
+            }
+            SiteConfiguration.LicensesDb = licenses;
         }
 
+        /// <summary>
+        /// Counts the power users again; unless forced, only when not yet counted.
+        /// </summary>
         public void RecalculatePowerUsers(bool forced)
         {
-            throw new NotImplementedException();
+            if (!forced && PowerUserCount >= 0)
+            {
+                return;
+            }
+            OleDbConnection cn = GetConnection();
+            try
+            {
+                Role r = new Role();
+                r.Connection = cn;
+                r.Id = Role.PowerUserId;
+                PowerUserCount = r.GetUserCount(GetSecurityAdapter());
+            }
+            finally
+            {
+                Utility.CloseConnection(cn);
+            }
         }
 
         /// <summary>

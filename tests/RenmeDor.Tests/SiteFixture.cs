@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -128,14 +127,9 @@ namespace RenmeDor.Tests
             List<string> folders = new List<string> { SitePath };
             if (host != null)
             {
-                Stopwatch wait = Stopwatch.StartNew();
-                try
-                {
-                    folders.AddRange(host.Unload());
-                    while (host.Alive() && wait.ElapsedMilliseconds < 10000)
-                        Thread.Sleep(50);
-                }
-                catch (Exception) { }  // AppDomainUnloadedException once it is gone
+                ManualResetEvent unloading = new ManualResetEvent(false);
+                folders.AddRange(host.Unload(unloading));
+                unloading.WaitOne(10000);
                 host = null;
             }
             NpgsqlConnection.ClearAllPools();

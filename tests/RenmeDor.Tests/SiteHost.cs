@@ -87,15 +87,17 @@ namespace RenmeDor.Tests
             }
         }
 
-        /// <summary>Starts unloading the hosted AppDomain; returns its temporary folders (compiled pages, shadow copies).</summary>
-        public string[] Unload()
+        /// <summary>
+        /// Starts unloading the hosted AppDomain, which sets <paramref name="unloading"/> (a call into a domain
+        /// being unloaded can crash Mono); returns its temporary folders (compiled pages, shadow copies).
+        /// </summary>
+        public string[] Unload(EventWaitHandle unloading)
         {
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => unloading.Set();
             ThreadPool.QueueUserWorkItem(_ => HttpRuntime.UnloadAppDomain());
             AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
             return new[] { HttpRuntime.CodegenDir, Path.Combine(setup.CachePath, AppDomain.CurrentDomain.FriendlyName) };
         }
-
-        public bool Alive() => true;
     }
 
     /// <summary>Carries one <see cref="SiteRequest"/> through HttpRuntime and collects the reply.</summary>

@@ -92,6 +92,9 @@ CREATE TABLE IF NOT EXISTS log_components (
     ReportId uuid NOT NULL, modifieddate timestamp NOT NULL, ServerId varchar(64) NOT NULL, Name citext,
     RenderTime integer, QueryTime integer, CellCount integer, Type citext);
 
+CREATE TABLE IF NOT EXISTS Licenses (
+    ServerName citext NOT NULL, Port citext NOT NULL DEFAULT '', VirtualDir citext NOT NULL DEFAULT '');
+
 -- Built-in rows.
 INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-CN', 2052, 'Chinese (Simplified)'),
     (2, 'zh-TW', 1028, 'Chinese (Traditional)'), (3, 'ja-JP', 1041, 'Japanese') ON CONFLICT DO NOTHING;

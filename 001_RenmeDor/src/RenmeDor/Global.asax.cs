@@ -836,9 +836,10 @@ namespace RenmeDor
 					}
 
 					UserSession us = null;
-					// LDAP or external-auth sessions with no user name yet only get a license
-					// check; the user session is built later, once the name is known.
-					if ((GOC.SiteConfiguration.IsLDAP || GOC.SiteConfiguration.IsExtAuth) && User.Identity.Name.Equals(string.Empty))
+					// Sessions with no user name yet (LDAP, external auth, an anonymous caller of
+					// an open service) only get a license check; the user session is built later,
+					// once the name is known.
+					if (User.Identity.Name.Equals(string.Empty))
 					{
 						if (!CheckLicense(GOC))
 						{

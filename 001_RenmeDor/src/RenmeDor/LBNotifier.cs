@@ -259,7 +259,7 @@ namespace RenmeDor
 			string thisServer = page.Server.MachineName.ToLower();
 			// Every target uses the scheme of this request; the ports come from the license
 			// entries.
-			bool httpsOn = ( page.Request.ServerVariables["HTTPS"].ToString().ToLower()=="on" );
+			bool httpsOn = ( page.Request.ServerVariables["HTTPS"]?.ToLower()=="on" );
 			Dictionary<string,LBNotifier> notifiers = new Dictionary<string,LBNotifier>();
 			
 			foreach( LicenseInfoDb info in goc.SiteConfiguration.LicensesDb )

@@ -153,20 +153,17 @@ namespace RenmeDor
                 {
                     DashboardComponent c = (DashboardComponent)o;
                     obj.Add("Name", c.Name);
-                    // Caption is written from c.Name, the same value as Name.
-                    obj.Add("Caption", c.Name);
+                    obj.Add("Caption", c.Caption);
                     if (o is CubeBasedComponent)
                     {
                         CubeBasedComponent cc = (CubeBasedComponent)o;
                         if (cc.Filters != null)
                             foreach (IMdxDimension dim in cc.Filters)
                             {
-                                // These keys are added again for every filter dimension. A second
-                                // dimension makes JObject.Add throw on the duplicate key, which
-                                // the catch records as an Error.
-                                obj.Add("SelectableMembers", dim.SelectableMembers.Count);
-                                obj.Add("SelectedMembers", dim.SelectedMembers.Count);
-                                obj.Add("SlicedMembers", dim.SlicedMembers.Count);
+                                // The counts are summed over the filter dimensions.
+                                obj["SelectableMembers"] = ((int?)obj["SelectableMembers"] ?? 0) + dim.SelectableMembers.Count;
+                                obj["SelectedMembers"] = ((int?)obj["SelectedMembers"] ?? 0) + dim.SelectedMembers.Count;
+                                obj["SlicedMembers"] = ((int?)obj["SlicedMembers"] ?? 0) + dim.SlicedMembers.Count;
                             }
                     }
                 }
