@@ -86,16 +86,6 @@ namespace RenmeDor.Tests
                 throw new InvalidOperationException(e.InnerException.ToString());
             }
         }
-
-        /// <summary>Starts unloading the hosted AppDomain; returns its temporary folders (compiled pages, shadow copies).</summary>
-        public string[] Unload()
-        {
-            ThreadPool.QueueUserWorkItem(_ => HttpRuntime.UnloadAppDomain());
-            AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
-            return new[] { HttpRuntime.CodegenDir, Path.Combine(setup.CachePath, AppDomain.CurrentDomain.FriendlyName) };
-        }
-
-        public bool Alive() => true;
     }
 
     /// <summary>Carries one <see cref="SiteRequest"/> through HttpRuntime and collects the reply.</summary>
