@@ -165,6 +165,19 @@ namespace RenmeDor.DataLayer
             }
         }
 
+        /// <summary>
+        /// The rows of ExecuteReader(columns, where) as a data set of one table.
+        /// </summary>
+        public DataSet ExecuteDataSet(string columns, string where)
+        {
+            DataSet ds = new DataSet(TableName);
+            using (OleDbDataReader reader = ExecuteReader(columns, where))
+            {
+                ds.Tables.Add(TableName).Load(reader);
+            }
+            return ds;
+        }
+
         public int GetRecordCount()
         {
             return GetRecordCount(string.Empty);

@@ -1,4 +1,7 @@
 using System;
+using System.Data;
+using System.IO;
+using System.Web;
 
 namespace RenmeDor.DataLayer
 {
@@ -56,11 +59,15 @@ namespace RenmeDor.DataLayer
         }
 
         /// <summary>
-        /// Writes the system-log rows out to a backup file.
+        /// Writes the system-log rows out to an XML file ~/log/Log{time}.log.
         /// </summary>
         public void BackupLog(Log log)
         {
-            throw new NotImplementedException();
+            DataSet ds = log.ExecuteDataSet("*", string.Empty);
+            HttpRequest request = HttpContext.Current.Request;
+            string path = request.MapPath(string.Format("{0}/log/Log{1}.log", request.ApplicationPath.TrimEnd('/'), DateTime.Now.ToString("yyyyMMddHHmmss")));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            ds.WriteXml(path);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Xml;
 using RenmeDor.DataLayer;
 
@@ -95,6 +96,19 @@ namespace RenmeDor
             RowsPerPage = int.Parse(Read(root, "RowsPerPage", "15"));
             DefaultHomePage = int.Parse(Read(root, "DefaultHomePage", "0"));
             IsMultiComp = bool.Parse(Read(root, "IsMultiComp", "false"));
+            XmlElement policy = root["LogPolicy"];
+            foreach (FieldInfo field in LogPolicyFields)
+            {
+                if (policy != null && policy.HasAttribute(field.Name))
+                {
+                    field.SetValue(LogPolicy, Convert.ChangeType(policy.GetAttribute(field.Name), field.FieldType));
+                }
+            }
+        }
+
+        private static FieldInfo[] LogPolicyFields
+        {
+            get { return typeof(LogController).GetFields(BindingFlags.Public | BindingFlags.Instance); }
         }
 
         private static string Read(XmlElement root, string name, string defaultValue)
@@ -112,11 +126,21 @@ namespace RenmeDor
         }
 
         /// <summary>
-        /// Writes the system parameters (log policy and the like) to the config folder.
+        /// Writes the system parameters (the log policy) into system.config of the config folder;
+        /// like the GlobalCache's, the config path always names the config folder of the
+        /// application root.
         /// </summary>
         public void SaveSystemParameters(string configPath)
         {
-            throw new NotImplementedException();
+            string path = Path.Combine(_configFolder, FileName);
+            XmlDocument doc = new XmlDocument();
+            doc.Load(path);
+            XmlElement policy = doc.DocumentElement["LogPolicy"] ?? (XmlElement)doc.DocumentElement.AppendChild(doc.CreateElement("LogPolicy"));
+            foreach (FieldInfo field in LogPolicyFields)
+            {
+                policy.SetAttribute(field.Name, Convert.ToString(field.GetValue(LogPolicy)).ToLower());
+            }
+            doc.Save(path);
         }
     }
 }

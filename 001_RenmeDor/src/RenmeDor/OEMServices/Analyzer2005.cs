@@ -391,6 +391,7 @@ namespace RenmeDor.OEMServices {
         // BackupLog works through this Log object and its open connection, and the connection is
         // closed in finally afterwards.
         new LogController().BackupLog(l);
+        l.Truncate();
         return new SystemLog(true);
       }
       catch (Exception e) {
