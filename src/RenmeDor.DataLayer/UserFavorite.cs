@@ -18,11 +18,14 @@ namespace RenmeDor.DataLayer
         }
 
         /// <summary>
-        /// The owner's favourites: OwnerId, ReportId, ReportName.
+        /// The owner's favourites: OwnerId, ReportId, ReportName, by report name.
         /// </summary>
         public OleDbDataReader ListUserFavorites(int ownerId)
         {
-            throw new NotImplementedException();
+            using (OleDbCommand cmd = CreateCommand("SELECT f.OwnerId, f.ReportId, r.ReportName FROM UserFavorites f JOIN Reports r ON r.ReportId = f.ReportId WHERE f.OwnerId = ? ORDER BY r.ReportName", ownerId))
+            {
+                return cmd.ExecuteReader();
+            }
         }
     }
 }

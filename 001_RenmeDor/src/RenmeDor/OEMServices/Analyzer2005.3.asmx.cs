@@ -352,14 +352,13 @@ namespace RenmeDor.OEMServices {
 		#region MailAgent
         [WebMethod(EnableSession = true)]
 		public Subscription[] GetSubscriptions(SecurityContext context) {
-			object isItUserSession = Session["IsITUser"];
-			if (isItUserSession == null || ((bool)isItUserSession) == false)
-				return GetSubscriptionsByOwnerId(context, RenmeDor.UserSession.Current.Profile.Id);
-
 			try	{
 				SecurityContext.Validate(context);
 				PreCheck();
 				CheckLicense();
+				object isItUserSession = Session["IsITUser"];
+				if (isItUserSession == null || ((bool)isItUserSession) == false)
+					return GetSubscriptionsByOwnerId(context, RenmeDor.UserSession.Current.Profile.Id);
 				List<Subscription> subscs = new List<Subscription>();
 				using (OleDbConnection conn = GOC.GetConnection()) {
 					RenmeDor.DataLayer.Subscription sub = new RenmeDor.DataLayer.Subscription();
