@@ -298,9 +298,45 @@ namespace RenmeDor
             throw new NotImplementedException();
         }
 
-        public void LoadUserProfilesIntoCache(ref int token, int companyId, bool forced)
+        /// <summary>
+        /// Loads up to wantedAmount profiles (all when it is negative) into Profiles afresh, in id
+        /// order after lastUserId (from the first when it is -1), and moves lastUserId to the last
+        /// one loaded; returns how many were loaded. Each batch loads alike, single or not.
+        /// </summary>
+        public int LoadUserProfilesIntoCache(ref int lastUserId, int wantedAmount, bool single)
         {
-            throw new NotImplementedException();
+            OleDbConnection cn = GetConnection();
+            try
+            {
+                List<int> ids = new List<int>();
+                string sql = "SELECT UserId FROM Profiles" + (lastUserId == -1 ? string.Empty : " WHERE UserId > ?") + " ORDER BY UserId";
+                cn.Open();
+                using (OleDbCommand cmd = new OleDbCommand(sql, cn))
+                {
+                    if (lastUserId != -1)
+                    {
+                        cmd.Parameters.AddWithValue("?", lastUserId);
+                    }
+                    using (OleDbDataReader r = cmd.ExecuteReader())
+                    {
+                        while (r.Read() && (wantedAmount < 0 || ids.Count < wantedAmount))
+                        {
+                            ids.Add(r.GetInt32(0));
+                        }
+                    }
+                }
+                foreach (int id in ids)
+                {
+                    Profiles.Remove(id);
+                    GetUserProfile(id, cn);
+                    lastUserId = id;
+                }
+                return ids.Count;
+            }
+            finally
+            {
+                Utility.CloseConnection(cn);
+            }
         }
     }
 }

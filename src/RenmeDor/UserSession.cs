@@ -73,11 +73,23 @@ namespace RenmeDor
         }
 
         /// <summary>
-        /// Ends the session: its open reports are closed and it leaves the cache.
+        /// Ends the session: it lets go of its open reports and designers and leaves the cache.
         /// </summary>
         public void Logout()
         {
-            throw new NotImplementedException();
+            Reports.Clear();
+            Designers.Clear();
+            TempInstances.Clear();
+            UsedNames.Clear();
+            List<string> keys = new List<string>();
+            foreach (DictionaryEntry entry in HttpRuntime.Cache)
+            {
+                if (entry.Value == this)
+                {
+                    keys.Add((string)entry.Key);
+                }
+            }
+            keys.ForEach(key => HttpRuntime.Cache.Remove(key));
         }
     }
 }
