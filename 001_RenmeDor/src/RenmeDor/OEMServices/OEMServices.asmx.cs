@@ -963,6 +963,10 @@ namespace RenmeDor.OEMServices
 			{
 				return new OEMServices.UserFavorite(e);
 			}
+			finally
+			{
+				RenmeDor.Utility.CloseConnection(connection);
+			}
 		}
 
 		[WebMethod(true)]
