@@ -14,12 +14,13 @@ namespace RenmeDor.Tests
 
         public OemLogTests(SiteFixture site) => this.site = site;
 
-        (SiteClient client, string context) SignIn()
+        /// <summary>A licensed SOAP caller signed in with LogonUser, and its context parameter.</summary>
+        internal static (SiteClient, string) SignIn(SiteFixture site, string user = "administrator", string password = "RenmeDor!1")
         {
             site.Client("administrator", "RenmeDor!1").Get("/DynamicDefault.css.ashx");
             site.Invoke(typeof(Probe), "SetExpired", false);
             SiteClient client = site.Client();
-            return (client, Context(Field(Call(client, "LogonUser", Logon("administrator", "RenmeDor!1") + "<expiration>20</expiration>"), "Id")));
+            return (client, Context(Field(Call(client, "LogonUser", Logon(user, password) + "<expiration>20</expiration>"), "Id")));
         }
 
         long Logins() => (long)site.Scalar("SELECT COUNT(*) FROM Logs WHERE Action = 0");
@@ -27,25 +28,23 @@ namespace RenmeDor.Tests
         [Fact]
         public void PolicyIsSavedAndDecidesWhatIsLoggedThenBackupAndTruncateEmptyTheLog()
         {
-            var (client, context) = SignIn();
+            var (client, context) = SignIn(site);
             Assert.Equal(0L, Logins());
-            XElement state = Call(client, "ChangeSystemLogPolicy", context + "<policy><Login>true</Login><ExportReport>true</ExportReport><MaxRecords>500</MaxRecords></policy>");
-            Assert.Equal("true", Field(state, "Success"));
+            string policy = "<policy><Login>true</Login><ExportReport>true</ExportReport><MaxRecords>500</MaxRecords></policy>";
+            Assert.Equal("true", Field(Call(client, "ChangeSystemLogPolicy", context + policy), "Success"));
             Assert.Equal("True True False 500", site.Run(() =>
             {
                 var p = new SiteConfig(Path.Combine(HttpRuntime.AppDomainAppPath, "config")).LogPolicy;
                 return p.Login + " " + p.Export + " " + p.OpenObject + " " + p.MaxRecords;
             }));
 
-            SignIn();
+            SignIn(site);
             long logged = Logins();
-            Assert.True(logged > 0);
             XElement[] logs = Call(client, "ListSystemLogs", context).Elements().ToArray();
-            Assert.Equal(logged, logs.Length);
+            Assert.True(logged > 0 && logs.Length == logged);
             Assert.Contains(logs, l => Field(l, "Action") + " " + Field(l, "UserName") == "Login administrator");
-
             Call(client, "ChangeSystemLogPolicy", context + "<policy><Login>false</Login></policy>");
-            SignIn();
+            SignIn(site);
             Assert.Equal(logged, Logins());
 
             Assert.Equal("true", Field(Call(client, "BackupSystemLog", context), "Success"));
