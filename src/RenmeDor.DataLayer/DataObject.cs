@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.OleDb;
@@ -209,6 +210,38 @@ namespace RenmeDor.DataLayer
                 Fill(reader);
                 return true;
             }
+        }
+
+        /// <summary>
+        /// The rows whose columns of the named members hold the given values, as loaded objects of
+        /// this type.
+        /// </summary>
+        public ArrayList FindAll(string[] memberNames, params object[] values)
+        {
+            string where = string.Join(" AND ", memberNames.Select(n => Columns.First(c => c.Member.Name == n).Name + " = ?"));
+            string sql = string.Format("SELECT {0} FROM {1} WHERE {2}", string.Join(", ", Columns.Select(c => c.Name)), TableName, where);
+            ArrayList list = new ArrayList();
+            using (OleDbCommand cmd = CreateCommand(sql, values.Select(ToDb).ToArray()))
+            using (OleDbDataReader reader = cmd.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    DataObject obj = (DataObject)Activator.CreateInstance(GetType());
+                    obj.Connection = Connection;
+                    obj.Fill(reader);
+                    list.Add(obj);
+                }
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// The value of the mapped member of that name.
+        /// </summary>
+        protected object this[string memberName]
+        {
+            get { return Columns.First(c => c.Member.Name == memberName).Get(this); }
+            set { Columns.First(c => c.Member.Name == memberName).Set(this, value); }
         }
 
         /// <summary>

@@ -70,9 +70,34 @@ namespace RenmeDor.DataLayer
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// Moves the folder into an existing folder that is not the folder itself or below it; the
+        /// built-in folders stay where they are.
+        /// </summary>
         public void MoveTo(int newParentId)
         {
-            throw new NotImplementedException();
+            if (IsKeyFolder(Id))
+            {
+                throw new Exception("System folder can not be moved.");
+            }
+            Folder parent = new Folder();
+            parent.Connection = Connection;
+            parent.Id = newParentId;
+            if (!parent.Load())
+            {
+                throw new Exception("Specified parent folder does not exist.");
+            }
+            do
+            {
+                if (parent.Id == Id)
+                {
+                    throw new Exception("A folder can not be moved into itself or its subfolders.");
+                }
+                parent.Id = parent.ParentId;
+            }
+            while (parent.Load());
+            ParentId = newParentId;
+            UpdatePartial("ParentId");
         }
 
         /// <summary>
@@ -80,7 +105,18 @@ namespace RenmeDor.DataLayer
         /// </summary>
         public void DeleteCascade()
         {
-            throw new NotImplementedException();
+            foreach (Folder folder in GetChildren("folder"))
+            {
+                folder.DeleteCascade();
+            }
+            foreach (string kind in new[] { "report", "datasource", "shortcut", "foldershortcut" })
+            {
+                foreach (DataObject child in GetChildren(kind))
+                {
+                    child.Delete();
+                }
+            }
+            Delete();
         }
 
         /// <summary>
@@ -88,7 +124,27 @@ namespace RenmeDor.DataLayer
         /// </summary>
         public ArrayList GetChildren(string kind)
         {
-            throw new NotImplementedException();
+            DataObject child;
+            switch (kind)
+            {
+                case "folder":
+                    child = new Folder();
+                    break;
+                case "report":
+                    child = new Report();
+                    break;
+                case "datasource":
+                    child = new DataSource();
+                    break;
+                case "shortcut":
+                    child = new Shortcut();
+                    break;
+                default:
+                    child = new FolderShortcut();
+                    break;
+            }
+            child.Connection = Connection;
+            return child.FindAll(new[] { "ParentId" }, Id);
         }
     }
 }

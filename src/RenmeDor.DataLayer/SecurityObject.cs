@@ -84,20 +84,48 @@ namespace RenmeDor.DataLayer
         }
 
         /// <summary>
-        /// Copies the object into the folder destFolderId for the owner newOwnerId; the object then
-        /// describes the copy.
+        /// Copies the object into the folder destFolderId for the owner newOwnerId (-1: the signed-in
+        /// user), renamed when the name is taken there; the object then describes the copy.
         /// </summary>
         public virtual void CopyTo(int destFolderId, int newOwnerId, bool clonePermissions)
         {
-            throw new NotImplementedException();
+            if (!Load())
+            {
+                throw new Exception("The object to copy does not exist.");
+            }
+            int newId = Guid.NewGuid().ToString().GetHashCode();
+            if (clonePermissions)
+            {
+                ClonePermissions(newId);
+            }
+            ObjectId = newId;
+            this["ParentId"] = destFolderId;
+            this["OwnerId"] = newOwnerId == -1 ? UserSession.Current.Profile.Id : newOwnerId;
+            this["CreateDate"] = this["LastModifiedDate"] = DateTime.Now;
+            PreventDuplicateName();
+            Insert();
         }
 
         /// <summary>
-        /// Renames the object when its folder already holds one of the same name and owner.
+        /// Renames the object ("Name (2)", "Name (3)", ...) when its folder already holds one of the
+        /// same name and owner.
         /// </summary>
         public void PreventDuplicateName()
         {
-            throw new NotImplementedException();
+            string name = (string)this["Name"];
+            for (int i = 2; FindAll(new[] { "Name", "ParentId", "OwnerId" }, this["Name"], this["ParentId"], this["OwnerId"]).Count > 0; i++)
+            {
+                this["Name"] = string.Format("{0} ({1})", name, i);
+            }
+        }
+
+        /// <summary>
+        /// Writes the object back with the time of the change.
+        /// </summary>
+        public override void Update()
+        {
+            this["LastModifiedDate"] = DateTime.Now;
+            base.Update();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Data.OleDb;
+using RenmeDor.DataLayer;
 using RenmeDor.OEMServices;
 
 namespace RenmeDor
@@ -9,14 +10,20 @@ namespace RenmeDor
     /// </summary>
     public static class ReportHelper
     {
+        /// <summary>
+        /// The folder an OEM caller means: 0 (no folder given) is the public root.
+        /// </summary>
         public static int MapFolderId(int folderId)
         {
-            throw new NotImplementedException();
+            return folderId == 0 ? Folder.PublicRootId : folderId;
         }
 
         public static bool FolderExists(OleDbConnection cn, int folderId)
         {
-            throw new NotImplementedException();
+            Folder folder = new Folder();
+            folder.Connection = cn;
+            folder.Id = folderId;
+            return folder.Load();
         }
 
         public static bool ObjectExists(OleDbConnection cn, Type objectType, object key, int ownerId)
@@ -24,14 +31,31 @@ namespace RenmeDor
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// True when the folder parentId holds an object of that data-layer type with the name key
+        /// and the owner ownerId.
+        /// </summary>
         public static bool ObjectExists(OleDbConnection cn, Type objectType, object key, int parentId, int ownerId)
         {
-            throw new NotImplementedException();
+            DataObject obj = (DataObject)Activator.CreateInstance(objectType);
+            obj.Connection = cn;
+            return obj.FindAll(new[] { "Name", "ParentId", "OwnerId" }, key, parentId, ownerId).Count > 0;
         }
 
+        /// <summary>
+        /// A report item must be of the report type and may not go into the root, the data-source
+        /// root or the recycle bin.
+        /// </summary>
         public static void ValidateReport(CatalogItem report)
         {
-            throw new NotImplementedException();
+            if (report.ItemType != CatalogItemType.Report)
+            {
+                throw new Exception("Not a valid type of CatalogItem.");
+            }
+            if (report.ParentId == Folder.RootId || report.ParentId == Folder.PublicDataSrcRootId || report.ParentId == Folder.RecycleBinId)
+            {
+                throw new Exception("Not a valid parent for this report.");
+            }
         }
 
         /// <summary>

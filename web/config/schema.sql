@@ -92,6 +92,38 @@ CREATE TABLE IF NOT EXISTS log_components (
     ReportId uuid NOT NULL, modifieddate timestamp NOT NULL, ServerId varchar(64) NOT NULL, Name citext,
     RenderTime integer, QueryTime integer, CellCount integer, Type citext);
 
+CREATE TABLE IF NOT EXISTS Subscriptions (
+    SubscriptionId integer PRIMARY KEY, Description citext NOT NULL DEFAULT '', SubscriptionType integer NOT NULL DEFAULT 0,
+    Enabled varchar(1) NOT NULL DEFAULT 'Y', ReportId integer NOT NULL, LastRun timestamp NOT NULL DEFAULT LOCALTIMESTAMP,
+    LastStatus citext NOT NULL DEFAULT '', CreateDate timestamp NOT NULL DEFAULT LOCALTIMESTAMP,
+    LastModifiedDate timestamp NOT NULL DEFAULT LOCALTIMESTAMP, OwnerId integer NOT NULL, ModifiedId integer NOT NULL DEFAULT 0);
+
+CREATE TABLE IF NOT EXISTS AnalyticalPatterns (
+    PatternId integer PRIMARY KEY, PatternName citext NOT NULL, Description citext NOT NULL DEFAULT '',
+    DataSourceId integer NOT NULL DEFAULT 0, DatabaseName citext NOT NULL DEFAULT '', CubeName citext NOT NULL DEFAULT '',
+    OwnerId integer NOT NULL, CompanyId integer NOT NULL DEFAULT 0, Individual varchar(1) NOT NULL DEFAULT 'N',
+    IsMeasure varchar(1) NOT NULL DEFAULT 'N', IsPublic varchar(1) NOT NULL DEFAULT 'N', FolderId integer NOT NULL DEFAULT 0);
+
+CREATE TABLE IF NOT EXISTS DisplayFolders (
+    FolderId integer PRIMARY KEY, FolderName citext NOT NULL, ParentId integer NOT NULL DEFAULT 0,
+    OwnerId integer NOT NULL, CompanyId integer NOT NULL DEFAULT 0);
+
+CREATE TABLE IF NOT EXISTS Bookmarks (
+    BookmarkId integer NOT NULL, BookmarkName citext NOT NULL, Description citext NOT NULL DEFAULT '',
+    ReportId integer NOT NULL, OwnerId integer NOT NULL, IsPublic varchar(1) NOT NULL DEFAULT 'N',
+    LastExecute timestamp NOT NULL DEFAULT LOCALTIMESTAMP, Definition bytea, PRIMARY KEY (BookmarkId, ReportId));
+
+CREATE TABLE IF NOT EXISTS DataPackages (
+    PackageId integer PRIMARY KEY, PackageName citext NOT NULL, Description citext NOT NULL DEFAULT '',
+    PackageType integer NOT NULL DEFAULT 0, StorageType integer NOT NULL DEFAULT 0, RealtimeMode integer NOT NULL DEFAULT 0,
+    LastProcessedDate timestamp NOT NULL DEFAULT LOCALTIMESTAMP, CreateDate timestamp NOT NULL DEFAULT LOCALTIMESTAMP,
+    LastModifiedDate timestamp NOT NULL DEFAULT LOCALTIMESTAMP, OwnerId integer NOT NULL, ModifiedId integer NOT NULL DEFAULT 0);
+
+CREATE TABLE IF NOT EXISTS UserObjects (
+    ObjectId integer PRIMARY KEY, ObjectName citext NOT NULL, Description citext NOT NULL DEFAULT '',
+    DataSourceId integer NOT NULL DEFAULT 0, DatabaseName citext NOT NULL DEFAULT '', CubeName citext NOT NULL DEFAULT '',
+    ObjectType integer NOT NULL DEFAULT 0, Definition text NOT NULL DEFAULT '', OwnerId integer NOT NULL);
+
 -- Built-in rows.
 INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-CN', 2052, 'Chinese (Simplified)'),
     (2, 'zh-TW', 1028, 'Chinese (Traditional)'), (3, 'ja-JP', 1041, 'Japanese') ON CONFLICT DO NOTHING;

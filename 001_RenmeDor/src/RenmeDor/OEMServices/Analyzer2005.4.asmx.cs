@@ -50,6 +50,7 @@ namespace RenmeDor.OEMServices
 
 					foreach (CatalogItemType catalogItemType in Enum.GetValues(typeof(CatalogItemType))) 
 					{
+						if (catalogItemType == CatalogItemType.Bookmark) continue; // LoadBookmark below lists them; LoadCatalogItem would list the folders again
 						objList.AddRange( MetaHelper.LoadCatalogItem(catalogItemType, clause, conn, false) );
 					}
 

@@ -824,19 +824,19 @@ namespace RenmeDor.OEMServices
 
 				cn = GOC.GetConnection();
 
-				if( CurrentSession.Profile.Id != folder.CreatedBy && CurrentSession.Profile.Id != GOC.SiteConfiguration.ReportAdmin &&
-					PermissionState.Allow != GOC.GetUserPermissions( CurrentSession.Profile, folder.Id, typeof( Folder ), cn ).Write )
-				{
-					throw new Exception( "Current User has no Write permission on this object." );
-				}
-
 				Folder obj = new Folder();
 				obj.Id = folder.Id;
 				obj.Connection = cn;
 				if( obj.Load() )
 				{
+					if( CurrentSession.Profile.Id != obj.OwnerId && CurrentSession.Profile.Id != GOC.SiteConfiguration.ReportAdmin &&
+						PermissionState.Allow != GOC.GetUserPermissions( CurrentSession.Profile, folder.Id, typeof( Folder ), cn ).Write )
+					{
+						throw new Exception( "Current User has no Write permission on this object." );
+					}
+
 					int ownerId = ( folder.CreatedBy != 0 && folder.CreatedBy != -1 ) ? folder.CreatedBy : obj.OwnerId;
-					if( ( obj.Name != folder.Name || obj.OwnerId != ownerId ) )
+					if( ( obj.Name != folder.Name || obj.OwnerId != ownerId || obj.ParentId != MetaHelper.MapFolderId( folder.ParentId ) ) )
 					{
 						CheckFolderConstraint( cn, folder );
 					}

@@ -908,7 +908,7 @@ namespace RenmeDor.OEMServices
 
                 if (item.CreatedBy == profile.Id)
                     foundItems.Add(item.Id, item);
-                else if ((objectType == typeof(DataSource) && parentId == DataLayer.Folder.PublicDataSrcRootId) ||
+                else if ((objectType == typeof(DataLayer.DataSource) && parentId == DataLayer.Folder.PublicDataSrcRootId) ||
                     GOC.IsDescendFrom(item.Id, objectType, DataLayer.Folder.PublicRootId, cn))
                 {
                     Permission p = GOC.GetUserPermissions(profile, item.Id, objectType, cn);
