@@ -56,9 +56,13 @@ namespace RenmeDor.DataLayer
                 get { return Member is FieldInfo ? ((FieldInfo)Member).FieldType : ((PropertyInfo)Member).PropertyType; }
             }
 
+            /// <summary>
+            /// The member's value; a null string is stored as an empty one.
+            /// </summary>
             public object Get(object target)
             {
-                return Member is FieldInfo ? ((FieldInfo)Member).GetValue(target) : ((PropertyInfo)Member).GetValue(target, null);
+                object value = Member is FieldInfo ? ((FieldInfo)Member).GetValue(target) : ((PropertyInfo)Member).GetValue(target, null);
+                return value == null && Type == typeof(string) ? string.Empty : value;
             }
 
             public void Set(object target, object value)
