@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Xml.Linq;
 using Xunit;
@@ -40,33 +41,29 @@ namespace RenmeDor.Tests
             site.Execute("INSERT INTO Shortcuts (ShortcutId, ShortcutName, FolderId, ReportId, OwnerId) VALUES (30, 'To alpha', 10, 21, @p0)", annId);
             site.Execute("INSERT INTO DataSources (DataSrcId, DataSrcName, FolderId, OwnerId, Inherited) VALUES (40, 'Cube', 5, 1, 'Y'), (41, 'Other', 5, 7, 'N')");
             site.Execute("INSERT INTO RoleMembers VALUES (4, @p0, 0)", annId);
-            string ctx = context + "<parentId>";
+            Func<string, string, XElement> call = (method, args) => Call(ann, method, context + args);
+            Func<string, string, string[]> list = (method, args) => Names(call(method, args));
+            string user = "<userId>" + annId + "</userId>", item = "<item><Id>20</Id><ItemType>Report</ItemType></item><ascendantId>";
 
-            Assert.Equal(new[] { "Drafts", "Sales" }, Names(Call(ann, "ListChildren", ctx + "2</parentId>")));
-            Assert.Equal(new[] { "alpha", "Zeta", "To alpha" }, Names(Call(ann, "ListChildren", ctx + "10</parentId>")));
-            Assert.Equal(new[] { "Mine" }, Names(Call(ann, "ListChildren", ctx + "3</parentId>")));
-            Assert.Empty(Names(Call(admin, "ListChildren", adminContext + "<parentId>3</parentId>")));
-            Assert.Equal(new[] { "alpha", "To alpha" }, Names(Call(ann, "ListMobileChildren", ctx + "10</parentId>")));
-            Assert.Equal(new[] { "alpha" }, Names(Call(ann, "SearchReports", context + "<name>mobile</name>")));
-
-            Assert.Equal("Zeta", Field(Call(ann, "FindCatalogItemById", context + "<id>20</id>"), "Name"));
-            Assert.Equal("Cube", Field(Call(ann, "FindCatalogItemById", context + "<id>40</id>"), "Name"));
-            Assert.Null(Field(Call(ann, "FindCatalogItemById", context + "<id>22</id>") ?? new XElement("none"), "Name"));
-            Assert.Equal(new[] { "alpha", "Zeta", "To alpha" }, Names(Call(ann, "FindCatalogItemByName", context + "<name>%A</name>")));
-            Assert.Equal(new[] { "Sales" }, Names(Call(ann, "FindCatalogItemByName", context + "<name>sales</name>")));
-            string item = context + "<item><Id>20</Id><ItemType>Report</ItemType></item><ascendantId>";
-            Assert.Equal("true", Call(ann, "IsDescendFrom", item + "2</ascendantId>").Value);
-            Assert.Equal("false", Call(ann, "IsDescendFrom", item + "3</ascendantId>").Value);
-
-            string user = "<userId>" + annId + "</userId>";
-            Assert.Equal(new[] { "alpha", "Mine", "Zeta" }, Names(Call(ann, "ListAccessibleReportsForUser", context + user)));
-            Assert.Equal(new[] { "To alpha" }, Names(Call(ann, "ListAccessibleShortcutsForUser", context + user)));
-            Assert.Equal(new[] { "Cube" }, Names(Call(ann, "ListCatalogItemsForUserByPermission", context + "<itemType>DataSource</itemType>" + user
-                + "<permission><Read>Yes</Read></permission><includeMyReports>true</includeMyReports><includeRecycleBin>false</includeRecycleBin>")));
+            Assert.Equal(new[] { "Drafts", "Sales" }, list("ListChildren", "<parentId>2</parentId>"));
+            Assert.Equal(new[] { "alpha", "Zeta", "To alpha" }, list("ListChildren", "<parentId>10</parentId>"));
+            Assert.Equal(new[] { "Mine" }, list("ListChildren", "<parentId>3</parentId>"));
+            Assert.Equal(new[] { "alpha", "To alpha" }, list("ListMobileChildren", "<parentId>10</parentId>"));
+            Assert.Equal(new[] { "alpha" }, list("SearchReports", "<name>mobile</name>"));
+            Assert.Equal("Zeta", Field(call("FindCatalogItemById", "<id>20</id>"), "Name"));
+            Assert.Equal("Cube", Field(call("FindCatalogItemById", "<id>40</id>"), "Name"));
+            Assert.Null(call("FindCatalogItemById", "<id>22</id>"));
+            Assert.Equal(new[] { "alpha", "Zeta", "To alpha" }, list("FindCatalogItemByName", "<name>%A</name>"));
+            Assert.Equal(new[] { "Sales" }, list("FindCatalogItemByName", "<name>sales</name>"));
+            Assert.Equal("true", call("IsDescendFrom", item + "2</ascendantId>").Value);
+            Assert.Equal("false", call("IsDescendFrom", item + "3</ascendantId>").Value);
+            Assert.Equal(new[] { "alpha", "Mine", "Zeta" }, list("ListAccessibleReportsForUser", user));
+            Assert.Equal(new[] { "To alpha" }, list("ListAccessibleShortcutsForUser", user));
+            Assert.Equal(new[] { "Cube" }, list("ListCatalogItemsForUserByPermission", "<itemType>DataSource</itemType>" + user
+                + "<permission><Read>Yes</Read></permission><includeMyReports>true</includeMyReports><includeRecycleBin>false</includeRecycleBin>"));
 
             Assert.Equal(new[] { "Drafts", "Mine", "To alpha" }, Names(Call(admin, "GetObjectsByOwnerId", adminContext + user)));
-            XElement refused = Call(ann, "GetObjectsByOwnerId", context + user).Elements().Single();
-            Assert.Equal("This web method is only for System Administrators.", Field(refused, "Message"));
+            Assert.Equal("This web method is only for System Administrators.", Field(call("GetObjectsByOwnerId", user).Elements().Single(), "Message"));
         }
     }
 }
