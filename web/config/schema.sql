@@ -112,6 +112,26 @@ CREATE TABLE IF NOT EXISTS AnalyticalPatterns (
     OwnerId integer NOT NULL, CompanyId integer NOT NULL DEFAULT 0, Individual varchar(1) NOT NULL DEFAULT 'N',
     IsMeasure varchar(1) NOT NULL DEFAULT 'N', IsPublic varchar(1) NOT NULL DEFAULT 'N', FolderId integer NOT NULL DEFAULT 0);
 
+CREATE TABLE IF NOT EXISTS DisplayFolders (
+    FolderId integer PRIMARY KEY, FolderName citext NOT NULL, ParentId integer NOT NULL DEFAULT 0,
+    OwnerId integer NOT NULL, CompanyId integer NOT NULL DEFAULT 0);
+
+CREATE TABLE IF NOT EXISTS Bookmarks (
+    BookmarkId integer NOT NULL, BookmarkName citext NOT NULL, Description citext NOT NULL DEFAULT '',
+    ReportId integer NOT NULL, OwnerId integer NOT NULL, IsPublic varchar(1) NOT NULL DEFAULT 'N',
+    LastExecute timestamp NOT NULL DEFAULT LOCALTIMESTAMP, Definition bytea, PRIMARY KEY (BookmarkId, ReportId));
+
+CREATE TABLE IF NOT EXISTS DataPackages (
+    PackageId integer PRIMARY KEY, PackageName citext NOT NULL, Description citext NOT NULL DEFAULT '',
+    PackageType integer NOT NULL DEFAULT 0, StorageType integer NOT NULL DEFAULT 0, RealtimeMode integer NOT NULL DEFAULT 0,
+    LastProcessedDate timestamp NOT NULL DEFAULT LOCALTIMESTAMP, CreateDate timestamp NOT NULL DEFAULT LOCALTIMESTAMP,
+    LastModifiedDate timestamp NOT NULL DEFAULT LOCALTIMESTAMP, OwnerId integer NOT NULL, ModifiedId integer NOT NULL DEFAULT 0);
+
+CREATE TABLE IF NOT EXISTS UserObjects (
+    ObjectId integer PRIMARY KEY, ObjectName citext NOT NULL, Description citext NOT NULL DEFAULT '',
+    DataSourceId integer NOT NULL DEFAULT 0, DatabaseName citext NOT NULL DEFAULT '', CubeName citext NOT NULL DEFAULT '',
+    ObjectType integer NOT NULL DEFAULT 0, Definition text NOT NULL DEFAULT '', OwnerId integer NOT NULL);
+
 -- Built-in rows.
 INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-TW', 1028, 'Chinese (Traditional)'),
     (2, 'zh-CN', 2052, 'Chinese (Simplified)'), (3, 'ja-JP', 1041, 'Japanese'), (4, 'fr-FR', 1036, 'French'),
