@@ -125,25 +125,11 @@ namespace RenmeDor.Tests
 
         public void Dispose()
         {
-            List<string> folders = new List<string> { SitePath };
-            if (host != null)
-            {
-                Stopwatch wait = Stopwatch.StartNew();
-                try
-                {
-                    folders.AddRange(host.Unload());
-                    while (host.Alive() && wait.ElapsedMilliseconds < 10000)
-                        Thread.Sleep(50);
-                }
-                catch (Exception) { }  // AppDomainUnloadedException once it is gone
-                host = null;
-            }
+            // The hosted AppDomain is left to the process's end: unloading it crashes Mono's test host at times.
+            host = null;
             NpgsqlConnection.ClearAllPools();
             Db.Execute(Server + ";Database=postgres;Pooling=false", "DROP DATABASE IF EXISTS " + DatabaseName + " WITH (FORCE)");
-            foreach (string folder in folders)
-            {
-                try { Directory.Delete(folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-            }
+            try { Directory.Delete(SitePath, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
     }
 
