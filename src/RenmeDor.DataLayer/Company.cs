@@ -41,7 +41,18 @@ namespace RenmeDor.DataLayer
         /// </summary>
         public void CreateCompany(UserProfile creator)
         {
-            throw new NotImplementedException();
+            Insert();
+            Folder folder = new Folder();
+            folder.Connection = Connection;
+            folder.Id = Guid.NewGuid().ToString().GetHashCode();
+            folder.Name = Name;
+            folder.Description = Description;
+            folder.ParentId = Folder.PublicRootId;
+            folder.OwnerId = creator.Id;
+            folder.ModifiedId = creator.Id;
+            folder.CompanyId = Id;
+            folder.Inherited = false;
+            folder.Insert();
         }
     }
 }

@@ -63,11 +63,26 @@ namespace RenmeDor.DataLayer
         }
 
         /// <summary>
-        /// The folder's path from the root, in that language.
+        /// The folder's path from the root, in that language: "/Public Folders/Sales" (the root's name
+        /// leads only with includeRoot).
         /// </summary>
         public string GetFolderPath(string language, bool includeRoot)
         {
-            throw new NotImplementedException();
+            string path = string.Empty;
+            Folder f = this;
+            while (includeRoot || f.Id != RootId)
+            {
+                path = "/" + LocalizeFolderName(f.Id, f.Name) + path;
+                Folder parent = new Folder();
+                parent.Connection = Connection;
+                parent.Id = f.ParentId;
+                if (!parent.Load())
+                {
+                    break;
+                }
+                f = parent;
+            }
+            return path;
         }
 
         public void MoveTo(int newParentId)

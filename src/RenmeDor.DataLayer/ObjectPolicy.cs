@@ -4,17 +4,33 @@ using System.Data.OleDb;
 namespace RenmeDor.DataLayer
 {
     /// <summary>
-    /// A permission of one member (user or role) on one catalog object (table ObjectPolicies).
+    /// A permission of one member (user or role) on one catalog object (table ObjectPolicies),
+    /// identified by ObjectId and MemberId (catalog objects share one id space).
     /// Permission holds one bit a right: Read 1, Execute 2, Export 4, Write 8, Write2 16, Delete 32.
     /// </summary>
     [Table("ObjectPolicies")]
     public class ObjectPolicy : DataObject
     {
         [Column("ObjectId", Key = true)] public int ObjectId;
-        [Column("ObjectType", Key = true)] public string ObjectType = string.Empty;
+        [Column("ObjectType")] public string ObjectType = string.Empty;
         [Column("MemberId", Key = true)] public int MemberId;
-        [Column("MemberType", Key = true)] public SecurityMemberType MemberType;
+        [Column("MemberType")] public SecurityMemberType MemberType;
         [Column("Permission")] public int Permission;
+
+        /// <summary>
+        /// Inserts the policy; an ObjectType left empty is that of the catalog object with ObjectId.
+        /// </summary>
+        public override void Insert()
+        {
+            if (string.IsNullOrEmpty(ObjectType))
+            {
+                ObjectType = Convert.ToString(ExecuteScalar(
+                    "SELECT 'Folder' FROM Folders WHERE FolderId = ? UNION ALL SELECT 'Report' FROM Reports WHERE ReportId = ? " +
+                    "UNION ALL SELECT 'DataSource' FROM DataSources WHERE DataSrcId = ? UNION ALL SELECT 'Shortcut' FROM Shortcuts WHERE ShortcutId = ? " +
+                    "UNION ALL SELECT 'FolderShortcut' FROM FolderShortcuts WHERE FolderShortcutId = ?", ObjectId, ObjectId, ObjectId, ObjectId, ObjectId));
+            }
+            base.Insert();
+        }
 
         /// <summary>
         /// The member's policies on objects of the type and on folders: ObjectType, ObjectId, Permission.

@@ -29,12 +29,12 @@ namespace RenmeDor.DataLayer
         public ISecurityAdapter SecurityAdapter;
 
         /// <summary>
-        /// The name of the profile's company.
+        /// The name of the profile's company; it follows CompanyId, so setting it changes nothing.
         /// </summary>
         public string Company
         {
             get { return RenmeDor.DataLayer.Company.GetCompanyName(Connection, CompanyId); }
-            set { throw new NotImplementedException(); }
+            set { }
         }
 
         public bool IsITUser

@@ -291,11 +291,11 @@ namespace RenmeDor
         }
 
         /// <summary>
-        /// Drops the cached roles and memberships after a change to them.
+        /// Drops the cached profiles after a change to roles or memberships, so they are read again.
         /// </summary>
         public void NotifyUserChange()
         {
-            throw new NotImplementedException();
+            Profiles.Clear();
         }
 
         public void LoadUserProfilesIntoCache(ref int token, int companyId, bool forced)

@@ -69,7 +69,14 @@ namespace RenmeDor
         /// </summary>
         public static void NotifyProfileChange(UserProfile profile)
         {
-            throw new NotImplementedException();
+            foreach (DictionaryEntry entry in HttpRuntime.Cache)
+            {
+                UserSession session = entry.Value as UserSession;
+                if (session != null && session.Profile != null && session.Profile.Id == profile.Id)
+                {
+                    session.Profile = profile;
+                }
+            }
         }
 
         /// <summary>

@@ -246,7 +246,7 @@ namespace RenmeDor.OEMServices {
         // objectId is an int, so the formatted filter holds only digits and removes every row for
         // that object.
         policy.CustomDelete(string.Format("ObjectId = {0}", objectId));
-        GOC.NotifyObjectChange(policy.ObjectId);
+        GOC.NotifyObjectChange(objectId);
         return new BaseState(true);
       }
       catch (Exception e) {
