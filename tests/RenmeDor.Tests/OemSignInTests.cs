@@ -1,13 +1,14 @@
 using System.Collections.Generic;
 using System.Xml.Linq;
 using Xunit;
+using static RenmeDor.Tests.Soap;
 
 namespace RenmeDor.Tests
 {
     /// <summary>OEM SOAP service Analyzer2005.asmx: sign-in and sign-out.</summary>
     public class OemSignInTests : IClassFixture<SiteFixture>
     {
-        const string Admin = "administrator", Password = "RenmeDor!1", Ns = "http://vendor.example/webservices/";
+        const string Admin = "administrator", Password = "RenmeDor!1";
         readonly SiteFixture site;
 
         public OemSignInTests(SiteFixture site) => this.site = site;
@@ -19,24 +20,6 @@ namespace RenmeDor.Tests
             site.Invoke(typeof(Probe), "SetExpired", !licensed);
             return site.Client();
         }
-
-        /// <summary>Posts a SOAP 1.1 call and returns its result element.</summary>
-        static XElement Call(SiteClient client, string method, string parameters)
-        {
-            string envelope = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><" + method
-                + " xmlns=\"" + Ns + "\">" + parameters + "</" + method + "></soap:Body></soap:Envelope>";
-            SiteResponse response = client.PostSoap("/OEMServices/Analyzer2005.asmx", Ns + method, envelope);
-            Assert.Equal(200, response.Status);
-            return XDocument.Parse(response.Body).Root.Element(XName.Get("Body", "http://schemas.xmlsoap.org/soap/envelope/"))
-                .Element(XName.Get(method + "Response", Ns)).Element(XName.Get(method + "Result", Ns));
-        }
-
-        static string Logon(string user, string password, string domain = "") =>
-            "<domainName>" + domain + "</domainName><userName>" + user + "</userName><password>" + password + "</password>";
-
-        static string Context(string id) => "<context><Success>true</Success><Id>" + id + "</Id></context>";
-
-        static string Field(XElement result, string name) => (string)result.Element(XName.Get(name, Ns));
 
         Dictionary<string, string> Session(SiteClient client) =>
             (Dictionary<string, string>)site.Invoke(typeof(Probe), "Session", client.Cookies["ASP.NET_SessionId"]);
