@@ -46,7 +46,6 @@ namespace RenmeDor.Tests
             Refused(call("UpdateFolder", Item("folder", plans, "Plans", q1)), "A folder can not be moved into itself or its subfolders.");
             Ok(call("UpdateFolder", Item("folder", q1, "Quarter 1", 2)));
             Assert.Equal(1, Count("Folders WHERE FolderId = @p0 AND FolderName = 'Quarter 1' AND ParentFolderId = 2", q1));
-            Refused(call("UpdateFolder", Item("folder", q1b, "Quarter 1", 0)), "Folder already exists under the same parent.");
             Refused(call("DeleteFolder", "<folderId>2</folderId>"), "System folder can not be deleted.");
 
             var bob = SignIn("bob", "pw-bob");

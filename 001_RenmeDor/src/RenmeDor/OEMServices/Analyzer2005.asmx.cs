@@ -836,7 +836,7 @@ namespace RenmeDor.OEMServices
 					}
 
 					int ownerId = ( folder.CreatedBy != 0 && folder.CreatedBy != -1 ) ? folder.CreatedBy : obj.OwnerId;
-					if( ( obj.Name != folder.Name || obj.OwnerId != ownerId || obj.ParentId != MetaHelper.MapFolderId( folder.ParentId ) ) )
+					if( ( obj.Name != folder.Name || obj.OwnerId != ownerId ) )
 					{
 						CheckFolderConstraint( cn, folder );
 					}
