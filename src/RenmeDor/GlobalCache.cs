@@ -204,7 +204,7 @@ namespace RenmeDor
         /// </summary>
         public int BaseNumber
         {
-            get { throw new NotImplementedException(); }
+            get { return SiteConfiguration.BaseNumber; }
         }
 
         /// <summary>

@@ -30,6 +30,7 @@ namespace RenmeDor
         // Licence state.
         public int SL;
         public int PWS = int.MaxValue;
+        public int BaseNumber = int.MaxValue;
         public int EUL = int.MaxValue;
         public int MobileLicense = int.MaxValue;
         public int TotalConcurrentNumber = int.MaxValue;

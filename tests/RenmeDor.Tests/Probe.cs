@@ -31,5 +31,13 @@ namespace RenmeDor.Tests
         public static int GlobalCacheIdentity() => RuntimeHelpers.GetHashCode(GlobalCache.Current);
 
         public static void SetExpired(bool expired) => GlobalCache.Current.SiteConfiguration.Expired = expired;
+
+        /// <summary>A power-user licence level (SL 4) with this many IT users allowed, or back to none (SL 0).</summary>
+        public static void SetITUserLicence(int sl, int baseNumber)
+        {
+            SiteConfig config = GlobalCache.Current.SiteConfiguration;
+            config.SL = sl;
+            config.BaseNumber = baseNumber;
+        }
     }
 }

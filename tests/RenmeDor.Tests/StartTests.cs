@@ -68,6 +68,31 @@ namespace RenmeDor.Tests
         }
 
         [Fact]
+        public void PowerUserLicenceCountsITUsersAgainstItsBaseNumber()
+        {
+            site.Client(Admin, Password).Get("/DynamicDefault.css.ashx");
+            site.Invoke(typeof(Probe), "SetExpired", false);
+            try
+            {
+                site.Invoke(typeof(Probe), "SetITUserLicence", 4, 0);
+                SiteClient over = site.Client(Admin, Password);
+                over.Get("/DynamicDefault.css.ashx");
+                Assert.Equal("True", Session(over)["___LE___"]);
+                Assert.Equal("System.Int32[]", Session(over)["___LE___INFO"]);
+
+                site.Invoke(typeof(Probe), "SetITUserLicence", 4, 1);
+                SiteClient within = site.Client(Admin, Password);
+                within.Get("/DynamicDefault.css.ashx");
+                Assert.False(Session(within).ContainsKey("___LE___"));
+            }
+            finally
+            {
+                site.Invoke(typeof(Probe), "SetITUserLicence", 0, int.MaxValue);
+                site.Invoke(typeof(Probe), "SetExpired", true);
+            }
+        }
+
+        [Fact]
         public void WrongPasswordIsChallenged()
         {
             SiteResponse response = site.Client(Admin, "wrong").Get("/DynamicDefault.css.ashx");
