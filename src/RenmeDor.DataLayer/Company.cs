@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
 using System.Data.OleDb;
+using System.Net;
+using System.Net.Mail;
 
 namespace RenmeDor.DataLayer
 {
@@ -26,14 +29,32 @@ namespace RenmeDor.DataLayer
             return c.Load() ? c.Name : string.Empty;
         }
 
+        /// <summary>
+        /// Mails the company's administrator, through the site's mail server, that its concurrent
+        /// users have reached the threshold share of its limit.
+        /// </summary>
         public void NotifyThreshold()
         {
-            throw new NotImplementedException();
+            Hashtable mail = GlobalCache.Current.SiteConfiguration.MailConfig;
+            using (SmtpClient client = new SmtpClient((string)mail["ServerName"], Convert.ToInt32(mail["Port"] ?? 25)))
+            {
+                client.EnableSsl = Convert.ToBoolean(mail["UseSSL"] ?? false);
+                if (Convert.ToInt32(mail["SmtpAuthenticate"] ?? 0) == 1)
+                {
+                    client.Credentials = new NetworkCredential((string)mail["UserId"], (string)mail["Password"]);
+                }
+                client.Send((string)mail["DefaultSender"], AdminEmail, string.Format("{0}: concurrent users at {1}% of the limit", Name, Threshold),
+                    string.Format("The concurrent users of {0} have reached {1}% of its limit of {2}.", Name, Threshold, ConcurrentUserLimit));
+            }
         }
 
+        /// <summary>
+        /// The concurrent seats of the licence that no company holds: the total less the companies'
+        /// limits (the master company's too when includeMaster); negative when over-allotted.
+        /// </summary>
         public int AvailableConcurrentNumber(int total, bool includeMaster)
         {
-            throw new NotImplementedException();
+            return total - Convert.ToInt32(ExecuteScalar("SELECT COALESCE(SUM(ConcurrentUserLimit), 0) FROM Companies WHERE CompanyId <> ? OR ?", MasterId, includeMaster));
         }
 
         /// <summary>

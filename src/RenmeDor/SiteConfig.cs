@@ -5,6 +5,7 @@ using System.IO;
 using System.Reflection;
 using System.Xml;
 using RenmeDor.DataLayer;
+using RenmeDor.Security.StdInterface;
 
 namespace RenmeDor
 {
@@ -105,6 +106,29 @@ namespace RenmeDor
                     field.SetValue(LogPolicy, Convert.ChangeType(policy.GetAttribute(field.Name), field.FieldType));
                 }
             }
+            LoadMailConfig(Path.Combine(configFolder, "mailconfig.config"));
+        }
+
+        /// <summary>
+        /// Reads the mail server settings that ConfigMailServer writes, under the same keys.
+        /// </summary>
+        private void LoadMailConfig(string path)
+        {
+            if (!File.Exists(path))
+            {
+                return;
+            }
+            XmlDocument doc = new XmlDocument();
+            doc.Load(path);
+            XmlElement mail = doc.DocumentElement;
+            MailConfig["ServerName"] = mail.GetAttribute("ServerName");
+            MailConfig["Port"] = int.Parse(mail.GetAttribute("Port"));
+            MailConfig["UserId"] = mail.GetAttribute("UserId");
+            MailConfig["Password"] = CryptoService.Decrypt(mail.GetAttribute("Password"));
+            MailConfig["DefaultSender"] = mail.GetAttribute("DefaultSender");
+            MailConfig["SmtpAuthenticate"] = int.Parse(mail.GetAttribute("SmtpAuthenticate"));
+            MailConfig["SendUsing"] = int.Parse(mail.GetAttribute("SendUsing"));
+            MailConfig["UseSSL"] = mail.GetAttribute("UseSSL") == "1";
         }
 
         private static FieldInfo[] LogPolicyFields

@@ -39,5 +39,13 @@ namespace RenmeDor.Tests
             config.SL = sl;
             config.BaseNumber = baseNumber;
         }
+
+        /// <summary>A concurrent-user licence level (SL 11) with that many seats, or back to none (SL 0).</summary>
+        public static void SetConcurrentLicence(int sl, int total)
+        {
+            SiteConfig config = GlobalCache.Current.SiteConfiguration;
+            config.SL = sl;
+            config.TotalConcurrentNumber = total;
+        }
     }
 }

@@ -93,6 +93,32 @@ namespace RenmeDor.Tests
         }
 
         [Fact]
+        public void ConcurrentLicenceRefusesSeatsAllottedBeyondItsTotal()
+        {
+            site.Client(Admin, Password).Get("/DynamicDefault.css.ashx");
+            site.Execute("INSERT INTO Companies (CompanyId, CompanyName, ConcurrentUserLimit) VALUES (40, 'Acme', 8)");
+            site.Invoke(typeof(Probe), "SetExpired", false);
+            try
+            {
+                site.Invoke(typeof(Probe), "SetConcurrentLicence", 11, 5);
+                SiteClient over = site.Client(Admin, Password);
+                over.Get("/DynamicDefault.css.ashx");
+                Assert.Equal("True", Session(over)["___LE___"]);
+
+                site.Invoke(typeof(Probe), "SetConcurrentLicence", 11, 8);
+                SiteClient within = site.Client(Admin, Password);
+                within.Get("/DynamicDefault.css.ashx");
+                Assert.False(Session(within).ContainsKey("___LE___"));
+            }
+            finally
+            {
+                site.Invoke(typeof(Probe), "SetConcurrentLicence", 0, int.MaxValue);
+                site.Invoke(typeof(Probe), "SetExpired", true);
+                site.Execute("DELETE FROM Companies WHERE CompanyId = 40");
+            }
+        }
+
+        [Fact]
         public void WrongPasswordIsChallenged()
         {
             SiteResponse response = site.Client(Admin, "wrong").Get("/DynamicDefault.css.ashx");
