@@ -1,3 +1,5 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
 using RenmeDor.Adapter.StdInterface;
 
@@ -6,8 +8,52 @@ namespace RenmeDor.Dashboard.StdInterface
     /// <summary>
     /// A component that reads a cube.
     /// </summary>
+    [Serializable]
     public class CubeBasedComponent : DashboardComponent
     {
-        public List<IMdxDimension> Filters = new List<IMdxDimension>();
+        [NonSerialized] private List<IMdxDimension> filters;
+        public int DataSourceId;
+        public string CatalogName = string.Empty;
+        public string CubeName = string.Empty;
+
+        public List<IMdxDimension> Filters
+        {
+            get { return filters ?? (filters = new List<IMdxDimension>()); }
+            set { filters = value; }
+        }
+
+        public override ArrayList GetSources()
+        {
+            ArrayList sources = new ArrayList();
+            if (DataSourceId != 0 || CatalogName != string.Empty || CubeName != string.Empty)
+            {
+                sources.Add(new ComponentDataSource(DataSourceId, CatalogName, CubeName));
+            }
+            return sources;
+        }
+
+        /// <summary>
+        /// Replaces the cube source when it equals oldSource (an empty oldSource matches any); the
+        /// parts that newSource leaves unspecified (id 0 or -1, empty names) are kept.
+        /// </summary>
+        public override void SetSources(ComponentDataSource oldSource, ComponentDataSource newSource)
+        {
+            if (!oldSource.IsEmpty && !oldSource.Equals(new ComponentDataSource(DataSourceId, CatalogName, CubeName)))
+            {
+                return;
+            }
+            if (newSource.DataSourceId != 0 && newSource.DataSourceId != -1)
+            {
+                DataSourceId = newSource.DataSourceId;
+            }
+            if (!string.IsNullOrEmpty(newSource.CatalogName))
+            {
+                CatalogName = newSource.CatalogName;
+            }
+            if (!string.IsNullOrEmpty(newSource.DataObjectName))
+            {
+                CubeName = newSource.DataObjectName;
+            }
+        }
     }
 }

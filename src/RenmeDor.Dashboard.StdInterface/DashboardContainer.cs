@@ -1,37 +1,69 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 
 namespace RenmeDor.Dashboard.StdInterface
 {
     /// <summary>
-    /// The dashboard of an open report: its columns, components and rendered output.
+    /// The dashboard of an open report: its sheets, rows, columns, components and rendered output.
+    /// A report's definition is the container serialized (Serialize/Deserialize).
     /// </summary>
+    [Serializable]
     public class DashboardContainer
     {
         public Guid Id = Guid.NewGuid();
-        public List<DashboardComponent> ComponentsInContainer = new List<DashboardComponent>();
-        public List<ContainerColumn> ColumnsInContainer = new List<ContainerColumn>();
-        public Hashtable BinarySnapshots = new Hashtable();
-        public Hashtable BinaryBag = new Hashtable();
-        public Hashtable ImageMaps = new Hashtable();
-        public Hashtable RegisteredHtml = new Hashtable();
-        public object Report;
-        public bool OpenAsBookmark;
+        public List<Sheet> Sheets = new List<Sheet>();
+        public List<ContainerRow> Rows = new List<ContainerRow>();
+        public DashboardComponent DefaultComponent;
         public string[] ReportFilter;
         public int CurrentSheetId;
-        public List<Sheet> Sheets = new List<Sheet>();
-        public Device Device = new Device();
-        public bool SnapshotMode;
-        public bool PrintMode;
-        public bool MobileView;
-        public DateTime log_exportReport = DateTime.MinValue;
-        public int log_exportTime;
-        public int log_exportSize;
+        [NonSerialized] public Hashtable BinarySnapshots = new Hashtable();
+        [NonSerialized] public Hashtable BinaryBag = new Hashtable();
+        [NonSerialized] public Hashtable ImageMaps = new Hashtable();
+        [NonSerialized] public Hashtable RegisteredHtml = new Hashtable();
+        [NonSerialized] public object Report;
+        [NonSerialized] public bool OpenAsBookmark;
+        [NonSerialized] public Device Device = new Device();
+        [NonSerialized] public bool SnapshotMode;
+        [NonSerialized] public bool PrintMode;
+        [NonSerialized] public bool MobileView;
+        [NonSerialized] public DateTime log_exportReport = DateTime.MinValue;
+        [NonSerialized] public int log_exportTime;
+        [NonSerialized] public int log_exportSize;
 
-        public IEnumerable<DashboardComponent> ComponentsInCurrentSheet
+        public DashboardContainer()
         {
-            get { return ComponentsInContainer; }
+            Sheets.Add(new Sheet { Id = 0, Name = "Sheet1" });
+        }
+
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            BinarySnapshots = new Hashtable();
+            BinaryBag = new Hashtable();
+            ImageMaps = new Hashtable();
+            RegisteredHtml = new Hashtable();
+            Device = new Device();
+            log_exportReport = DateTime.MinValue;
+        }
+
+        public List<ContainerColumn> ColumnsInContainer
+        {
+            get { return Rows.SelectMany(r => r.Columns).ToList(); }
+        }
+
+        public List<DashboardComponent> ComponentsInContainer
+        {
+            get { return ColumnsInContainer.Where(c => c.InnerComponent != null).Select(c => c.InnerComponent).ToList(); }
+        }
+
+        public List<DashboardComponent> ComponentsInCurrentSheet
+        {
+            get { return GetComponentsInSheet(FindSheetById(CurrentSheetId)).ToList(); }
         }
 
         public int ComponentCount
@@ -39,32 +71,114 @@ namespace RenmeDor.Dashboard.StdInterface
             get { return ComponentsInContainer.Count; }
         }
 
+        /// <summary>
+        /// Creates a component of that type in a new row of the current sheet and makes it the
+        /// default component when there is none.
+        /// </summary>
+        public DashboardComponent GetDefaultComponent(string typeName, string name, string caption)
+        {
+            DashboardComponent component = ComponentRegistry.Create(typeName);
+            int number = ComponentCount + 1;
+            while (FindByInnerComponentClientId(typeName + number) != null)
+            {
+                number++;
+            }
+            component.ClientId = typeName + number;
+            component.Name = string.IsNullOrEmpty(name) ? component.ClientId : name;
+            component.Caption = caption;
+            ContainerRow row = new ContainerRow { SheetId = CurrentSheetId, Container = this };
+            ContainerColumn column = new ContainerColumn { Id = "col_" + component.ClientId, InnerComponent = component, Row = row };
+            component.Owner = column;
+            row.Columns.Add(column);
+            Rows.Add(row);
+            if (DefaultComponent == null)
+            {
+                DefaultComponent = component;
+            }
+            return component;
+        }
+
+        /// <summary>
+        /// Links the parts to this container, registers it in the signed-in session (Designers by
+        /// container id, Reports by report id) and lets each component prepare its data.
+        /// </summary>
         public void Initialize()
         {
-            throw new NotImplementedException();
+            UserSession session = UserSession.Current;
+            if (session != null)
+            {
+                session.Designers[Id] = this;
+                DataLayer.Report report = Report as DataLayer.Report;
+                if (report != null)
+                {
+                    session.Reports[report.Id] = report;
+                }
+            }
+            foreach (ContainerRow row in Rows)
+            {
+                row.Container = this;
+                foreach (ContainerColumn column in row.Columns)
+                {
+                    column.Row = row;
+                    if (column.InnerComponent != null)
+                    {
+                        column.InnerComponent.Owner = column;
+                    }
+                }
+            }
+            foreach (DashboardComponent component in ComponentsInContainer)
+            {
+                component.Initialize();
+            }
         }
 
         public void Close()
         {
-            throw new NotImplementedException();
+            foreach (DashboardComponent component in ComponentsInContainer)
+            {
+                component.Close();
+            }
+            BinaryBag.Clear();
+            BinarySnapshots.Clear();
+            ImageMaps.Clear();
+            RegisteredHtml.Clear();
         }
 
         public ContainerColumn FindColumnById(string id)
         {
-            throw new NotImplementedException();
+            return ColumnsInContainer.FirstOrDefault(c => c.Id == id);
         }
 
         public ContainerColumn FindByInnerComponentClientId(string clientId)
         {
-            throw new NotImplementedException();
+            return ColumnsInContainer.FirstOrDefault(c => c.InnerComponent != null && c.InnerComponent.ClientId == clientId);
         }
 
         /// <summary>
-        /// The cubes the components read.
+        /// The component of that client id or id.
+        /// </summary>
+        public DashboardComponent FindComponent(string componentId)
+        {
+            return ComponentsInContainer.FirstOrDefault(c => c.ClientId == componentId || c.Id.ToString() == componentId);
+        }
+
+        public Sheet FindSheetById(int sheetId)
+        {
+            return Sheets.FirstOrDefault(s => s.Id == sheetId);
+        }
+
+        public IEnumerable<DashboardComponent> GetComponentsInSheet(Sheet sheet)
+        {
+            return Rows.Where(r => sheet != null && r.SheetId == sheet.Id).SelectMany(r => r.Columns)
+                .Where(c => c.InnerComponent != null).Select(c => c.InnerComponent);
+        }
+
+        /// <summary>
+        /// The distinct cubes the components read, as a snapshot that may be changed while it is read.
         /// </summary>
         public IEnumerable<ComponentDataSource> CompDataSrcsInContainer
         {
-            get { throw new NotImplementedException(); }
+            get { return ComponentsInContainer.SelectMany(c => c.GetSources().Cast<ComponentDataSource>()).Distinct().ToList(); }
         }
 
         /// <summary>
@@ -72,7 +186,29 @@ namespace RenmeDor.Dashboard.StdInterface
         /// </summary>
         public void ReloadData()
         {
-            throw new NotImplementedException();
+            foreach (DashboardComponent component in ComponentsInContainer)
+            {
+                component.Refresh();
+            }
+        }
+
+        public MemoryStream Serialize()
+        {
+            MemoryStream stream = new MemoryStream();
+            new BinaryFormatter().Serialize(stream, this);
+            stream.Position = 0;
+            return stream;
+        }
+
+        public static DashboardContainer Deserialize(MemoryStream definition, SerializationBinder binder)
+        {
+            BinaryFormatter formatter = new BinaryFormatter();
+            if (binder != null)
+            {
+                formatter.Binder = binder;
+            }
+            definition.Position = 0;
+            return (DashboardContainer)formatter.Deserialize(definition);
         }
 
         /// <summary>

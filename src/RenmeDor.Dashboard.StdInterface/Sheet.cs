@@ -1,8 +1,11 @@
+using System;
+
 namespace RenmeDor.Dashboard.StdInterface
 {
     /// <summary>
     /// A tab of a dashboard.
     /// </summary>
+    [Serializable]
     public class Sheet
     {
         public int Id;

@@ -16,27 +16,97 @@ namespace RenmeDor.DataLayer
         [Column("ReportId", Key = true)] public int ReportId;
         [Column("OwnerId")] public int OwnerId;
         [Column("IsPublic")] public bool IsPublic;
-        [Column("Definition")] public MemoryStream Definition;
 
         public DeserializationBinder Binder;
-        public DashboardContainer Container;
+        private MemoryStream definition;
+        private DashboardContainer container;
+
+        /// <summary>
+        /// The stored dashboard; setting it drops the live container, which is read from it again.
+        /// </summary>
+        [Column("Definition")]
+        public MemoryStream Definition
+        {
+            get { return definition; }
+            set { definition = value; container = null; }
+        }
+
+        public DashboardContainer Container
+        {
+            get
+            {
+                if (container == null && definition != null && definition.Length > 0)
+                {
+                    container = DashboardContainer.Deserialize(definition, Binder);
+                }
+                return container;
+            }
+            set { container = value; }
+        }
 
         /// <summary>
         /// Copies the owner's bookmarks of one report to another report.
         /// </summary>
         public void CopyTo(int srcReportId, int destReportId, int ownerId)
         {
-            throw new NotImplementedException();
+            foreach (Bookmark b in FindAll(new[] { "ReportId", "OwnerId" }, srcReportId, ownerId))
+            {
+                b.ReportId = destReportId;
+                b.Insert();
+            }
         }
 
+        public override void Insert()
+        {
+            StoreContainer();
+            base.Insert();
+            SaveCompDataSrcsOrEmpty();
+        }
+
+        public override void Update()
+        {
+            StoreContainer();
+            base.Update();
+            SaveCompDataSrcsOrEmpty();
+        }
+
+        public override void Delete()
+        {
+            base.Delete();
+            ReportCDSInfo.Delete(Connection, ReportId, BookmarkId);
+        }
+
+        private void StoreContainer()
+        {
+            if (container != null)
+            {
+                definition = container.Serialize();
+            }
+        }
+
+        private void SaveCompDataSrcsOrEmpty()
+        {
+            try
+            {
+                SaveCompDataSrcs();
+            }
+            catch
+            {
+                SaveEmptyCompDataSrc();
+            }
+        }
+
+        /// <summary>
+        /// Records the cubes of the bookmark's components in ReportCDSInfos.
+        /// </summary>
         public void SaveCompDataSrcs()
         {
-            throw new NotImplementedException();
+            ReportCDSInfo.Save(Connection, ReportId, BookmarkId, Container == null ? new ComponentDataSource[0] : Container.CompDataSrcsInContainer);
         }
 
         public void SaveEmptyCompDataSrc()
         {
-            throw new NotImplementedException();
+            ReportCDSInfo.Save(Connection, ReportId, BookmarkId, new[] { ComponentDataSource.Empty });
         }
     }
 }

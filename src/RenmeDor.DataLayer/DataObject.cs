@@ -327,7 +327,21 @@ namespace RenmeDor.DataLayer
         /// </summary>
         public void CreateLog(int objectId, string objectName, string objectType, LogActions action, string clientAddress)
         {
-            throw new NotImplementedException();
+            LogController policy = (LogController)System.Web.HttpRuntime.Cache[LogController.CacheKey];
+            if (policy == null || !policy.CheckAction(action))
+            {
+                return;
+            }
+            Log log = new Log(objectId, objectName, objectType, action);
+            log.Connection = Connection;
+            UserSession session = UserSession.Current;
+            if (session != null)
+            {
+                log.UserId = session.Profile.Id;
+                log.UserName = session.Profile.UserName;
+            }
+            log.UserHost = clientAddress ?? string.Empty;
+            log.Insert();
         }
 
         private static object ToDb(object value)

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Data.OleDb;
 using System.IO;
+using System.Linq;
 using RenmeDor.Dashboard.StdInterface;
 
 namespace RenmeDor.DataLayer
@@ -23,11 +24,12 @@ namespace RenmeDor.DataLayer
         [Column("CompanyId")] public int CompanyId;
         [Column("Inherited")] public bool Inherited = true;
         [Column("MobileAccessible")] public bool MobileAccessible;
-        [Column("Definition")] public MemoryStream Definition;
+        [Column("LastAccessDate")] public DateTime LastAccessDate = DateTime.Now;
 
         public DeserializationBinder Binder;
         public bool NewCreated;
-        public DashboardContainer Container;
+        private MemoryStream definition;
+        private DashboardContainer container;
         public DateTime log_openReport;
         public int log_openTime;
 
@@ -45,39 +47,122 @@ namespace RenmeDor.DataLayer
         }
 
         /// <summary>
+        /// The stored dashboard; setting it drops the live container, which is read from it again.
+        /// </summary>
+        [Column("Definition")]
+        public MemoryStream Definition
+        {
+            get { return definition; }
+            set { definition = value; container = null; }
+        }
+
+        /// <summary>
+        /// The live dashboard, deserialized from the definition on first use.
+        /// </summary>
+        public DashboardContainer Container
+        {
+            get
+            {
+                if (container == null && definition != null && definition.Length > 0)
+                {
+                    container = DashboardContainer.Deserialize(definition, Binder);
+                    container.Report = this;
+                }
+                return container;
+            }
+            set { container = value; }
+        }
+
+        /// <summary>
         /// The data sources the report's components read.
         /// </summary>
         public ArrayList DataSourceIdList
         {
-            get { throw new NotImplementedException(); }
+            get { return new ArrayList(Container.CompDataSrcsInContainer.Select(c => c.DataSourceId).Distinct().ToList()); }
         }
 
         public void CheckConsistencies()
         {
-            throw new NotImplementedException();
+            Container.Report = this;
         }
 
         public void UpdateLastAccessDate()
         {
-            throw new NotImplementedException();
+            LastAccessDate = DateTime.Now;
+            UpdatePartial("LastAccessDate");
         }
 
         /// <summary>
-        /// Writes the report with its dashboard back to the repository.
+        /// Writes the report with its dashboard back to the repository (a new report is inserted).
         /// </summary>
         public void Save()
         {
-            throw new NotImplementedException();
+            if (GetRecordCount("ReportId = " + Id) == 0)
+            {
+                Insert();
+            }
+            else
+            {
+                Update();
+            }
+            NewCreated = false;
         }
 
+        public override void Insert()
+        {
+            StoreContainer();
+            base.Insert();
+            SaveCompDataSrcsOrEmpty();
+        }
+
+        public override void Update()
+        {
+            StoreContainer();
+            base.Update();
+            SaveCompDataSrcsOrEmpty();
+        }
+
+        /// <summary>
+        /// Deletes the report with its bookmarks and their cube records.
+        /// </summary>
+        public override void Delete()
+        {
+            base.Delete();
+            ExecuteNonQuery("DELETE FROM Bookmarks WHERE ReportId = ?", Id);
+            ExecuteNonQuery("DELETE FROM ReportCDSInfos WHERE ReportId = ?", Id);
+        }
+
+        private void StoreContainer()
+        {
+            if (container != null)
+            {
+                definition = container.Serialize();
+            }
+        }
+
+        private void SaveCompDataSrcsOrEmpty()
+        {
+            try
+            {
+                SaveCompDataSrcs();
+            }
+            catch
+            {
+                SaveEmptyCompDataSrc();
+            }
+        }
+
+        /// <summary>
+        /// Records the cubes of the report's components in ReportCDSInfos.
+        /// </summary>
         public void SaveCompDataSrcs()
         {
-            throw new NotImplementedException();
+            ReportCDSInfo.Save(Connection, Id, -1, Container == null ? new ComponentDataSource[0] : Container.CompDataSrcsInContainer);
         }
 
         public void SaveEmptyCompDataSrc()
         {
-            throw new NotImplementedException();
+            ReportCDSInfo.Save(Connection, Id, -1, new[] { ComponentDataSource.Empty });
         }
     }
 }

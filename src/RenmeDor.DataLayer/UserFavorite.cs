@@ -14,7 +14,7 @@ namespace RenmeDor.DataLayer
 
         public bool IsExists()
         {
-            throw new NotImplementedException();
+            return FindAll(new[] { "OwnerId", "ReportId" }, OwnerId, ReportId).Count > 0;
         }
 
         /// <summary>

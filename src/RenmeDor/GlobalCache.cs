@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data.OleDb;
 using System.IO;
+using System.Linq;
 using System.Web;
 using System.Web.Caching;
 using RenmeDor.DataLayer;
@@ -21,7 +22,7 @@ namespace RenmeDor
         /// <summary>
         /// The schema version that web/config/schema.sql creates.
         /// </summary>
-        public const int SchemaVersion = 1;
+        public const int SchemaVersion = 2;
 
         private readonly string _configFolder;
 
@@ -145,9 +146,38 @@ namespace RenmeDor
             }
         }
 
+        /// <summary>
+        /// Registers this server in the licence rows when it is not there yet.
+        /// </summary>
         public void CheckLicenseDatabase()
         {
-            throw new NotImplementedException();
+            OleDbConnection cn = GetConnection();
+            try
+            {
+                cn.Open();
+                string server = Environment.MachineName;
+                using (OleDbCommand cmd = new OleDbCommand("SELECT COUNT(*) FROM Licenses WHERE ServerName = ?", cn))
+                {
+                    cmd.Parameters.AddWithValue("?", server);
+                    if (Convert.ToInt32(cmd.ExecuteScalar()) > 0)
+                    {
+                        return;
+                    }
+                }
+                HttpContext context = HttpContext.Current;
+                string port = context == null ? string.Empty : context.Request.Url.Port.ToString();
+                using (OleDbCommand cmd = new OleDbCommand("INSERT INTO Licenses (ServerName, Port, VirtualDir) VALUES (?, ?, ?)", cn))
+                {
+                    cmd.Parameters.AddWithValue("?", server);
+                    cmd.Parameters.AddWithValue("?", port);
+                    cmd.Parameters.AddWithValue("?", HttpRuntime.AppDomainAppVirtualPath ?? string.Empty);
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            finally
+            {
+                Utility.CloseConnection(cn);
+            }
         }
 
         /// <summary>
@@ -331,7 +361,29 @@ namespace RenmeDor
         /// </summary>
         public UserProfile FindProfileByUsername(string userName, bool loadFromDb)
         {
-            throw new NotImplementedException();
+            foreach (UserProfile cached in Profiles.Values.Cast<UserProfile>().ToList())
+            {
+                if (string.Equals(cached.UserName.Trim(), userName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return cached;
+                }
+            }
+            if (!loadFromDb)
+            {
+                return null;
+            }
+            OleDbConnection cn = GetConnection();
+            try
+            {
+                UserProfile profile = new UserProfile();
+                profile.Connection = cn;
+                ArrayList found = profile.FindAll(new[] { "UserName" }, userName);
+                return found.Count == 0 ? null : GetUserProfile(((UserProfile)found[0]).Id, cn);
+            }
+            finally
+            {
+                Utility.CloseConnection(cn);
+            }
         }
 
         /// <summary>

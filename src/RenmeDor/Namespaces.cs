@@ -17,7 +17,6 @@ namespace HandltSharedResource { }
 namespace RenmeDor.Snapshot { }
 namespace RenmeDor.Dashboard.Snapshot { }
 namespace RenmeDor.Dashboard.StdInterface.ReportFilters { }
-namespace RenmeDor.WebUI.WebParts.OLAP { }
 namespace RenmeDor.WebUI.PagesAnalyzerViewer { }
 namespace RenmeDor.UniversalData.Common { }
 namespace RenmeDor.Adapter.Common { }

@@ -1,5 +1,8 @@
 using System;
 using System.Data.OleDb;
+using System.Linq;
+using System.Web;
+using RenmeDor.Dashboard.StdInterface;
 using RenmeDor.DataLayer;
 using RenmeDor.OEMServices;
 
@@ -63,7 +66,62 @@ namespace RenmeDor
         /// </summary>
         public static ReportInstance InternalCreateReport(CatalogItem report, bool save, bool allowDuplicated)
         {
-            throw new NotImplementedException();
+            GlobalCache goc = GlobalCache.Current;
+            UserSession session = UserSession.Current;
+            OleDbConnection cn = null;
+            try
+            {
+                ValidateReport(report);
+                cn = goc.GetConnection();
+                int parentId = MapFolderId(report.ParentId);
+                if (!FolderExists(cn, parentId))
+                {
+                    throw new Exception("Specified folder does not exist.");
+                }
+                int ownerId = report.CreatedBy == 0 || report.CreatedBy == -1 ? session.Profile.Id : report.CreatedBy;
+                if (!allowDuplicated && ObjectExists(cn, typeof(Report), report.Name, parentId, ownerId))
+                {
+                    throw new Exception("Duplicated object already exists in the specified folder.");
+                }
+
+                Report r = new Report();
+                r.Connection = cn;
+                r.Id = Guid.NewGuid().ToString().GetHashCode();
+                r.Name = report.Name;
+                r.Description = report.Description ?? string.Empty;
+                r.ParentId = parentId;
+                r.OwnerId = ownerId;
+                r.ModifiedId = session.Profile.Id;
+                r.Inherited = goc.SiteConfiguration.DefaultInherited;
+                r.NewCreated = true;
+                r.Binder = new DeserializationBinder();
+                DashboardContainer container = new DashboardContainer();
+                container.Report = r;
+                container.GetDefaultComponent("Analyzer", report.Name, report.Name);
+                r.Container = container;
+                container.Initialize();
+                if (save)
+                {
+                    r.Save();
+                }
+
+                TempInstance ti = new TempInstance(r);
+                ti.OriginalSessionId = HttpContext.Current.Session.SessionID;
+                goc.TempInstances.Add(ti.Id, ti);
+                session.TempInstances.Add(ti.Id);
+
+                ReportInstance instance = new ReportInstance(ti.Id, r.Id);
+                instance.ComponentNames = container.ComponentsInContainer.Select(c => c.ClientId).ToArray();
+                return instance;
+            }
+            catch (Exception e)
+            {
+                return new ReportInstance(e);
+            }
+            finally
+            {
+                Utility.CloseConnection(cn);
+            }
         }
 
         /// <summary>
@@ -71,12 +129,44 @@ namespace RenmeDor
         /// </summary>
         public static string GetInstanceUrl(ReportInstance instance, int contextId, string serverPath, bool secured)
         {
-            throw new NotImplementedException();
+            if (GlobalCache.Current.TempInstances[instance.Id] == null)
+            {
+                throw new Exception("Report instance not found.");
+            }
+            return string.Format("{0}://{1}/dashboard/designer.aspx?action=open&instanceid={2}&context={3}",
+                secured ? "https" : "http", serverPath, HttpUtility.UrlEncode(instance.Id), contextId);
         }
 
+        /// <summary>
+        /// Saves the instance's report when asked, closes its dashboard and drops the instance.
+        /// </summary>
         public static ReportInstance CloseReport(ReportInstance instance, bool saveBeforeClose)
         {
-            throw new NotImplementedException();
+            GlobalCache goc = GlobalCache.Current;
+            TempInstance ti = (TempInstance)goc.TempInstances[instance.Id];
+            if (ti == null)
+            {
+                throw new Exception("Report instance not found.");
+            }
+            if (saveBeforeClose)
+            {
+                using (OleDbConnection cn = goc.GetConnection())
+                {
+                    ti.Report.Connection = cn;
+                    ti.Report.Save();
+                }
+            }
+            DashboardContainer container = ti.Report.Container;
+            if (container != null)
+            {
+                container.Close();
+                UserSession.Current.Designers.Remove(container.Id);
+            }
+            UserSession.Current.Reports.Remove(ti.Report.Id);
+            UserSession.Current.TempInstances.Remove(instance.Id);
+            goc.TempInstances.Remove(instance.Id);
+            instance.Success = true;
+            return instance;
         }
     }
 }

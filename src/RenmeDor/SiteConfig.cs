@@ -70,7 +70,7 @@ namespace RenmeDor
 
         public Hashtable SupportedLanguages = new Hashtable();
         public LogController LogPolicy = new LogController();
-        public IDictionary RegisteredAdapters = new Hashtable();
+        public IDictionary RegisteredAdapters = new Hashtable { { "3", new RenmeDor.Adapter.StdInterface.AdapterRegistry("yukon", typeof(RenmeDor.Adapter.StdInterface.AdomdSchemaReader)) } };
         public Hashtable MailConfig = new Hashtable();
 
         public bool Configured
@@ -147,7 +147,7 @@ namespace RenmeDor
         /// </summary>
         public void LoadRegisteredComponents(string configPath)
         {
-            RegisteredAdapters = new Hashtable();
+            RegisteredAdapters = new Hashtable { { "3", new RenmeDor.Adapter.StdInterface.AdapterRegistry("yukon", typeof(RenmeDor.Adapter.StdInterface.AdomdSchemaReader)) } };
         }
 
         /// <summary>

@@ -275,7 +275,9 @@ namespace RenmeDor.Tests
         public static void OpenReport(string sessionKey)
         {
             DashboardContainer container = new DashboardContainer();
-            container.ComponentsInContainer.Add(new CubeBasedComponent { Name = "Chart", log_cellCount = 42, Filters = { new Dimension(), new Dimension() } });
+            var chart = (CubeBasedComponent)container.GetDefaultComponent("CubeBasedComponent", "Chart", "");
+            chart.log_cellCount = 42;
+            chart.Filters.AddRange(new[] { new Dimension(), new Dimension() });
             ((UserSession)HttpRuntime.Cache[sessionKey]).Reports[40] = new Report { Id = 40, Name = "Sales", Container = container, log_openReport = DateTime.Now };
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Web;
@@ -38,6 +39,36 @@ namespace RenmeDor.Tests
             SiteConfig config = GlobalCache.Current.SiteConfiguration;
             config.SL = sl;
             config.BaseNumber = baseNumber;
+        }
+
+        /// <summary>A licence that allows the OEM report services (SL 13), or back to none (SL 0, expired).</summary>
+        public static void SetOemLicence(bool on)
+        {
+            SiteConfig config = GlobalCache.Current.SiteConfiguration;
+            config.SL = on ? 13 : 0;
+            config.Expired = !on;
+        }
+
+        /// <summary>The start steps of a full licence (licence rows checked, then loaded); the servers loaded.</summary>
+        public static string CheckLicenceRows()
+        {
+            GlobalCache goc = GlobalCache.Current;
+            goc.CheckLicenseDatabase();
+            goc.LoadLicenseDatabase();
+            return string.Join(",", goc.SiteConfiguration.LicensesDb.Select(l => l.ServerName));
+        }
+
+        /// <summary>The HTML of every part of an open temp instance, or null when there is none.</summary>
+        public static string RenderInstance(string instanceId) =>
+            (GlobalCache.Current.TempInstances[instanceId] as TempInstance)?.Report.Container.ComponentsInContainer
+                .Aggregate("", (html, c) => html + c.Render());
+
+        /// <summary>The caller's settings of an open temp instance as text, or null when there is none.</summary>
+        public static string InstanceSettings(string instanceId)
+        {
+            var ti = GlobalCache.Current.TempInstances[instanceId] as TempInstance;
+            return ti == null ? null : string.Join("|", ti.PPSMode, ti.Cubes?.Length, string.Join(",", ti.HiddenButtons.Cast<int>()),
+                ti.CustomButtons?.Length, ti.Visibilities.First + "," + ti.Visibilities.Second, ti.ValidSessionId, string.Join(",", ti.ReportFilter ?? new string[0]));
         }
 
         /// <summary>A concurrent-user licence level (SL 11) with that many seats, or back to none (SL 0).</summary>

@@ -119,6 +119,16 @@ namespace RenmeDor.Tests
         }
 
         [Fact]
+        public void FullLicenceStartRegistersThisServerInTheLicenceRowsOnce()
+        {
+            site.Client(Admin, Password).Get("/DynamicDefault.css.ashx");
+            site.Execute("INSERT INTO Licenses VALUES ('peer', '80', '/')");
+            Assert.Equal("peer," + Environment.MachineName, (string)site.Invoke(typeof(Probe), "CheckLicenceRows"));
+            Assert.Equal("peer," + Environment.MachineName, (string)site.Invoke(typeof(Probe), "CheckLicenceRows"));
+            site.Execute("DELETE FROM Licenses");
+        }
+
+        [Fact]
         public void WrongPasswordIsChallenged()
         {
             SiteResponse response = site.Client(Admin, "wrong").Get("/DynamicDefault.css.ashx");

@@ -132,6 +132,12 @@ CREATE TABLE IF NOT EXISTS UserObjects (
     DataSourceId integer NOT NULL DEFAULT 0, DatabaseName citext NOT NULL DEFAULT '', CubeName citext NOT NULL DEFAULT '',
     ObjectType integer NOT NULL DEFAULT 0, Definition text NOT NULL DEFAULT '', OwnerId integer NOT NULL);
 
+ALTER TABLE Reports ADD COLUMN IF NOT EXISTS LastAccessDate timestamp NOT NULL DEFAULT LOCALTIMESTAMP;
+
+CREATE TABLE IF NOT EXISTS ReportCDSInfos (
+    ReportId integer NOT NULL, BookmarkId integer NOT NULL, DataSourceId integer NOT NULL,
+    DatabaseName citext NOT NULL DEFAULT '', CubeName citext NOT NULL DEFAULT '');
+
 -- Built-in rows.
 INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-TW', 1028, 'Chinese (Traditional)'),
     (2, 'zh-CN', 2052, 'Chinese (Simplified)'), (3, 'ja-JP', 1041, 'Japanese'), (4, 'fr-FR', 1036, 'French'),
@@ -146,4 +152,4 @@ INSERT INTO Folders (FolderId, FolderName, ParentFolderId, OwnerId, Inherited) V
     (5, 'Data Sources', 1, 1, 'N') ON CONFLICT DO NOTHING;
 
 DELETE FROM SchemaInfo;
-INSERT INTO SchemaInfo VALUES (1);
+INSERT INTO SchemaInfo VALUES (2);

@@ -1,0 +1,11 @@
+namespace RenmeDor.Adapter.StdInterface
+{
+    /// <summary>
+    /// A level of a cube query dimension (a measure, for the Measures dimension).
+    /// </summary>
+    public interface IMdxLevel
+    {
+        string Name { get; }
+        string Caption { get; }
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace RenmeDor.Dashboard.StdInterface
+{
+    /// <summary>
+    /// Creates dashboard components by their type name (the component types of this assembly).
+    /// </summary>
+    public static class ComponentRegistry
+    {
+        private static readonly Dictionary<string, Type> types = typeof(ComponentRegistry).Assembly.GetTypes()
+            .Where(t => typeof(DashboardComponent).IsAssignableFrom(t) && !t.IsAbstract)
+            .GroupBy(t => t.Name).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+
+        public static DashboardComponent Create(string typeName)
+        {
+            Type type;
+            if (!types.TryGetValue(typeName, out type))
+            {
+                throw new Exception("Unknown component type: " + typeName);
+            }
+            return (DashboardComponent)Activator.CreateInstance(type);
+        }
+    }
+}
