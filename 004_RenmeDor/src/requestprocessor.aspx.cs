@@ -78,7 +78,7 @@ namespace RenmeDor
 		}
 
 		private string responseXml = string.Empty;
-		private UIControls.LanguageProcessor2 langProc;
+		private global::UIControls.LanguageProcessor2 langProc;
 
 		private int LocaleId
 		{
@@ -119,11 +119,11 @@ namespace RenmeDor
 
 					// Exclude / delete if permission is not suitable
 					if (ownerId != 
-						((RenmeDor.DataLayer.UserSession)this.CurrentSession).Profile.Id
+						((RenmeDor.UserSession)this.CurrentSession).Profile.Id
 						&& ! this.IsFullControl)
 					{
 						Permission permission = this.GOC.GetUserPermissions(
-							((RenmeDor.DataLayer.UserSession)this.CurrentSession).Profile,
+							((RenmeDor.UserSession)this.CurrentSession).Profile,
 							id, typeof(DataSource), dataSource);
 						if (permission.Execute != PermissionState.Grant &&
 							! (permission.Write == PermissionState.Grant &&
@@ -586,7 +586,7 @@ namespace RenmeDor
 			try
 			{
 				conn = this.AllocConnection();
-				DataCenter.FavePattern(conn, RenmeDor.DataLayer.UserSession.Current.Profile.Id, id, delete);
+				DataCenter.FavePattern(conn, RenmeDor.UserSession.Current.Profile.Id, id, delete);
 			}
 			finally
 			{

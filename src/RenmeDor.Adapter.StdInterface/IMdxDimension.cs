@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 
 namespace RenmeDor.Adapter.StdInterface
 {
@@ -10,5 +11,9 @@ namespace RenmeDor.Adapter.StdInterface
         ICollection SelectableMembers { get; }
         ICollection SelectedMembers { get; }
         ICollection SlicedMembers { get; }
+        string Name { get; }
+        string Caption { get; }
+        MdxLevelCollection Levels { get; }
+        IEnumerable<IMdxCreateMember> CreateMembers { get; }
     }
 }

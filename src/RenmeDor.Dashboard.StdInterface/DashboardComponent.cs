@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Reflection;
 using System.Web;
 
@@ -21,6 +23,14 @@ namespace RenmeDor.Dashboard.StdInterface
         [NonSerialized] public int log_queryTime;
         [NonSerialized] public int log_cellCount;
         public double Zoom = -1;
+        public bool Maximized;
+        public int GroupId;
+        public int ClientWidth;
+        public int ClientHeight;
+        [NonSerialized] public bool IsOverriding;
+        [NonSerialized] public bool IsFallingBack;
+        [NonSerialized] private DashboardComponent monitored;
+        [NonSerialized] private DashboardComponent fallback;
 
         /// <summary>
         /// The dashboard the component is placed in.
@@ -58,9 +68,13 @@ namespace RenmeDor.Dashboard.StdInterface
         {
         }
 
-        public virtual void ConsumeRequest(string command, string parameters)
+        /// <summary>
+        /// Handles a request the dashboard client sends to the part; false when the part has no
+        /// use for it.
+        /// </summary>
+        public virtual bool ConsumeRequest(string command, string parameters)
         {
-            throw new NotImplementedException();
+            return false;
         }
 
         /// <summary>
@@ -97,9 +111,13 @@ namespace RenmeDor.Dashboard.StdInterface
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// What the part answers a request that asked it to override its output: its HTML unless a
+        /// part answers otherwise.
+        /// </summary>
         public virtual string GetOverridenOutput()
         {
-            throw new NotImplementedException();
+            return Render();
         }
 
         /// <summary>
@@ -108,6 +126,118 @@ namespace RenmeDor.Dashboard.StdInterface
         public virtual string Render()
         {
             return string.Format("<div id=\"{0}\" class=\"part\"><div class=\"caption\">{1}</div></div>", ClientId, HttpUtility.HtmlEncode(Caption));
+        }
+
+        /// <summary>
+        /// The caption alone, as the part shows while the dashboard is laid out.
+        /// </summary>
+        public string RenderCaption()
+        {
+            return string.Format("<div id=\"{0}\" class=\"part\"><div class=\"caption\">{1}</div></div>", ClientId, HttpUtility.HtmlEncode(Caption));
+        }
+
+        public bool SizeIsValid
+        {
+            get { return ClientWidth > 0 && ClientHeight > 0; }
+        }
+
+        /// <summary>
+        /// Whether the part can be drawn again on its own.
+        /// </summary>
+        public virtual bool CanRedraw
+        {
+            get { return true; }
+        }
+
+        /// <summary>
+        /// Prepares a part just placed in a dashboard: it gets a client id of its type unique in
+        /// the dashboard.
+        /// </summary>
+        public virtual void New()
+        {
+            ClientId = Container.AllocClientId(GetType().Name);
+            Name = ClientId;
+        }
+
+        /// <summary>
+        /// A copy of the part, placed nowhere.
+        /// </summary>
+        public virtual object Clone(object context)
+        {
+            ContainerColumn owner = Owner;
+            DashboardComponent kept = monitored, back = fallback;
+            Owner = null;
+            monitored = fallback = null;
+            try
+            {
+                MemoryStream stream = new MemoryStream();
+                BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Serialize(stream, this);
+                stream.Position = 0;
+                return formatter.Deserialize(stream);
+            }
+            finally
+            {
+                Owner = owner;
+                monitored = kept;
+                fallback = back;
+            }
+        }
+
+        /// <summary>
+        /// Prepares a copied part for its new place: it becomes a part of its own.
+        /// </summary>
+        public virtual void PrepareFirstTimeLoad()
+        {
+            Id = Guid.NewGuid();
+            New();
+            Refresh();
+        }
+
+        /// <summary>
+        /// The part leaves its dashboard.
+        /// </summary>
+        public virtual void Delete(bool deleteRelated)
+        {
+            Close();
+        }
+
+        /// <summary>
+        /// Keeps the part's state before a request changes it.
+        /// </summary>
+        public void BeginMonitor()
+        {
+            monitored = (DashboardComponent)Clone(null);
+        }
+
+        /// <summary>
+        /// The request is done: the state kept before it is what Fallback goes back to.
+        /// </summary>
+        public void CommitMonitor()
+        {
+            if (monitored != null)
+            {
+                fallback = monitored;
+                monitored = null;
+            }
+        }
+
+        /// <summary>
+        /// Puts the part back as it was before the last request it handled.
+        /// </summary>
+        public virtual void Fallback()
+        {
+            if (fallback != null && Owner != null)
+            {
+                DashboardComponent back = fallback;
+                fallback = null;
+                Owner.InnerComponent = back;
+                back.Refresh();
+            }
+        }
+
+        public virtual void WriteAdditionalOverriddenResults(System.Xml.XmlTextWriter writer)
+        {
         }
     }
 }

@@ -5,6 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
+using System.Web;
+using System.Xml;
 
 namespace RenmeDor.Dashboard.StdInterface
 {
@@ -34,6 +37,18 @@ namespace RenmeDor.Dashboard.StdInterface
         [NonSerialized] public DateTime log_exportReport = DateTime.MinValue;
         [NonSerialized] public int log_exportTime;
         [NonSerialized] public int log_exportSize;
+        [NonSerialized] public System.Web.UI.Page ActivePage;
+        [NonSerialized] public bool LayoutMode;
+        [NonSerialized] public bool Reloading;
+        [NonSerialized] public int BrowserVersion;
+        [NonSerialized] public bool TooltipVisible = true;
+        [NonSerialized] public bool KeepBinaryBagAlive;
+        [NonSerialized] public ArrayList RedrawingParts = new ArrayList();
+        public bool AutoScaling;
+        public int ClientWidth;
+        public int ClientHeight;
+        public bool ShowBorder = true;
+        public int FontSize;
 
         public DashboardContainer()
         {
@@ -49,11 +64,13 @@ namespace RenmeDor.Dashboard.StdInterface
             RegisteredHtml = new Hashtable();
             Device = new Device();
             log_exportReport = DateTime.MinValue;
+            TooltipVisible = true;
+            RedrawingParts = new ArrayList();
         }
 
         public List<ContainerColumn> ColumnsInContainer
         {
-            get { return Rows.SelectMany(r => r.Columns).ToList(); }
+            get { return AllColumns(Rows).ToList(); }
         }
 
         public List<DashboardComponent> ComponentsInContainer
@@ -114,18 +131,7 @@ namespace RenmeDor.Dashboard.StdInterface
                     session.Reports[report.Id] = report;
                 }
             }
-            foreach (ContainerRow row in Rows)
-            {
-                row.Container = this;
-                foreach (ContainerColumn column in row.Columns)
-                {
-                    column.Row = row;
-                    if (column.InnerComponent != null)
-                    {
-                        column.InnerComponent.Owner = column;
-                    }
-                }
-            }
+            Link(Rows, null);
             foreach (DashboardComponent component in ComponentsInContainer)
             {
                 component.Initialize();
@@ -169,7 +175,7 @@ namespace RenmeDor.Dashboard.StdInterface
 
         public IEnumerable<DashboardComponent> GetComponentsInSheet(Sheet sheet)
         {
-            return Rows.Where(r => sheet != null && r.SheetId == sheet.Id).SelectMany(r => r.Columns)
+            return AllColumns(Rows.Where(r => sheet != null && r.SheetId == sheet.Id))
                 .Where(c => c.InnerComponent != null).Select(c => c.InnerComponent);
         }
 
@@ -227,6 +233,364 @@ namespace RenmeDor.Dashboard.StdInterface
         public void ZoomPartDirectly(string componentId, int index, double value)
         {
             throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// The columns of the rows and, depth first, of the rows their columns hold.
+        /// </summary>
+        private static IEnumerable<ContainerColumn> AllColumns(IEnumerable<ContainerRow> rows)
+        {
+            foreach (ContainerRow row in rows.ToList())
+            {
+                foreach (ContainerColumn column in row.Columns.ToList())
+                {
+                    yield return column;
+                    foreach (ContainerColumn inner in AllColumns(column.ChildRows))
+                    {
+                        yield return inner;
+                    }
+                }
+            }
+        }
+
+        private static IEnumerable<ContainerRow> AllRows(IEnumerable<ContainerRow> rows)
+        {
+            foreach (ContainerRow row in rows.ToList())
+            {
+                yield return row;
+                foreach (ContainerRow inner in AllRows(row.Columns.SelectMany(c => c.ChildRows)))
+                {
+                    yield return inner;
+                }
+            }
+        }
+
+        private void Link(List<ContainerRow> rows, ContainerColumn parent)
+        {
+            foreach (ContainerRow row in rows)
+            {
+                row.Container = this;
+                row.ParentColumn = parent;
+                foreach (ContainerColumn column in row.Columns)
+                {
+                    column.Row = row;
+                    if (column.InnerComponent != null)
+                    {
+                        column.InnerComponent.Owner = column;
+                    }
+                    Link(column.ChildRows, column);
+                }
+            }
+        }
+
+        public Sheet CurrentSheet
+        {
+            get { return FindSheetById(CurrentSheetId); }
+        }
+
+        /// <summary>
+        /// The rows of the current sheet (not those that columns hold).
+        /// </summary>
+        private List<ContainerRow> RowsInCurrentSheet
+        {
+            get { return Rows.Where(r => r.SheetId == CurrentSheetId).ToList(); }
+        }
+
+        public List<ContainerColumn> ColumnsInCurrentSheet
+        {
+            get { return AllColumns(RowsInCurrentSheet).ToList(); }
+        }
+
+        public ContainerRow FindRowById(string id)
+        {
+            return AllRows(Rows).FirstOrDefault(r => r.Id == id);
+        }
+
+        /// <summary>
+        /// A new row of the current sheet before or after the given one (at the end when it is not
+        /// a row of the sheet), with an empty column when asked.
+        /// </summary>
+        public ContainerRow NewRow(ContainerRow row, bool withColumn, bool before)
+        {
+            ContainerRow newRow = new ContainerRow { SheetId = CurrentSheetId, Container = this };
+            int index = Rows.IndexOf(row);
+            Rows.Insert(index < 0 ? Rows.Count : before ? index : index + 1, newRow);
+            if (withColumn)
+            {
+                newRow.InsertColumn(new ContainerColumn());
+            }
+            return newRow;
+        }
+
+        public ContainerRow NewRow(ContainerRow row, bool withColumn)
+        {
+            return NewRow(row, withColumn, false);
+        }
+
+        public ContainerRow NewRow(bool withColumn)
+        {
+            return NewRow(null, withColumn, false);
+        }
+
+        /// <summary>
+        /// The current sheet as one row: its only row, or a new row whose single column holds the
+        /// sheet's rows.
+        /// </summary>
+        public ContainerRow MoveRowsIntoNewSingleRow()
+        {
+            List<ContainerRow> rows = RowsInCurrentSheet;
+            if (rows.Count == 1)
+            {
+                return rows[0];
+            }
+            int index = rows.Count == 0 ? Rows.Count : Rows.IndexOf(rows[0]);
+            ContainerRow newRow = new ContainerRow { SheetId = CurrentSheetId, Container = this };
+            ContainerColumn column = new ContainerColumn();
+            newRow.InsertColumn(column);
+            rows.ForEach(r => { Rows.Remove(r); r.ParentColumn = column; column.ChildRows.Add(r); });
+            Rows.Insert(index, newRow);
+            return newRow;
+        }
+
+        /// <summary>
+        /// No part of the current sheet stays maximized.
+        /// </summary>
+        public void CancelMaximizedPart()
+        {
+            ComponentsInCurrentSheet.ForEach(c => c.Maximized = false);
+        }
+
+        public void SwitchBorder()
+        {
+            ShowBorder = !ShowBorder;
+        }
+
+        public bool SizeIsValid
+        {
+            get { return ClientWidth > 0 && ClientHeight > 0; }
+        }
+
+        public void ResetSize()
+        {
+            ClientWidth = 0;
+            ClientHeight = 0;
+        }
+
+        /// <summary>
+        /// Fits the dashboard to a new client size: the parts grow or shrink in proportion.
+        /// </summary>
+        public void Scale(int width, int height)
+        {
+            if (SizeIsValid)
+            {
+                foreach (DashboardComponent c in ComponentsInContainer)
+                {
+                    c.ClientWidth = c.ClientWidth * width / ClientWidth;
+                    c.ClientHeight = c.ClientHeight * height / ClientHeight;
+                }
+            }
+            ClientWidth = width;
+            ClientHeight = height;
+        }
+
+        /// <summary>
+        /// Takes the sizes the client measured: &lt;Size Width="" Height=""&gt; with a &lt;Part Id=""
+        /// Width="" Height=""/&gt; for each part (by column id). A value that is not such XML is
+        /// left alone.
+        /// </summary>
+        public void UpdateSize(string sizeXml, bool resizeToPreferred, object exceptPart)
+        {
+            if (string.IsNullOrEmpty(sizeXml) || !sizeXml.TrimStart().StartsWith("<"))
+            {
+                return;
+            }
+            XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
+            doc.LoadXml(sizeXml);
+            XmlElement root = doc.DocumentElement;
+            ClientWidth = root.HasAttribute("Width") ? int.Parse(root.GetAttribute("Width")) : ClientWidth;
+            ClientHeight = root.HasAttribute("Height") ? int.Parse(root.GetAttribute("Height")) : ClientHeight;
+            foreach (XmlElement part in root.SelectNodes("Part"))
+            {
+                ContainerColumn column = FindColumnById(part.GetAttribute("Id"));
+                if (column != null && column.InnerComponent != null && column.InnerComponent != exceptPart)
+                {
+                    column.InnerComponent.ClientWidth = int.Parse(part.GetAttribute("Width"));
+                    column.InnerComponent.ClientHeight = int.Parse(part.GetAttribute("Height"));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Lays the current sheet out anew: &lt;Layout&gt; holds &lt;Row&gt;s of &lt;Column Id=""/&gt;s (by column id),
+        /// a column may hold &lt;Row&gt;s; the sheet's columns not named keep their place in a last row.
+        /// </summary>
+        public void UpdateLayout(string layout)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.XmlResolver = null;
+            doc.LoadXml(layout);
+            List<ContainerColumn> columns = ColumnsInCurrentSheet.Where(c => !c.HasChildRows).ToList();
+            List<ContainerRow> old = RowsInCurrentSheet;
+            int index = old.Count == 0 ? Rows.Count : Rows.IndexOf(old[0]);
+            old.ForEach(r => Rows.Remove(r));
+            List<ContainerRow> rows = ReadLayout(doc.DocumentElement, columns);
+            ContainerRow rest = new ContainerRow();
+            columns.ForEach(c => rest.InsertColumn(c));
+            if (rest.Columns.Count > 0)
+            {
+                rows.Add(rest);
+            }
+            rows.ForEach(r => r.SheetId = CurrentSheetId);
+            Rows.InsertRange(index, rows);
+            Link(Rows, null);
+        }
+
+        private static List<ContainerRow> ReadLayout(XmlElement parent, List<ContainerColumn> columns)
+        {
+            List<ContainerRow> rows = new List<ContainerRow>();
+            foreach (XmlElement r in parent.SelectNodes("Row"))
+            {
+                ContainerRow row = new ContainerRow();
+                foreach (XmlElement c in r.SelectNodes("Column"))
+                {
+                    ContainerColumn column = columns.FirstOrDefault(x => x.Id == c.GetAttribute("Id")) ?? new ContainerColumn();
+                    columns.Remove(column);
+                    column.ChildRows = ReadLayout(c, columns);
+                    row.InsertColumn(column);
+                }
+                if (row.Columns.Count > 0)
+                {
+                    rows.Add(row);
+                }
+            }
+            return rows;
+        }
+
+        /// <summary>
+        /// Inserts a sheet at the index with the component as its part, and shows it.
+        /// </summary>
+        public void InsertNewSheet(int index, DashboardComponent component)
+        {
+            Sheet sheet = new Sheet { Id = Sheets.Max(s => s.Id) + 1 };
+            sheet.Name = "Sheet" + (sheet.Id + 1);
+            Sheets.Insert(Math.Max(0, Math.Min(index, Sheets.Count)), sheet);
+            CurrentSheetId = sheet.Id;
+            NewRow(true).Columns[0].InnerComponent = component;
+            component.New();
+        }
+
+        /// <summary>
+        /// Deletes the sheet at the index with its parts (a report keeps its last sheet) and shows
+        /// the sheet that takes its place.
+        /// </summary>
+        public void DeleteSheet(int index)
+        {
+            if (Sheets.Count < 2)
+            {
+                return;
+            }
+            Sheet sheet = Sheets[index];
+            GetComponentsInSheet(sheet).ToList().ForEach(c => c.Delete(true));
+            Rows.RemoveAll(r => r.SheetId == sheet.Id);
+            Sheets.RemoveAt(index);
+            if (CurrentSheetId == sheet.Id)
+            {
+                CurrentSheetId = Sheets[Math.Min(index, Sheets.Count - 1)].Id;
+            }
+        }
+
+        public void RenameSheet(int index, string name)
+        {
+            Sheets[index].Name = name;
+        }
+
+        public void MoveSheet(int from, int to)
+        {
+            Sheet sheet = Sheets[from];
+            Sheets.RemoveAt(from);
+            Sheets.Insert(Math.Min(to, Sheets.Count), sheet);
+        }
+
+        public void ChangeSheetColor(int index, int color)
+        {
+            Sheets[index].Color = color;
+        }
+
+        public void SwitchSheet(int index)
+        {
+            CurrentSheetId = Sheets[index].Id;
+        }
+
+        /// <summary>
+        /// The HTML of the current sheet: the sheet tabs and the rows of parts (only the maximized
+        /// part when there is one); in layout mode the parts show their captions only.
+        /// </summary>
+        public string Render(bool printable)
+        {
+            StringBuilder html = new StringBuilder();
+            html.AppendFormat("<div id=\"{0}\" class=\"dashboard{1}{2}\" style=\"font-size:{3}%{4}\">", Id, LayoutMode ? " layout" : string.Empty,
+                ShowBorder ? " border" : string.Empty, 100 + 20 * FontSize, SizeIsValid ? string.Format(";width:{0}px;height:{1}px", ClientWidth, ClientHeight) : string.Empty);
+            if (!printable)
+            {
+                html.Append("<ul class=\"sheets\">");
+                for (int i = 0; i < Sheets.Count; i++)
+                {
+                    html.AppendFormat("<li data-index=\"{0}\" class=\"sheet{1}\" style=\"background:#{2:x6}\">{3}</li>", i, Sheets[i].Id == CurrentSheetId ? " current" : string.Empty,
+                        Sheets[i].Color, HttpUtility.HtmlEncode(Sheets[i].Name));
+                }
+                html.Append("</ul>");
+            }
+            DashboardComponent maximized = ComponentsInCurrentSheet.FirstOrDefault(c => c.Maximized);
+            if (maximized != null)
+            {
+                RenderColumn(html, maximized.Owner);
+            }
+            else
+            {
+                RenderRows(html, RowsInCurrentSheet);
+            }
+            return html.Append("</div>").ToString();
+        }
+
+        private void RenderRows(StringBuilder html, List<ContainerRow> rows)
+        {
+            foreach (ContainerRow row in rows)
+            {
+                html.AppendFormat("<div id=\"{0}\" class=\"row\">", row.Id);
+                row.Columns.ForEach(c => RenderColumn(html, c));
+                html.Append("</div>");
+            }
+        }
+
+        private void RenderColumn(StringBuilder html, ContainerColumn column)
+        {
+            DashboardComponent c = column.InnerComponent;
+            html.AppendFormat("<div id=\"{0}\" class=\"column\"", column.Id);
+            if (c != null)
+            {
+                html.AppendFormat(" data-group=\"{0}\"{1}", c.GroupId, c.SizeIsValid ? string.Format(" style=\"width:{0}px;height:{1}px\"", c.ClientWidth, c.ClientHeight) : string.Empty);
+            }
+            html.Append(">");
+            if (c != null)
+            {
+                html.Append(LayoutMode ? c.RenderCaption() : c.Render());
+            }
+            RenderRows(html, column.ChildRows);
+            html.Append("</div>");
+        }
+
+        /// <summary>
+        /// A client id for a new part of that type: the type name and the first free number.
+        /// </summary>
+        public string AllocClientId(string typeName)
+        {
+            int number = 1;
+            while (FindByInnerComponentClientId(typeName + number) != null)
+            {
+                number++;
+            }
+            return typeName + number;
         }
     }
 }

@@ -10,5 +10,6 @@ namespace RenmeDor.Dashboard.StdInterface
     {
         public int Id;
         public string Name = string.Empty;
+        public int Color = 0xffffff;
     }
 }

@@ -16,6 +16,7 @@ namespace RenmeDor.DataLayer
         [Column("ReportId", Key = true)] public int ReportId;
         [Column("OwnerId")] public int OwnerId;
         [Column("IsPublic")] public bool IsPublic;
+        [Column("LastExecute")] public DateTime LastExecute = DateTime.Now;
 
         public DeserializationBinder Binder;
         private MemoryStream definition;
@@ -107,6 +108,21 @@ namespace RenmeDor.DataLayer
         public void SaveEmptyCompDataSrc()
         {
             ReportCDSInfo.Save(Connection, ReportId, BookmarkId, new[] { ComponentDataSource.Empty });
+        }
+
+        /// <summary>
+        /// Writes the bookmark with its dashboard (a new one is inserted).
+        /// </summary>
+        public void Save()
+        {
+            if (GetRecordCount(string.Format("BookmarkId = {0} AND ReportId = {1}", BookmarkId, ReportId)) == 0)
+            {
+                Insert();
+            }
+            else
+            {
+                Update();
+            }
         }
     }
 }

@@ -344,6 +344,15 @@ namespace RenmeDor.DataLayer
             log.Insert();
         }
 
+        /// <summary>
+        /// As the overload with a client address, for the current user session's client.
+        /// </summary>
+        public void CreateLog(int objectId, string objectName, string objectType, LogActions action)
+        {
+            UserSession session = UserSession.Current;
+            CreateLog(objectId, objectName, objectType, action, session == null ? string.Empty : session.ClientAddress);
+        }
+
         private static object ToDb(object value)
         {
             if (value is bool)

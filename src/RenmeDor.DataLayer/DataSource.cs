@@ -1,4 +1,5 @@
 using System;
+using System.Data.OleDb;
 
 namespace RenmeDor.DataLayer
 {
@@ -31,5 +32,14 @@ namespace RenmeDor.DataLayer
         public override int ParentFolderId { get { return ParentId; } }
 
         public override bool IsInherited { get { return Inherited; } }
+
+        /// <summary>
+        /// The data sources of the catalog (DataSrcId, DataSrcName, FolderId, OwnerId) by name; the
+        /// caller leaves out those the user may not use.
+        /// </summary>
+        public OleDbDataReader RetrieveAccessibleItems(int ownerId)
+        {
+            return CreateCommand("SELECT DataSrcId, DataSrcName, FolderId, OwnerId FROM DataSources ORDER BY DataSrcName").ExecuteReader();
+        }
     }
 }

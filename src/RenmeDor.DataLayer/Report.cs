@@ -32,6 +32,7 @@ namespace RenmeDor.DataLayer
         private DashboardContainer container;
         public DateTime log_openReport;
         public int log_openTime;
+        public int LastBookmarkId = -1;
 
         public override int ObjectId { get { return Id; } set { Id = value; } }
 

@@ -1,5 +1,9 @@
 using System;
 using System.Data.OleDb;
+using System.IO;
+using System.Text;
+using System.Web;
+using System.Xml;
 
 namespace RenmeDor
 {
@@ -27,6 +31,172 @@ namespace RenmeDor
         public static int AllocUniqueId()
         {
             return Guid.NewGuid().GetHashCode() & int.MaxValue;
+        }
+
+        public UserSession CurrentSession
+        {
+            get { return UserSession.Current; }
+        }
+
+        /// <summary>
+        /// The code of the session's language (en-US …).
+        /// </summary>
+        public string CurrentLanguage
+        {
+            get { return (string)Session["CurrentLanguage"]; }
+        }
+
+        /// <summary>
+        /// True when the request has no signed-in user session (anonymous, or its session is gone).
+        /// </summary>
+        protected bool SessionExpired
+        {
+            get { return string.IsNullOrEmpty(UserSession.CurrentUserName) || CurrentSession == null; }
+        }
+
+        public bool IsPowerUser
+        {
+            get { return CurrentSession.Profile.IsPowerUser; }
+        }
+
+        /// <summary>
+        /// The site's report administrator.
+        /// </summary>
+        public bool IsReportAdmin
+        {
+            get { return CurrentSession.Profile.Id == GOC.SiteConfiguration.ReportAdmin; }
+        }
+
+        /// <summary>
+        /// IT users have full control over the catalog.
+        /// </summary>
+        public bool IsFullControl
+        {
+            get { return CurrentSession.Profile.IsITUser; }
+        }
+
+        /// <summary>
+        /// The site lets those who may write a data source configure it as with full control.
+        /// </summary>
+        public bool IsConfigFullControl
+        {
+            get { return GOC.SiteConfiguration.IsConfigFullControl; }
+        }
+
+        public bool IsBrowserIE
+        {
+            get { return Request.Browser.Browser == "IE" || Request.Browser.Browser == "InternetExplorer" || IsBrowserIE11; }
+        }
+
+        public bool IsBrowserIE11
+        {
+            get { return (Request.UserAgent ?? string.Empty).Contains("Trident/7.0"); }
+        }
+
+        /// <summary>
+        /// The suffix that makes browsers fetch the site's scripts again after an update.
+        /// </summary>
+        public string ScriptToken
+        {
+            get { return "?v=" + GOC.SiteConfiguration.Version + "." + GOC.SiteConfiguration.Build; }
+        }
+
+        protected string GetAppSetting(string key)
+        {
+            try
+            {
+                return System.Configuration.ConfigurationManager.AppSettings[key];
+            }
+            catch
+            {
+                return string.Empty;
+            }
+        }
+
+        /// <summary>
+        /// Links the site's general script.
+        /// </summary>
+        protected virtual void IncludeGeneralJS()
+        {
+            ClientScript.RegisterClientScriptInclude("general", ResolveUrl("~/scripts/general.js") + ScriptToken);
+        }
+
+        /// <summary>
+        /// The localized texts of a resource set in the session's language.
+        /// </summary>
+        protected global::UIControls.LanguageProcessor2 CreateResourceBinder(string userControlName)
+        {
+            global::UIControls.LanguageProcessor2 lp = new global::UIControls.LanguageProcessor2();
+            lp.UserControlName = userControlName;
+            lp.CurrentLanguage = CurrentLanguage;
+            lp.BindResource();
+            return lp;
+        }
+
+        /// <summary>
+        /// Starts a UTF-8 document without a byte-order mark and opens the root element;
+        /// FinishXmlTextWriter closes it.
+        /// </summary>
+        protected void AllocXmlTextWriter(out XmlTextWriter xw, out MemoryStream ms, string rootElementName)
+        {
+            ms = new MemoryStream();
+            xw = new XmlTextWriter(ms, new UTF8Encoding(false));
+            xw.Formatting = Formatting.None;
+            xw.WriteStartDocument(false);
+            xw.WriteStartElement(rootElementName);
+        }
+
+        protected string FinishXmlTextWriter(XmlTextWriter xw, MemoryStream ms)
+        {
+            try
+            {
+                xw.WriteEndElement();
+                xw.WriteEndDocument();
+                xw.Flush();
+                xw.Close();
+                return Encoding.UTF8.GetString(ms.ToArray());
+            }
+            finally
+            {
+                ms.Close();
+            }
+        }
+
+        /// <summary>
+        /// An OEM caller's security context (the "context" query value, else the one the session
+        /// keeps) is validated and the request runs as its account; a failure ends the response
+        /// with the message.
+        /// </summary>
+        protected void DoImpersonate()
+        {
+            int secCon = -1;
+            string scParam = Request.QueryString["context"];
+            if (!string.IsNullOrEmpty(scParam))
+            {
+                secCon = int.Parse(scParam);
+            }
+            else if (Session["___CurrentSecurityContext"] != null)
+            {
+                secCon = (int)Session["___CurrentSecurityContext"];
+            }
+            if (secCon == -1)
+            {
+                return;
+            }
+            try
+            {
+                RenmeDor.OEMServices.SecurityContext.Validate(secCon);
+                if (GOC.SiteConfiguration.SL != 11)
+                {
+                    Global.InitUserSession(Context.User, Request, Session, Cache);
+                }
+                Session["___CurrentSecurityContext"] = secCon;
+            }
+            catch (Exception ex)
+            {
+                Response.Write(ex.Message);
+                Response.End();
+            }
         }
     }
 }

@@ -14,7 +14,6 @@ namespace RenmeDor.UIFramework { }
 namespace RenmeDor.Globalization { }
 namespace AnalyzerMobile.Web { }
 namespace HandltSharedResource { }
-namespace RenmeDor.Snapshot { }
 namespace RenmeDor.Dashboard.Snapshot { }
 namespace RenmeDor.Dashboard.StdInterface.ReportFilters { }
 namespace RenmeDor.WebUI.PagesAnalyzerViewer { }
@@ -24,3 +23,8 @@ namespace RenmeDor.UIFramework.StdInterface.Util { }
 namespace RenmeDor.GlobalOperatingCenter { }
 namespace AnalyzerExportInterface { }
 namespace AnalyzerMobile.Web.OEMServices.Common { }
+namespace RenmeDor.Adapter.StdInterface.Analytics { }
+namespace RenmeDor.UniversalData.Analytics { }
+namespace RenmeDor.UniversalData.Interface { }
+namespace RenmeDor.OEMObjectModel { }
+namespace RenmeDor.UIFramework.CubeDesigner { }

@@ -72,6 +72,10 @@ namespace RenmeDor
         public LogController LogPolicy = new LogController();
         public IDictionary RegisteredAdapters = new Hashtable { { "3", new RenmeDor.Adapter.StdInterface.AdapterRegistry("yukon", typeof(RenmeDor.Adapter.StdInterface.AdomdSchemaReader)) } };
         public Hashtable MailConfig = new Hashtable();
+        public bool IsOneDataSource;
+        public string FixedASDBName = string.Empty;
+        public string FixedCubeName = string.Empty;
+        public bool IsConfigFullControl;
 
         public bool Configured
         {
@@ -98,6 +102,9 @@ namespace RenmeDor
             RowsPerPage = int.Parse(Read(root, "RowsPerPage", "15"));
             DefaultHomePage = int.Parse(Read(root, "DefaultHomePage", "0"));
             IsMultiComp = bool.Parse(Read(root, "IsMultiComp", "false"));
+            IsOneDataSource = bool.Parse(Read(root, "IsOneDataSource", "false"));
+            FixedASDBName = Read(root, "FixedASDBName", string.Empty);
+            FixedCubeName = Read(root, "FixedCubeName", string.Empty);
             XmlElement policy = root["LogPolicy"];
             foreach (FieldInfo field in LogPolicyFields)
             {
@@ -166,6 +173,14 @@ namespace RenmeDor
                 policy.SetAttribute(field.Name, Convert.ToString(field.GetValue(LogPolicy)).ToLower());
             }
             doc.Save(path);
+        }
+
+        /// <summary>
+        /// The registry of the dashboard component type of that name; null when there is no such type.
+        /// </summary>
+        public RenmeDor.Dashboard.StdInterface.ComponentRegistry FindComponentRegistryByName(string name)
+        {
+            return RenmeDor.Dashboard.StdInterface.ComponentRegistry.Find(name);
         }
     }
 }

@@ -26,6 +26,7 @@ namespace RenmeDor
         public Hashtable DesignerUIState = Hashtable.Synchronized(new Hashtable());
         public List<string> TempInstances = new List<string>();
         public List<string> UsedNames = new List<string>();
+        public Hashtable TempSnapshots = Hashtable.Synchronized(new Hashtable());
 
         public UserSession(UserProfile profile, string sessionId)
         {
@@ -97,6 +98,14 @@ namespace RenmeDor
                 }
             }
             keys.ForEach(key => HttpRuntime.Cache.Remove(key));
+        }
+
+        /// <summary>
+        /// Keeps a dashboard snapshot for the session under its hash.
+        /// </summary>
+        public void AddSnapshotToTempCache(int hash, RenmeDor.Dashboard.Snapshot.DashboardSnapshot snapshot)
+        {
+            TempSnapshots[hash] = snapshot;
         }
     }
 }

@@ -1,4 +1,8 @@
+using System;
 using System.Data.OleDb;
+using System.Linq;
+using System.Reflection;
+using RenmeDor.DataLayer;
 
 namespace RenmeDor
 {
@@ -27,6 +31,58 @@ namespace RenmeDor
         {
             CloseReader(reader);
             CloseConnection(cn);
+        }
+
+        /// <summary>
+        /// Calls the public method of that name and argument count on the object.
+        /// </summary>
+        public static object InvokeMethod(object target, string methodName, object[] parameters)
+        {
+            parameters = parameters ?? new object[0];
+            MethodInfo method = target.GetType().GetMethods().FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == parameters.Length);
+            if (method == null)
+            {
+                throw new MissingMethodException(target.GetType().Name, methodName);
+            }
+            return method.Invoke(target, parameters);
+        }
+
+        /// <summary>
+        /// Sets the public property (or field) of that name on the object.
+        /// </summary>
+        public static void SetPropertyValue(object target, string propertyName, object value)
+        {
+            PropertyInfo property = target.GetType().GetProperty(propertyName);
+            if (property != null)
+            {
+                property.SetValue(target, value, null);
+                return;
+            }
+            FieldInfo field = target.GetType().GetField(propertyName);
+            if (field == null)
+            {
+                throw new MissingMemberException(target.GetType().Name, propertyName);
+            }
+            field.SetValue(target, value);
+        }
+
+        /// <summary>
+        /// Closes an open report of the session: its dashboard lets go of its data and leaves the
+        /// session's designers, and the report leaves its reports.
+        /// </summary>
+        public static void CloseReport(UserSession session, int reportId)
+        {
+            Report report = (Report)session.Reports[reportId];
+            if (report == null)
+            {
+                return;
+            }
+            if (report.Container != null)
+            {
+                report.Container.Close();
+                session.Designers.Remove(report.Container.Id);
+            }
+            session.Reports.Remove(reportId);
         }
     }
 }

@@ -52,6 +52,7 @@ namespace Microsoft.AnalysisServices.AdomdClient
         public List<OlapHierarchy> Hierarchies = new List<OlapHierarchy>();
         public List<OlapMeasure> Measures = new List<OlapMeasure>();
         public List<OlapFact> Facts = new List<OlapFact>();
+        public List<KeyValuePair<string, string>> Kpis = new List<KeyValuePair<string, string>>();
 
         /// <summary>
         /// The hierarchy of the named dimension, or null.
@@ -98,6 +99,7 @@ namespace Microsoft.AnalysisServices.AdomdClient
                 measure.Member = new OlapMember { Name = measure.Name, UniqueName = "[Measures]." + OlapMember.Quote(measure.Name), Measure = measure };
                 cube.Measures.Add(measure);
             }
+            cube.Kpis.AddRange(e.Elements("Kpi").Select(k => new KeyValuePair<string, string>(OlapDatabase.Attr(k, "Name"), OlapDatabase.Attr(k, "Caption"))));
             foreach (XElement fe in e.Elements("Fact"))
             {
                 OlapFact fact = new OlapFact { Values = new double?[cube.Measures.Count] };
@@ -138,6 +140,7 @@ namespace Microsoft.AnalysisServices.AdomdClient
         public string Name;
         public bool IsTime;
         public List<string> Levels = new List<string> { "(All)" };
+        public List<string> LevelTypes = new List<string> { "All" };
         public OlapMember All;
         public List<OlapMember> Members = new List<OlapMember>();
 
@@ -164,6 +167,7 @@ namespace Microsoft.AnalysisServices.AdomdClient
             h.Name = OlapDatabase.Attr(e, "Hierarchy").Length > 0 ? OlapDatabase.Attr(e, "Hierarchy") : h.Dimension;
             h.IsTime = OlapDatabase.Attr(e, "Type") == "Time";
             h.Levels.AddRange(e.Elements("Level").Select(l => OlapDatabase.Attr(l, "Name")));
+            h.LevelTypes.AddRange(e.Elements("Level").Select(l => OlapDatabase.Attr(l, "Type")));
             h.All = new OlapMember { Name = "All", UniqueName = h.UniqueName + ".[All]", Hierarchy = h };
             h.Members.Add(h.All);
             h.AddChildren(h.All, e);

@@ -1,5 +1,5 @@
 // Stand-in for Analysis Services: the schema rowsets (catalogs, cubes, dimensions, hierarchies,
-// levels, measures, members) computed from the cube data file.
+// levels, measures, members, KPIs) computed from the cube data file.
 
 using System;
 using System.Collections.Generic;
@@ -20,8 +20,9 @@ namespace Microsoft.AnalysisServices.AdomdClient
             { "MDSCHEMA_CUBES", new[] { "CATALOG_NAME", "SCHEMA_NAME", "CUBE_NAME", "CUBE_TYPE", "CUBE_CAPTION", "DESCRIPTION" } },
             { "MDSCHEMA_DIMENSIONS", new[] { "CATALOG_NAME", "SCHEMA_NAME", "CUBE_NAME", "DIMENSION_NAME", "DIMENSION_UNIQUE_NAME", "DIMENSION_CAPTION", "DIMENSION_TYPE:Int32", "DEFAULT_HIERARCHY" } },
             { "MDSCHEMA_HIERARCHIES", new[] { "CATALOG_NAME", "SCHEMA_NAME", "CUBE_NAME", "DIMENSION_UNIQUE_NAME", "HIERARCHY_NAME", "HIERARCHY_UNIQUE_NAME", "HIERARCHY_CAPTION", "ALL_MEMBER" } },
-            { "MDSCHEMA_LEVELS", new[] { "CATALOG_NAME", "SCHEMA_NAME", "CUBE_NAME", "DIMENSION_UNIQUE_NAME", "HIERARCHY_UNIQUE_NAME", "LEVEL_NAME", "LEVEL_UNIQUE_NAME", "LEVEL_CAPTION", "LEVEL_NUMBER:Int32", "LEVEL_CARDINALITY:Int32" } },
+            { "MDSCHEMA_LEVELS", new[] { "CATALOG_NAME", "SCHEMA_NAME", "CUBE_NAME", "DIMENSION_UNIQUE_NAME", "HIERARCHY_UNIQUE_NAME", "LEVEL_NAME", "LEVEL_UNIQUE_NAME", "LEVEL_CAPTION", "LEVEL_NUMBER:Int32", "LEVEL_CARDINALITY:Int32", "LEVEL_TYPE:Int32" } },
             { "MDSCHEMA_MEASURES", new[] { "CATALOG_NAME", "SCHEMA_NAME", "CUBE_NAME", "MEASURE_NAME", "MEASURE_UNIQUE_NAME", "MEASURE_CAPTION", "MEASURE_AGGREGATOR", "DEFAULT_FORMAT_STRING" } },
+            { "MDSCHEMA_KPIS", new[] { "CATALOG_NAME", "SCHEMA_NAME", "CUBE_NAME", "MEASUREGROUP_NAME", "KPI_NAME", "KPI_CAPTION" } },
             { "MDSCHEMA_MEMBERS", new[] { "CATALOG_NAME", "SCHEMA_NAME", "CUBE_NAME", "DIMENSION_UNIQUE_NAME", "HIERARCHY_UNIQUE_NAME", "LEVEL_UNIQUE_NAME", "LEVEL_NUMBER:Int32", "MEMBER_NAME", "MEMBER_UNIQUE_NAME", "MEMBER_CAPTION", "PARENT_UNIQUE_NAME", "CHILDREN_CARDINALITY:Int32" } }
         };
 
@@ -100,7 +101,7 @@ namespace Microsoft.AnalysisServices.AdomdClient
                         {
                             for (int i = 0; i < h.Levels.Count; i++)
                             {
-                                table.Rows.Add(db.Name, string.Empty, cube.Name, h.DimensionUniqueName, h.UniqueName, h.Levels[i], h.LevelUniqueName(i), h.Levels[i], i, h.Members.Count(m => m.Depth == i));
+                                table.Rows.Add(db.Name, string.Empty, cube.Name, h.DimensionUniqueName, h.UniqueName, h.Levels[i], h.LevelUniqueName(i), h.Levels[i], i, h.Members.Count(m => m.Depth == i), LevelType(h.LevelTypes[i]));
                             }
                         }
                         break;
@@ -108,6 +109,12 @@ namespace Microsoft.AnalysisServices.AdomdClient
                         foreach (OlapMeasure m in cube.Measures)
                         {
                             table.Rows.Add(db.Name, string.Empty, cube.Name, m.Name, m.Member.UniqueName, m.Name, m.Aggregate, m.FormatString);
+                        }
+                        break;
+                    case "MDSCHEMA_KPIS":
+                        foreach (KeyValuePair<string, string> k in cube.Kpis)
+                        {
+                            table.Rows.Add(db.Name, string.Empty, cube.Name, string.Empty, k.Key, k.Value.Length > 0 ? k.Value : k.Key);
                         }
                         break;
                     default:
@@ -120,6 +127,25 @@ namespace Microsoft.AnalysisServices.AdomdClient
                         }
                         break;
                 }
+            }
+        }
+
+        /// <summary>
+        /// The OLE DB for OLAP level type (MDLEVEL_TYPE_*) of a level's Type attribute: All, a time
+        /// level (TimeYears, TimeHalfYears, TimeQuarters, TimeMonths, TimeWeeks, TimeDays) or regular.
+        /// </summary>
+        private static int LevelType(string type)
+        {
+            switch (type)
+            {
+                case "All": return 0x1;
+                case "TimeYears": return 0x14;
+                case "TimeHalfYears": return 0x24;
+                case "TimeQuarters": return 0x44;
+                case "TimeMonths": return 0x84;
+                case "TimeWeeks": return 0x104;
+                case "TimeDays": return 0x204;
+                default: return 0;
             }
         }
     }

@@ -223,11 +223,16 @@ namespace RenmeDor.Tests
         }
     }
 
+    [Serializable]
     class Dimension : RenmeDor.Adapter.StdInterface.IMdxDimension
     {
         public System.Collections.ICollection SelectableMembers => new int[3];
         public System.Collections.ICollection SelectedMembers => new int[1];
         public System.Collections.ICollection SlicedMembers => new int[0];
+        public string Name { get; set; }
+        public string Caption { get; set; }
+        public RenmeDor.Adapter.StdInterface.MdxLevelCollection Levels { get; } = new RenmeDor.Adapter.StdInterface.MdxLevelCollection();
+        public IEnumerable<RenmeDor.Adapter.StdInterface.IMdxCreateMember> CreateMembers => new RenmeDor.Adapter.StdInterface.IMdxCreateMember[0];
     }
 
     /// <summary>Reads and sets state inside the hosted application (called through SiteFixture.Invoke).</summary>

@@ -138,6 +138,8 @@ CREATE TABLE IF NOT EXISTS ReportCDSInfos (
     ReportId integer NOT NULL, BookmarkId integer NOT NULL, DataSourceId integer NOT NULL,
     DatabaseName citext NOT NULL DEFAULT '', CubeName citext NOT NULL DEFAULT '');
 
+ALTER TABLE AnalyticalPatterns ADD COLUMN IF NOT EXISTS Definition bytea;
+CREATE TABLE IF NOT EXISTS FavoritePatterns (UserId integer NOT NULL, PatternId integer NOT NULL, PRIMARY KEY (UserId, PatternId));
 -- Built-in rows.
 INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-TW', 1028, 'Chinese (Traditional)'),
     (2, 'zh-CN', 2052, 'Chinese (Simplified)'), (3, 'ja-JP', 1041, 'Japanese'), (4, 'fr-FR', 1036, 'French'),

@@ -9,7 +9,7 @@ using RenmeDor;
 using RenmeDor.DataLayer;
 using RenmeDor.Dashboard.StdInterface;
 using RenmeDor.Adapter.StdInterface;
-using RenmeDor.Snapshot;
+using RenmeDor.Dashboard.Snapshot;
 using System.Data.OleDb;
 using System.Text;
 using System.Collections;

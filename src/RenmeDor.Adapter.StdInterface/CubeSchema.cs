@@ -1,0 +1,69 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Data;
+using System.Linq;
+using Microsoft.AnalysisServices.AdomdClient;
+
+namespace RenmeDor.Adapter.StdInterface
+{
+    /// <summary>
+    /// The schema of one cube as the designers show it: its measures, its dimensions (Hierarchies)
+    /// with their attribute hierarchies (Dimensions) and levels, and its KPIs.
+    /// </summary>
+    [Serializable]
+    public class CubeSchema
+    {
+        public StringCollection Measures = new StringCollection();
+        public ArrayList MeasureObjects = new ArrayList();
+        public List<string> MeasureDisplayFolders = new List<string>();
+        public List<string> MeasureGroups = new List<string>();
+        public ArrayList Dimensions = new ArrayList();
+        public List<Hierarchy> Hierarchies = new List<Hierarchy>();
+        public Hashtable KPIs = new Hashtable();
+
+        public CubeSchema()
+        {
+        }
+
+        /// <summary>
+        /// Reads the cube's schema rowsets through an open connection on its catalog.
+        /// </summary>
+        public CubeSchema(AdomdConnection cn, string catalog, string cube)
+        {
+            foreach (DataRow r in Rows(cn, "MDSCHEMA_MEASURES", catalog, null, cube))
+            {
+                Measures.Add((string)r["MEASURE_NAME"]);
+                MeasureObjects.Add(new Measure { Name = (string)r["MEASURE_NAME"], Caption = (string)r["MEASURE_CAPTION"] });
+            }
+            foreach (DataRow d in Rows(cn, "MDSCHEMA_DIMENSIONS", catalog, null, cube))
+            {
+                Hierarchy owner = new Hierarchy { Name = (string)d["DIMENSION_NAME"], Caption = (string)d["DIMENSION_CAPTION"], KeyAttribute = (string)d["DEFAULT_HIERARCHY"] };
+                MdxDimentionType type = (MdxDimentionType)(int)d["DIMENSION_TYPE"];
+                foreach (DataRow h in Rows(cn, "MDSCHEMA_HIERARCHIES", catalog, null, cube, d["DIMENSION_UNIQUE_NAME"]))
+                {
+                    Dimension dim = new Dimension { Name = owner.Name + "." + (string)h["HIERARCHY_NAME"], Caption = (string)h["HIERARCHY_CAPTION"], DimensionType = type, Hierarchy = owner };
+                    foreach (DataRow l in Rows(cn, "MDSCHEMA_LEVELS", catalog, null, cube, null, h["HIERARCHY_UNIQUE_NAME"]).Where(l => (int)l["LEVEL_NUMBER"] > 0))
+                    {
+                        dim.Levels.Add(new Level { Name = (string)l["LEVEL_UNIQUE_NAME"], Caption = (string)l["LEVEL_CAPTION"], LevelType = (MdxLevelType)(int)l["LEVEL_TYPE"] });
+                    }
+                    dim.IsAttribute = dim.Levels.Count == 1;
+                    dim.Icon = dim.IsAttribute ? "attribute.svg" : "hierarchy.svg";
+                    owner.Dimensions.Add(dim);
+                    Dimensions.Add(dim);
+                }
+                Hierarchies.Add(owner);
+            }
+            foreach (DataRow k in Rows(cn, "MDSCHEMA_KPIS", catalog, null, cube))
+            {
+                KPIs[(string)k["KPI_NAME"]] = new KPI { Name = (string)k["KPI_NAME"], Caption = (string)k["KPI_CAPTION"] };
+            }
+        }
+
+        private static IEnumerable<DataRow> Rows(AdomdConnection cn, string schema, params object[] restrictions)
+        {
+            return cn.GetSchemaDataSet(schema, restrictions).Tables[0].Rows.Cast<DataRow>();
+        }
+    }
+}
