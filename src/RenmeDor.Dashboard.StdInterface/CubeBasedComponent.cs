@@ -55,5 +55,17 @@ namespace RenmeDor.Dashboard.StdInterface
                 CubeName = newSource.DataObjectName;
             }
         }
+
+        /// <summary>
+        /// The schema of the part's cube.
+        /// </summary>
+        public CubeSchema LoadCubeSchema()
+        {
+            using (SharedConnection sc = new SharedConnection(DataSourceId, CatalogName))
+            {
+                sc.Connection.Open();
+                return new CubeSchema(sc.Connection, CatalogName, CubeName);
+            }
+        }
     }
 }

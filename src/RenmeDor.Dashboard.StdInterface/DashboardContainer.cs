@@ -395,11 +395,12 @@ namespace RenmeDor.Dashboard.StdInterface
 
         /// <summary>
         /// Takes the sizes the client measured: &lt;Size Width="" Height=""&gt; with a &lt;Part Id=""
-        /// Width="" Height=""/&gt; for each part (by column id). A value that is not such XML is
-        /// left alone.
+        /// Width="" Height=""/&gt; for each part (by column id), URL-encoded (request validation
+        /// refuses markup in the query). A value that is not such XML is left alone.
         /// </summary>
         public void UpdateSize(string sizeXml, bool resizeToPreferred, object exceptPart)
         {
+            sizeXml = HttpUtility.UrlDecode(sizeXml ?? string.Empty);
             if (string.IsNullOrEmpty(sizeXml) || !sizeXml.TrimStart().StartsWith("<"))
             {
                 return;
@@ -424,12 +425,13 @@ namespace RenmeDor.Dashboard.StdInterface
         /// <summary>
         /// Lays the current sheet out anew: &lt;Layout&gt; holds &lt;Row&gt;s of &lt;Column Id=""/&gt;s (by column id),
         /// a column may hold &lt;Row&gt;s; the sheet's columns not named keep their place in a last row.
+        /// The layout comes URL-encoded.
         /// </summary>
         public void UpdateLayout(string layout)
         {
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
-            doc.LoadXml(layout);
+            doc.LoadXml(HttpUtility.UrlDecode(layout));
             List<ContainerColumn> columns = ColumnsInCurrentSheet.Where(c => !c.HasChildRows).ToList();
             List<ContainerRow> old = RowsInCurrentSheet;
             int index = old.Count == 0 ? Rows.Count : Rows.IndexOf(old[0]);

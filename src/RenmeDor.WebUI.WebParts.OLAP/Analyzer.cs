@@ -180,5 +180,55 @@ namespace RenmeDor.WebUI.WebParts.OLAP
         {
             return HttpUtility.HtmlEncode(string.Join(" / ", tuple.Members.Cast<Member>().Select(m => m.Caption)));
         }
+
+        /// <summary>
+        /// Filters the table by the members posted from another part (unique names, comma-separated).
+        /// </summary>
+        public void PostSelection(string selection)
+        {
+            SlicerMembers = HttpUtility.UrlDecode(selection).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(m => m.Trim()).ToList();
+            result = null;
+        }
+
+        /// <summary>
+        /// An object dropped on the table: appendrow, appendcolumn or appendfilter with the
+        /// parameters "component:container:part:_:dataSourceId:database:cube:type:parent:name"; a
+        /// measure joins the measures, a hierarchy (or a level's hierarchy) the rows or columns, a
+        /// member the filter. The table moves to the object's cube first.
+        /// </summary>
+        public override bool ConsumeRequest(string command, string parameters)
+        {
+            string[] p = parameters.Split(':');
+            if (p.Length < 10 || (command != "appendrow" && command != "appendcolumn" && command != "appendfilter"))
+            {
+                return false;
+            }
+            if (p[6] != CubeName || p[5] != CatalogName || int.Parse(p[4]) != DataSourceId)
+            {
+                if (!InitializeCube(int.Parse(p[4]), p[5], p[6]))
+                {
+                    throw new Exception("Can not assign cube.");
+                }
+                RowHierarchies.Clear();
+                ColumnHierarchies.Clear();
+                SlicerMembers.Clear();
+                Measures.Clear();
+            }
+            string type = p[7], name = p[9];
+            if (command == "appendfilter")
+            {
+                SlicerMembers.Add(name);
+            }
+            else if (type == "measure")
+            {
+                Measures.Add(name.StartsWith("[") ? name : "[Measures].[" + name + "]");
+            }
+            else
+            {
+                (command == "appendrow" ? RowHierarchies : ColumnHierarchies).Add(type == "hierarchy" ? name : p[8]);
+            }
+            result = null;
+            return true;
+        }
     }
 }
