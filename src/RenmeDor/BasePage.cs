@@ -164,7 +164,8 @@ namespace RenmeDor
 
         /// <summary>
         /// An OEM caller's security context (the "context" query value, else the one the session
-        /// keeps) is validated and the request runs as its account; a failure ends the response
+        /// keeps) is validated and the request runs as its account, whose user session is built
+        /// when it has none (so the dashboards it opened stay open); a failure ends the response
         /// with the message.
         /// </summary>
         protected void DoImpersonate()
@@ -186,7 +187,7 @@ namespace RenmeDor
             try
             {
                 RenmeDor.OEMServices.SecurityContext.Validate(secCon);
-                if (GOC.SiteConfiguration.SL != 11)
+                if (GOC.SiteConfiguration.SL != 11 && CurrentSession == null)
                 {
                     Global.InitUserSession(Context.User, Request, Session, Cache);
                 }

@@ -381,6 +381,23 @@ namespace RenmeDor.Tests
             Assert.Equal(0L, site.Scalar("SELECT COUNT(*) FROM Reports WHERE ReportId = @p0", int.Parse(page.Rid)));
             Assert.Contains("class=\"error\">Access denied: Incorrect permission.</span>", Designer(dora, "action=open&reportid=" + rid).Html);
             Assert.Equal(401, site.Client().Get("/dashboard/designer.aspx?action=create").Status);
+
+            var call = OemReportTests.OemSignIn(site, "administrator", "RenmeDor!1");
+            try
+            {
+                XElement ri = call("CreateReportWithOptions3", OemReportTests.Report("Seen by OEM", 2) + "<dataSourceId>30</dataSourceId><databaseName>Sales DB</databaseName><cubeName>Sales</cubeName>"
+                    + "<pivotTable><Slicer/><Rows><Dimension><Name>[Product].[Category]</Name></Dimension></Rows><Columns/><Measures><Measure><Name>Sales Amount</Name></Measure></Measures></pivotTable>"
+                    + "<hiddenButtons/><schemaVisible>true</schemaVisible><dataSourceVisible>true</dataSourceVisible>");
+                string url = (string)call("GetReportInstanceUrl", $"<instance><Id>{Field(ri, "Id")}</Id><ReportId>{Field(ri, "ReportId")}</ReportId></instance><serverPath>localhost</serverPath>");
+                SiteClient viewer = site.Client();
+                page = Designer(viewer, url.Substring(url.IndexOf('?') + 1));
+                Assert.Contains("<th>Bikes</th><td>14,600.00</td>", page.Html);
+                Assert.Contains("<th>Bikes</th><td>14,600.00</td>", Rp(viewer, "renderdashboard", page.Cid));
+            }
+            finally
+            {
+                site.Invoke(typeof(Probe), "SetOemLicence", false);
+            }
         }
 
         [Fact]
