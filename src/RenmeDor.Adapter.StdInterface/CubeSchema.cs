@@ -23,10 +23,6 @@ namespace RenmeDor.Adapter.StdInterface
         public List<Hierarchy> Hierarchies = new List<Hierarchy>();
         public Hashtable KPIs = new Hashtable();
 
-        public CubeSchema()
-        {
-        }
-
         /// <summary>
         /// Reads the cube's schema rowsets through an open connection on its catalog.
         /// </summary>

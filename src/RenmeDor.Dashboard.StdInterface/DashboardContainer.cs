@@ -283,11 +283,6 @@ namespace RenmeDor.Dashboard.StdInterface
             }
         }
 
-        public Sheet CurrentSheet
-        {
-            get { return FindSheetById(CurrentSheetId); }
-        }
-
         /// <summary>
         /// The rows of the current sheet (not those that columns hold).
         /// </summary>
