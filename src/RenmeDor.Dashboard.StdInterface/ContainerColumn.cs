@@ -12,6 +12,7 @@ namespace RenmeDor.Dashboard.StdInterface
         public int SheetId;
         public List<ContainerColumn> Columns = new List<ContainerColumn>();
         public DashboardContainer Container;
+        public int Height;
     }
 
     /// <summary>
@@ -23,5 +24,6 @@ namespace RenmeDor.Dashboard.StdInterface
         public string Id = string.Empty;
         public DashboardComponent InnerComponent;
         public ContainerRow Row;
+        public int Width;
     }
 }

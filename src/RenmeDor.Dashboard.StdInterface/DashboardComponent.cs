@@ -109,5 +109,25 @@ namespace RenmeDor.Dashboard.StdInterface
         {
             return string.Format("<div id=\"{0}\" class=\"part\"><div class=\"caption\">{1}</div></div>", ClientId, HttpUtility.HtmlEncode(Caption));
         }
+
+        // The layout and export state that ExportAgent reads and changes.
+        public bool Maximized;
+        [NonSerialized] public int ClientWidth;
+        [NonSerialized] public int ClientHeight;
+
+        /// <summary>
+        /// Whether the part goes to a workbook as a table.
+        /// </summary>
+        public virtual bool ExcelSupported
+        {
+            get { return true; }
+        }
+
+        /// <summary>
+        /// Leaves the snapshot state of an export render; the parts here keep none.
+        /// </summary>
+        public virtual void RecoverFromSnapshot()
+        {
+        }
     }
 }

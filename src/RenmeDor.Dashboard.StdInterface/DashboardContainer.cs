@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
 
 namespace RenmeDor.Dashboard.StdInterface
 {
@@ -146,7 +147,7 @@ namespace RenmeDor.Dashboard.StdInterface
 
         public ContainerColumn FindColumnById(string id)
         {
-            return ColumnsInContainer.FirstOrDefault(c => c.Id == id);
+            return ColumnsInContainer.FirstOrDefault(c => c.Id == id || "part" + c.Id == id);
         }
 
         public ContainerColumn FindByInnerComponentClientId(string clientId)
@@ -227,6 +228,73 @@ namespace RenmeDor.Dashboard.StdInterface
         public void ZoomPartDirectly(string componentId, int index, double value)
         {
             throw new NotImplementedException();
+        }
+
+        // The export state (ExportAgent): the stored export options, the kind of export running and
+        // the view settings it changes.
+        public ExportOptions ExportSettings;
+        [NonSerialized] public bool IsExportFromUI;
+        [NonSerialized] public bool ExportPDF;
+        [NonSerialized] public bool ExportEXCEL;
+        [NonSerialized] public bool ExportSinglePart;
+        [NonSerialized] public bool ExportDashboard;
+        [NonSerialized] public bool ExportFormatCellAsNumber;
+        [NonSerialized] public bool ExportExcelMHTML;
+        [NonSerialized] public bool ExportExpandAllRow;
+        [NonSerialized] public bool ExportExpandAllColumn;
+        [NonSerialized] public bool IncludeFilter;
+        [NonSerialized] public bool TooltipVisible;
+        [NonSerialized] public bool LayoutMode;
+        [NonSerialized] public bool IsRuntime;
+        [NonSerialized] public float ViewFontScale;
+        [NonSerialized] public int FusionChartCount;
+        [NonSerialized] public int ClientWidth;
+        [NonSerialized] public int ClientHeight;
+        [NonSerialized] public System.Web.UI.Page ActivePage;
+
+        /// <summary>
+        /// Makes the sheet of that id the current one.
+        /// </summary>
+        public void SwitchSheet(int sheetId)
+        {
+            CurrentSheetId = sheetId;
+            foreach (Sheet sheet in Sheets)
+            {
+                sheet.Active = sheet.Id == sheetId;
+            }
+        }
+
+        /// <summary>
+        /// Prepares the current sheet's parts before they query; the parts here query when they render.
+        /// </summary>
+        public void PreExecute()
+        {
+        }
+
+        /// <summary>
+        /// Tells the parts an export begins: their data is read again for it.
+        /// </summary>
+        public void NotifyComponentsBeforeExport()
+        {
+            ReloadData();
+        }
+
+        /// <summary>
+        /// The HTML of one sheet as a whole: its rows one under the other, the parts of a row side by side.
+        /// </summary>
+        public string RenderMobileReport(int sheetId, int width, int height, bool forExport)
+        {
+            StringBuilder html = new StringBuilder("<table class=\"sheet\">");
+            foreach (ContainerRow row in Rows.Where(r => r.SheetId == sheetId))
+            {
+                html.Append("<tr>");
+                foreach (ContainerColumn column in row.Columns.Where(c => c.InnerComponent != null))
+                {
+                    html.Append("<td>").Append(column.InnerComponent.Render()).Append("</td>");
+                }
+                html.Append("</tr>");
+            }
+            return html.Append("</table>").ToString();
         }
     }
 }

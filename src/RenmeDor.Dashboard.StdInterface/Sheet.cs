@@ -10,5 +10,10 @@ namespace RenmeDor.Dashboard.StdInterface
     {
         public int Id;
         public string Name = string.Empty;
+        public bool Active;
+        public bool RuntimeVisible = true;
+        public bool SkipFromExportAll;
+        /// <summary>The sheet's own export options, or null for the report's.</summary>
+        public ExportOptions ExportSettings;
     }
 }

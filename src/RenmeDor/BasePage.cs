@@ -28,5 +28,21 @@ namespace RenmeDor
         {
             return Guid.NewGuid().GetHashCode() & int.MaxValue;
         }
+
+        /// <summary>
+        /// The signed-in user's session.
+        /// </summary>
+        public UserSession CurrentSession
+        {
+            get { return UserSession.Current; }
+        }
+
+        /// <summary>
+        /// The language code of the session (Session["CurrentLanguage"]).
+        /// </summary>
+        public string CurrentLanguage
+        {
+            get { return Session["CurrentLanguage"] as string; }
+        }
     }
 }

@@ -22,7 +22,7 @@ namespace RenmeDor
         /// <summary>
         /// The schema version that web/config/schema.sql creates.
         /// </summary>
-        public const int SchemaVersion = 2;
+        public const int SchemaVersion = 3;
 
         private readonly string _configFolder;
 

@@ -24,3 +24,5 @@ namespace RenmeDor.UIFramework.StdInterface.Util { }
 namespace RenmeDor.GlobalOperatingCenter { }
 namespace AnalyzerExportInterface { }
 namespace AnalyzerMobile.Web.OEMServices.Common { }
+namespace ComponentArt.Web.UI { }
+namespace Infragistics.WebUI.UltraWebNavigator { }

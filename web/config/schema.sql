@@ -138,6 +138,14 @@ CREATE TABLE IF NOT EXISTS ReportCDSInfos (
     ReportId integer NOT NULL, BookmarkId integer NOT NULL, DataSourceId integer NOT NULL,
     DatabaseName citext NOT NULL DEFAULT '', CubeName citext NOT NULL DEFAULT '');
 
+CREATE TABLE IF NOT EXISTS ExportLogs (
+    LogDate timestamp NOT NULL, Duration double precision NOT NULL, ReportId integer NOT NULL,
+    ReportName citext NOT NULL DEFAULT '', OwnerId integer NOT NULL, OwnerName citext NOT NULL DEFAULT '',
+    Type citext NOT NULL DEFAULT '', Server citext NOT NULL DEFAULT '', Message citext NOT NULL DEFAULT '');
+CREATE TABLE IF NOT EXISTS JobLogs (
+    SubscriptionId integer NOT NULL, Description citext NOT NULL DEFAULT '', ReportId integer NOT NULL,
+    OwnerId integer NOT NULL, ReportName citext NOT NULL DEFAULT '', OwnerName citext NOT NULL DEFAULT '',
+    LogDate timestamp NOT NULL, Duration double precision NOT NULL, Message citext NOT NULL DEFAULT '');
 -- Built-in rows.
 INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-TW', 1028, 'Chinese (Traditional)'),
     (2, 'zh-CN', 2052, 'Chinese (Simplified)'), (3, 'ja-JP', 1041, 'Japanese'), (4, 'fr-FR', 1036, 'French'),
@@ -152,4 +160,4 @@ INSERT INTO Folders (FolderId, FolderName, ParentFolderId, OwnerId, Inherited) V
     (5, 'Data Sources', 1, 1, 'N') ON CONFLICT DO NOTHING;
 
 DELETE FROM SchemaInfo;
-INSERT INTO SchemaInfo VALUES (2);
+INSERT INTO SchemaInfo VALUES (3);

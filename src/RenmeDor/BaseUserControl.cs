@@ -1,0 +1,9 @@
+namespace RenmeDor
+{
+    /// <summary>
+    /// The base of the application's user controls.
+    /// </summary>
+    public class BaseUserControl : System.Web.UI.UserControl
+    {
+    }
+}
