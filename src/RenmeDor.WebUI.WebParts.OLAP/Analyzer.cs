@@ -180,5 +180,40 @@ namespace RenmeDor.WebUI.WebParts.OLAP
         {
             return HttpUtility.HtmlEncode(string.Join(" / ", tuple.Members.Cast<Member>().Select(m => m.Caption)));
         }
+
+        /// <summary>
+        /// The table as CSV: a header (the column hierarchies' levels one row each with
+        /// IncludeColumnHierarchy, else one row), the row hierarchies' names over the row captions with
+        /// IncludeRowHierarchy, each row member in its own cell when CellHierarchical; captions are put
+        /// in the qualifier, the cells' values are written as numbers.
+        /// </summary>
+        public string GetCSV(ExportCSVOptions options)
+        {
+            CellSet cs = Query();
+            TupleCollection columns = cs.Axes[0].Set.Tuples;
+            TupleCollection rows = cs.Axes.Count > 1 ? cs.Axes[1].Set.Tuples : null;
+            Func<string, string> text = t => options.Qualifier + (t ?? string.Empty).Replace(options.Qualifier, options.Qualifier + options.Qualifier) + options.Qualifier;
+            Func<Microsoft.AnalysisServices.AdomdClient.Tuple, IEnumerable<string>> labels = t => options.CellHierarchical
+                ? t.Members.Cast<Member>().Select(m => text(m.Caption)) : new[] { text(string.Join(" / ", t.Members.Cast<Member>().Select(m => m.Caption))) };
+            int labelCount = rows == null || rows.Count == 0 ? 0 : labels(rows[0]).Count();
+            List<string> lines = new List<string>();
+            if (options.IncludeColumnHeader)
+            {
+                int levels = options.IncludeColumnHierarchy && columns.Count > 0 ? columns[0].Members.Count : 1;
+                for (int level = 0; level < levels; level++)
+                {
+                    IEnumerable<string> head = Enumerable.Range(0, labelCount).Select(i => options.IncludeRowHierarchy && level == levels - 1
+                        ? text(options.CellHierarchical && i < RowHierarchies.Count ? RowHierarchies[i] : string.Join(" / ", RowHierarchies)) : string.Empty);
+                    lines.Add(string.Join(options.Delimeter, head.Concat(columns.Cast<Microsoft.AnalysisServices.AdomdClient.Tuple>().Select(c => options.IncludeColumnHierarchy
+                        ? text(c.Members[level].Caption) : text(string.Join(" / ", c.Members.Cast<Member>().Select(m => m.Caption)))))));
+                }
+            }
+            for (int row = 0; row < (rows == null ? 1 : rows.Count); row++)
+            {
+                IEnumerable<string> values = Enumerable.Range(0, columns.Count).Select(col => Convert.ToString(rows == null ? cs.Cells[col].Value : cs.Cells[col, row].Value, System.Globalization.CultureInfo.InvariantCulture));
+                lines.Add(string.Join(options.Delimeter, (rows == null ? new string[0] : labels(rows[row])).Concat(values)));
+            }
+            return string.Join("\r\n", lines) + "\r\n";
+        }
     }
 }

@@ -78,5 +78,38 @@ namespace RenmeDor.Tests
             config.SL = sl;
             config.TotalConcurrentNumber = total;
         }
+
+        /// <summary>Adds to a saved report a sheet holding an Analyzer part (its rows a hierarchy of the Sales
+        /// cube, one measure), or with multiView a MultiView part on the first sheet that shows the added
+        /// sheets in turn (they are then skipped when all sheets export); letterPaper stores report options.</summary>
+        public static void AddSheets(int reportId, string[] sheets, bool multiView, bool letterPaper)
+        {
+            using (var cn = GlobalCache.Current.GetConnection())
+            {
+                var report = new DataLayer.Report { Connection = cn, Id = reportId, Binder = new DeserializationBinder() };
+                report.Load();
+                var container = report.Container;
+                var shown = new List<int>();
+                foreach (string sheet in sheets)
+                {
+                    string[] parts = sheet.Split('|');
+                    container.SwitchSheet(container.Sheets.Max(s => s.Id) + 1);
+                    container.Sheets.Add(new Dashboard.StdInterface.Sheet { Id = container.CurrentSheetId, Name = parts[0], SkipFromExportAll = multiView });
+                    var part = (WebUI.WebParts.OLAP.Analyzer)container.GetDefaultComponent("Analyzer", parts[1], parts[1]);
+                    part.DataSourceId = 30;
+                    part.CatalogName = "Sales DB";
+                    part.CubeName = "Sales";
+                    part.RowHierarchies.Add(parts[2]);
+                    part.Measures.Add("[Measures].[Sales Amount]");
+                    shown.Add(container.CurrentSheetId);
+                }
+                container.SwitchSheet(0);
+                if (multiView)
+                    ((WebUI.WebParts.MultiView)container.GetDefaultComponent("MultiView", "Views", "Views")).VisibleSheets = shown;
+                if (letterPaper)
+                    container.ExportSettings = new ExportOptions { PdfPaper = "letter", PdfLayout = 1 };
+                report.Update();
+            }
+        }
     }
 }

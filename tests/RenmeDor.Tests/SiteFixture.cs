@@ -18,6 +18,7 @@ namespace RenmeDor.Tests
         const string Server = "Host=127.0.0.1;Username=renmedor;Password=renmedor";
         static readonly object startLock = new object();  // Mono's CreateDomain is not safe on two threads at once
         SiteHost host;
+        SiteRelay relay;
 
         public string DatabaseName { get; }
         /// <summary>Npgsql connection string of the test database.</summary>
@@ -27,6 +28,16 @@ namespace RenmeDor.Tests
         /// <summary>The temporary copy of web/ that is hosted.</summary>
         public string SitePath { get; }
         public int TimeoutMilliseconds { get; set; } = 120000;
+        /// <summary>The Host header of the callers: the address the site takes for its own.</summary>
+        public string HostHeader { get; private set; } = "localhost";
+
+        /// <summary>Serves the site over HTTP too (SiteRelay) and gives callers that Host, so that the site's
+        /// posts to its own pages reach it.</summary>
+        public void ServeOverHttp()
+        {
+            relay = new SiteRelay(this);
+            HostHeader = relay.Host;
+        }
 
         public SiteFixture() : this(true) { }
 
@@ -126,6 +137,7 @@ namespace RenmeDor.Tests
         {
             // The hosted AppDomain is left to the process's end: unloading it crashes Mono's test host at times.
             host = null;
+            relay?.Dispose();
             NpgsqlConnection.ClearAllPools();
             Db.Execute(Server + ";Database=postgres;Pooling=false", "DROP DATABASE IF EXISTS " + DatabaseName + " WITH (FORCE)");
             try { Directory.Delete(SitePath, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }

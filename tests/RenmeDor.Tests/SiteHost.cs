@@ -141,8 +141,9 @@ namespace RenmeDor.Tests
         public override string GetRemoteAddress() => "127.0.0.1";
         public override int GetRemotePort() => 50000;
         public override string GetLocalAddress() => "127.0.0.1";
-        public override int GetLocalPort() => 80;
-        public override string GetServerName() => "localhost";
+        // The site's own address is the one the caller asked for (Host), as a web server answers it.
+        public override int GetLocalPort() => int.TryParse((request.Headers["Host"] ?? "").Split(':').ElementAtOrDefault(1), out int port) ? port : 80;
+        public override string GetServerName() => (request.Headers["Host"] ?? "localhost").Split(':')[0];
         public override string GetKnownRequestHeader(int index) => Header(GetKnownRequestHeaderName(index));
         public override string GetUnknownRequestHeader(string name) => request.Headers[name];
 

@@ -9,14 +9,14 @@ namespace RenmeDor.Tests
         public const string Ns = "http://vendor.example/webservices/";
 
         /// <summary>Posts a SOAP 1.1 call and returns its result element.</summary>
-        public static XElement Call(SiteClient client, string method, string parameters)
+        public static XElement Call(SiteClient client, string method, string parameters, string path = "/OEMServices/Analyzer2005.asmx", string ns = Ns)
         {
             string envelope = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><" + method
-                + " xmlns=\"" + Ns + "\">" + parameters + "</" + method + "></soap:Body></soap:Envelope>";
-            SiteResponse response = client.PostSoap("/OEMServices/Analyzer2005.asmx", Ns + method, envelope);
+                + " xmlns=\"" + ns + "\">" + parameters + "</" + method + "></soap:Body></soap:Envelope>";
+            SiteResponse response = client.PostSoap(path, ns + method, envelope);
             Assert.Equal(200, response.Status);
             return XDocument.Parse(response.Body).Root.Element(XName.Get("Body", "http://schemas.xmlsoap.org/soap/envelope/"))
-                .Element(XName.Get(method + "Response", Ns)).Element(XName.Get(method + "Result", Ns));
+                .Element(XName.Get(method + "Response", ns)).Element(XName.Get(method + "Result", ns));
         }
 
         public static string Logon(string user, string password, string domain = "") =>
