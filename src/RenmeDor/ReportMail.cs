@@ -77,9 +77,9 @@ namespace RenmeDor
         public void AttachMht(MailMessage message, string name)
         {
             string mht = "MIME-Version: 1.0\r\nContent-Type: multipart/related; boundary=\"=_report\"; type=\"text/html\"\r\n\r\n--=_report\r\n"
-                + "Content-Type: text/html; charset=\"utf-8\"\r\nContent-Transfer-Encoding: base64\r\nContent-Location: report.htm\r\n\r\n"
-                + Convert.ToBase64String(Encoding.UTF8.GetBytes(Html()), Base64FormattingOptions.InsertLineBreaks) + "\r\n--=_report--\r\n";
-            message.Attachments.Add(new Attachment(new MemoryStream(Encoding.ASCII.GetBytes(mht)), name + ".mht", "message/rfc822"));
+                + "Content-Type: text/html; charset=\"utf-8\"\r\nContent-Transfer-Encoding: 8bit\r\nContent-Location: report.htm\r\n\r\n"
+                + Html() + "\r\n--=_report--\r\n";
+            message.Attachments.Add(new Attachment(new MemoryStream(Encoding.UTF8.GetBytes(mht)), name + ".mht", "message/rfc822"));
         }
 
         /// <summary>

@@ -4,6 +4,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 using static RenmeDor.Tests.Soap;
@@ -81,6 +83,64 @@ namespace RenmeDor.Tests
 
             Assert.Equal("Report not found.", (string)Call(site.Client("administrator", "RenmeDor!1"), "ExportReport", Admin + "<reportId>999</reportId><language>en-US</language><format>pdf</format><options/>", "/services/services.asmx", Tempuri).Element(XName.Get("text", Tempuri)));
             Assert.Equal("Unknown export format: svg", Post("/services/FileExporter.aspx", reportId, "svg").Body);
+        }
+
+        [Fact]
+        public void GridPartsAloneListAndExportAsCsvWithTheDelimiterQualifierAndHeaderGiven()
+        {
+            var call = OemReportTests.OemSignIn(site, "administrator", "RenmeDor!1");
+            int reportId = OemReportTests.SavedSalesReport(call, "Csv", 2);
+            site.Invoke(typeof(Probe), "AddSheets", reportId, new[] { "Regions|By country|[Region].[Country]" }, true, false);
+            XElement[] parts = call("ListReportComponentsCsv", $"<reportId>{reportId}</reportId>").Elements().ToArray();
+            Assert.Equal("partcol_Analyzer1 Csv|partcol_Analyzer2 By country", string.Join("|", parts.Select(p => Field(p, "PartId") + " " + Field(p, "Name"))));
+
+            string Csv(XElement result) => Encoding.UTF8.GetString(Convert.FromBase64String(Field(result, "Bytes") ?? (string)result.Element(XName.Get("bytes", Tempuri))));
+            string options = "<options><IncludeColumnHeader>true</IncludeColumnHeader><IncludeRowHierarchy>true</IncludeRowHierarchy><Delimeter>;</Delimeter><Qualifier>'</Qualifier></options>";
+            Assert.Equal("'[Region].[Country]';'Sales Amount'\r\n'USA';5318\r\n'Canada';5080\r\n'France';5215\r\n",
+                Csv(call("ExportReportCSV", $"<reportId>{reportId}</reportId><partId>partcol_Analyzer2</partId><language>English</language>" + options)));
+            XElement plain = Call(site.Client("administrator", "RenmeDor!1"), "ExportCSV", Admin + $"<reportId>{reportId}</reportId><partId>partcol_Analyzer1</partId><language>en-US</language><options/>", "/services/services.asmx", Tempuri);
+            Assert.Equal("\"Bikes\",14600\r\n\"Clothing\",735\r\n\"Accessories\",278\r\n", Csv(plain));
+            Assert.Equal("Part not found: part9", Field(call("ExportReportCSV", $"<reportId>{reportId}</reportId><partId>part9</partId><language>English</language><options/>"), "Message"));
+        }
+
+        /// <summary>The attachment of that file name in a mail as the SMTP listener received it.</summary>
+        internal static string Attachment(string mail, string name) =>
+            Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Match(mail, "filename=\"?" + Regex.Escape(name) + "\"?\n\n([A-Za-z0-9+/=\n]+)").Groups[1].Value));
+
+        [Fact]
+        public void ReportsAreMailedToTheRecipientsAttachedAsTheFormatAsks()
+        {
+            var call = OemReportTests.OemSignIn(site, "administrator", "RenmeDor!1");
+            int reportId = TwoSheetReport(site, call, "Mailed");
+            string Send(string method, string recipients, int sheet, string extra = "") => (string)Call(site.Client("administrator", "RenmeDor!1"), method, Admin
+                + $"<reportId>{reportId}</reportId><language>en-US</language><recipients>{recipients}</recipients><subject>Sales</subject><body>See attached</body>"
+                + $"<fromDisplay>Analyzer</fromDisplay><fromEmail>bi@acme.example</fromEmail><sheetIndex>{sheet}</sheetIndex><attachFileName>Sales</attachFileName>" + extra, "/services/services.asmx", Tempuri);
+
+            Task<string> mail = site.ReceiveAsync();
+            Assert.Equal("OK", Send("SendMail", "ann@acme.example;bob@acme.example", 1));
+            Assert.True(mail.Wait(20000));
+            Assert.Contains("RCPT TO:<ann@acme.example>\nRCPT TO:<bob@acme.example>", mail.Result);
+            Assert.Contains("See attached", mail.Result);
+            string mht = Attachment(mail.Result, "Sales.mht");
+            Assert.Contains("<th>USA</th><td>5,318.00</td>", mht);
+            Assert.DoesNotContain("Bikes", mht);
+
+            mail = site.ReceiveAsync();
+            Assert.Equal("OK", Send("SendMail3Options", "ann@acme.example", -1, "<isAttachReport>true</isAttachReport><isPartsInLine>false</isPartsInLine><attachmentType>PDF</attachmentType>"));
+            Assert.True(mail.Wait(20000));
+            Assert.Contains("<th>Bikes</th><td>14,600.00</td>", Attachment(mail.Result, "Sales.mht"));
+
+            mail = site.ReceiveAsync();
+            Assert.Equal("OK", Send("SendMailAdvance", "ann@acme.example", -1, "<format>3</format><LeadingSpace>false</LeadingSpace><IncludeFilter>true</IncludeFilter><IsExportExcel2007>true</IsExportExcel2007>"
+                + "<IsExportPPT2007>true</IsExportPPT2007><ImageDPI>96</ImageDPI><IsCurrentPage>false</IsCurrentPage><IsHierarchical>true</IsHierarchical><IsDashboard>false</IsDashboard>"
+                + "<PdfPaper>letter</PdfPaper><PdfLayout>0</PdfLayout><PdfMarginTop>1</PdfMarginTop><PdfMarginLeft>1</PdfMarginLeft><PdfMarginBottom>1</PdfMarginBottom><PdfMarginRight>1</PdfMarginRight>"));
+            Assert.True(mail.Wait(20000));
+            string pdf = Attachment(mail.Result, "Sales.pdf");
+            Assert.Contains("/MediaBox [0 0 612 792]", pdf);
+            Assert.Contains("72 682 Td (Bikes) Tj", pdf);
+            Assert.Contains("filename=Sales.xlsx", mail.Result);
+
+            Assert.Equal("The specified string is not in the form required for an e-mail address.", Send("SendMail", "ann@acme.example;not an address", -1));
         }
     }
 }
