@@ -142,5 +142,44 @@ namespace RenmeDor.Tests
 
             Assert.Equal("The specified string is not in the form required for an e-mail address.", Send("SendMail", "ann@acme.example;not an address", -1));
         }
+
+        /// <summary>A subscription's definition: its account, recipients (one with a filter) and delivery.</summary>
+        internal static string Definition(string password, string delivery) =>
+            "<SubscriptionDef><UserId>administrator</UserId><Password>" + OemSubscriptionTests.Encrypt(password) + "</Password><Subject>Weekly sales</Subject>"
+            + "<EMailRecipients><string>ann@acme.example</string><string>carl@acme.example</string></EMailRecipients><Filters><SubscriptionFilter>"
+            + "<Filter>[Region].[Country].&amp;[USA]</Filter><Email>carl@acme.example</Email></SubscriptionFilter></Filters>" + delivery + "</SubscriptionDef>";
+
+        [Fact]
+        public void TriggeredSubscriptionsMailTheirReportPerRecipientFilterAndLogEachRun()
+        {
+            var call = OemReportTests.OemSignIn(site, "administrator", "RenmeDor!1");
+            int reportId = TwoSheetReport(site, call, "Subscribed");
+            string delivery = "<AttachmentFormat>PDF</AttachmentFormat><IsAttachReport>true</IsAttachReport><IsPartsInLine>true</IsPartsInLine><loadPaper>true</loadPaper>";
+            site.Execute("INSERT INTO Subscriptions (SubscriptionId, Description, ReportId, OwnerId, Definition) VALUES (21, 'Weekly', @p0, 1, @p1), (22, 'Broken', @p0, 1, @p2)",
+                reportId, Definition("RenmeDor!1", delivery), Definition("wrong", delivery));
+
+            Task<string> mail = site.ReceiveAsync(), filtered = mail.ContinueWith(_ => site.ReceiveAsync()).Unwrap();
+            XElement run = call("TriggerSubscription", "<subscriptionId>21</subscriptionId>");
+            Assert.True("true" == Field(run, "Success"), Field(run, "Message"));
+            Assert.True(mail.Wait(20000));
+            Assert.Contains("RCPT TO:<ann@acme.example>\nDATA", mail.Result);
+            Assert.Contains("Subject: Weekly sales", mail.Result);
+            Assert.Contains("<th>Bikes</th><td>14,600.00</td>", mail.Result);
+            string pdf = Attachment(mail.Result, "Report.pdf");
+            Assert.Contains("/MediaBox [0 0 842 595]", pdf);
+            Assert.Contains("(14,600.00) Tj", pdf);
+            Assert.Contains("(5,080.00) Tj", pdf);
+            Assert.True(filtered.Wait(20000));
+            Assert.Contains("RCPT TO:<carl@acme.example>\nDATA", filtered.Result);
+            pdf = Attachment(filtered.Result, "Report.pdf");
+            Assert.Contains("(5,318.00) Tj", pdf);
+            Assert.DoesNotContain("(5,080.00) Tj", pdf);
+            Assert.DoesNotContain("(14,600.00) Tj", pdf);
+
+            Assert.Equal("Logon failed.", Field(call("TriggerSubscription", "<subscriptionId>22</subscriptionId>"), "Message"));
+            Assert.Equal("21 Weekly Subscribed administrator Succeeded|22 Broken Subscribed administrator Logon failed.",
+                string.Join("|", site.Query("SELECT SubscriptionId, Description, ReportName, OwnerName, Message FROM JobLogs ORDER BY SubscriptionId").Select(r => string.Join(" ", r))));
+            Assert.Equal("Succeeded|Logon failed.", string.Join("|", site.Query("SELECT LastStatus FROM Subscriptions WHERE LastRun > LOCALTIMESTAMP - interval '1 minute' ORDER BY SubscriptionId").Select(r => r[0])));
+        }
     }
 }

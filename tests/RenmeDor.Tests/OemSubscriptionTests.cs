@@ -24,6 +24,8 @@ namespace RenmeDor.Tests
 
         internal static string Decrypt(string text) => CryptoService.Decrypt(text);
 
+        internal static string Encrypt(string text) => CryptoService.Encrypt(text);
+
         [Fact]
         public void SubscriptionsShowToTheirOwnerOrAnAdministratorAndTakeNewCredentials()
         {
