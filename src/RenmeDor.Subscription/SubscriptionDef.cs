@@ -57,6 +57,8 @@ namespace RenmeDor.Subscription
         public bool loadIsExportExcelNoImage;
         public bool loadIsExportExpandAllRow;
         public bool loadIsExportExpandAllColumn;
+        /// <summary>Minutes from one scheduled run to the next (JobEngine); 0: the subscription runs only when triggered.</summary>
+        public int Interval;
     }
 
     /// <summary>
