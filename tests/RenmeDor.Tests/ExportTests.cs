@@ -181,5 +181,28 @@ namespace RenmeDor.Tests
                 string.Join("|", site.Query("SELECT SubscriptionId, Description, ReportName, OwnerName, Message FROM JobLogs ORDER BY SubscriptionId").Select(r => string.Join(" ", r))));
             Assert.Equal("Succeeded|Logon failed.", string.Join("|", site.Query("SELECT LastStatus FROM Subscriptions WHERE LastRun > LOCALTIMESTAMP - interval '1 minute' ORDER BY SubscriptionId").Select(r => r[0])));
         }
+
+        [Fact]
+        public void MultiViewPartsExportEachSheetTheyShowAndTheExportLogIsBackedUpAndTruncatedPastItsMaximum()
+        {
+            var call = OemReportTests.OemSignIn(site, "administrator", "RenmeDor!1");
+            int reportId = OemReportTests.SavedSalesReport(call, "Dashboard", 2);
+            site.Invoke(typeof(Probe), "AddSheets", reportId, new[] { "Countries|By country|[Region].[Country]", "Years|By year|[Time].[Calendar]" }, true, false);
+            Assert.Equal("true", Field(call("ChangeSystemLogPolicy", "<policy><MaxRecords>1</MaxRecords><BackupBeforeTruncate>true</BackupBeforeTruncate></policy>"), "Success"));
+            SiteResponse Export(string format, string dashboard) => site.Client().PostForm("/services/FileExporter.aspx", new Dictionary<string, string>
+                { { "username", "administrator" }, { "password", "RenmeDor!1" }, { "reportid", reportId.ToString() }, { "format", format }, { "IsD", dashboard } });
+
+            string[] pages = Regex.Split(Encoding.ASCII.GetString(Export("pdf", "1").Bytes), @"\d+ 0 obj\n<< /Type /Page ").Skip(1).ToArray();
+            Assert.Equal(2, pages.Length);
+            Assert.True(pages[0].Contains("(Bikes) Tj") && pages[0].Contains("(USA) Tj") && !pages[0].Contains("(2024) Tj"));
+            Assert.True(pages[1].Contains("(Bikes) Tj") && pages[1].Contains("(2024) Tj") && !pages[1].Contains("(USA) Tj"));
+            Assert.Contains("/Count 3", Encoding.ASCII.GetString(Export("pdf", "0").Bytes));
+            string workbook = Entry(Export("excel", "0").Bytes, "xl/workbook.xml");
+            Assert.Equal(new[] { "Dashboard", "By country", "Dashboard 2", "By year" }, Regex.Matches(workbook, "name=\"([^\"]+)\"").Cast<Match>().Select(m => m.Groups[1].Value));
+
+            Assert.Equal("XLS", string.Join(",", site.Query("SELECT Type FROM ExportLogs").Select(r => r[0])));
+            string backup = Directory.GetFiles(Path.Combine(site.SitePath, "log"), "Export*.log").Single();
+            Assert.Equal(2, XDocument.Load(backup).Root.Elements("ExportLogs").Count());
+        }
     }
 }

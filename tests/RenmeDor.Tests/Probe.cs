@@ -105,7 +105,11 @@ namespace RenmeDor.Tests
                 }
                 container.SwitchSheet(0);
                 if (multiView)
-                    ((WebUI.WebParts.MultiView)container.GetDefaultComponent("MultiView", "Views", "Views")).VisibleSheets = shown;
+                {
+                    var view = (WebUI.WebParts.MultiView)container.GetDefaultComponent("MultiView", "Views", "Views");
+                    view.VisibleSheets = shown;
+                    view.CurrentSheet = shown[0];
+                }
                 if (letterPaper)
                     container.ExportSettings = new ExportOptions { PdfPaper = "letter", PdfLayout = 1 };
                 report.Update();
