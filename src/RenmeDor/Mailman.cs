@@ -1,7 +1,6 @@
 using System;
 using System.Net.Mail;
 using RenmeDor.Dashboard.StdInterface;
-using RenmeDor.OEMServices;
 
 namespace RenmeDor
 {

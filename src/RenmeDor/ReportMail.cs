@@ -36,7 +36,7 @@ namespace RenmeDor
             ExportAgent agent = new ExportAgent(page, container, options, type);
             try
             {
-                if (!agent.Create(partId))
+                if (!Filtered(() => agent.Create(partId)))
                 {
                     throw new Exception(agent.FullErrorMessage);
                 }
@@ -51,23 +51,34 @@ namespace RenmeDor
         }
 
         /// <summary>
-        /// The HTML of the sheets the options choose, with their external filter.
+        /// The HTML of the sheets the options choose.
         /// </summary>
         public string Html()
+        {
+            return Filtered(() => "<html><body>" + string.Concat(container.Sheets.Where(s => options.ExportSheetId == -1 ? !s.SkipFromExportAll : s.Id == options.ExportSheetId)
+                .Select(s => "<h2>" + HttpUtility.HtmlEncode(s.Name) + "</h2>" + container.RenderMobileReport(s.Id, -1, -1, false))) + "</body></html>");
+        }
+
+        /// <summary>
+        /// Runs the render with the options' external filter (when there is one) as the report filter;
+        /// the parts query again with it, and again after.
+        /// </summary>
+        private T Filtered<T>(Func<T> render)
         {
             string[] filter = container.ReportFilter;
             if (!string.IsNullOrEmpty(options.ExternalFilter))
             {
                 container.ReportFilter = new[] { options.ExternalFilter };
             }
+            container.ReloadData();
             try
             {
-                return "<html><body>" + string.Concat(container.Sheets.Where(s => options.ExportSheetId == -1 ? !s.SkipFromExportAll : s.Id == options.ExportSheetId)
-                    .Select(s => "<h2>" + HttpUtility.HtmlEncode(s.Name) + "</h2>" + container.RenderMobileReport(s.Id, -1, -1, false))) + "</body></html>";
+                return render();
             }
             finally
             {
                 container.ReportFilter = filter;
+                container.ReloadData();
             }
         }
 
@@ -79,7 +90,7 @@ namespace RenmeDor
             string mht = "MIME-Version: 1.0\r\nContent-Type: multipart/related; boundary=\"=_report\"; type=\"text/html\"\r\n\r\n--=_report\r\n"
                 + "Content-Type: text/html; charset=\"utf-8\"\r\nContent-Transfer-Encoding: 8bit\r\nContent-Location: report.htm\r\n\r\n"
                 + Html() + "\r\n--=_report--\r\n";
-            message.Attachments.Add(new Attachment(new MemoryStream(Encoding.UTF8.GetBytes(mht)), name + ".mht", "message/rfc822"));
+            message.Attachments.Add(new Attachment(new MemoryStream(Encoding.UTF8.GetBytes(mht)), name + ".mht", "application/x-mimearchive"));
         }
 
         /// <summary>
