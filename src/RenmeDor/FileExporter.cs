@@ -51,7 +51,7 @@ namespace RenmeDor
         /// <summary>
         /// The export of a format name: pdf, excel, powerpoint or jpg.
         /// </summary>
-        public static ExportAgent.Type ExportType(string format)
+        private static ExportAgent.Type ExportType(string format)
         {
             switch ((format ?? string.Empty).ToLowerInvariant())
             {

@@ -32,19 +32,18 @@ namespace RenmeDor
         }
 
         /// <summary>
-        /// The page as a job task of the export service, with the paper settings of its options.
+        /// The page as a job task of the export service, with the paper settings of its options (the
+        /// service writes no debug files: ExportAgent writes them to debugPath itself).
         /// </summary>
         public ExportTask GetExportTask(string debugPath)
         {
             return new ExportTask
             {
                 html = html,
-                reportName = reportName,
                 sheetName = sheetName,
                 partName = partName,
                 clientWidth = clientWidth,
                 clientHeight = clientHeight,
-                pdfFitSinglePage = PDFFitSiglePage,
                 pdfPaper = options.PdfPaper,
                 pdfLayout = options.PdfLayout,
                 pdfMarginTop = options.PdfMarginTop,

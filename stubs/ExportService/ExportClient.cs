@@ -34,12 +34,10 @@ namespace AnalyzerExportFramework
     public class ExportTask
     {
         public string html;
-        public string reportName;
         public string sheetName;
         public string partName;
         public int clientWidth;
         public int clientHeight;
-        public bool pdfFitSinglePage;
         public string pdfPaper;
         public int pdfLayout;
         public float pdfMarginTop;
