@@ -239,5 +239,20 @@ namespace RenmeDor.Dashboard.StdInterface
         public virtual void WriteAdditionalOverriddenResults(System.Xml.XmlTextWriter writer)
         {
         }
+
+        /// <summary>
+        /// Whether the part goes to a workbook as a table.
+        /// </summary>
+        public virtual bool ExcelSupported
+        {
+            get { return true; }
+        }
+
+        /// <summary>
+        /// Leaves the snapshot state of an export render; the parts here keep none.
+        /// </summary>
+        public virtual void RecoverFromSnapshot()
+        {
+        }
     }
 }

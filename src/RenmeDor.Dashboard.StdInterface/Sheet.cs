@@ -11,5 +11,10 @@ namespace RenmeDor.Dashboard.StdInterface
         public int Id;
         public string Name = string.Empty;
         public int Color = 0xffffff;
+        public bool Active;
+        public bool RuntimeVisible = true;
+        public bool SkipFromExportAll;
+        /// <summary>The sheet's own export options, or null for the report's.</summary>
+        public ExportOptions ExportSettings;
     }
 }

@@ -28,3 +28,5 @@ namespace RenmeDor.UniversalData.Analytics { }
 namespace RenmeDor.UniversalData.Interface { }
 namespace RenmeDor.OEMObjectModel { }
 namespace RenmeDor.UIFramework.CubeDesigner { }
+namespace ComponentArt.Web.UI { }
+namespace Infragistics.WebUI.UltraWebNavigator { }

@@ -196,7 +196,7 @@ namespace RenmeDor.Tests
             Rp(admin, "renamesheet", $"{cid}:_:1:" + Uri.EscapeDataString("Key figures"));
             Rp(admin, "changesheetcolor", $"{cid}:_:1:16711680");
             Rp(admin, "movesheet", $"{cid}:_:1:0");
-            reply = Rp(admin, "switchsheet", $"{cid}:undefined:1");
+            reply = Rp(admin, "switchsheet", $"{cid}:undefined:0");
             Assert.Equal("Key figures#ff0000,Sheet1*", sheets(reply));
             Assert.Equal("Analyzer1", Parts(Html(reply)));
             reply = Rp(admin, "deletesheet", $"{cid}:_:1");
