@@ -61,6 +61,7 @@ public class DataPackageHandler : AjaxBaseHandler
 
     public override void ProcessRequest(HttpContext context)
     {
+        _resp = null;
         try
         {
             InternalProcessRequest(context);

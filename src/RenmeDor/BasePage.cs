@@ -28,5 +28,21 @@ namespace RenmeDor
         {
             return Guid.NewGuid().GetHashCode() & int.MaxValue;
         }
+
+        /// <summary>
+        /// The page that opened this one (query value frompage).
+        /// </summary>
+        public string FromPage
+        {
+            get { return Request.QueryString["frompage"]; }
+        }
+
+        /// <summary>
+        /// What the page is asked to do (query value action).
+        /// </summary>
+        public string Action
+        {
+            get { return Request.QueryString["action"]; }
+        }
     }
 }

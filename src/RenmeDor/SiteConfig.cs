@@ -167,5 +167,39 @@ namespace RenmeDor
             }
             doc.Save(path);
         }
+
+        /// <summary>
+        /// The kinds of data-package source offered, by id: uploaded text files and SQL Server databases.
+        /// </summary>
+        public IDictionary RegisteredUniversalDataAdapters = new SortedList
+        {
+            { "1", new UniversalDataRegistry("1", "Text File", "file", "file.svg", typeof(RenmeDor.UniversalData.Adapter.FileAdapter)) },
+            { "2", new UniversalDataRegistry("2", "SQL Server", "relational", "sqlserver.svg", typeof(RenmeDor.UniversalData.Adapter.RelationalAdapter)) }
+        };
+
+        public UniversalDataRegistry FindUniversalDataRegistryByTypeName(string adapterClassName)
+        {
+            foreach (UniversalDataRegistry registry in RegisteredUniversalDataAdapters.Values)
+            {
+                if (registry.AdapterType.Name == adapterClassName)
+                {
+                    return registry;
+                }
+            }
+            return null;
+        }
+
+        public UniversalDataRegistry GetUniversalDataRegistry(int id)
+        {
+            return (UniversalDataRegistry)RegisteredUniversalDataAdapters[id.ToString()];
+        }
+
+        /// <summary>
+        /// The repository database's server and sign-in.
+        /// </summary>
+        public DBConfig CurrentDatabaseConfig
+        {
+            get { return new DBConfig(ConnectionString); }
+        }
     }
 }

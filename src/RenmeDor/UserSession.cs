@@ -98,5 +98,55 @@ namespace RenmeDor
             }
             keys.ForEach(key => HttpRuntime.Cache.Remove(key));
         }
+
+        private Dictionary<string, object> _usedPkgName;
+
+        /// <summary>
+        /// The names of the site's data packages (any case), read from the repository on first use;
+        /// the session adds the names it gives and removes the ones it deletes.
+        /// </summary>
+        public Dictionary<string, object> UsedPkgName
+        {
+            get
+            {
+                if (_usedPkgName == null)
+                {
+                    Dictionary<string, object> names = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                    System.Data.OleDb.OleDbConnection cn = GlobalCache.Current.GetConnection();
+                    try
+                    {
+                        DataPackage dp = new DataPackage();
+                        dp.Connection = cn;
+                        using (System.Data.OleDb.OleDbDataReader r = dp.ExecuteReader("PackageName", null))
+                        {
+                            while (r.Read())
+                            {
+                                names[r.GetString(0).Trim()] = null;
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        Utility.CloseConnection(cn);
+                    }
+                    _usedPkgName = names;
+                }
+                return _usedPkgName;
+            }
+        }
+
+        /// <summary>
+        /// A package name not taken yet ("DataPackage" and a number), kept as taken.
+        /// </summary>
+        public string AllocPkgName()
+        {
+            int n = 1;
+            while (UsedPkgName.ContainsKey("DataPackage" + n))
+            {
+                n++;
+            }
+            UsedPkgName.Add("DataPackage" + n, null);
+            return "DataPackage" + n;
+        }
     }
 }

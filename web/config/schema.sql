@@ -138,6 +138,14 @@ CREATE TABLE IF NOT EXISTS ReportCDSInfos (
     ReportId integer NOT NULL, BookmarkId integer NOT NULL, DataSourceId integer NOT NULL,
     DatabaseName citext NOT NULL DEFAULT '', CubeName citext NOT NULL DEFAULT '');
 
+ALTER TABLE DataPackages ADD COLUMN IF NOT EXISTS Version integer NOT NULL DEFAULT 0;
+ALTER TABLE DataPackages ADD COLUMN IF NOT EXISTS PrimaryAdapter integer;
+ALTER TABLE DataPackages ADD COLUMN IF NOT EXISTS PackageDef bytea;
+
+CREATE TABLE IF NOT EXISTS ProcessLog (
+    PackageId integer NOT NULL, Date timestamp NOT NULL DEFAULT LOCALTIMESTAMP, Message citext NOT NULL DEFAULT '',
+    Duration double precision NOT NULL DEFAULT 0);
+
 -- Built-in rows.
 INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-TW', 1028, 'Chinese (Traditional)'),
     (2, 'zh-CN', 2052, 'Chinese (Simplified)'), (3, 'ja-JP', 1041, 'Japanese'), (4, 'fr-FR', 1036, 'French'),
