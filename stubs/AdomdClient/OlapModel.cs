@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace Microsoft.AnalysisServices.AdomdClient
@@ -103,7 +104,7 @@ namespace Microsoft.AnalysisServices.AdomdClient
                 OlapFact fact = new OlapFact { Values = new double?[cube.Measures.Count] };
                 foreach (OlapHierarchy h in cube.Hierarchies)
                 {
-                    string name = OlapDatabase.Attr(fe, h.Dimension);
+                    string name = OlapDatabase.Attr(fe, XmlConvert.EncodeLocalName(h.Dimension));
                     if (name.Length == 0)
                     {
                         continue;

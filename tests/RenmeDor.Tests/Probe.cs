@@ -78,5 +78,8 @@ namespace RenmeDor.Tests
             config.SL = sl;
             config.TotalConcurrentNumber = total;
         }
+
+        /// <summary>Points the OLAP stand-in at this cube data file.</summary>
+        public static void UseCubeFile(string path) => Microsoft.AnalysisServices.AdomdClient.AdomdServer.DataFile = path;
     }
 }

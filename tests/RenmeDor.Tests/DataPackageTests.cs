@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Web;
+using System.Xml.Linq;
+using Xunit;
+
+namespace RenmeDor.Tests
+{
+    /// <summary>A signed-in caller of the data-package handler ~/datapackage2/DataPackageAjax.aspx.</summary>
+    internal sealed class DpClient
+    {
+        public const string Path = "/datapackage2/DataPackageAjax.aspx";
+        public readonly SiteFixture Site;
+        public readonly SiteClient Client;
+
+        /// <summary>Signs in; packages are processed on data source 30, the OLAP stand-in (its file beside the site's bin).</summary>
+        public DpClient(SiteFixture site)
+        {
+            Site = site;
+            Client = site.Client("administrator", "RenmeDor!1");
+            Client.Get("/DynamicDefault.css.ashx");
+            site.Execute("INSERT INTO DataSources (DataSrcId, DataSrcName, SourceType, ServerName, FolderId, OwnerId) VALUES (30, 'OLAP', 3, 'localhost', 5, 1) ON CONFLICT DO NOTHING");
+            File.WriteAllText(System.IO.Path.Combine(site.SitePath, "config", "datapackage.config"),
+                "<DataPackageConfig><AnalysisAdmin><DataSourceId>30</DataSourceId></AnalysisAdmin></DataPackageConfig>");
+            string cubes = System.IO.Path.Combine(site.SitePath, "cubes.xml");
+            if (!File.Exists(cubes))
+                File.Copy(System.IO.Path.Combine(site.SitePath, "bin", "cubes.xml"), cubes);
+            site.Invoke(typeof(Probe), "UseCubeFile", cubes);
+        }
+
+        public string SessionId => Client.Cookies["ASP.NET_SessionId"];
+
+        /// <summary>Posts the command with these properties (name, value; an array value is a string[] or an XElement[]).</summary>
+        public string Raw(string command, params object[] properties)
+        {
+            XElement request = new XElement("request", new XElement("command", command));
+            for (int i = 0; i < properties.Length; i += 2)
+            {
+                object v = properties[i + 1];
+                request.Add(new XElement((string)properties[i], v is string[] items ? items.Select(s => new XElement("item", s)) : v));
+            }
+            SiteResponse response = Client.PostForm(Path, new Dictionary<string, string> { { "requestdata", request.ToString() } });
+            Assert.True(200 == response.Status, response.Status + " " + response.Headers["Location"] + response.Body);
+            return response.Body;
+        }
+
+        public XElement Call(string command, params object[] properties)
+        {
+            string body = Raw(command, properties);
+            XElement reply = XElement.Parse(body);
+            Assert.False(reply.Name == "ServerException", body);
+            return reply;
+        }
+
+        public string Error(string command, params object[] properties) => XElement.Parse(Raw(command, properties)).Element("Message")?.Value;
+
+        /// <summary>The URL of a Redirect reply; its interobjid when asked.</summary>
+        public string Redirect(string command, params object[] properties) => Call(command, properties).Element("Url").Value;
+
+        public static string InterObjId(string url) => HttpUtility.ParseQueryString(url.Substring(url.IndexOf('?'))).Get("interobjid");
+
+        /// <summary>Polls getimports until the import is over; its last state.</summary>
+        public XElement Imported(string key, string id)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                XElement state = Call("getimports", key, id);
+                if (state.Element("Status").Value != "Importing" && state.Element("Status").Value != "Inititializing")
+                    return state;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("The import did not end.");
+        }
+
+        public static readonly string Csv = "Region,Product,Amount,Units,OrderDate\n" + string.Join("\n", Enumerable.Range(1, 12).Select(i =>
+            $"{(i % 3 == 0 ? "South" : "North")},{(i % 2 == 0 ? "Bikes" : "Helmets")},{i * 10.5m},{i},2024-{(i - 1) / 4 + 1:00}-{i + 10}"));
+
+        /// <summary>A package made from the CSV through the wizard; its id.</summary>
+        public int CsvPackage(string file = "Sales.csv", string csv = null)
+        {
+            string interobjid = InterObjId(Redirect("connectadapter", "adapterid", "1"));
+            Directory.CreateDirectory(System.IO.Path.Combine(Site.SitePath, "temporary"));
+            File.WriteAllText(System.IO.Path.Combine(Site.SitePath, "temporary", SessionId + ".csv"), csv ?? Csv);
+            Assert.Equal($"TableSelector.aspx?interobjid={interobjid}&datapkgid=&merge=0", Redirect("processupload", "interobjid", interobjid, "filename", file));
+            string table = System.IO.Path.GetFileNameWithoutExtension(file).ToLower();
+            Assert.Equal($"LoadSetting.aspx?interobjid={interobjid}", Redirect("confirmtables", "interobjid", interobjid,
+                "entities", new[] { new XElement("item", new XElement("database"), new XElement("name", table), new XElement("fullname", table)) }));
+            Assert.Equal($"DataLoader.aspx?interobjid={interobjid}&current=0", Redirect("updateloadsettings", "interobjid", interobjid,
+                "primary", HttpUtility.UrlEncode($"<table name=\"{table}\" database=\"\"/>"), "import1", "true"));
+            XElement state = Imported("interobjid", interobjid);
+            Assert.Equal("Finished", state.Element("Status").Value);
+            return int.Parse(state.Element("PackageId").Value);
+        }
+    }
+
+    /// <summary>A PostgreSQL database of customers and their orders, reached as a SQL Server source; dropped when disposed.</summary>
+    internal sealed class SourceDb : IDisposable
+    {
+        const string Server = "Host=127.0.0.1;Username=renmedor;Password=renmedor;Database=";
+        public readonly string Name = "renmedor_src_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+
+        public SourceDb()
+        {
+            Db.Execute(Server + "postgres;Pooling=false", "CREATE DATABASE " + Name);
+            Db.Execute(Server + Name, "CREATE TABLE customers (id int PRIMARY KEY, name text, region text); "
+                + "CREATE TABLE orders (id int PRIMARY KEY, customer int, amount numeric(10,2), ordered date); "
+                + "INSERT INTO customers VALUES (1, 'Ann', 'North'), (2, 'Bob', 'South'), (3, 'Cy', 'North'); "
+                + "INSERT INTO orders VALUES (1, 1, 20.50, '2024-01-03'), (2, 2, 7.25, '2024-01-09'), (3, 3, 12, '2024-02-01'), (4, 1, 30, '2024-02-11')");
+        }
+
+        /// <summary>The wizard up to the table selector on this database (its credentials checked); the interobjid.</summary>
+        public string Connect(DpClient dp, string datapkgid = "")
+        {
+            string interobjid = DpClient.InterObjId(dp.Redirect("connectadapter", "adapterid", "2", "datapkgid", datapkgid));
+            dp.Redirect("updateserver", "interobjid", interobjid, "server", "127.0.0.1", "timeout", "5", "properties", "", "datapkgid", datapkgid);
+            dp.Redirect("updatecredential", "interobjid", interobjid, "authentication", "true", "username", "renmedor", "password", "renmedor", "datapkgid", datapkgid);
+            return interobjid;
+        }
+
+        public void Dispose()
+        {
+            Npgsql.NpgsqlConnection.ClearAllPools();
+            Db.Execute(Server + "postgres;Pooling=false", "DROP DATABASE IF EXISTS " + Name + " WITH (FORCE)");
+        }
+    }
+
+    /// <summary>Data packages: the new-package wizard, the package list, deployment and processing through the served handler.</summary>
+    public class DataPackageTests : IClassFixture<SiteFixture>
+    {
+        readonly SiteFixture site;
+
+        public DataPackageTests(SiteFixture site) => this.site = site;
+
+        [Fact]
+        public void NewPackageFromCsvStagesTheFileRowsAndTakesItsColumns()
+        {
+            DpClient dp = new DpClient(site);
+            Assert.Empty(dp.Call("listadapters").Elements());
+            Assert.Equal(new[] { "Text File", "SQL Server" }, dp.Call("listadapters", "category", "").Elements().Select(r => r.Element("Name").Value));
+            Assert.Equal("1", dp.Call("listadapters", "category", "FILE").Elements().Single().Element("Id").Value);
+            Assert.StartsWith("UploadFile.aspx?interobjid=", dp.Redirect("connectadapter", "adapterid", "1"));
+
+            int id = dp.CsvPackage("Orders 2024.csv");
+            object[] row = site.Query("SELECT PackageName, Version, OwnerId, StorageType FROM DataPackages WHERE PackageId = @p0", id).Single();
+            Assert.Equal(new object[] { row[0], 2, 1, 0 }, row);
+            string schema = ("administrator_" + row[0]).ToLower();
+            Assert.Equal(new object[] { 12L, 819m }, site.Query($"SELECT COUNT(*), SUM(amount) FROM \"{schema}\".\"orders 2024\"").Single());
+            Assert.Equal("Region:Attribute Product:Attribute Amount:Measure Units:Measure OrderDate:Attribute",
+                string.Join(" ", dp.Call("listattributes", "datapkgid", id).Elements().Select(a => a.Element("Alias").Value + ":" + a.Element("Type").Value)));
+        }
+
+        [Fact]
+        public void NewPackageFromDatabaseChecksTheSignInAndStagesAQuery()
+        {
+            DpClient dp = new DpClient(site);
+            using (SourceDb src = new SourceDb())
+            {
+                string id = DpClient.InterObjId(dp.Redirect("connectadapter", "adapterid", "2"));
+                Assert.Equal($"Credential.aspx?interobjid={id}&datapkgid=", dp.Redirect("updateserver", "interobjid", id, "server", "127.0.0.1", "timeout", "5", "properties", ""));
+                Assert.Equal("Login failed for user 'renmedor'.", dp.Error("updatecredential", "interobjid", id, "authentication", "true", "username", "renmedor", "password", "wrong"));
+                Assert.Equal($"TableSelector.aspx?interobjid={id}&datapkgid=&merge=0",
+                    dp.Redirect("updatecredential", "interobjid", id, "authentication", "true", "username", "renmedor", "password", "renmedor"));
+                Assert.Equal("[public].[customers] [public].[orders]",
+                    string.Join(" ", dp.Call("loadtables", "interobjid", id, "database", src.Name).Elements().Select(t => t.Element("QualifiedName").Value)));
+                XElement preview = dp.Call("previewtable", "interobjid", id, "database", src.Name, "table", "[public].[orders]");
+                Assert.Equal("id customer amount ordered", string.Join(" ", preview.Element("schema").Elements().Select(c => (string)c.Attribute("name"))));
+                Assert.Equal(4, preview.Element("data").Elements().Count());
+                const string sql = "SELECT c.region, o.amount FROM orders o JOIN customers c ON c.id = o.customer";
+                Assert.Equal("North:20.50 South:7.25 North:12.00 North:30.00", string.Join(" ", dp.Call("previewsql", "interobjid", id, "database", src.Name, "sql", sql)
+                    .Element("data").Elements().Select(r => string.Join(":", r.Elements().Select(c => c.Value)))));
+                Assert.Equal("InvalidExpression", dp.Error("previewsql", "interobjid", id, "database", src.Name, "sql", "DELETE FROM orders"));
+
+                Assert.Equal($"DataLoader.aspx?interobjid={id}&current=0", dp.Redirect("confirmsql", "interobjid", id, "database", src.Name, "sql", sql));
+                XElement state = dp.Imported("interobjid", id);
+                Assert.Equal("4", state.Element("RowsImported").Value);
+                string name = (string)site.Scalar("SELECT PackageName FROM DataPackages WHERE PackageId = @p0", int.Parse(state.Element("PackageId").Value));
+                Assert.Equal(new object[] { "North", 62.5m }, site.Query($"SELECT region, SUM(amount) FROM \"administrator_{name.ToLower()}\".query GROUP BY region ORDER BY 1").First());
+            }
+        }
+    }
+}
