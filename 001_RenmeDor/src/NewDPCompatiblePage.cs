@@ -7,6 +7,7 @@ using RenmeDor.UniversalData;
 using RenmeDor.UniversalData.Adapter;
 using RenmeDor.Essential;
 using System.Data.SqlClient;
+using RenmeDor;
 
 public class NewDPCompatiblePage : NewDPBasePage
 {

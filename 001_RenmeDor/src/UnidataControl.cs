@@ -7,6 +7,7 @@ using Infragistics.WebUI.UltraWebTab;
 
 using RenmeDor;
 using RenmeDor.UniversalData;
+using RenmeDor.DataLayer;
 using RenmeDor.OEMObjectModel;
 using RenmeDor.UniversalData.Adapter;
 

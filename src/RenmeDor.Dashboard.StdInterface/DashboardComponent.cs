@@ -109,5 +109,20 @@ namespace RenmeDor.Dashboard.StdInterface
         {
             return string.Format("<div id=\"{0}\" class=\"part\"><div class=\"caption\">{1}</div></div>", ClientId, HttpUtility.HtmlEncode(Caption));
         }
+
+        public virtual void SaveState()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void RegisterFallbackAction(Action action)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void UnregisterFallbackAction(Action action)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

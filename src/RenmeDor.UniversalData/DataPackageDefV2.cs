@@ -71,6 +71,21 @@ namespace RenmeDor.UniversalData
             return new SqlConnection(Relay.ToConnectionString(LocalDbName));
         }
 
+        /// <summary>
+        /// The table at that place among the package's tables (its sources in order, their tables in
+        /// order), or null.
+        /// </summary>
+        public DbEntity FindEntityByRuntimeIndex(int index)
+        {
+            List<DbEntity> all = Adapters.SelectMany(g => g.Entities).ToList();
+            return index >= 0 && index < all.Count ? all[index] : null;
+        }
+
+        public DbEntity FindEntityByName(string name)
+        {
+            return Entities.FirstOrDefault(e => string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
         public AdapterGroup FindAdapterGroup(BaseAdapter adapter)
         {
             return Adapters.Find(g => g.Adapter == adapter);

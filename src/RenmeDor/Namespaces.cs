@@ -24,3 +24,9 @@ namespace RenmeDor.UIFramework.StdInterface.Util { }
 namespace RenmeDor.GlobalOperatingCenter { }
 namespace AnalyzerExportInterface { }
 namespace AnalyzerMobile.Web.OEMServices.Common { }
+namespace RenmeDor.OEMObjectModel { }
+namespace RenmeDor.UniversalData.Adapter.AnalysisServices { }
+namespace RenmeDor.Dashboard.UI { }
+namespace UIControls.WebListbar { }
+namespace UIControls.WebTree { }
+namespace Infragistics.WebUI.UltraWebTab { }

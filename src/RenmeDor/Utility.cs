@@ -28,5 +28,26 @@ namespace RenmeDor
             CloseReader(reader);
             CloseConnection(cn);
         }
+
+        /// <summary>
+        /// The value of the object's property of that name.
+        /// </summary>
+        public static object GetPropertyValue(object target, string propertyName)
+        {
+            return target.GetType().GetProperty(propertyName).GetValue(target, null);
+        }
+
+        public static void SetPropertyValue(object target, string propertyName, object value)
+        {
+            target.GetType().GetProperty(propertyName).SetValue(target, value, null);
+        }
+
+        /// <summary>
+        /// Calls the object's public method of that name.
+        /// </summary>
+        public static object InvokeMethod(object target, string methodName, object[] parameters)
+        {
+            return target.GetType().GetMethod(methodName).Invoke(target, parameters);
+        }
     }
 }
