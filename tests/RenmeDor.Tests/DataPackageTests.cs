@@ -180,5 +180,60 @@ namespace RenmeDor.Tests
                 Assert.Equal(new object[] { "North", 62.5m }, site.Query($"SELECT region, SUM(amount) FROM \"administrator_{name.ToLower()}\".query GROUP BY region ORDER BY 1").First());
             }
         }
+
+        [Fact]
+        public void SourcesAddToAnOpenPackageByImportAndAppend()
+        {
+            DpClient dp = new DpClient(site);
+            int id = dp.CsvPackage();
+            string schema = "administrator_" + ((string)site.Scalar("SELECT PackageName FROM DataPackages WHERE PackageId = @p0", id)).ToLower();
+            Assert.Contains("FactView: Region, Product, Amount, Units, OrderDate", dp.Client.Get($"/datapackage2/designer/Designer.aspx?datapkgid={id}").Body);
+            using (SourceDb src = new SourceDb())
+            {
+                string inter = src.Connect(dp, id.ToString());
+                XElement[] tables = new[] { "customers", "orders" }.Select(t => new XElement("item", new XElement("database", src.Name), new XElement("name", t), new XElement("fullname", "[public].[" + t + "]"))).ToArray();
+                Assert.Equal($"../DataLoader.aspx?interobjid={inter}&current=1", dp.Redirect("confirmtables", "interobjid", inter, "datapkgid", id, "entities", tables));
+                Assert.Equal("2", dp.Imported("interobjid", inter).Element("TablesImported").Value);
+                Assert.Equal(new object[] { 3L, 4L }, site.Query($"SELECT (SELECT COUNT(*) FROM {schema}.customers), (SELECT COUNT(*) FROM {schema}.orders)").Single());
+                Assert.Contains("customers: id, name, region", dp.Client.Get($"/datapackage2/designer/Designer.aspx?datapkgid={id}&entity=1").Body);
+
+                inter = DpClient.InterObjId(dp.Redirect("connectadapter", "adapterid", "2", "datapkgid", id));
+                site.Invoke(typeof(Probe), "AppendTo", dp.SessionId, inter, id.ToString(), 1);
+                Assert.Equal($"../DataLoader.aspx?interobjid={inter}&current=1", dp.Redirect("confirmsql", "interobjid", inter, "database", src.Name, "sql", "SELECT * FROM orders WHERE amount > 10"));
+                dp.Imported("interobjid", inter);
+                Assert.Equal(62.5m, site.Scalar($"SELECT SUM(amount) FROM {schema}.query1"));
+                Assert.Contains("query1: id, customer, amount, ordered", dp.Client.Get($"/datapackage2/designer/Designer.aspx?datapkgid={id}&entity=3").Body.ToLower());
+            }
+        }
+
+        /// <summary>The page's form fields (hidden state and the given values) posted back with the button.</summary>
+        static SiteResponse PostBack(SiteClient client, string url, string html, string button, params string[] fields)
+        {
+            var form = System.Text.RegularExpressions.Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\"")
+                .Cast<System.Text.RegularExpressions.Match>().ToDictionary(m => m.Groups[1].Value, m => HttpUtility.HtmlDecode(m.Groups[2].Value));
+            form[button] = "x";
+            for (int i = 0; i < fields.Length; i += 2)
+                form[fields[i]] = fields[i + 1];
+            return client.PostForm(url, form);
+        }
+
+        [Fact]
+        public void PageBasesLoadPackagesAndCheckNames()
+        {
+            DpClient dp = new DpClient(site);
+            int a = dp.CsvPackage(), b = dp.CsvPackage();
+            string nameA = (string)site.Scalar("SELECT PackageName FROM DataPackages WHERE PackageId = @p0", a), nameB = (string)site.Scalar("SELECT PackageName FROM DataPackages WHERE PackageId = @p0", b);
+            Assert.Contains($"Batch: {nameA}, {nameB}", dp.Client.Get($"/datapackage2/designer/Packages.aspx?packageid={a};{b}").Body);
+            dp.Client.Get($"/datapackage2/designer/Designer.aspx?datapkgid={a}");
+            Assert.Contains($"One: {nameA}", dp.Client.Get($"/datapackage2/designer/Packages.aspx?packageid={a}").Body);
+
+            string url = $"/datapackage/Package.aspx?packageid={a}&frompage=list&action=edit", html = dp.Client.Get(url).Body;
+            Assert.Contains($"{nameA} exists=True processing=False", html);
+            Assert.Contains("False Sales 2024", PostBack(dp.Client, url, html, "btnCheck", "txtName", "Sales [2024]").Body);
+            Assert.Contains($"{nameA} True {nameA}", PostBack(dp.Client, url, html, "Objects$btnFind", "Objects$txtKey", "cube").Body);
+            Assert.Contains("none", PostBack(dp.Client, url, html, "Objects$btnFind", "Objects$txtKey", "Cube").Body);
+            SiteResponse next = PostBack(dp.Client, url, html, "btnNext");
+            Assert.Equal($"/datapackage/Next.aspx?frompage=list&action=edit&packageid={a}", next.Headers["Location"]);
+        }
     }
 }

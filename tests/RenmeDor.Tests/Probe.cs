@@ -79,6 +79,17 @@ namespace RenmeDor.Tests
             config.TotalConcurrentNumber = total;
         }
 
+        /// <summary>Makes a wizard state of the session append to a source of the package open there, as the designer's table selector does.</summary>
+        public static void AppendTo(string sessionId, string interObjId, string packageId, int adapterIndex)
+        {
+            var sessions = (List<HttpSessionState>)typeof(SessionTracker).GetField("_sessions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(SessionTracker.GetInstance());
+            HttpSessionState session = sessions.First(s => s.SessionID == sessionId);
+            var inter = (UniversalData.IntermediateDefinition)session[interObjId];
+            inter.Mode = UniversalData.InterMode.Append;
+            inter.Package = (UniversalData.DataPackageDefV2)((DataLayer.DataPackage)session[packageId]).PackageDef;
+            inter.Adapter = inter.Package.Adapters[adapterIndex].Adapter;
+        }
+
         /// <summary>Points the OLAP stand-in at this cube data file.</summary>
         public static void UseCubeFile(string path) => Microsoft.AnalysisServices.AdomdClient.AdomdServer.DataFile = path;
     }
