@@ -235,5 +235,62 @@ namespace RenmeDor.Tests
             SiteResponse next = PostBack(dp.Client, url, html, "btnNext");
             Assert.Equal($"/datapackage/Next.aspx?frompage=list&action=edit&packageid={a}", next.Headers["Location"]);
         }
+
+        string Name(int id) => (string)site.Scalar("SELECT PackageName FROM DataPackages WHERE PackageId = @p0", id);
+
+        [Fact]
+        public void PackageListSortsFiltersRenamesAndDuplicates()
+        {
+            DpClient dp = new DpClient(site);
+            int a = dp.CsvPackage(), b = dp.CsvPackage();
+            dp.Raw("rename", "datapkgid", a, "name", "Zeta sales", "desc", new string('q', 90));
+            XElement mine = dp.Call("listpackages", "sortby", "Name", "ascending", "true").Elements("Package").First(p => p.Element("Id").Value == a.ToString());
+            Assert.Equal("Zeta sales|administrator|file.svg", string.Join("|", new[] { "Name", "OwnerName", "Icon" }.Select(f => mine.Element(f).Value)));
+            Assert.Equal(1, site.Scalar("SELECT PrimaryAdapter FROM DataPackages WHERE PackageId = @p0", a));
+
+            Func<string, bool, string, List<string>> grid = (by, asc, owner) => dp.Call("querypackages", "sortby", by, "ascending", asc ? "1" : "0", "owner", owner)
+                .Element("data").Elements("row").Select(r => (string)r.Attribute("datapkgid")).ToList();
+            foreach (string by in new[] { "Name", "Owner", "LastProcessed", "LastModified", "Source" })
+            {
+                List<string> up = grid(by, true, "1"), down = grid(by, false, "");
+                up.Reverse();
+                Assert.Equal(up, down);
+            }
+            List<string> byName = grid("Name", true, "1");
+            Assert.True(byName.IndexOf(b.ToString()) < byName.IndexOf(a.ToString()));
+            Assert.Empty(grid("Name", true, "999"));
+            XElement table = dp.Call("querypackages", "sortby", "LastModified", "ascending", "false");
+            Assert.Equal("PackageId Name Description Owner Last Processed Last Modified Source Modified By", string.Join(" ", table.Element("schema").Elements().Select(c => (string)c.Attribute("name"))));
+            Assert.Equal($"{b}|{Name(b)}||administrator|--", string.Join("|", table.Element("data").Elements("row").First().Elements().Take(5).Select(c => c.Value)));
+            Assert.Equal("Zeta sales|" + new string('q', 80) + "...|administrator|--|Text File|--", string.Join("|", table.Element("data").Elements("row")
+                .First(r => (string)r.Attribute("datapkgid") == a.ToString()).Elements().Where((c, i) => i != 0 && i != 5).Select(c => c.Value)));
+
+            Assert.Equal("", dp.Raw("duplicate", "items", $"{a};{a}"));
+            Assert.Equal(new object[] { "Zeta sales - Copy", "Zeta sales - Copy (1)" }, site.Query("SELECT PackageName FROM DataPackages WHERE PackageName LIKE 'Zeta sales - %' ORDER BY 1").Select(r => r[0]));
+            Assert.Equal(819m, site.Scalar("SELECT SUM(amount) FROM \"administrator_zeta_sales_-_copy__1_\".sales"));
+        }
+
+        [Fact]
+        public void ProcessedCubeAnswersMdxAndDeletesAsAsked()
+        {
+            DpClient dp = new DpClient(site);
+            int id = dp.CsvPackage();
+            string name = Name(id), schema = "administrator_" + name.ToLower();
+            site.Invoke(typeof(Probe), "ProcessPackage", id);
+            Assert.Equal("All=819,78; North=504,48; South=315,30", site.Invoke(typeof(Probe), "Mdx", name,
+                $"SELECT {{[Measures].[Amount], [Measures].[Units]}} ON 0, [Region].[Region].MEMBERS ON 1 FROM [{name}]"));
+            Assert.Equal("Bikes=252", site.Invoke(typeof(Probe), "Mdx", name, $"SELECT [Measures].[Amount] ON 0, {{[Product].[Product].&[Bikes]}} ON 1 FROM [{name}] WHERE [Region].[Region].&[North]"));
+            Assert.StartsWith("Processed the cube", (string)site.Scalar("SELECT Message FROM ProcessLog WHERE PackageId = @p0", id));
+            Assert.NotEqual(new DateTime(9999, 12, 31), site.Scalar("SELECT LastProcessedDate FROM DataPackages WHERE PackageId = @p0", id));
+
+            Assert.Equal("", dp.Raw("delete", "datapkgid", id.ToString(), "cube", "true", "pkg", "false"));
+            Assert.DoesNotContain($"Name=\"{name}\"", File.ReadAllText(System.IO.Path.Combine(site.SitePath, "cubes.xml")));
+            Assert.Equal(new DateTime(9999, 12, 31), site.Scalar("SELECT LastProcessedDate FROM DataPackages WHERE PackageId = @p0", id));
+            Assert.Equal(12L, site.Scalar($"SELECT COUNT(*) FROM \"{schema}\".sales"));
+
+            dp.Raw("delete", "datapkgid", id.ToString(), "cube", "true", "pkg", "true");
+            Assert.Equal(new object[] { 0L, 0L, 0L }, site.Query("SELECT (SELECT COUNT(*) FROM DataPackages WHERE PackageId = @p0), (SELECT COUNT(*) FROM ProcessLog WHERE PackageId = @p0), "
+                + "(SELECT COUNT(*) FROM pg_namespace WHERE nspname = @p1)", id, schema).Single());
+        }
     }
 }

@@ -90,6 +90,55 @@ namespace RenmeDor.Tests
             inter.Adapter = inter.Package.Adapters[adapterIndex].Adapter;
         }
 
+        /// <summary>Processes a package's cube as the designer does after a refresh (its Analysis Services server looked up, then saved).</summary>
+        public static void ProcessPackage(int id)
+        {
+            var cn = GlobalCache.Current.GetConnection();
+            try
+            {
+                var dp = new DataLayer.DataPackage { Connection = cn, Id = id, Binder = new DeserializationBinder() };
+                dp.Load();
+                var def = (UniversalData.DataPackageDefV2)dp.PackageDef;
+                var cfg = DataPackageHandler.GetLocalSqlInfo(def);
+                def.Database.ServerName = UniversalData.DataPackageWorker.GetServerName(cn, cfg.GetSSASAdmin(def.IsTabularMode).DataSourceId);
+                def.ProcessData(cfg, false, false);
+                dp.Save();
+            }
+            finally
+            {
+                cn.Close();
+            }
+        }
+
+        /// <summary>An MDX query's rows through the OLAP stand-in: "caption=cell,cell" joined by "; ".</summary>
+        public static string Mdx(string catalog, string mdx)
+        {
+            using (var cn = new Microsoft.AnalysisServices.AdomdClient.AdomdConnection("Data Source=localhost;Catalog=" + catalog))
+            {
+                cn.Open();
+                var cs = new Microsoft.AnalysisServices.AdomdClient.AdomdCommand(mdx, cn).ExecuteCellSet();
+                int columns = cs.Axes[0].Set.Tuples.Count;
+                return string.Join("; ", cs.Axes[1].Set.Tuples.Select((t, r) => t.Members[0].Caption + "="
+                    + string.Join(",", Enumerable.Range(0, columns).Select(c => Convert.ToString(cs.Cells[c, r].Value, System.Globalization.CultureInfo.InvariantCulture)))));
+            }
+        }
+
+        /// <summary>The servers of a stored package's database sources.</summary>
+        public static string PackageServers(int id)
+        {
+            var cn = GlobalCache.Current.GetConnection();
+            try
+            {
+                var dp = new DataLayer.DataPackage { Connection = cn, Id = id, Binder = new DeserializationBinder() };
+                dp.Load();
+                return string.Join(",", ((UniversalData.DataPackageDefV2)dp.PackageDef).Adapters.Select(g => g.Adapter).OfType<UniversalData.Adapter.RelationalAdapter>().Select(a => a.ServerInfo.ServerName));
+            }
+            finally
+            {
+                cn.Close();
+            }
+        }
+
         /// <summary>Points the OLAP stand-in at this cube data file.</summary>
         public static void UseCubeFile(string path) => Microsoft.AnalysisServices.AdomdClient.AdomdServer.DataFile = path;
     }
