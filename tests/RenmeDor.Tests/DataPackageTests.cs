@@ -82,7 +82,6 @@ namespace RenmeDor.Tests
         public int CsvPackage(string file = "Sales.csv", string csv = null)
         {
             string interobjid = InterObjId(Redirect("connectadapter", "adapterid", "1"));
-            Directory.CreateDirectory(System.IO.Path.Combine(Site.SitePath, "temporary"));
             File.WriteAllText(System.IO.Path.Combine(Site.SitePath, "temporary", SessionId + ".csv"), csv ?? Csv);
             Assert.Equal($"TableSelector.aspx?interobjid={interobjid}&datapkgid=&merge=0", Redirect("processupload", "interobjid", interobjid, "filename", file));
             string table = System.IO.Path.GetFileNameWithoutExtension(file).ToLower();
@@ -291,6 +290,46 @@ namespace RenmeDor.Tests
             dp.Raw("delete", "datapkgid", id.ToString(), "cube", "true", "pkg", "true");
             Assert.Equal(new object[] { 0L, 0L, 0L }, site.Query("SELECT (SELECT COUNT(*) FROM DataPackages WHERE PackageId = @p0), (SELECT COUNT(*) FROM ProcessLog WHERE PackageId = @p0), "
                 + "(SELECT COUNT(*) FROM pg_namespace WHERE nspname = @p1)", id, schema).Single());
+        }
+
+        [Fact]
+        public void PackagesExportAndImportIntoAFreshSiteWithItsServerRenamed()
+        {
+            DpClient dp = new DpClient(site);
+            using (SourceDb src = new SourceDb())
+            using (SiteFixture fresh = new SiteFixture())
+            {
+                string inter = src.Connect(dp);
+                dp.Redirect("confirmsql", "interobjid", inter, "database", src.Name, "sql", "SELECT * FROM orders");
+                int id = int.Parse(dp.Imported("interobjid", inter).Element("PackageId").Value);
+                Assert.Equal("deployment/ExportRunner.aspx", dp.Redirect("exportpackages", "indices", new[] { id.ToString() }, "decrypted", "true"));
+                XElement export = dp.Call("getpkgexports");
+                for (int i = 0; i < 100 && export.Element("Status").Value != "Finished"; i++, Thread.Sleep(100))
+                    export = dp.Call("getpkgexports");
+                Assert.Equal(Name(id), export.Element("Packages").Value);
+
+                DpClient other = new DpClient(fresh);
+                Assert.Equal("", other.Raw("listimppkgs"));
+                File.Copy(System.IO.Path.Combine(site.SitePath, "temporary", dp.SessionId + ".dpkg"), System.IO.Path.Combine(fresh.SitePath, "temporary", other.SessionId + ".dpkg"));
+                Assert.Equal(Name(id) + " false", string.Join(" ", other.Call("listimppkgs").Elements().Select(p => p.Element("Name").Value + " " + p.Element("Exists").Value)));
+                Assert.Equal("deployment/FindReplace.aspx", other.Redirect("findreplace", "owner", "0", "decrypted", "true", "ignoredup", "false", "ids", new[] { "0" }));
+                other.Raw("updatemappings", "mappings", new[] { new XElement("item", new XElement("find", "127.0.0.1"), new XElement("replace", "localhost")) });
+                Func<bool, string> import = ignore =>
+                {
+                    Assert.Equal("deployment/ImportPackages.aspx", other.Redirect("importpackages", "owner", "0", "decrypted", "true", "ignoredup", ignore ? "true" : "false", "ids", new[] { "0" }));
+                    XElement state = other.Call("getpkgimports");
+                    for (int i = 0; i < 100 && state.Element("Status").Value != "Finished"; i++, Thread.Sleep(100))
+                        state = other.Call("getpkgimports");
+                    return state.Element("Items").Elements().Single().Element("Status").Value;
+                };
+                Assert.Equal("Imported", import(false));
+                int copy = (int)fresh.Scalar("SELECT PackageId FROM DataPackages WHERE PackageName = @p0", Name(id));
+                Assert.Equal("localhost", fresh.Invoke(typeof(Probe), "PackageServers", copy));
+                Assert.Equal(69.75m, fresh.Scalar($"SELECT SUM(amount) FROM administrator_{Name(id).ToLower()}.query"));
+                Assert.Equal("Ignored", import(true));
+                Assert.Equal("Replaced", import(false));
+                Assert.Equal(1L, fresh.Scalar("SELECT COUNT(*) FROM DataPackages WHERE PackageName = @p0 AND PackageId <> @p1", Name(id), copy));
+            }
         }
     }
 }
