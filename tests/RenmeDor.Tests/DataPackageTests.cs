@@ -267,6 +267,9 @@ namespace RenmeDor.Tests
             Assert.Equal("", dp.Raw("duplicate", "items", $"{a};{a}"));
             Assert.Equal(new object[] { "Zeta sales - Copy", "Zeta sales - Copy (1)" }, site.Query("SELECT PackageName FROM DataPackages WHERE PackageName LIKE 'Zeta sales - %' ORDER BY 1").Select(r => r[0]));
             Assert.Equal(819m, site.Scalar("SELECT SUM(amount) FROM \"administrator_zeta_sales_-_copy__1_\".sales"));
+            dp.Raw("delete", "datapkgid", site.Scalar("SELECT PackageId FROM DataPackages WHERE PackageName = 'Zeta sales - Copy'").ToString(), "pkg", "true", "cube", "false");
+            Assert.Equal(new object[] { 0L, 0L }, site.Query("SELECT (SELECT COUNT(*) FROM DataPackages WHERE PackageName = 'Zeta sales - Copy'), "
+                + "(SELECT COUNT(*) FROM pg_namespace WHERE nspname = 'administrator_zeta_sales_-_copy')").Single());
         }
 
         [Fact]
