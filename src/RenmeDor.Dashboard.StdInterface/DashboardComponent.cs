@@ -254,5 +254,20 @@ namespace RenmeDor.Dashboard.StdInterface
         public virtual void RecoverFromSnapshot()
         {
         }
+
+        public virtual void SaveState()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void RegisterFallbackAction(Action action)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void UnregisterFallbackAction(Action action)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -199,5 +199,37 @@ namespace RenmeDor
                 Response.End();
             }
         }
+
+        /// <summary>
+        /// The page that opened this one (query value frompage).
+        /// </summary>
+        public string FromPage
+        {
+            get { return Request.QueryString["frompage"]; }
+        }
+
+        /// <summary>
+        /// What the page is asked to do (query value action).
+        /// </summary>
+        public string Action
+        {
+            get { return Request.QueryString["action"]; }
+        }
+
+        /// <summary>
+        /// Whether the site shows its new interface (the setting UseClassicInterface is not on).
+        /// </summary>
+        public bool NewInterface2014
+        {
+            get { return !AppKeyReader.GetBool("UseClassicInterface"); }
+        }
+
+        /// <summary>
+        /// Writes a script that runs when the response is read.
+        /// </summary>
+        protected void ExecuteScript(string script)
+        {
+            Response.Write(string.Format("<script type=\"text/javascript\">{0}</script>", script));
+        }
     }
 }

@@ -30,3 +30,8 @@ namespace RenmeDor.OEMObjectModel { }
 namespace RenmeDor.UIFramework.CubeDesigner { }
 namespace ComponentArt.Web.UI { }
 namespace Infragistics.WebUI.UltraWebNavigator { }
+namespace RenmeDor.UniversalData.Adapter.AnalysisServices { }
+namespace RenmeDor.Dashboard.UI { }
+namespace UIControls.WebListbar { }
+namespace UIControls.WebTree { }
+namespace Infragistics.WebUI.UltraWebTab { }

@@ -84,5 +84,13 @@ namespace RenmeDor
             }
             session.Reports.Remove(reportId);
         }
+
+        /// <summary>
+        /// The value of the object's property of that name.
+        /// </summary>
+        public static object GetPropertyValue(object target, string propertyName)
+        {
+            return target.GetType().GetProperty(propertyName).GetValue(target, null);
+        }
     }
 }

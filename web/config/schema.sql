@@ -148,6 +148,14 @@ CREATE TABLE IF NOT EXISTS JobLogs (
     SubscriptionId integer NOT NULL, Description citext NOT NULL DEFAULT '', ReportId integer NOT NULL,
     OwnerId integer NOT NULL, ReportName citext NOT NULL DEFAULT '', OwnerName citext NOT NULL DEFAULT '',
     LogDate timestamp NOT NULL, Duration double precision NOT NULL, Message citext NOT NULL DEFAULT '');
+ALTER TABLE DataPackages ADD COLUMN IF NOT EXISTS Version integer NOT NULL DEFAULT 0;
+ALTER TABLE DataPackages ADD COLUMN IF NOT EXISTS PrimaryAdapter integer;
+ALTER TABLE DataPackages ADD COLUMN IF NOT EXISTS PackageDef bytea;
+
+CREATE TABLE IF NOT EXISTS ProcessLog (
+    PackageId integer NOT NULL, Date timestamp NOT NULL DEFAULT LOCALTIMESTAMP, Message citext NOT NULL DEFAULT '',
+    Duration double precision NOT NULL DEFAULT 0);
+
 -- Built-in rows.
 INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-TW', 1028, 'Chinese (Traditional)'),
     (2, 'zh-CN', 2052, 'Chinese (Simplified)'), (3, 'ja-JP', 1041, 'Japanese'), (4, 'fr-FR', 1036, 'French'),
@@ -162,4 +170,4 @@ INSERT INTO Folders (FolderId, FolderName, ParentFolderId, OwnerId, Inherited) V
     (5, 'Data Sources', 1, 1, 'N') ON CONFLICT DO NOTHING;
 
 DELETE FROM SchemaInfo;
-INSERT INTO SchemaInfo VALUES (3);
+INSERT INTO SchemaInfo VALUES (4);
