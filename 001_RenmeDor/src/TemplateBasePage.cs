@@ -26,6 +26,8 @@ using System.Data.OleDb;
 using RenmeDor.DataLayer;
 using RenmeDor.DataLayer.CRUDProvider;
 using Newtonsoft.Json.Linq;
+using ITemplate = RenmeDor.Template.ITemplate;
+using Dimension = RenmeDor.Adapter.StdInterface.Dimension;
 
 public class TemplateBasePage : NewUIBasePage, ITemplate
 {
@@ -69,9 +71,9 @@ public class TemplateBasePage : NewUIBasePage, ITemplate
     {
         _coreService = new TemplateCoreService(this);
         ContainerId = Request.QueryString["containerId"];
-        // IsNewReport is required: bool.Parse throws if the query value is missing or not
-        // "true"/"false", unlike the optional values below.
-        IsNewReport = bool.Parse(Request.QueryString["IsNewReport"]);
+        // IsNewReport is optional like the values below (false when missing): the chart catalog
+        // is opened without it.
+        IsNewReport = bool.TryParse(Request.QueryString["IsNewReport"], out bool isNewReport) && isNewReport;
 
         bool isInsight;
         if (bool.TryParse(Request.QueryString["isInsight"], out isInsight))

@@ -14,6 +14,7 @@ using RenmeDor.Template.Insight.Templates;
 using RenmeDor.Template.Insight;
 using RenmeDor.Template.Client;
 using RenmeDor.Template.JSTemplate;
+using RenmeDor;
 
 /// <summary>
 /// Handles all requests to build a new template.

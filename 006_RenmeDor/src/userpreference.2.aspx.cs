@@ -23,7 +23,7 @@ namespace RenmeDor
     /// <summary>
     ///		Summary description for UserPreference.
     /// </summary>
-    public class UserPreference : BasePage, System.Web.SessionState.IRequiresSessionState
+    public partial class UserPreference : BasePage, System.Web.SessionState.IRequiresSessionState
     {
 		protected new System.Web.Profile.DefaultProfile Profile
 		{
@@ -41,66 +41,6 @@ namespace RenmeDor
 			}
 		}
 
-        protected System.Web.UI.WebControls.Label lblLogo;
-        protected System.Web.UI.WebControls.Label Label2;
-        protected System.Web.UI.WebControls.Label Label4;
-        protected System.Web.UI.WebControls.Label Label7;
-        protected System.Web.UI.WebControls.TextBox txtEMail;
-        protected System.Web.UI.WebControls.Label Label5;
-        protected System.Web.UI.WebControls.DropDownList ddlPreferedLanguage;
-        protected System.Web.UI.WebControls.Label Label9;
-        protected System.Web.UI.WebControls.DropDownList ddlCurrentFormat;
-        protected System.Web.UI.WebControls.Label Label8;
-        protected System.Web.UI.WebControls.DropDownList ddlRowsPerPage;
-
-        protected System.Web.UI.WebControls.Label lbChartDefaultFont;
-        protected System.Web.UI.WebControls.DropDownList txtChartDefaultFont;
-        protected System.Web.UI.WebControls.Label lbReportFontSize;
-        protected System.Web.UI.WebControls.RadioButton rdoFontDefault;
-        protected System.Web.UI.WebControls.RadioButton rdoFontMedium;
-        protected System.Web.UI.WebControls.RadioButton rdoFontLarge;
-        
-        protected System.Web.UI.WebControls.Label lbMobileSwitchSheet;
-        protected System.Web.UI.WebControls.CheckBox chkMobileSwitchSheet;
-        
-        protected System.Web.UI.WebControls.Label Label3;
-        protected System.Web.UI.WebControls.DropDownList ddlDefaultHomePage;
-        protected System.Web.UI.WebControls.Label Label1;
-        protected System.Web.UI.WebControls.CheckBox chkHideBanner;
-        protected System.Web.UI.WebControls.Label lbAutoSaveRepeat;
-        protected System.Web.UI.WebControls.DropDownList ddlAutoSaveRepeat;
-        protected ASP.dashboard_dialogs_report_exportoptionctrl_ascx eoc;
-
-        protected System.Web.UI.WebControls.Label Label6;
-        protected System.Web.UI.WebControls.RadioButton rdoTab;
-        protected System.Web.UI.WebControls.RadioButton rdoSemicolon;
-        protected System.Web.UI.WebControls.RadioButton rdoComma;
-        protected System.Web.UI.WebControls.RadioButton rdoSpace;
-        protected System.Web.UI.WebControls.RadioButton rdoOther;
-        protected System.Web.UI.WebControls.TextBox txtDelimeter;
-        protected System.Web.UI.HtmlControls.HtmlTableRow rowDelimeter;
-
-        protected System.Web.UI.WebControls.Label Label10;
-        protected System.Web.UI.WebControls.RadioButton rdoNone;
-        protected System.Web.UI.WebControls.RadioButton rdoSingleQuote;
-        protected System.Web.UI.WebControls.RadioButton rdoDoubleQuote;
-        protected System.Web.UI.HtmlControls.HtmlTableRow rowQualifier;
-
-        protected System.Web.UI.WebControls.CheckBox chkColumnHeader;
-        protected System.Web.UI.HtmlControls.HtmlTableRow rowHeader; 
-      
-        protected System.Web.UI.WebControls.CheckBox chkColumnHierarchy;
-        protected System.Web.UI.WebControls.CheckBox chkRowHierarchy;
-        protected System.Web.UI.HtmlControls.HtmlTableRow rowHierarchy; 
-      
-        protected System.Web.UI.WebControls.Label Label11;
-        protected System.Web.UI.WebControls.RadioButton rdoHierarchicalCSV;
-        protected System.Web.UI.WebControls.RadioButton rdoFlatCSV;
-        protected System.Web.UI.HtmlControls.HtmlTableRow rCellStyle; 
-        
-        protected System.Web.UI.WebControls.Button btnOk;
-        protected System.Web.UI.WebControls.Button btnCancel;
-        protected System.Web.UI.HtmlControls.HtmlForm Form1;
         protected LanguageProcessor languageProcessor1;
 		private System.ComponentModel.IContainer components;
 
@@ -394,6 +334,8 @@ namespace RenmeDor
 
 		protected void Page_Load(object sender, System.EventArgs e)
 		{
+            eoc.PageType = "UserPreference";
+            txtEMail.MaxLength = 256;
             eoc.ShowSheetSelection = false;
             eoc.ShowExpandAll = true;
 
@@ -449,7 +391,7 @@ namespace RenmeDor
         private void InitializeComponent()
 		{
             this.components = new System.ComponentModel.Container();
-            this.languageProcessor1 = new UIControls.LanguageProcessor(this.components);
+            this.languageProcessor1 = new global::UIControls.LanguageProcessor(this.components);
             // 
             // languageProcessor1
             // 

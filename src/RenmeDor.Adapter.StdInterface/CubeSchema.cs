@@ -36,13 +36,13 @@ namespace RenmeDor.Adapter.StdInterface
             foreach (DataRow d in Rows(cn, "MDSCHEMA_DIMENSIONS", catalog, null, cube))
             {
                 Hierarchy owner = new Hierarchy { Name = (string)d["DIMENSION_NAME"], Caption = (string)d["DIMENSION_CAPTION"], KeyAttribute = (string)d["DEFAULT_HIERARCHY"] };
-                MdxDimentionType type = (MdxDimentionType)(int)d["DIMENSION_TYPE"];
+                Dimension.DimensionTypes type = (Dimension.DimensionTypes)(int)d["DIMENSION_TYPE"];
                 foreach (DataRow h in Rows(cn, "MDSCHEMA_HIERARCHIES", catalog, null, cube, d["DIMENSION_UNIQUE_NAME"]))
                 {
                     Dimension dim = new Dimension { Name = owner.Name + "." + (string)h["HIERARCHY_NAME"], Caption = (string)h["HIERARCHY_CAPTION"], DimensionType = type, Hierarchy = owner };
                     foreach (DataRow l in Rows(cn, "MDSCHEMA_LEVELS", catalog, null, cube, null, h["HIERARCHY_UNIQUE_NAME"]).Where(l => (int)l["LEVEL_NUMBER"] > 0))
                     {
-                        dim.Levels.Add(new Level { Name = (string)l["LEVEL_UNIQUE_NAME"], Caption = (string)l["LEVEL_CAPTION"], LevelType = (MdxLevelType)(int)l["LEVEL_TYPE"] });
+                        dim.Levels.Add(new Level { Name = (string)l["LEVEL_UNIQUE_NAME"], Caption = (string)l["LEVEL_CAPTION"], LevelType = (Level.LevelTypes)(int)l["LEVEL_TYPE"] });
                     }
                     dim.IsAttribute = dim.Levels.Count == 1;
                     dim.Icon = dim.IsAttribute ? "attribute.svg" : "hierarchy.svg";
@@ -60,6 +60,22 @@ namespace RenmeDor.Adapter.StdInterface
         private static IEnumerable<DataRow> Rows(AdomdConnection cn, string schema, params object[] restrictions)
         {
             return cn.GetSchemaDataSet(schema, restrictions).Tables[0].Rows.Cast<DataRow>();
+        }
+
+        /// <summary>
+        /// The attribute or user hierarchy of that name ("Dimension.Hierarchy"), or null.
+        /// </summary>
+        public Dimension GetDimension(string name)
+        {
+            return Dimensions.Cast<Dimension>().FirstOrDefault(d => d.Name == name);
+        }
+
+        /// <summary>
+        /// The dimension of that name, or null.
+        /// </summary>
+        public Hierarchy GetHierarchy(string name)
+        {
+            return Hierarchies.Find(h => h.Name == name);
         }
     }
 }

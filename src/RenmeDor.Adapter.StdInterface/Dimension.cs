@@ -14,8 +14,29 @@ namespace RenmeDor.Adapter.StdInterface
         public string Icon = string.Empty;
         public string DisplayFolder = string.Empty;
         public bool IsAttribute;
-        public MdxDimentionType DimensionType;
+        public DimensionTypes DimensionType;
         public Hierarchy Hierarchy;
         public List<Level> Levels = new List<Level>();
+
+        /// <summary>
+        /// The type of a cube dimension (OLE DB for OLAP MD_DIMTYPE_*; Fasttrack: the product's
+        /// own quick-analysis dimensions, which no schema rowset gives).
+        /// </summary>
+        public enum DimensionTypes
+        {
+            Unknown = 0,
+            Time = 1,
+            Measure = 2,
+            Other = 3,
+            Fasttrack = 0x100
+        }
+
+        /// <summary>
+        /// True when one of its levels is of that type.
+        /// </summary>
+        public bool ContainsType(Level.LevelTypes levelType)
+        {
+            return Levels.Exists(l => l.LevelType == levelType);
+        }
     }
 }

@@ -7,5 +7,10 @@ namespace RenmeDor.Adapter.StdInterface
     {
         string Name { get; }
         string Caption { get; }
+
+        /// <summary>
+        /// The unique name ([Measures].[Sales Amount] …).
+        /// </summary>
+        string FullName { get; }
     }
 }

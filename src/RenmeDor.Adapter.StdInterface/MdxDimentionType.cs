@@ -1,13 +1,13 @@
 namespace RenmeDor.Adapter.StdInterface
 {
     /// <summary>
-    /// The type of a cube dimension (OLE DB for OLAP MD_DIMTYPE_*).
+    /// The dimension types under the names the schema tree gives them (Dimension.DimensionTypes).
     /// </summary>
-    public enum MdxDimentionType
+    public static class MdxDimentionType
     {
-        Unknown = 0,
-        Time = 1,
-        Measure = 2,
-        Other = 3
+        public const Dimension.DimensionTypes Unknown = Dimension.DimensionTypes.Unknown;
+        public const Dimension.DimensionTypes Time = Dimension.DimensionTypes.Time;
+        public const Dimension.DimensionTypes Measure = Dimension.DimensionTypes.Measure;
+        public const Dimension.DimensionTypes Other = Dimension.DimensionTypes.Other;
     }
 }

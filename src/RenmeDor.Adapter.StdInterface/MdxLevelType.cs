@@ -1,17 +1,17 @@
 namespace RenmeDor.Adapter.StdInterface
 {
     /// <summary>
-    /// The type of a level (OLE DB for OLAP MDLEVEL_TYPE_*).
+    /// The level types under the names the schema tree gives them (Level.LevelTypes).
     /// </summary>
-    public enum MdxLevelType
+    public static class MdxLevelType
     {
-        Regular = 0x0,
-        All = 0x1,
-        TimeYears = 0x14,
-        TimeHalfYears = 0x24,
-        TimeQuarters = 0x44,
-        TimeMonths = 0x84,
-        TimeWeeks = 0x104,
-        TimeDays = 0x204
+        public const Level.LevelTypes Regular = Level.LevelTypes.Regular;
+        public const Level.LevelTypes All = Level.LevelTypes.All;
+        public const Level.LevelTypes TimeYears = Level.LevelTypes.TimeYear;
+        public const Level.LevelTypes TimeHalfYears = Level.LevelTypes.TimeHalfYear;
+        public const Level.LevelTypes TimeQuarters = Level.LevelTypes.TimeQuarter;
+        public const Level.LevelTypes TimeMonths = Level.LevelTypes.TimeMonth;
+        public const Level.LevelTypes TimeWeeks = Level.LevelTypes.TimeWeek;
+        public const Level.LevelTypes TimeDays = Level.LevelTypes.TimeDay;
     }
 }

@@ -239,5 +239,38 @@ namespace RenmeDor.Dashboard.StdInterface
         public virtual void WriteAdditionalOverriddenResults(System.Xml.XmlTextWriter writer)
         {
         }
+
+        /// <summary>
+        /// The component's public property or field of that name.
+        /// </summary>
+        public object this[string name]
+        {
+            get { return Utility.GetPropertyValue(this, name); }
+            set { Utility.SetPropertyValue(this, name, value); }
+        }
+
+        /// <summary>
+        /// Answers a request the part's client script sends (the command and its JSON properties);
+        /// null when the part has no answer.
+        /// </summary>
+        public virtual string HandleJSClientRequest(string command, dynamic props)
+        {
+            return null;
+        }
+
+        public void SaveState()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void RegisterFallbackAction(Action action)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void UnregisterFallbackAction(Action action)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -465,16 +465,20 @@ namespace RenmeDor.Dashboard.StdInterface
         }
 
         /// <summary>
-        /// Inserts a sheet at the index with the component as its part, and shows it.
+        /// Inserts a sheet at the index (at the end for -1) with the component as its part (an
+        /// empty sheet for none), and shows it.
         /// </summary>
         public void InsertNewSheet(int index, DashboardComponent component)
         {
             Sheet sheet = new Sheet { Id = Sheets.Max(s => s.Id) + 1 };
             sheet.Name = "Sheet" + (sheet.Id + 1);
-            Sheets.Insert(Math.Max(0, Math.Min(index, Sheets.Count)), sheet);
+            Sheets.Insert(index < 0 ? Sheets.Count : Math.Min(index, Sheets.Count), sheet);
             CurrentSheetId = sheet.Id;
-            NewRow(true).Columns[0].InnerComponent = component;
-            component.New();
+            if (component != null)
+            {
+                NewRow(true).Columns[0].InnerComponent = component;
+                component.New();
+            }
         }
 
         /// <summary>
@@ -588,6 +592,19 @@ namespace RenmeDor.Dashboard.StdInterface
                 number++;
             }
             return typeName + number;
+        }
+
+        public Sheet CurrentSheet
+        {
+            get { return FindSheetById(CurrentSheetId); }
+        }
+
+        /// <summary>
+        /// Deletes the last sheet with its parts (a report keeps its last sheet).
+        /// </summary>
+        public void DeleteLastSheet()
+        {
+            DeleteSheet(Sheets.Count - 1);
         }
     }
 }

@@ -122,5 +122,18 @@ namespace RenmeDor.DataLayer
             }
             return roles;
         }
+
+        // The personal preferences (UserPreference.aspx).
+        [Column("ChartDefaultFont")] public string ChartDefaultFont = string.Empty;
+        [Column("ReportFontSize")] public int ReportFontSize;
+        [Column("MobileSwitchSheet")] public int MobileSwitchSheet;
+        [Column("ExportOptions")] public string ExportOptions = string.Empty;
+        [Column("AutoSaveRepeat")] public int AutoSaveRepeat;
+        [Column("CsvDelimeter")] public string CsvDelimeter = ",";
+        [Column("CsvQualifier")] public string CsvQualifier = "\"";
+        [Column("CsvColumnHeader")] public bool CsvColumnHeader = true;
+        [Column("CsvColumnHierarchy")] public bool CsvColumnHierarchy;
+        [Column("CsvRowHierarchy")] public bool CsvRowHierarchy;
+        [Column("CsvCellHierarchy")] public bool CsvCellHierarchy;
     }
 }

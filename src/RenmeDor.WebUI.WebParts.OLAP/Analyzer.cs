@@ -70,6 +70,7 @@ namespace RenmeDor.WebUI.WebParts.OLAP
         public override void Refresh()
         {
             result = null;
+            Charts.ForEach(c => c.Refresh());
         }
 
         public override void Close()
@@ -101,7 +102,7 @@ namespace RenmeDor.WebUI.WebParts.OLAP
             {
                 columns.Add(Measures.Count > 0 ? "{" + string.Join(", ", Measures) + "}" : "[Measures].Members");
             }
-            StringBuilder mdx = new StringBuilder("SELECT ");
+            StringBuilder mdx = new StringBuilder(WithClause() + "SELECT ");
             mdx.Append(string.Join(" * ", columns)).Append(" ON COLUMNS");
             if (RowHierarchies.Count > 0)
             {
@@ -145,7 +146,7 @@ namespace RenmeDor.WebUI.WebParts.OLAP
             }
             CellSet cs = Query();
             StringBuilder html = new StringBuilder();
-            html.AppendFormat("<div id=\"{0}\" class=\"part\"><div class=\"caption\">{1}</div><table class=\"pivot\">", ClientId, HttpUtility.HtmlEncode(Caption));
+            html.AppendFormat("<div id=\"{0}\" class=\"part\"><div class=\"caption\">{1}</div>{2}<table class=\"pivot\">", ClientId, HttpUtility.HtmlEncode(Caption), QuickFilter());
             TupleCollection columns = cs.Axes[0].Set.Tuples;
             bool hasRows = cs.Axes.Count > 1;
             html.Append("<tr>");
@@ -168,7 +169,7 @@ namespace RenmeDor.WebUI.WebParts.OLAP
                 }
                 for (int col = 0; col < columns.Count; col++)
                 {
-                    html.AppendFormat("<td>{0}</td>", HttpUtility.HtmlEncode(hasRows ? cs.Cells[col, row].FormattedValue : cs.Cells[col].FormattedValue));
+                    html.AppendFormat("<td{1}>{0}</td>", HttpUtility.HtmlEncode(hasRows ? cs.Cells[col, row].FormattedValue : cs.Cells[col].FormattedValue), AlertStyle(cs, col, row));
                 }
                 html.Append("</tr>");
             }
@@ -229,6 +230,111 @@ namespace RenmeDor.WebUI.WebParts.OLAP
             }
             result = null;
             return true;
+        }
+
+        public List<CalculatedMeasure> Calculations = new List<CalculatedMeasure>();
+        public List<MeasureAlert> Alerts = new List<MeasureAlert>();
+        public List<DashboardComponent> Charts = new List<DashboardComponent>();
+
+        /// <summary>
+        /// The level (unique name) whose members the table offers as its quick filter, at most
+        /// QuickFilterLimit of them.
+        /// </summary>
+        public string QuickFilterLevel = string.Empty;
+        public int QuickFilterLimit;
+
+        /// <summary>
+        /// Adds a calculated measure (or gives the one of that name a new formula).
+        /// </summary>
+        public CalculatedMeasure AddCalculation(string name, string expression, string formatString, int solveOrder)
+        {
+            CalculatedMeasure calc = Calculations.Find(c => c.Name == name);
+            if (calc == null)
+            {
+                Calculations.Add(calc = new CalculatedMeasure { Name = name });
+            }
+            calc.Expression = expression;
+            calc.FormatString = formatString ?? string.Empty;
+            calc.SolveOrder = solveOrder;
+            result = null;
+            return calc;
+        }
+
+        /// <summary>
+        /// A chart drawn from this table's rows.
+        /// </summary>
+        public void RegisterChart(DashboardComponent chart)
+        {
+            if (!Charts.Contains(chart))
+            {
+                Charts.Add(chart);
+            }
+        }
+
+        /// <summary>
+        /// The table's rows with other measures (of the cube or calculated) on the columns.
+        /// </summary>
+        public CellSet QueryMeasures(List<string> measures)
+        {
+            List<string> kept = Measures, columns = ColumnHierarchies;
+            try
+            {
+                Measures = measures;
+                ColumnHierarchies = new List<string>();
+                using (SharedConnection sc = new SharedConnection(DataSourceId, CatalogName))
+                {
+                    return sc.ExecuteCellSet(GetMdx());
+                }
+            }
+            finally
+            {
+                Measures = kept;
+                ColumnHierarchies = columns;
+            }
+        }
+
+        private string WithClause()
+        {
+            return Calculations.Count == 0 ? string.Empty : "WITH " + string.Concat(Calculations.Select(c => string.Format("MEMBER {0} AS '{1}', FORMAT_STRING = '{2}', SOLVE_ORDER = {3} ",
+                c.UniqueName, c.Expression.Replace("'", "''"), c.FormatString.Replace("'", "''"), c.SolveOrder)));
+        }
+
+        private string QuickFilter()
+        {
+            if (QuickFilterLevel == string.Empty)
+            {
+                return string.Empty;
+            }
+            StringBuilder html = new StringBuilder().AppendFormat("<select class=\"quickfilter\" data-level=\"{0}\"><option value=\"\"></option>", HttpUtility.HtmlAttributeEncode(QuickFilterLevel));
+            using (SharedConnection sc = new SharedConnection(DataSourceId, CatalogName))
+            {
+                foreach (Member m in sc.ExecuteCellSet(string.Format("SELECT {{}} ON COLUMNS, {0}.MEMBERS ON ROWS FROM [{1}]", QuickFilterLevel, CubeName))
+                    .Axes[1].Set.Tuples.Take(QuickFilterLimit).Select(t => t.Members[0]))
+                {
+                    html.AppendFormat("<option value=\"{0}\"{1}>{2}</option>", HttpUtility.HtmlAttributeEncode(m.UniqueName), SlicerMembers.Contains(m.UniqueName) ? " selected=\"selected\"" : string.Empty, HttpUtility.HtmlEncode(m.Caption));
+                }
+            }
+            return html.Append("</select>").ToString();
+        }
+
+        /// <summary>
+        /// The colour of the first alert the cell's measure meets against its row's other measure.
+        /// </summary>
+        private string AlertStyle(CellSet cs, int col, int row)
+        {
+            Func<int, string> measure = c => cs.Axes[0].Set.Tuples[c].Members.Cast<Member>().Select(m => m.UniqueName).FirstOrDefault(n => n.StartsWith("[Measures]."));
+            bool hasRows = cs.Axes.Count > 1;
+            Func<int, object> value = c => hasRows ? cs.Cells[c, row].Value : cs.Cells[c].Value;
+            string name = measure(col);
+            foreach (MeasureAlert alert in Alerts.Where(a => name == "[Measures].[" + a.Left + "]"))
+            {
+                int right = Enumerable.Range(0, cs.Axes[0].Set.Tuples.Count).FirstOrDefault(c => measure(c) == "[Measures].[" + alert.Right + "]");
+                if (value(col) != null && value(right) != null && alert.Applies(Convert.ToDouble(value(col)), Convert.ToDouble(value(right))))
+                {
+                    return string.Format(" style=\"color:#{0:x6}\"", alert.Color & 0xffffff);
+                }
+            }
+            return string.Empty;
         }
     }
 }

@@ -199,5 +199,68 @@ namespace RenmeDor
                 Response.End();
             }
         }
+
+        /// <summary>
+        /// The page to go back to (the frompage query value).
+        /// </summary>
+        public string FromPage
+        {
+            get { return Request.QueryString["frompage"]; }
+        }
+
+        public bool IsITUser
+        {
+            get { return CurrentSession.Profile.IsITUser; }
+        }
+
+        /// <summary>
+        /// The company new objects belong to: the user's on a multi-company site, else the master.
+        /// </summary>
+        public int GetCompanyId()
+        {
+            return GOC.SiteConfiguration.IsMultiComp ? CurrentSession.Profile.CompanyId : RenmeDor.DataLayer.Company.MasterId;
+        }
+
+        /// <summary>
+        /// The features of the site's next version are on (Beta in system.config).
+        /// </summary>
+        public bool Beta
+        {
+            get { return GOC.SiteConfiguration.Beta; }
+        }
+
+        /// <summary>
+        /// The modern (2014) look, unless the site asks for the classic one (UseClassicInterface).
+        /// </summary>
+        public bool NewInterface2014
+        {
+            get { return !AppKeyReader.GetBool("UseClassicInterface"); }
+        }
+
+        /// <summary>
+        /// Labels the page's controls in the session's language: the resource set named by the
+        /// language processor, else the one named after the page's path (dashboard.dialogs.chart.Catalog …).
+        /// </summary>
+        protected void LoadLanguage(global::UIControls.LanguageProcessor2 language)
+        {
+            language.RuntimePage = this;
+            language.CurrentLanguage = CurrentLanguage;
+            if (string.IsNullOrEmpty(language.UserControlName))
+            {
+                language.UserControlName = AppRelativeVirtualPath.Substring(2).Replace(".aspx", string.Empty).Replace('/', '.');
+            }
+            language.LoadLanguageProfile();
+        }
+
+        /// <summary>
+        /// Runs a script in the window that opened the page's dialog (its frame's owner).
+        /// </summary>
+        protected void ExecuteScript(string script)
+        {
+            Response.Write(string.Format("<script language='JavaScript'>try {{ document.domain = '{0}'; }} catch(e) {{}}</script>", GetAppSetting("Domain")));
+            Response.Write(string.Format(IsBrowserIE && !IsBrowserIE11
+                ? @"<script>window.frameElement.ownerDocument.parentWindow.execScript(""{0}"", 'javascript');</script>"
+                : @"<script>window.frameElement.ownerDocument.defaultView.setTimeout(""{0}"", 0);</script>", script));
+        }
     }
 }

@@ -434,5 +434,15 @@ namespace RenmeDor
                 Utility.CloseConnection(cn);
             }
         }
+
+        /// <summary>
+        /// The schema reader of the data source's adapter and its connection settings.
+        /// </summary>
+        public RenmeDor.Adapter.StdInterface.ISchemaReader GetSchemaReader(int dataSourceId, out RenmeDor.Adapter.StdInterface.ConnectionInfo ci)
+        {
+            RenmeDor.Dashboard.StdInterface.SharedConnection sc = new RenmeDor.Dashboard.StdInterface.SharedConnection(dataSourceId, null);
+            ci = sc.ConnectionInfo;
+            return sc.SchemaReader;
+        }
     }
 }

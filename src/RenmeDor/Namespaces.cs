@@ -28,3 +28,13 @@ namespace RenmeDor.UniversalData.Analytics { }
 namespace RenmeDor.UniversalData.Interface { }
 namespace RenmeDor.OEMObjectModel { }
 namespace RenmeDor.UIFramework.CubeDesigner { }
+namespace RenmeDor.Template.Logics.CubeLogic { }
+namespace RenmeDor.Template.Server { }
+namespace RenmeDor.Template.HandlerSupport { }
+namespace RenmeDor.Template.Insight.Templates { }
+namespace RenmeDor.OEMServices.ReportTemplate { }
+namespace RenmeDor.DataLayer.CRUDProvider { }
+namespace RenmeDor.Adapter { }
+namespace AnalyzerMobile.Web.Globalization { }
+namespace AnalyzerMobile.Web.Essential { }
+namespace Infragistics.WebUI.UltraWebTab { }

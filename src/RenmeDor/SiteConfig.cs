@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Xml;
 using RenmeDor.DataLayer;
@@ -105,6 +106,8 @@ namespace RenmeDor
             IsOneDataSource = bool.Parse(Read(root, "IsOneDataSource", "false"));
             FixedASDBName = Read(root, "FixedASDBName", string.Empty);
             FixedCubeName = Read(root, "FixedCubeName", string.Empty);
+            Beta = bool.Parse(Read(root, "Beta", "false"));
+            RuntimeBehaviors.AutoSaveRepeat = int.Parse(Read(root, "AutoSaveRepeat", "0"));
             XmlElement policy = root["LogPolicy"];
             foreach (FieldInfo field in LogPolicyFields)
             {
@@ -181,6 +184,31 @@ namespace RenmeDor
         public RenmeDor.Dashboard.StdInterface.ComponentRegistry FindComponentRegistryByName(string name)
         {
             return RenmeDor.Dashboard.StdInterface.ComponentRegistry.Find(name);
+        }
+
+        /// <summary>
+        /// The features of the next version are on (Beta in system.config).
+        /// </summary>
+        public bool Beta;
+
+        /// <summary>
+        /// The number formats users may choose: the specific cultures, one a locale id.
+        /// </summary>
+        public static System.Globalization.CultureInfo[] GetCultures()
+        {
+            return System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.SpecificCultures)
+                .Where(c => c.LCID != 4096).GroupBy(c => c.LCID).Select(g => g.First()).OrderBy(c => c.DisplayName).ToArray();
+        }
+
+        /// <summary>
+        /// How the site behaves at run time: AutoSaveRepeat in system.config, the minutes between the
+        /// prompts to save an open report (0: no prompt).
+        /// </summary>
+        public RuntimeBehaviorSettings RuntimeBehaviors = new RuntimeBehaviorSettings();
+
+        public class RuntimeBehaviorSettings
+        {
+            public int AutoSaveRepeat;
         }
     }
 }

@@ -9,5 +9,15 @@ namespace RenmeDor
         public string Code = string.Empty;
         public int LocaleId;
         public string Name = string.Empty;
+
+        public string Text
+        {
+            get { return Name; }
+        }
+
+        public short LangId
+        {
+            get { return (short)Id; }
+        }
     }
 }

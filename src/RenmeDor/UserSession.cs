@@ -107,5 +107,10 @@ namespace RenmeDor
         {
             TempSnapshots[hash] = snapshot;
         }
+
+        /// <summary>
+        /// The locale (LCID) of the session's language.
+        /// </summary>
+        public int CurrentLocaleId;
     }
 }

@@ -84,5 +84,23 @@ namespace RenmeDor
             }
             session.Reports.Remove(reportId);
         }
+
+        /// <summary>
+        /// The public property (or field) of that name on the object.
+        /// </summary>
+        public static object GetPropertyValue(object target, string propertyName)
+        {
+            PropertyInfo property = target.GetType().GetProperty(propertyName);
+            if (property != null)
+            {
+                return property.GetValue(target, null);
+            }
+            FieldInfo field = target.GetType().GetField(propertyName);
+            if (field == null)
+            {
+                throw new MissingMemberException(target.GetType().Name, propertyName);
+            }
+            return field.GetValue(target);
+        }
     }
 }

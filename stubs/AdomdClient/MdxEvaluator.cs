@@ -1,11 +1,13 @@
 // Stand-in for the MDX engine of Analysis Services: a lexer, a recursive-descent parser and an
 // evaluator for the subset the product sends, computing cells from the facts of the cube data file.
 //
-//   query  := SELECT [axis {, axis}] FROM cube [WHERE set]
+//   query  := [WITH {MEMBER [Measures].[name] AS 'expr' [, FORMAT_STRING = 'f'] [, SOLVE_ORDER = n]}]
+//             SELECT [axis {, axis}] FROM cube [WHERE set]     (expr: MdxCalculations.cs)
 //   axis   := [NON EMPTY] set ON (COLUMNS | ROWS | 0 | 1)
 //   set    := term {* term}                      (crossjoin)
-//   term   := { [set {, set}] } | ( set {, set} ) | HEAD(set, n) | CROSSJOIN(set, set) | path
+//   term   := { [set {, set}] } | ( set {, set} ) | HEAD(set, n) | TAIL(set, n) | CROSSJOIN(set, set) | path
 //   path   := seg {. seg} [.MEMBERS | .ALLMEMBERS | .CHILDREN],  seg := [name] | &[name] | word
+//             (a first segment [Dimension.Hierarchy] names that hierarchy)
 
 using System;
 using System.Collections.Generic;
@@ -18,7 +20,7 @@ namespace Microsoft.AnalysisServices.AdomdClient
     /// <summary>
     /// Parses one MDX statement and computes its cell set.
     /// </summary>
-    internal sealed class MdxEvaluator
+    internal sealed partial class MdxEvaluator
     {
         /// <summary>
         /// A token: Kind 'b' a bracketed name, 'w' a word, 'n' a number, 's' a symbol, 'e' the end.
@@ -97,7 +99,22 @@ namespace Microsoft.AnalysisServices.AdomdClient
                     t.Text = s.Substring(start, i - start);
                     t.Kind = char.IsDigit(t.Text[0]) ? 'n' : 'w';
                 }
-                else if ("{}(),.*&".IndexOf(s[i]) >= 0)
+                else if (s[i] == '\'')
+                {
+                    int end = i + 1;
+                    while (end < s.Length && (s[end] != '\'' || (end + 1 < s.Length && s[end + 1] == '\'')))
+                    {
+                        end += s[end] == '\'' ? 2 : 1;
+                    }
+                    if (end >= s.Length)
+                    {
+                        throw Error("The string at position {0} lacks its closing quote.", t.Pos);
+                    }
+                    t.Kind = 'q';
+                    t.Text = s.Substring(i + 1, end - i - 1).Replace("''", "'");
+                    i = end + 1;
+                }
+                else if ("{}(),.*&+-/=".IndexOf(s[i]) >= 0)
                 {
                     t.Kind = 's';
                     t.Text = s[i++].ToString();
@@ -190,6 +207,7 @@ namespace Microsoft.AnalysisServices.AdomdClient
                 throw Error("The cube '{0}' either does not exist or has not been processed (database '{1}').", cubeName, db.Name);
             }
 
+            ParseWith();
             ExpectWord("SELECT");
             List<OlapMember>[][] axes = new List<OlapMember>[2][];
             bool[] nonEmpty = new bool[2];
@@ -258,7 +276,7 @@ namespace Microsoft.AnalysisServices.AdomdClient
                     List<OlapMember> tuple = cols[c].Concat(rows[r]).ToList();
                     OlapMeasure measure = tuple.Select(m => m.Measure).FirstOrDefault(m => m != null) ?? slicerMeasure ?? cube.Measures.FirstOrDefault();
                     measures[c, r] = measure;
-                    values[c, r] = measure == null ? null : Compute(tuple, slicer, measure);
+                    values[c, r] = measure == null ? null : Value(tuple, slicer, measure);
                 }
             }
 
@@ -280,7 +298,7 @@ namespace Microsoft.AnalysisServices.AdomdClient
                 foreach (int c in keptCols)
                 {
                     OlapMeasure m = measures[c, r];
-                    cells.Add(new Cell(values[c, r], m == null ? string.Empty : m.Format(values[c, r])));
+                    cells.Add(double.IsNaN(values[c, r] ?? 0) ? new Cell(null, "#Error") : new Cell(values[c, r], m == null ? string.Empty : Format(m, values[c, r])));
                 }
             }
             return new CellSet(result, cells, keptCols.Count);
@@ -360,6 +378,14 @@ namespace Microsoft.AnalysisServices.AdomdClient
                 set = set.Take(ExpectNumber()).ToList();
                 ExpectSymbol(")");
             }
+            else if (AcceptWord("TAIL"))
+            {
+                ExpectSymbol("(");
+                set = ParseSet();
+                ExpectSymbol(",");
+                set = set.Skip(Math.Max(0, set.Count - ExpectNumber())).ToList();
+                ExpectSymbol(")");
+            }
             else if (AcceptWord("CROSSJOIN"))
             {
                 ExpectSymbol("(");
@@ -414,6 +440,7 @@ namespace Microsoft.AnalysisServices.AdomdClient
                     return cube.Measures.Select(m => m.Member).ToList();
                 }
                 OlapMeasure measure = segs.Count == 2 && function == null ? cube.FindMeasure(segs[1].Key) : null;
+                measure = measure ?? (segs.Count == 2 && function == null ? FindCalculated(segs[1].Key) : null);
                 if (measure == null)
                 {
                     throw Error("The measure '{0}' was not found in the cube '{1}'.", text, cube.Name);
@@ -421,6 +448,12 @@ namespace Microsoft.AnalysisServices.AdomdClient
                 return new List<OlapMember> { measure.Member };
             }
 
+            if (cube.FindDimension(segs[0].Key) == null && segs[0].Key.Contains("."))
+            {
+                string[] names = segs[0].Key.Split(new[] { '.' }, 2);
+                segs[0] = new KeyValuePair<string, bool>(names[0], false);
+                segs.Insert(1, new KeyValuePair<string, bool>(names[1], false));
+            }
             OlapHierarchy h = cube.FindDimension(segs[0].Key);
             if (h == null)
             {

@@ -471,5 +471,6 @@ namespace RenmeDor.Tests
     {
         public string Name { get; set; }
         public string Caption { get; set; }
+        public string FullName => Name;
     }
 }

@@ -140,6 +140,15 @@ CREATE TABLE IF NOT EXISTS ReportCDSInfos (
 
 ALTER TABLE AnalyticalPatterns ADD COLUMN IF NOT EXISTS Definition bytea;
 CREATE TABLE IF NOT EXISTS FavoritePatterns (UserId integer NOT NULL, PatternId integer NOT NULL, PRIMARY KEY (UserId, PatternId));
+CREATE TABLE IF NOT EXISTS ChartTemplateFolders (
+    FolderId integer PRIMARY KEY, FolderName citext NOT NULL, ParentId integer NOT NULL DEFAULT -1,
+    OwnerId integer NOT NULL, CompanyId integer NOT NULL DEFAULT 0);
+ALTER TABLE Profiles ADD COLUMN IF NOT EXISTS ChartDefaultFont citext NOT NULL DEFAULT '',
+    ADD COLUMN IF NOT EXISTS ReportFontSize integer NOT NULL DEFAULT 0, ADD COLUMN IF NOT EXISTS MobileSwitchSheet integer NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS ExportOptions text NOT NULL DEFAULT '', ADD COLUMN IF NOT EXISTS AutoSaveRepeat integer NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS CsvDelimeter varchar(4) NOT NULL DEFAULT ',', ADD COLUMN IF NOT EXISTS CsvQualifier varchar(4) NOT NULL DEFAULT '"',
+    ADD COLUMN IF NOT EXISTS CsvColumnHeader varchar(1) NOT NULL DEFAULT 'Y', ADD COLUMN IF NOT EXISTS CsvColumnHierarchy varchar(1) NOT NULL DEFAULT 'N',
+    ADD COLUMN IF NOT EXISTS CsvRowHierarchy varchar(1) NOT NULL DEFAULT 'N', ADD COLUMN IF NOT EXISTS CsvCellHierarchy varchar(1) NOT NULL DEFAULT 'N';
 -- Built-in rows.
 INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-TW', 1028, 'Chinese (Traditional)'),
     (2, 'zh-CN', 2052, 'Chinese (Simplified)'), (3, 'ja-JP', 1041, 'Japanese'), (4, 'fr-FR', 1036, 'French'),

@@ -63,7 +63,7 @@ namespace RenmeDor
             return Invoke(methodName, null);
         }
 
-        public object Invoke(string methodName, object[] parameters)
+        public object Invoke(string methodName, params object[] parameters)
         {
             MethodInfo md = _target.GetType().GetMethod(methodName);
             return md == null ? null : md.Invoke(_target, parameters);

@@ -1,9 +1,9 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeFile="UserPreference.aspx.cs" Inherits="RenmeDor.UserPreference" %>
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="userpreference.2.aspx.cs" Inherits="RenmeDor.UserPreference" %>
 <%@ Register Src="~/dashboard/dialogs/report/ExportOptionCtrl.ascx" TagName="ExportOptionCtrl" TagPrefix="uc1" %>
 
 <!DOCTYPE HTML PUBLIC "-//W3C//DTD HTML 4.0 Transitional//EN" >
 <html>
-<head>
+<head runat="server">
     <title>DatabaseConfig</title>
     <link href="default2018.css" type="text/css" rel="stylesheet" />
     <link rel="stylesheet" href="UserPreference.css">

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeFile="Catalog.aspx.cs" Inherits="dashboard_dialogs_chart_Catalog" %>
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="dashboard_dialogs_chart_Catalog.aspx.cs" Inherits="dashboard_dialogs_chart_Catalog" %>
 <%@ Register Assembly="UIControls" Namespace="UIControls" TagPrefix="UI" %>
 
 <!DOCTYPE html>
