@@ -81,8 +81,8 @@ public class PivotChartUIHandler : AjaxBaseHandler
         }
     }
 
-    public const string CubesKey = "__templcate_catalog_cubes";
-    public const string InfoKey = "__templcate_catalog_info";
+    public const string CubesKey = "__template_catalog_cubes";
+    public const string InfoKey = "__template_catalog_info";
 
     #region Ajax infrastructure
     // This is list of the commands that can be served right away. The other ones are routed based on the templateName attribute
@@ -153,9 +153,9 @@ public class PivotChartUIHandler : AjaxBaseHandler
         if (asm != null)
         {
             // The client's templateName picks the type, so "Pie" loads
-            // RenmeDor.Template.PieTemplate; the lookup ignores case and throws if the type
+            // RenmeDor.Template.PieTemplateProcessor; the lookup ignores case and throws if the type
             // is absent.
-            string typeName = string.Format("RenmeDor.Template.{0}Template", 
+            string typeName = string.Format("RenmeDor.Template.{0}TemplateProcessor", 
                         request.GetString("templateName"));
             // The template type needs a public parameterless constructor and must derive from
             // BaseTemplateProcessor, or the cast throws.

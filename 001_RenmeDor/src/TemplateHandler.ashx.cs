@@ -341,11 +341,11 @@ public class TemplateHandler : AjaxBaseHandler, System.Web.SessionState.IReadOnl
 
         // Load the assembly from FS
         string appRoot = HttpContext.Current.Server.MapPath("~");
-        string dllPath = string.Format(@"\dashboard\templates\templates\{0}\{1}.dll", clientData.id, clientData.template);
+        string dllPath = string.Format(@"/dashboard/templates/templates/{0}/{1}.dll", clientData.id, clientData.template);
 
         // Both paths are fully resolved before comparing, so an id or template with ".." or a
         // rooted part cannot load an assembly outside the templates folder.
-        string templatesRoot = Path.GetFullPath(appRoot + @"\dashboard\templates\templates\");
+        string templatesRoot = Path.GetFullPath(appRoot + @"/dashboard/templates/templates/");
         string fullPath = Path.GetFullPath(appRoot + dllPath);
         if (!fullPath.StartsWith(templatesRoot, StringComparison.OrdinalIgnoreCase))
         {
@@ -366,7 +366,7 @@ public class TemplateHandler : AjaxBaseHandler, System.Web.SessionState.IReadOnl
         }
 
         // The server type must have a constructor that takes the id.
-        var svr = (JSTemplateServer)Activator.CreateInstance(type, new object[] { clientData.id });
+        var svr = (JSTemplateServer)Activator.CreateInstance(type, new object[] { (string)clientData.id });
         var worker = new RequestWorker(svr.CreateReport, HttpContext.Current);
         worker.Start();
 

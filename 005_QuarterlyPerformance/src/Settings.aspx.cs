@@ -192,7 +192,7 @@ public class dashboard_templates_templates_QuarterlyPerformance_Settings : Templ
             // refreshed.
             if(measureComponent != null && timeYear != null && timeDay != null)
             {
-                IMdxUserDefinedMember lastYear = pivotTable.AddMdxCalculation(Translation["_lastYear"], String.Format(_lastYearMdx, time, timeDay.Name, timeYear.Name, measureComponent.FullName), "", "", 10, true);
+                IMdxUserDefinedMember lastYear = pivotTable.AddMdxCalculation(Translation["_lastYear"], String.Format(_lastYearMdx, time, timeDay.Caption, timeYear.Caption, measureComponent.FullName), "", "", 10, true);
                 // Target divides lastYear, so lastYear must be created first and its name passed
                 // in.
                 IMdxUserDefinedMember target = pivotTable.AddMdxCalculation(Translation["_target"], String.Format(_targetMdx, lastYear.Name, ddlTarget.SelectedValue), "", "", 10, true);
@@ -213,7 +213,7 @@ public class dashboard_templates_templates_QuarterlyPerformance_Settings : Templ
                 // is compared with it.
                 IMdxFormulaMember achTarget = pivotTable.AddSimpleCalculation(Translation["_achTarget"], haveDays.Name, totalDays.Name, "/", true, false, 0, "");
 
-                IMdxUserDefinedMember sply = pivotTable.AddMdxCalculation(Translation["_sply"], String.Format(_spLastYear, time, timeYear.Name, measureComponent.FullName), "", "", 10, true);
+                IMdxUserDefinedMember sply = pivotTable.AddMdxCalculation(Translation["_sply"], String.Format(_spLastYear, time, timeYear.Caption, measureComponent.FullName), "", "", 10, true);
                 IMdxFormulaMember achRateLastYear = pivotTable.AddSimpleCalculation(Translation["_achRateLY"], measureComponent.Name, sply.Name, "/", true, false, 0, "");
 
                 IMdxUserDefinedMember prev = pivotTable.AddMdxCalculation(Translation["_prev"], String.Format(_prevMdx, time, measureComponent.FullName), "", "", 10, true);

@@ -106,15 +106,14 @@ namespace RenmeDor
         {
             UserProfile profile = CurrentSession.Profile;
             txtEMail.Text = profile.EMail;
-            // A ListControl throws ArgumentOutOfRangeException when SelectedValue matches none of
-            // its items. The lists must therefore be filled first, and each stored value must be
-            // among the loaded items.
-            ddlPreferedLanguage.SelectedValue = profile.PreferedLanguage.ToString();
-            ddlRowsPerPage.SelectedValue = profile.RowsPerPage.ToString();
-            ddlDefaultHomePage.SelectedValue = ((int)profile.DefaultHomePage).ToString();
-            ddlCurrentFormat.SelectedValue = profile.CurrentFormat.ToString();
+            // The lists must be filled first; a stored value that is not among the loaded items
+            // selects nothing (setting SelectedValue would throw ArgumentOutOfRangeException).
+            ddlPreferedLanguage.SelectedIndex = ddlPreferedLanguage.Items.IndexOf(ddlPreferedLanguage.Items.FindByValue(profile.PreferedLanguage.ToString()));
+            ddlRowsPerPage.SelectedIndex = ddlRowsPerPage.Items.IndexOf(ddlRowsPerPage.Items.FindByValue(profile.RowsPerPage.ToString()));
+            ddlDefaultHomePage.SelectedIndex = ddlDefaultHomePage.Items.IndexOf(ddlDefaultHomePage.Items.FindByValue(((int)profile.DefaultHomePage).ToString()));
+            ddlCurrentFormat.SelectedIndex = ddlCurrentFormat.Items.IndexOf(ddlCurrentFormat.Items.FindByValue(profile.CurrentFormat.ToString()));
             
-            txtChartDefaultFont.SelectedValue = profile.ChartDefaultFont;
+            txtChartDefaultFont.SelectedIndex = txtChartDefaultFont.Items.IndexOf(txtChartDefaultFont.Items.FindByValue(profile.ChartDefaultFont));
             // A value outside 0 to 2 leaves all three buttons unchecked. SaveConfig then matches
             // no branch and keeps the stored size.
             switch( profile.ReportFontSize )
@@ -153,7 +152,7 @@ namespace RenmeDor
             {
                 lbAutoSaveRepeat.Visible = true;
                 ddlAutoSaveRepeat.Visible = true;
-                ddlAutoSaveRepeat.SelectedValue = profile.AutoSaveRepeat.ToString();
+                ddlAutoSaveRepeat.SelectedIndex = ddlAutoSaveRepeat.Items.IndexOf(ddlAutoSaveRepeat.Items.FindByValue(profile.AutoSaveRepeat.ToString()));
             }
             else
             {

@@ -54,14 +54,14 @@ namespace RenmeDor.Tests
         /// <summary>The size XML the client sends, URL-encoded (request validation refuses markup).</summary>
         static string Size(int width, int height) => Uri.EscapeDataString($"<Size Width=\"{width}\" Height=\"{height}\"/>");
 
-        static string Html(string reply) => XElement.Parse(reply).Element("HTML").Value;
+        internal static string Html(string reply) => XElement.Parse(reply).Element("HTML").Value;
 
         static string Message(string reply) => XElement.Parse(reply).Element("Message").Value;
 
         /// <summary>The client ids of the parts in document order.</summary>
-        static string Parts(string html) => string.Join(",", Regex.Matches(html, "<div id=\"(\\w+)\" class=\"part").Cast<Match>().Select(m => m.Groups[1].Value));
+        internal static string Parts(string html) => string.Join(",", Regex.Matches(html, "<div id=\"(\\w+)\" class=\"part").Cast<Match>().Select(m => m.Groups[1].Value));
 
-        static string ColumnOf(string html, string part) => Regex.Match(html, "<div id=\"(\\w+)\" class=\"column\"[^>]*><div id=\"" + part + "\"").Groups[1].Value;
+        internal static string ColumnOf(string html, string part) => Regex.Match(html, "<div id=\"(\\w+)\" class=\"column\"[^>]*><div id=\"" + part + "\"").Groups[1].Value;
 
         static string[] Attrs(string xml, string element, string attribute) =>
             XElement.Parse(xml).Elements(element).Select(e => (string)e.Attribute(attribute)).ToArray();
