@@ -39,7 +39,7 @@ public partial class dashboard_dialogs_chart_Catalog : TemplateBasePage
         LoadLanguage( Language );
 
         txtSearch.Value = lblSearch.Text;
-        InitOptions();
+        if (!IsPostBack) InitOptions();
 
         // The decoded dialog arguments are kept in view state, because on postback UpdateSize
         // needs them and the query string may no longer carry them.

@@ -31,6 +31,7 @@ namespace RenmeDor.Tests
         {
             string cid = DesignerTests.Designer(client, "action=create&folderid=3").Cid;
             DesignerTests.Rp(client, "appendrow", $"component:{cid}:col_Analyzer1:_:30:Sales DB:Sales:hierarchy:Product:[Product].[Category]");
+            DesignerTests.Rp(client, "appendcolumn", $"component:{cid}:col_Analyzer1:_:30:Sales DB:Sales:measure:Measures:[Measures].[Sales Amount]");
             return cid;
         }
 
@@ -105,6 +106,91 @@ namespace RenmeDor.Tests
                 + "<td>2024-04-01</td><td>2024-06-18</td><td>2024-06-30</td><td>91</td><td>79</td>", html);
             Assert.Contains("<th>Accessories</th><td>150.00</td><td>48.00</td><td>41.25</td><td>116.36%</td><td>86.81%</td><td>60.00</td><td style=\"color:#ff0000\">80.00%</td><td>80.00</td><td style=\"color:#ff0000\">60.00%</td>", html);
             Assert.Contains("<tr><th>Clothing</th><td><div class=\"bar\" style=\"width:100%\"></div>400.00%<span class=\"line\" style=\"color:green\">86.81%</span></td></tr>", html);
+        }
+
+        [Fact]
+        public void InsightsAreCreatedListedAnalysedAndDeleted()
+        {
+            SiteClient admin = Client();
+            string cid = Report(admin), url = Settings + cid + "&IsNewReport=false&isInsight=true";
+            Assert.Contains("client.closeDialog();", admin.PostForm(url, Form(admin.Get(url).Body, "__EVENTARGUMENT", "Create")).Body);
+            string part = DesignerTests.ColumnOf(DesignerTests.Html(DesignerTests.Rp(admin, "renderdashboard", cid)), "BusinessInsight1");
+            JToken insight = JArray.Parse(Ajax(admin, Handler, "command", "listinsights", "containerid", cid, "partid", part).Content).Single();
+            Assert.Equal("(Quarterly Performance),  and ", (string)insight["Name"]);
+
+            site.Invoke(typeof(TemplateProbe), "FocusInsight", "administrator@" + admin.Cookies["ASP.NET_SessionId"], cid, "Sales Amount", "Product.Category");
+            Assert.Equal("ReturnSuccess", Ajax(admin, Handler, "command", "reanalyzeinsights", "containerid", cid, "partid", part).Type);
+            JToken instances = JArray.Parse(Ajax(admin, Handler, "command", "listinsights", "containerid", cid, "partid", part).Content)[0]["Instances"];
+            Assert.Equal("Above average:Bikes=14600|Below average:Clothing=735,Accessories=278", string.Join("|", instances.Select(i => i["Caption"] + ":"
+                + string.Join(",", i["Details"].Select(d => d["Members"][0]["Caption"] + "=" + d["Value"])))));
+
+            Assert.Equal(("ErrorMessage", "Unable to delete Insight."), Ajax(admin, Handler, "command", "deleteinsight", "containerid", cid, "partid", part, "insightid", Guid.NewGuid().ToString()));
+            Assert.Equal("ReturnSuccess", Ajax(admin, Handler, "command", "deleteinsight", "containerid", cid, "partid", part, "insightid", (string)insight["Id"]).Type);
+            Assert.Equal("[]", Ajax(admin, Handler, "command", "listinsights", "containerid", cid, "partid", part).Content);
+            Assert.Equal("The report has no business insight part of that id.", Ajax(admin, Handler, "command", "listinsights", "containerid", cid, "partid", "nopart").Content);
+        }
+
+        [Fact]
+        public void RequestsAreRoutedToTheTemplateProcessorOrThePart()
+        {
+            SiteClient admin = Client();
+            string cid = Report(admin);
+            var measures = Ajax(admin, Handler, "command", "listmeasures", "templateName", "quarterlyperformance", "dataSourceId", "30", "databaseName", "Sales DB", "cubeName", "Budget");
+            Assert.Equal(("json", "[\"Budget Amount\"]"), measures);
+            Assert.Contains("RenmeDor.Template.NoSuchTemplateProcessor", Ajax(admin, Handler, "command", "x", "templateName", "NoSuch").Content);
+            Assert.Equal(("ErrorMessage", ""), Ajax(admin, Handler, "command", "chartdata", "jsData", $"{{\"containerId\":\"{cid}\",\"partId\":\"col_Analyzer1\"}}"));
+            Assert.Equal(("ExceptionMessage", "Unable to route request."), Ajax(admin, Handler, "command", "chartdata", "jsData", $"{{\"containerId\":\"{cid}\",\"partId\":\"nopart\"}}"));
+        }
+
+        [Fact]
+        public void ChartsAreCreatedAtEachPositionAndTheirTypeChanged()
+        {
+            SiteClient admin = Client();
+            string cid = Report(admin), args = Uri.EscapeDataString(Uri.EscapeDataString("<Size Width=\"900\" Height=\"700\"/>"));
+            string url = $"/dashboard/dialogs/chart/Catalog.aspx?containerId={cid}&partId=col_Analyzer1&mode=create&args={args}", page = admin.Get(url).Body;
+            Assert.Contains("<option selected=\"selected\" value=\"0\">Sheet1</option>", page);
+            Assert.Contains("var dialogCaption = 'Create New Chart';", page);
+            string create(string position, string chart, string sheet = "0") =>
+                admin.PostForm(url, Form(page, "__EVENTARGUMENT", "Select", "PostBackData", chart, "position", position, "ddlSheets", sheet)).Body;
+            foreach (string position in new[] { "rdoBottom", "rdoTop", "rdoLeft", "rdoRight" })
+                Assert.Contains("req_sendRequest('renderDashboard', '" + cid + "', dashboardReloaded);", create(position, "chart_column"));
+            site.Run(() => { GlobalCache.Current.SiteConfiguration.Beta = true; });
+            try { create("rdoRight", "chart_3DColumn", "-1"); }
+            finally { site.Run(() => { GlobalCache.Current.SiteConfiguration.Beta = false; }); }
+
+            string html = DesignerTests.Html(DesignerTests.Rp(admin, "renderdashboard", cid));
+            Assert.Equal("AnalyticChart5", DesignerTests.Parts(html));
+            Assert.Contains("<div id=\"AnalyticChart5\" class=\"part chart column clustered\"", html);
+            DesignerTests.Rp(admin, "switchsheet", $"{cid}:undefined:0");
+            html = DesignerTests.Html(DesignerTests.Rp(admin, "renderdashboard", cid));
+            Assert.Equal("AnalyticChart2,AnalyticChart3,Analyzer1,AnalyticChart4,AnalyticChart1", DesignerTests.Parts(html));
+            Assert.Equal(3, Regex.Matches(html, "class=\"row\"").Count);
+            Assert.Contains("<tr><th>Bikes</th><td><div class=\"bar\" style=\"width:100%\"></div>14,600.00</td></tr>", html);
+
+            string column = DesignerTests.ColumnOf(html, "AnalyticChart1");
+            url = $"/dashboard/dialogs/chart/Catalog.aspx?containerId={cid}&partId={column}&mode=choose";
+            page = admin.Get(url).Body;
+            Assert.Contains("var dialogCaption = 'Choose Chart';", page);
+            Assert.Contains("_alc_clearCachedXml('AnalyticChart1');", admin.PostForm(url, Form(page, "__EVENTARGUMENT", "Select", "PostBackData", "chart_line", "position", "rdoBottom")).Body);
+            JObject data = JObject.Parse(Ajax(admin, Handler, "command", "chartdata", "jsData", $"{{\"containerId\":\"{cid}\",\"partId\":\"{column}\"}}").Content);
+            Assert.Equal("line", (string)data["type"]);
+            Assert.Equal("Bikes,Clothing,Accessories", string.Join(",", data["categories"]));
+            Assert.Equal("14600,735,278", string.Join(",", data["series"][0]["values"]));
+        }
+
+        [Fact]
+        public void ChartDesignerListsTheChartCatalogAndRoutesCommands()
+        {
+            SiteClient admin = Client();
+            const string uchart = "/uchart/PivotChartUIHandler.ashx";
+            Assert.Equal(("", ""), Ajax(admin, uchart, "command", "initcatalog", "info", "{\"Measure\":\"Unit Price\"}"));
+            Assert.Contains("<option selected=\"selected\" value=\"Unit Price\">", admin.Get(Settings + Report(admin) + "&IsNewReport=false").Body);
+            var categories = Ajax(admin, uchart, "command", "listcategories");
+            Assert.Equal(("json", "Basic,Comparison"), (categories.Type, Names(categories.Content)));
+            Assert.Equal("Column,Bar,Line,3D Column", Names(Ajax(admin, uchart, "command", "listtemplates").Content));
+            Assert.Equal("[\"Sales Amount\",\"Order Count\",\"Unit Price\"]", Ajax(admin, uchart, "command", "listmeasures", "templateName", "QuarterlyPerformance",
+                "dataSourceId", "30", "databaseName", "Sales DB", "cubeName", "Sales").Content);
+            Assert.Equal(("", ""), Ajax(admin, uchart, "command", "listmeasures"));
         }
     }
 
