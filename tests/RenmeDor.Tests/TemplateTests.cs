@@ -35,12 +35,15 @@ namespace RenmeDor.Tests
             return cid;
         }
 
-        /// <summary>An AJAX post of a requestdata object; the answer's type and content.</summary>
+        /// <summary>An AJAX post of a requestdata object made of the properties (name, value …); the answer.</summary>
+        static string Post(SiteClient client, string path, params string[] properties) =>
+            client.PostForm(path, new Dictionary<string, string> { { "requestdata", "<request>" + string.Concat(Enumerable.Range(0, properties.Length / 2).Select(i =>
+                $"<{properties[2 * i]}>{SecurityElement.Escape(properties[2 * i + 1])}</{properties[2 * i]}>")) + "</request>" } }).Body;
+
+        /// <summary>The type and content (JSON, or the message of an error) of an AJAX answer.</summary>
         static (string Type, string Content) Ajax(SiteClient client, string path, params string[] properties)
         {
-            string xml = "<request>" + string.Concat(Enumerable.Range(0, properties.Length / 2).Select(i =>
-                $"<{properties[2 * i]}>{SecurityElement.Escape(properties[2 * i + 1])}</{properties[2 * i]}>")) + "</request>";
-            string body = client.PostForm(path, new Dictionary<string, string> { { "requestdata", xml } }).Body;
+            string body = Post(client, path, properties);
             if (body.Length == 0)
                 return ("", "");
             XElement reply = XElement.Parse(body);
@@ -191,6 +194,76 @@ namespace RenmeDor.Tests
             Assert.Equal("[\"Sales Amount\",\"Order Count\",\"Unit Price\"]", Ajax(admin, uchart, "command", "listmeasures", "templateName", "QuarterlyPerformance",
                 "dataSourceId", "30", "databaseName", "Sales DB", "cubeName", "Sales").Content);
             Assert.Equal(("", ""), Ajax(admin, uchart, "command", "listmeasures"));
+        }
+
+        [Fact]
+        public void PeriodListsAndChartTemplatePages()
+        {
+            SiteClient admin = Client();
+            string cid = Report(admin), page = admin.Get("/charttemplate/default.aspx").Body;
+            long id = (long)site.Scalar("SELECT MIN(FolderId)::bigint FROM ChartTemplateFolders WHERE OwnerId = 1 AND ParentId = -1 AND FolderName = 'Default'");
+            Assert.Contains($"<option value=\"{id}\">Default</option>", admin.Get("/charttemplate/default.aspx").Body);
+            Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM ChartTemplateFolders"));
+
+            string ranges(string query)
+            {
+                string html = admin.Get($"/charttemplate/default.aspx?containerId={cid}&partId=col_Analyzer1&" + query).Body;
+                return string.Join(",", Regex.Matches(Regex.Match(html, "id=\"ddlPeriodBase\">(.*?)</select>", RegexOptions.Singleline).Value,
+                    "<option (selected=\"selected\" )?value=\"([^\"]*)\">([^<]*)<").Cast<Match>().Select(m => (m.Groups[1].Success ? "*" : "") + m.Groups[2].Value + "=" + m.Groups[3].Value))
+                    + "|" + html.Contains("rdoFromLastCompleted");
+            }
+            Assert.Equal("#first=First,*#last=Last,[Time].[Calendar].&amp;[2023]=2023,[Time].[Calendar].&amp;[2024]=2024|False", ranges("dimension=Time&attribute=Time.Calendar"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(site.SitePath, "config", "completedesc.config"), "<CompleteDescriptions><CompleteDescription Dimension=\"Region\" Attribute=\"Country\"/></CompleteDescriptions>");
+            Assert.Equal("#first=First,*#completed=Last completed,#incomplete=Last incomplete,[Region].[Country].&amp;[USA]=USA,[Region].[Country].&amp;[Canada]=Canada,[Region].[Country].&amp;[France]=France|True",
+                ranges("dimension=Region&attribute=Region.Country"));
+
+            const string export = "/charttemplate/TemplateExport.aspx?datasrcid=30&src=Sales%20chart";
+            SiteResponse back = admin.PostForm(export, Form(admin.Get(export).Body, "btnBack", "Back"));
+            Assert.Equal("/charttemplate/TemplateBrowser.aspx?datasrcid=30&src=Sales chart", back.Headers["Location"]);
+        }
+
+        [Fact]
+        public void PreferencesAreShownSavedAndLeft()
+        {
+            Client();
+            site.AddAccount("carol", "pw-carol");
+            site.Execute("INSERT INTO Profiles (UserId, UserName, RowsPerPage, CurrentFormat, DefaultHomePage, ChartDefaultFont, CsvDelimeter, CsvQualifier) VALUES (77, 'carol', 99, 0, 0, 'Comic Sans', ';', '') ON CONFLICT DO NOTHING;"
+                + "INSERT INTO RoleMembers VALUES (3, 77, 0) ON CONFLICT DO NOTHING");
+            SiteClient carol = site.Client("carol", "pw-carol");
+            const string url = "/UserPreference.aspx?frompage=/dashboard/designer.aspx";
+            string page = carol.Get(url).Body;
+            Assert.Contains("<option selected=\"selected\" value=\"0\">English</option>", page);
+            Assert.DoesNotContain("selected=\"selected\" value=\"15\"", page);
+            Assert.Contains("<option value=\"2\">Report list</option>", page);
+            Assert.DoesNotContain(">Dashboard</option>", page);
+            Assert.Matches("id=\"rdoSemicolon\" type=\"radio\" name=\"c\" value=\"rdoSemicolon\" checked=\"checked\"|type=\"radio\" name=\"c\" value=\"rdoSemicolon\" checked", page);
+
+            SiteResponse ok = carol.PostForm(url, Form(page, "btnOk", "OK", "txtEMail", "carol@example.com", "ddlPreferedLanguage", "4", "ddlCurrentFormat", "1036", "ddlRowsPerPage", "30",
+                "txtChartDefaultFont", "Georgia", "a", "rdoFontLarge", "chkMobileSwitchSheet", "on", "ddlDefaultHomePage", "2", "chkHideBanner", "on", "eoc$chkExpandAll", "on",
+                "eoc$ddlLayout", "1", "eoc$ddlPaper", "letter", "c", "rdoOther", "txtDelimeter", "|", "d", "rdoSingleQuote", "chkRowHierarchy", "on", "csv", "rdoHierarchicalCSV"));
+            Assert.Contains("setAttribute('text', 'OK');", ok.Body);
+            Assert.Contains("window.location.href = '/dashboard/designer.aspx';", ok.Body);
+            Assert.Equal("carol@example.com,4,30,2,1036,Georgia,2,1,Y,-1,|,',N,N,Y,Y", string.Join(",", site.Query("SELECT EMailAddr, PerferedLanguage, RowsPerPage, DefaultHomePage, CurrentFormat, ChartDefaultFont, "
+                + "ReportFontSize, MobileSwitchSheet, SwitchTopBanner, AutoSaveRepeat, CsvDelimeter, CsvQualifier, CsvColumnHeader, CsvColumnHierarchy, CsvRowHierarchy, CsvCellHierarchy FROM Profiles WHERE UserId = 77")[0]));
+            Assert.Contains("IsExportExpandAllRow=True", (string)site.Scalar("SELECT ExportOptions FROM Profiles WHERE UserId = 77"));
+            Assert.Equal("fr-FR", ((Dictionary<string, string>)site.Invoke(typeof(Probe), "Session", carol.Cookies["ASP.NET_SessionId"]))["CurrentLanguage"]);
+
+            page = carol.Get(url).Body;
+            Assert.Contains("<option selected=\"selected\" value=\"letter\">Letter</option>", page);
+            Assert.Equal(302, carol.PostForm(url, Form(page, "btnCancel", "Cancel")).Status);
+        }
+
+        [Fact]
+        public void JSTemplateReportsStayInTheirFolder()
+        {
+            SiteClient admin = Client();
+            var outside = Ajax(admin, Handler, "command", "createreport", "clientData", "{\"id\":\"../../../bin\",\"template\":\"RenmeDor\"}");
+            Assert.Equal("ErrorMessage", outside.Type);
+            Assert.StartsWith("Unable to find ", outside.Content);
+            Assert.EndsWith("/dashboard/templates/templates/../../../bin/RenmeDor.dll.", outside.Content);
+            string missing = Post(admin, Handler, "command", "createreport", "clientData", "{\"id\":\"Sales\",\"template\":\"Budget\"}");
+            Assert.StartsWith("<response type=\"ErrorMessage\">", missing);
+            Assert.Contains("<Type>System.IO.FileNotFoundException</Type>", missing);
         }
     }
 
