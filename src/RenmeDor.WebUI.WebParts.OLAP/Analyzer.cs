@@ -328,8 +328,8 @@ namespace RenmeDor.WebUI.WebParts.OLAP
             string name = measure(col);
             foreach (MeasureAlert alert in Alerts.Where(a => name == "[Measures].[" + a.Left + "]"))
             {
-                int right = Enumerable.Range(0, cs.Axes[0].Set.Tuples.Count).FirstOrDefault(c => measure(c) == "[Measures].[" + alert.Right + "]");
-                if (value(col) != null && value(right) != null && alert.Applies(Convert.ToDouble(value(col)), Convert.ToDouble(value(right))))
+                int right = Enumerable.Range(0, cs.Axes[0].Set.Tuples.Count).Where(c => measure(c) == "[Measures].[" + alert.Right + "]").DefaultIfEmpty(-1).First();
+                if (right >= 0 && value(col) != null && value(right) != null && alert.Applies(Convert.ToDouble(value(col)), Convert.ToDouble(value(right))))
                 {
                     return string.Format(" style=\"color:#{0:x6}\"", alert.Color & 0xffffff);
                 }
