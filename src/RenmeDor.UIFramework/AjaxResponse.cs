@@ -12,7 +12,11 @@ namespace RenmeDor.UIFramework
         RAW,
         SIMPLE,
         Json,
-        PlainText
+        PlainText,
+        ReturnSuccess,
+        ErrorMessage,
+        ExceptionMessage,
+        json
     }
 
     /// <summary>
@@ -20,6 +24,8 @@ namespace RenmeDor.UIFramework
     /// </summary>
     public class AjaxResponse
     {
+        public static readonly AjaxResponse Empty = new AjaxResponse(ContentType.ReturnSuccess);
+
         private ContentType _contentType = ContentType.PlainText;
         private string _data = string.Empty;
 
@@ -51,13 +57,21 @@ namespace RenmeDor.UIFramework
         }
 
         /// <summary>
-        /// Writes the text uncached, as UTF-8: XML as text/xml, Json as application/json, the others as
-        /// text/plain.
+        /// Writes the text uncached, as UTF-8: XML as text/xml, Json as application/json, a success,
+        /// error or exception message or template json as &lt;response type="…"&gt;text&lt;/response&gt; (text/xml), the
+        /// others as text/plain.
         /// </summary>
         public void Render(HttpResponse response)
         {
             response.AddHeader("Cache-Control", "no-store, no-cache, must-revalidate");
             response.ContentEncoding = Encoding.UTF8;
+            if (_contentType >= ContentType.ReturnSuccess)
+            {
+                string content = (_data ?? string.Empty).StartsWith("<?xml") ? _data.Substring(_data.IndexOf("?>") + 2) : _data ?? string.Empty;
+                response.ContentType = "text/xml";
+                response.Write(string.Format("<response type=\"{0}\">{1}</response>", _contentType, content.TrimStart().StartsWith("<") ? content : HttpUtility.HtmlEncode(content)));
+                return;
+            }
             switch (_contentType)
             {
                 case ContentType.XML:

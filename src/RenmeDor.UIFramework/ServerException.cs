@@ -10,6 +10,7 @@ namespace RenmeDor.UIFramework
     {
         public string Message;
         public string Type;
+        public string StackTrace;
 
         public ServerException()
         {
@@ -24,6 +25,7 @@ namespace RenmeDor.UIFramework
         {
             Message = ex.Message;
             Type = ex.GetType().FullName;
+            StackTrace = ex.StackTrace;
         }
     }
 }

@@ -44,6 +44,13 @@ namespace RenmeDor
         {
         }
 
+        /// <summary>
+        /// The site's default options (the export settings hold no defaults of their own).
+        /// </summary>
+        public ExportOptions(ExportDescConfig config)
+        {
+        }
+
         public ExportOptions(ExportOptions copy)
         {
             foreach (FieldInfo field in typeof(ExportOptions).GetFields())

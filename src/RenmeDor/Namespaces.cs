@@ -34,4 +34,13 @@ namespace RenmeDor.UniversalData.Adapter.AnalysisServices { }
 namespace RenmeDor.Dashboard.UI { }
 namespace UIControls.WebListbar { }
 namespace UIControls.WebTree { }
+namespace RenmeDor.Template.Logics.CubeLogic { }
+namespace RenmeDor.Template.Server { }
+namespace RenmeDor.Template.HandlerSupport { }
+namespace RenmeDor.Template.Insight.Templates { }
+namespace RenmeDor.OEMServices.ReportTemplate { }
+namespace RenmeDor.DataLayer.CRUDProvider { }
+namespace RenmeDor.Adapter { }
+namespace AnalyzerMobile.Web.Globalization { }
+namespace AnalyzerMobile.Web.Essential { }
 namespace Infragistics.WebUI.UltraWebTab { }

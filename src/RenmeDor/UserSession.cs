@@ -157,5 +157,9 @@ namespace RenmeDor
             UsedPkgName.Add("DataPackage" + n, null);
             return "DataPackage" + n;
         }
+        /// <summary>
+        /// The locale (LCID) of the session's language.
+        /// </summary>
+        public int CurrentLocaleId;
     }
 }

@@ -86,11 +86,21 @@ namespace RenmeDor
         }
 
         /// <summary>
-        /// The value of the object's property of that name.
+        /// The public property (or field) of that name on the object.
         /// </summary>
         public static object GetPropertyValue(object target, string propertyName)
         {
-            return target.GetType().GetProperty(propertyName).GetValue(target, null);
+            PropertyInfo property = target.GetType().GetProperty(propertyName);
+            if (property != null)
+            {
+                return property.GetValue(target, null);
+            }
+            FieldInfo field = target.GetType().GetField(propertyName);
+            if (field == null)
+            {
+                throw new MissingMemberException(target.GetType().Name, propertyName);
+            }
+            return field.GetValue(target);
         }
     }
 }

@@ -1,20 +1,59 @@
-using System;
+using System.ComponentModel;
 using System.Web.UI;
 
 namespace UIControls
 {
     /// <summary>
-    /// Translates the controls of a page into its language.
+    /// The designer-made language component of a page or user control: it loads a resource set
+    /// (by default the one named after the page) and labels the page's controls.
     /// </summary>
-    public class LanguageProcessor
+    public class LanguageProcessor : Component, ILanguageResource
     {
-        public Page RuntimePage { get; set; }
+        private readonly LanguageProcessor2 _resources = new LanguageProcessor2();
+
+        public LanguageProcessor()
+        {
+        }
+
+        public LanguageProcessor(IContainer container)
+        {
+            container.Add(this);
+        }
 
         public string CurrentLanguage { get; set; }
 
+        public string UserControlName { get; set; }
+
+        public Page RuntimePage { get; set; }
+
+        public UserControl RuntimeUserControl { get; set; }
+
+        /// <summary>
+        /// Loads the texts and labels the controls of the runtime page.
+        /// </summary>
         public void LoadLanguageProfile()
         {
-            throw new NotImplementedException();
+            Prepare();
+            _resources.RuntimePage = RuntimePage;
+            _resources.LoadLanguageProfile();
+        }
+
+        public void BindResource()
+        {
+            Prepare();
+            _resources.BindResource();
+        }
+
+        public string GetResource(string key)
+        {
+            return _resources.GetResource(key);
+        }
+
+        private void Prepare()
+        {
+            TemplateControl owner = (TemplateControl)RuntimeUserControl ?? RuntimePage;
+            _resources.CurrentLanguage = CurrentLanguage;
+            _resources.UserControlName = UserControlName ?? (owner == null ? null : System.IO.Path.GetFileNameWithoutExtension(owner.AppRelativeVirtualPath));
         }
     }
 }

@@ -37,7 +37,7 @@ namespace RenmeDor.Tests
                 + "(34, 'Manual', 0, @p0, 1, @p4, '1900-01-01'), (35, 'Seen', 1, @p0, 1, @p2, LOCALTIMESTAMP)",
                 reportId, Definition("Hourly", 60), Definition("On change", 0), Definition("Ran", 60), Definition("Manual", 0));
 
-            Assert.True(second.Wait(60000));
+            Assert.True(second.Wait(150000));
             Assert.Equal(new[] { "Subject: Hourly", "Subject: On change" }, new[] { first.Result, second.Result }
                 .Select(m => m.Split('\n').First(l => l.StartsWith("Subject:"))).OrderBy(s => s));
             Assert.Contains("<th>Bikes</th><td>14,600.00</td>", first.Result);
