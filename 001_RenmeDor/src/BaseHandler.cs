@@ -108,7 +108,7 @@ public class BaseHandler : IHttpHandler, IRequiresSessionState
 
     #region IHttpHandler Members
 
-    public virtual bool IsReusable { get { return true; } }
+    public virtual bool IsReusable { get { return false; } }
 
     public virtual void ProcessRequest(HttpContext context)
     {

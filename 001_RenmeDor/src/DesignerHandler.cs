@@ -2930,11 +2930,12 @@ public class DesignerHandler : AjaxBaseHandler
         {
             UD.FactView fv = this.CurrentFactView;
             UserSession us = UserSession.Current;
+            LanguageProcessor2 language = this.Language;
 
             timeTable.PostCustomRefreshAction = () =>
             {
                 UD.TimeTableBuilder b = new UD.TimeTableBuilder(dpdef, fv, us != null ? us.Profile.PreferedLanguage : 0);
-                b.Language = this.Language;
+                b.Language = language;
                 b.Build();
             };
         }
@@ -3203,13 +3204,14 @@ public class DesignerHandler : AjaxBaseHandler
                     (dpdef.FactView).ResetStatistics();
                     dpdef.CurrentImporter = importer;
                     UserSession us = UserSession.Current;
+                    LanguageProcessor2 language = this.Language;
 
                     importer.OnImportFinished = new UD.ImportFinished(() =>
                     {
                         if (dpdef.FindEntityByName(UD.TimeTableBuilder.TableName) != null)
                         {
                             UD.TimeTableBuilder b = new UD.TimeTableBuilder(dpdef, dpdef.FactView, us != null ? us.Profile.PreferedLanguage : 0);
-                            b.Language = this.Language;
+                            b.Language = language;
                             b.Build();
 
                             importer.Status = UD.ImporterStatus.Finished;

@@ -10,7 +10,7 @@ namespace RenmeDor.Adapter.StdInterface
     /// The schema reader of Analysis Services ("yukon"): reads the schema rowsets of an
     /// AdomdConnection.
     /// </summary>
-    public class AdomdSchemaReader : ISchemaReader
+    public class AdomdSchemaReader : ISchemaReader, IMdxQuery
     {
         public ConnectionInfo CreateConnectionInfo(string server, string catalog, bool customAssertion)
         {
@@ -216,6 +216,27 @@ namespace RenmeDor.Adapter.StdInterface
                 {
                     own.Close();
                 }
+            }
+        }
+
+        public IDbConnection GetConnection(ConnectionInfo ci)
+        {
+            return new AdomdConnection(ci.ConnectionString);
+        }
+
+        public CellSet ExecuteCellSet(string statement, IDbConnection cn)
+        {
+            using (AdomdCommand cmd = new AdomdCommand(statement, (AdomdConnection)cn))
+            {
+                return cmd.ExecuteCellSet();
+            }
+        }
+
+        public IDataReader ExecuteReader(string statement, IDbConnection cn)
+        {
+            using (AdomdCommand cmd = new AdomdCommand(statement, (AdomdConnection)cn))
+            {
+                return cmd.ExecuteReader();
             }
         }
     }

@@ -1,4 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Globalization;
+using System.Linq;
+using System.Security;
+using System.Text;
 using System.Xml.Serialization;
 
 namespace RenmeDor.UniversalData.Adapter
@@ -58,6 +65,7 @@ namespace RenmeDor.UniversalData.Adapter
         {
             Name = name;
             DataType = dataType;
+            Calendar.Enabled = dataType == typeof(DateTime);
         }
 
         /// <summary>
@@ -94,7 +102,154 @@ namespace RenmeDor.UniversalData.Adapter
 
         public EntityColumn Clone()
         {
-            return (EntityColumn)MemberwiseClone();
+            EntityColumn c = (EntityColumn)MemberwiseClone();
+            c.Calendar = new TimeSetting { Enabled = Calendar != null && Calendar.Enabled };
+            c.Fiscal = new TimeSetting { Enabled = Fiscal != null && Fiscal.Enabled };
+            c.Accounting = new TimeSetting { Enabled = Accounting != null && Accounting.Enabled };
+            c.Lunar = new TimeSetting { Enabled = Lunar != null && Lunar.Enabled };
+            c.MultiSelect = new MultiSelectSetting { Name = MultiSelect.Name, Delimiter = MultiSelect.Delimiter };
+            c.RelatedColumns = new List<EntityColumn>(RelatedColumns);
+            if (ValueMappings != null)
+            {
+                c.ValueMappings = new ValueMappingCollection();
+                c.ValueMappings.AddRange(ValueMappings);
+            }
+            if (Buckets != null)
+            {
+                c.Buckets = new BucketCollection { DateType = Buckets.DateType, BaseDate = Buckets.BaseDate, UserDate = Buckets.UserDate };
+                c.Buckets.AddRange(Buckets);
+            }
+            return c;
+        }
+
+        /// <summary>Names the statistics of GetStatistics in the caller's language.</summary>
+        public delegate string Translation(string key);
+
+        /// <summary>A column computed by Expression (SQL on the staging tables) rather than read.</summary>
+        public bool IsUserDefined;
+        public string Expression = string.Empty;
+
+        /// <summary>The values the designer's grid keeps of the column (set by the filter dialog); null keeps all.</summary>
+        [XmlIgnore]
+        public object Filter;
+
+        public ColumnSortOrder UISortOrder;
+        public bool Iskey;
+        public string DisplayFolder = string.Empty;
+        public ColumnAttributeType AttributeType;
+        public bool DefaultFormats = true;
+        public TimeSetting Calendar = new TimeSetting();
+        public TimeSetting Fiscal = new TimeSetting();
+        public TimeSetting Accounting = new TimeSetting();
+        public TimeSetting Lunar = new TimeSetting();
+        public Conversion Conversion;
+        public MultiSelectSetting MultiSelect = new MultiSelectSetting();
+
+        [XmlIgnore]
+        public ValueMappingCollection ValueMappings;
+
+        [XmlIgnore]
+        public BucketCollection Buckets;
+
+        /// <summary>The attribute's key and name columns when they are others of the fact view.</summary>
+        [XmlIgnore]
+        public EntityColumn KeyColumn;
+
+        [XmlIgnore]
+        public EntityColumn NameColumn;
+
+        /// <summary>The attribute's member properties.</summary>
+        [XmlIgnore]
+        public List<EntityColumn> RelatedColumns = new List<EntityColumn>();
+
+        /// <summary>A user-defined column's expression may be edited.</summary>
+        public bool IsEditable
+        {
+            get { return IsUserDefined; }
+        }
+
+        /// <summary>A date column with a time dimension.</summary>
+        public bool ContainsTimes
+        {
+            get { return IsDateTime && new[] { Calendar, Fiscal, Accounting, Lunar }.Any(t => t != null && t.Enabled); }
+        }
+
+        public bool IsInteger
+        {
+            get
+            {
+                TypeCode code = System.Type.GetTypeCode(DataType);
+                return code >= TypeCode.SByte && code <= TypeCode.UInt64;
+            }
+        }
+
+        public bool IsFloatNumber
+        {
+            get { return DataType == typeof(float) || DataType == typeof(double); }
+        }
+
+        public bool IsCurrencyNumber
+        {
+            get { return DataType == typeof(decimal); }
+        }
+
+        public void DisableTimes()
+        {
+            Calendar = new TimeSetting();
+            Fiscal = new TimeSetting();
+            Accounting = new TimeSetting();
+            Lunar = new TimeSetting();
+        }
+
+        public void InitValueMappings()
+        {
+            if (ValueMappings == null)
+            {
+                ValueMappings = new ValueMappingCollection();
+            }
+        }
+
+        public void InitBuckets()
+        {
+            if (Buckets == null)
+            {
+                Buckets = new BucketCollection();
+            }
+        }
+
+        /// <summary>
+        /// Counts of the column's staged values (rows, values, distinct values, empty ones) and, for
+        /// numbers and dates, the least, greatest (and average) value, read through its entity's
+        /// connection, as &lt;statistics&gt;&lt;statistic name="…"&gt;value&lt;/statistic&gt;…&lt;/statistics&gt;.
+        /// </summary>
+        public string GetStatistics(Translation translate)
+        {
+            string x = IsUserDefined ? "(" + Expression + ")" : "t0." + GenericEntity.Quote(Name);
+            StringBuilder sql = new StringBuilder("SELECT COUNT(*), COUNT(" + x + "), COUNT(DISTINCT " + x + "), COUNT(*) - COUNT(" + x + ")");
+            List<string> names = new List<string> { "Rows", "Values", "Distinct_values", "Empty_values" };
+            if (IsNumber || IsDateTime)
+            {
+                sql.Append(", MIN(" + x + "), MAX(" + x + ")");
+                names.AddRange(new[] { "Minimum", "Maximum" });
+            }
+            if (IsNumber)
+            {
+                sql.Append(", AVG(CAST(" + x + " AS float))");
+                names.Add("Average");
+            }
+            sql.Append(" FROM " + Entity.FromClause(null));
+            SqlConnection cn = Entity.OpenConnection();
+            StringBuilder sb = new StringBuilder("<statistics>");
+            using (SqlDataReader r = new SqlCommand(sql.ToString(), cn).ExecuteReader())
+            {
+                r.Read();
+                for (int i = 0; i < names.Count; i++)
+                {
+                    string value = r.IsDBNull(i) ? string.Empty : Convert.ToString(r.GetValue(i), CultureInfo.InvariantCulture);
+                    sb.AppendFormat("<statistic name=\"{0}\">{1}</statistic>", SecurityElement.Escape(translate(names[i])), SecurityElement.Escape(value));
+                }
+            }
+            return sb.Append("</statistics>").ToString();
         }
     }
 }

@@ -211,5 +211,10 @@ namespace RenmeDor.UniversalData.Adapter
             }
             return rows;
         }
+
+        /// <summary>
+        /// The file on the network that the source is refreshed from, and the account that reads it.
+        /// </summary>
+        public FileInfo FileInfo = new FileInfo();
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.OleDb;
 using System.Linq;
 using System.Xml.Linq;
 using Microsoft.AnalysisServices.AdomdClient;
@@ -140,6 +141,52 @@ namespace RenmeDor.UniversalData
                     AdomdServer.Save(doc);
                 }
             }
+        }
+
+        /// <summary>A tabular model rather than a multidimensional database.</summary>
+        public bool TabularMode;
+
+        public ASDimensionType DefaultDimensionType;
+
+        public List<TableDataPermission> TablePermissions = new List<TableDataPermission>();
+        public List<AttributeDataPermission> AttributePermissions = new List<AttributeDataPermission>();
+
+        /// <summary>
+        /// The roles of the database: each repository role reads the cube as its data permissions allow.
+        /// </summary>
+        public IEnumerable<int> Roles
+        {
+            get
+            {
+                List<int> roles = new List<int>();
+                OleDbConnection cn = GlobalCache.Current.GetConnection();
+                try
+                {
+                    cn.Open();
+                    using (OleDbDataReader r = new OleDbCommand("SELECT RoleId FROM Roles ORDER BY RoleId", cn).ExecuteReader())
+                    {
+                        while (r.Read())
+                        {
+                            roles.Add(r.GetInt32(0));
+                        }
+                    }
+                }
+                finally
+                {
+                    Utility.CloseConnection(cn);
+                }
+                return roles;
+            }
+        }
+
+        public TableDataPermission FindTablePermission(int roleId, string table)
+        {
+            return TablePermissions.Find(p => p.RoleId == roleId && p.TableName == table);
+        }
+
+        public AttributeDataPermission FindAttributePermission(int roleId, string dimension, string attribute)
+        {
+            return AttributePermissions.Find(p => p.RoleId == roleId && p.DimensionName == dimension && p.AttributeName == attribute);
         }
     }
 }

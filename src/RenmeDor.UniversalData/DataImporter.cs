@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Xml.Serialization;
 using RenmeDor.UniversalData.Adapter;
@@ -80,7 +81,7 @@ namespace RenmeDor.UniversalData
             {
                 Status = ImporterStatus.Importing;
                 _package.CreateTempDatabase();
-                foreach (DbEntity table in _tables)
+                foreach (DbEntity table in _tables.Where(t => t.PostCustomRefreshAction == null && t.Name != TimeTableBuilder.TableName))
                 {
                     CurrentTable = table.Name;
                     _package.ImportTable(table);
@@ -89,6 +90,12 @@ namespace RenmeDor.UniversalData
                     {
                         _onTableImported(table);
                     }
+                    TablesImported++;
+                }
+                foreach (DbEntity table in _tables.Where(t => t.PostCustomRefreshAction != null))
+                {
+                    CurrentTable = table.Name;
+                    table.PostCustomRefreshAction();
                     TablesImported++;
                 }
                 _package.NewlyImported = true;
@@ -100,7 +107,16 @@ namespace RenmeDor.UniversalData
             }
             if (OnImportFinished != null)
             {
-                OnImportFinished();
+                try
+                {
+                    OnImportFinished();
+                }
+                catch (Exception ex)
+                {
+                    ErrorOCcurred = true;
+                    ErrorMessage = _package.LastErrorMessage = ex.Message;
+                    Status = ImporterStatus.Error;
+                }
             }
             else
             {

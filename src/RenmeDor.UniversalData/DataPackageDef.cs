@@ -12,7 +12,16 @@ namespace RenmeDor.UniversalData
     public class DataPackageDef
     {
         public AnalysisDatabase Database = new AnalysisDatabase();
-        public bool IsTabularMode;
+
+        /// <summary>
+        /// A tabular model; kept as the database's TabularMode, which the cube's queries read.
+        /// </summary>
+        public bool IsTabularMode
+        {
+            get { return Database.TabularMode; }
+            set { Database.TabularMode = value; }
+        }
+
         public int DataSourceId;
         public bool Processed;
         public string LastErrorMessage;
@@ -37,5 +46,11 @@ namespace RenmeDor.UniversalData
         {
             return Database.SetDrillthrough(Database.Cube.DrillthroughAttributes, Database.Cube.DrillthroughMeasures);
         }
+
+        /// <summary>Processing takes all rows rather than those the column filters keep.</summary>
+        public bool ProcessAllData = true;
+
+        /// <summary>The language of the names of the time dimensions.</summary>
+        public int DateLanguage;
     }
 }

@@ -434,5 +434,16 @@ namespace RenmeDor
                 Utility.CloseConnection(cn);
             }
         }
+
+        /// <summary>
+        /// The statement runner of a data source's adapter (null when the adapter has none) and, in
+        /// ci, where it connects.
+        /// </summary>
+        public RenmeDor.Adapter.StdInterface.IMdxQuery GetMdxQuery(int dataSourceId, out RenmeDor.Adapter.StdInterface.ConnectionInfo ci)
+        {
+            RenmeDor.Dashboard.StdInterface.SharedConnection sc = new RenmeDor.Dashboard.StdInterface.SharedConnection(dataSourceId, null);
+            ci = sc.ConnectionInfo;
+            return sc.SchemaReader as RenmeDor.Adapter.StdInterface.IMdxQuery;
+        }
     }
 }

@@ -35,3 +35,4 @@ namespace RenmeDor.Dashboard.UI { }
 namespace UIControls.WebListbar { }
 namespace UIControls.WebTree { }
 namespace Infragistics.WebUI.UltraWebTab { }
+namespace RenmeDor.SchemaProcessor { }

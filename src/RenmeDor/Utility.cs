@@ -92,5 +92,25 @@ namespace RenmeDor
         {
             return target.GetType().GetProperty(propertyName).GetValue(target, null);
         }
+
+        /// <summary>
+        /// Closes any connection (a staging or an OLAP one); accepts null.
+        /// </summary>
+        public static void CloseConnection(System.Data.IDbConnection cn)
+        {
+            if (cn != null)
+            {
+                cn.Close();
+            }
+        }
+
+        public static void CloseReaderAndConnection(System.Data.IDataReader reader, System.Data.IDbConnection cn)
+        {
+            if (reader != null)
+            {
+                reader.Close();
+            }
+            CloseConnection(cn);
+        }
     }
 }

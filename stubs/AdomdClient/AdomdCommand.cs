@@ -37,6 +37,19 @@ namespace Microsoft.AnalysisServices.AdomdClient
             return MdxEvaluator.Execute(AdomdConnection.FindDatabase(Connection.Database), CommandText ?? string.Empty);
         }
 
+        /// <summary>
+        /// Runs a DAX query (EVALUATE) on the connection's catalog (which must be open): its rows.
+        /// </summary>
+        public System.Data.IDataReader ExecuteReader()
+        {
+            if (Connection == null)
+            {
+                throw new InvalidOperationException("The command has no connection.");
+            }
+            Connection.CheckOpen();
+            return DaxEvaluator.Execute(AdomdConnection.FindDatabase(Connection.Database), CommandText ?? string.Empty);
+        }
+
         public void Dispose()
         {
         }

@@ -50,6 +50,11 @@ namespace Microsoft.AnalysisServices.AdomdClient
     internal sealed class OlapCube
     {
         public string Name;
+
+        /// <summary>
+        /// The name of the cube as a table of DAX queries (its Table attribute; empty: its name).
+        /// </summary>
+        public string Table;
         public List<OlapHierarchy> Hierarchies = new List<OlapHierarchy>();
         public List<OlapMeasure> Measures = new List<OlapMeasure>();
         public List<OlapFact> Facts = new List<OlapFact>();
@@ -74,7 +79,7 @@ namespace Microsoft.AnalysisServices.AdomdClient
         /// </summary>
         public static OlapCube Read(XElement db, XElement e)
         {
-            OlapCube cube = new OlapCube { Name = OlapDatabase.Attr(e, "Name") };
+            OlapCube cube = new OlapCube { Name = OlapDatabase.Attr(e, "Name"), Table = OlapDatabase.Attr(e, "Table") };
             foreach (string dim in OlapDatabase.Attr(e, "Dimensions").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 XElement de = db.Elements("Dimension").FirstOrDefault(d => OlapDatabase.Attr(d, "Name") == dim.Trim());

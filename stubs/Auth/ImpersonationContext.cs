@@ -39,6 +39,7 @@ namespace RenmeDor.Adapter.StdInterface
         /// </summary>
         public bool Impersonate()
         {
+            _previous = HttpContext.Current == null ? Thread.CurrentPrincipal : HttpContext.Current.User;
             string name = Accounts.Check(string.IsNullOrEmpty(Domain) ? Username : Domain + "\\" + Username, Password);
             if (name == null)
             {
@@ -52,6 +53,25 @@ namespace RenmeDor.Adapter.StdInterface
                 HttpContext.Current.User = principal;
             }
             return true;
+        }
+
+        private IPrincipal _previous;
+
+        /// <summary>
+        /// Makes the user before Impersonate the request's user again.
+        /// </summary>
+        public void Undo()
+        {
+            if (_previous == null)
+            {
+                return;
+            }
+            Thread.CurrentPrincipal = _previous;
+            if (HttpContext.Current != null)
+            {
+                HttpContext.Current.User = _previous;
+            }
+            _previous = null;
         }
     }
 }

@@ -12,7 +12,8 @@ namespace System.Data.SqlClient
     /// the schema <c>dbo</c> of a name dropped, the types <c>nvarchar(max)</c>, <c>nvarchar</c>,
     /// <c>datetime</c>, <c>bit</c> as <c>text</c>, <c>varchar</c>, <c>timestamp</c>, <c>boolean</c>, and
     /// <c>CREATE/DROP/ALTER DATABASE</c> as the schema statements when databases are schemas (as
-    /// <c>ALTER DATABASE … RENAME TO</c> otherwise). String literals are left alone.
+    /// <c>ALTER DATABASE … RENAME TO</c> otherwise), <c>DROP INDEX i ON t</c> as <c>DROP INDEX i</c> and
+    /// <c>DATEDIFF(day, a, b)</c> as a difference of dates. String literals are left alone.
     /// </summary>
     internal static class SqlServerRewriter
     {
@@ -22,6 +23,7 @@ namespace System.Data.SqlClient
         {
             int placeholders;
             sql = OleDbSqlRewriter.Rewrite(sql, out placeholders);
+            sql = DateDiff(sql);
             string limit = null;
             Match top = Top.Match(sql);
             if (top.Success)
@@ -39,6 +41,7 @@ namespace System.Data.SqlClient
                 s = Regex.Replace(s, @"\bnvarchar\b", "varchar", RegexOptions.IgnoreCase);
                 s = Regex.Replace(s, @"\bdatetime2?\b", "timestamp", RegexOptions.IgnoreCase);
                 s = Regex.Replace(s, @"\bbit\b", "boolean", RegexOptions.IgnoreCase);
+                s = Regex.Replace(s, @"\b(DROP\s+INDEX\s+(?:IF\s+EXISTS\s+)?(?:""[^""]*""|\w+))\s+ON\s+(?:""[^""]*""|\w+)", "$1", RegexOptions.IgnoreCase);
                 if (databasesAreSchemas)
                 {
                     s = Regex.Replace(s, @"\bCREATE\s+DATABASE\b", "CREATE SCHEMA", RegexOptions.IgnoreCase);
@@ -55,6 +58,55 @@ namespace System.Data.SqlClient
             if (limit != null)
             {
                 sql = sql.TrimEnd().TrimEnd(';') + " LIMIT " + limit;
+            }
+            return sql;
+        }
+
+        /// <summary>
+        /// Each DATEDIFF(day, a, b) outside string literals as (CAST(b AS date) - CAST(a AS date)).
+        /// </summary>
+        private static string DateDiff(string sql)
+        {
+            Match m = Regex.Match(sql, @"\bDATEDIFF\s*\(\s*day\s*,", RegexOptions.IgnoreCase);
+            while (m.Success)
+            {
+                if (sql.Substring(0, m.Index).Split('\'').Length % 2 == 0)
+                {
+                    m = m.NextMatch();
+                    continue;
+                }
+                int depth = 0, comma = -1, end = -1;
+                bool quoted = false;
+                for (int i = m.Index + m.Length; i < sql.Length && end < 0; i++)
+                {
+                    char c = sql[i];
+                    if (c == '\'')
+                    {
+                        quoted = !quoted;
+                    }
+                    else if (!quoted && c == '(')
+                    {
+                        depth++;
+                    }
+                    else if (!quoted && c == ')')
+                    {
+                        if (depth-- == 0)
+                        {
+                            end = i;
+                        }
+                    }
+                    else if (!quoted && c == ',' && depth == 0)
+                    {
+                        comma = i;
+                    }
+                }
+                if (comma < 0 || end < 0)
+                {
+                    break;
+                }
+                string from = sql.Substring(m.Index + m.Length, comma - m.Index - m.Length), to = sql.Substring(comma + 1, end - comma - 1);
+                sql = sql.Substring(0, m.Index) + "(CAST(" + to.Trim() + " AS date) - CAST(" + from.Trim() + " AS date))" + sql.Substring(end + 1);
+                m = Regex.Match(sql, @"\bDATEDIFF\s*\(\s*day\s*,", RegexOptions.IgnoreCase);
             }
             return sql;
         }

@@ -29,7 +29,7 @@ namespace RenmeDor
         public static byte[] LoadImageFromFile(string physical) {
             FileStream fs = null;
             try {
-                FileInfo fi = new FileInfo(physical);
+                System.IO.FileInfo fi = new System.IO.FileInfo(physical);
                 byte[] temp = new byte[fi.Length];
                 fs = fi.OpenRead();
                 fs.Read(temp, 0, (int)fi.Length);
