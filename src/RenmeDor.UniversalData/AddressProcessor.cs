@@ -73,15 +73,6 @@ namespace RenmeDor.UniversalData
                     }
                     columns.Add(c);
                 }
-                HierarchySetting h = CurrentFactView.FindHierarchy(name);
-                if (h == null)
-                {
-                    h = new HierarchySetting { Name = name };
-                    CurrentFactView.Hierarchies.Add(h);
-                }
-                h.IsGeography = true;
-                h.LevelColumns = columns;
-
                 StringBuilder csv = new StringBuilder(string.Join(",", columns.Select(c => Csv(c.Alias))) + ",Rows\r\n");
                 int places = 0;
                 using (SqlConnection cn = DPDef.GetConnection())
@@ -102,6 +93,14 @@ namespace RenmeDor.UniversalData
                 string folder = Path.Combine(_context.Server.MapPath(Config["Directory"]), DPDef.Database.DatabaseName + "__" + name);
                 Directory.CreateDirectory(folder);
                 File.WriteAllText(Path.Combine(folder, "places.csv"), csv.ToString(), Encoding.UTF8);
+                HierarchySetting h = CurrentFactView.FindHierarchy(name);
+                if (h == null)
+                {
+                    h = new HierarchySetting { Name = name };
+                    CurrentFactView.Hierarchies.Add(h);
+                }
+                h.IsGeography = true;
+                h.LevelColumns = columns;
                 SetStatus(id, string.Format("{0}: {1} places of {2}.", name, places, string.Join(" > ", columns.Select(c => c.Alias))));
             }
             catch (Exception ex)

@@ -69,11 +69,16 @@ namespace RenmeDor.UniversalData
         }
 
         /// <summary>
-        /// A new, closed connection to the staging database.
+        /// A new, closed connection to the staging database (on the site's staging server when the
+        /// package names none yet).
         /// </summary>
         public SqlConnection GetConnection()
         {
             Attach();
+            if (string.IsNullOrEmpty(Relay.ServerName))
+            {
+                DataPackageHandler.GetLocalSqlInfo(this);
+            }
             return new SqlConnection(Relay.ToConnectionString(LocalDbName));
         }
 

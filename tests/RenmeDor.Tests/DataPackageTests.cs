@@ -24,7 +24,7 @@ namespace RenmeDor.Tests
             Client.Get("/DynamicDefault.css.ashx");
             site.Execute("INSERT INTO DataSources (DataSrcId, DataSrcName, SourceType, ServerName, FolderId, OwnerId) VALUES (30, 'OLAP', 3, 'localhost', 5, 1) ON CONFLICT DO NOTHING");
             File.WriteAllText(System.IO.Path.Combine(site.SitePath, "config", "datapackage.config"),
-                "<DataPackageConfig><AnalysisAdmin><DataSourceId>30</DataSourceId></AnalysisAdmin></DataPackageConfig>");
+                "<DataPackageConfig><AnalysisAdmin><DataSourceId>30</DataSourceId></AnalysisAdmin><TabularAdmin><DataSourceId>30</DataSourceId></TabularAdmin></DataPackageConfig>");
             string cubes = System.IO.Path.Combine(site.SitePath, "cubes.xml");
             if (!File.Exists(cubes))
                 File.Copy(System.IO.Path.Combine(site.SitePath, "bin", "cubes.xml"), cubes);
@@ -34,7 +34,10 @@ namespace RenmeDor.Tests
         public string SessionId => Client.Cookies["ASP.NET_SessionId"];
 
         /// <summary>Posts the command with these properties (name, value; an array value is a string[] or an XElement[]).</summary>
-        public string Raw(string command, params object[] properties)
+        public string Raw(string command, params object[] properties) => Post(Path, command, properties);
+
+        /// <summary>Posts the command to that handler.</summary>
+        public string Post(string path, string command, params object[] properties)
         {
             XElement request = new XElement("request", new XElement("command", command));
             for (int i = 0; i < properties.Length; i += 2)
@@ -42,7 +45,7 @@ namespace RenmeDor.Tests
                 object v = properties[i + 1];
                 request.Add(new XElement((string)properties[i], v is string[] items ? items.Select(s => new XElement("item", s)) : v));
             }
-            SiteResponse response = Client.PostForm(Path, new Dictionary<string, string> { { "requestdata", request.ToString() } });
+            SiteResponse response = Client.PostForm(path, new Dictionary<string, string> { { "requestdata", request.ToString() } });
             Assert.True(200 == response.Status, response.Status + " " + response.Headers["Location"] + response.Body);
             return response.Body;
         }
