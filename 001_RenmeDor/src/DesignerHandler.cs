@@ -960,6 +960,7 @@ public class DesignerHandler : AjaxBaseHandler
             }
 
             UD.AdvancedCalculatedMeasure acm = (UD.AdvancedCalculatedMeasure)Newtonsoft.Json.JsonConvert.DeserializeObject<UD.AdvancedCalculatedMeasure>(this.ClientObject.GetString("json"));
+            acm.Name = name;
             if (string.IsNullOrEmpty(acm.DisplayFolder)) acm.DisplayFolder = acm.Name;
             acm.DisplayFolder = SSASString.GetSafeName(acm.DisplayFolder);
             fv.CalculatedMeasures.Add(acm);
@@ -1590,7 +1591,7 @@ public class DesignerHandler : AjaxBaseHandler
             string n = SSASString.GetSafeName(this.ClientObject.GetString("name"));
 
             UD.HierarchySetting hs = fv.FindHierarchy(old);
-            if (hs == null) throw new Exception(string.Format(Language.GetResource("Cannot_find_{0}."), n));
+            if (hs == null) throw new Exception(string.Format(Language.GetResource("Cannot_find_{0}."), old));
 
             hs.Name = n;
             hs.DisplayFolder = SSASString.GetSafeName(this.ClientObject.GetString("dispfolder"));
@@ -2583,7 +2584,7 @@ public class DesignerHandler : AjaxBaseHandler
                                         {
                                             if (c.MarkedForDelete) continue;
                                             sb.AppendFormat("<column fact=\"{0}\" name=\"{1}\" />",
-                                                (dpdef.FactView.Columns.IndexOf(c) > 0 ?
+                                                (dpdef.FactView.Columns.IndexOf(c) >= 0 ?
                                                     "1" : "0"), 
                                                 c.Name);
                                         }

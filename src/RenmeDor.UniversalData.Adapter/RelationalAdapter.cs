@@ -86,8 +86,15 @@ namespace RenmeDor.UniversalData.Adapter
                 && string.Equals(ServerInfo.DatabaseName, other.ServerInfo.DatabaseName, StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// The columns of the table or query; an adapter that names no database takes the table's.
+        /// </summary>
         internal override List<EntityColumn> RetrieveColumns(DbEntity entity)
         {
+            if (string.IsNullOrEmpty(ServerInfo.DatabaseName))
+            {
+                ServerInfo.DatabaseName = entity.Database;
+            }
             List<EntityColumn> columns = new List<EntityColumn>();
             using (SqlConnection cn = new SqlConnection(ServerInfo.ToConnectionString(DatabaseOf(entity))))
             {

@@ -27,6 +27,7 @@ namespace RenmeDor.UniversalData
         public void Clear()
         {
             Columns.Clear();
+            FactSql = null;
         }
 
         /// <summary>

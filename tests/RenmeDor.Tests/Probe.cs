@@ -177,5 +177,13 @@ namespace RenmeDor.Tests
 
         /// <summary>Points the OLAP stand-in at this cube data file.</summary>
         public static void UseCubeFile(string path) => Microsoft.AnalysisServices.AdomdClient.AdomdServer.DataFile = path;
+
+        /// <summary>Builds the time table of the package open in the session, as the designer's date settings do the first time.</summary>
+        public static void BuildTimeTable(string sessionId, string packageId)
+        {
+            var sessions = (List<HttpSessionState>)typeof(SessionTracker).GetField("_sessions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(SessionTracker.GetInstance());
+            var def = (UniversalData.DataPackageDefV2)((DataLayer.DataPackage)sessions.First(s => s.SessionID == sessionId)[packageId]).PackageDef;
+            new UniversalData.TimeTableBuilder(def, def.FactView, 0).Build();
+        }
     }
 }
