@@ -148,11 +148,11 @@ namespace RenmeDor.DataLayer
         }
 
         /// <summary>
-        /// Whether another package has that name.
+        /// Whether a package (this one too: callers that rename leave their own name out) has that name.
         /// </summary>
         public bool IsNameExists(string name)
         {
-            return Convert.ToInt32(ExecuteScalar("SELECT COUNT(*) FROM DataPackages WHERE PackageName = ? AND PackageId <> ?", name, Id)) > 0;
+            return Convert.ToInt32(ExecuteScalar("SELECT COUNT(*) FROM DataPackages WHERE PackageName = ?", name)) > 0;
         }
 
         /// <summary>

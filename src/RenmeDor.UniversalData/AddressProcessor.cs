@@ -92,7 +92,7 @@ namespace RenmeDor.UniversalData
                 }
                 string folder = Path.Combine(_context.Server.MapPath(Config["Directory"]), DPDef.Database.DatabaseName + "__" + name);
                 Directory.CreateDirectory(folder);
-                File.WriteAllText(Path.Combine(folder, "places.csv"), csv.ToString(), Encoding.UTF8);
+                File.WriteAllText(Path.Combine(folder, "places.csv"), csv.ToString(), new UTF8Encoding(false));
                 HierarchySetting h = CurrentFactView.FindHierarchy(name);
                 if (h == null)
                 {

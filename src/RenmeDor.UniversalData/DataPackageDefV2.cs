@@ -526,7 +526,7 @@ namespace RenmeDor.UniversalData
 
         /// <summary>
         /// The sources and their tables as the designer lists them:
-        /// &lt;entities&gt;&lt;adapter index type&gt;&lt;entity index name primary rows query/&gt;…&lt;/adapter&gt;…&lt;/entities&gt;;
+        /// &lt;entities&gt;&lt;adapter index type&gt;&lt;entity index name primary query/&gt;…&lt;/adapter&gt;…&lt;/entities&gt;;
         /// an entity's index is its runtime index.
         /// </summary>
         public string SerializeEntities()
@@ -541,7 +541,7 @@ namespace RenmeDor.UniversalData
                     if (!e.MarkedForDelete)
                     {
                         group.Add(new XElement("entity", new XAttribute("index", index), new XAttribute("name", e.Name), new XAttribute("primary", e == PrimaryEntity ? 1 : 0),
-                            new XAttribute("rows", e.RowCount), new XAttribute("query", e.Type == DbEntityType.Query ? 1 : 0)));
+                            new XAttribute("query", e.Type == DbEntityType.Query ? 1 : 0)));
                     }
                     index++;
                 }

@@ -280,7 +280,7 @@ namespace RenmeDor.Tests
             Assert.Equal(12L, site.Scalar("SELECT COUNT(*) FROM administrator_sales_cube.sales"));
             Assert.Equal(new[] { "North|Helmets|10.50000000|1|01/11/2024 00:00:00" }, p.Data("fact", 0, 1));
 
-            Assert.Equal($"DataPackage_{taken}_already_exists.", p.Error("saveas", "name", taken));
+            Assert.Equal("DataPackage_Sales Cube_already_exists.", p.Error("saveas", "name", "Sales Cube"));
             int copy = int.Parse(p.Call("saveas", "name", "Sales Copy").Element("id").Value);
             Assert.Equal("Sales Copy", site.Scalar("SELECT PackageName FROM DataPackages WHERE PackageId = @p0", copy));
             Assert.Equal(12L, site.Scalar("SELECT COUNT(*) FROM administrator_sales_copy.sales"));
