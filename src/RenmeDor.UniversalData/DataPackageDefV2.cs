@@ -695,7 +695,11 @@ namespace RenmeDor.UniversalData
                 {
                     continue;
                 }
-                to.Alias = FactView.FindColumn(from.Alias) == null || FactView.FindColumn(from.Alias) == to ? from.Alias : to.Alias;
+                EntityColumn holder = FactView.FindColumn(from.Alias);
+                if (holder == null || holder == to)
+                {
+                    to.Alias = from.Alias;
+                }
                 to.Type = from.Type;
                 to.Aggregation = from.Aggregation;
                 to.Visible = from.Visible;
