@@ -134,6 +134,7 @@ namespace RenmeDor.Tests
             Assert.Equal("Column_Region_already_exists.", p.Error("renamecolumn", "entity", "fact", "oldValue", "Amount copy", "newValue", "Region"));
             Assert.Equal("", p.Raw("settype", "entity", "fact", "newtype", "a", "columns", new[] { "Amount copy" }));
             Assert.Equal("", p.Raw("setkey", "entity", "fact", "status", "true", "columns", new[] { "Product" }));
+            Assert.Equal("Amount copy(a) Region(a) Product(a,key) Amount(m) Units(m,hidden) OrderDate(a,date)", p.Schema());
             Assert.Equal("", p.Raw("cleardate", "columns", new[] { "OrderDate" }));
             Assert.Equal("<alias original=\"Product\">Item</alias>", p.Raw("setattr", "column", "Product", "name", "Item", "keycolumn", "", "namecolumn", "Region", "dispfolder", "Goods", "attrtype", "Regular"));
             Assert.Equal("Region_or_duplicate_is_referenced_by_other_settings_and_cannot_be_deleted.", p.Error("deletecolumns", "entity", "fact", "columns", new[] { "Region" }));
@@ -246,7 +247,7 @@ namespace RenmeDor.Tests
         public void CalculatedMeasuresAndDrillthroughOfTheProcessedCube()
         {
             var p = new DesignedPackage(site, processed: true);
-            Assert.Equal("Time|YTD:Year to date:Period to date", string.Join("|", "Time", string.Join(",", Newtonsoft.Json.Linq.JArray.Parse(p.Json("listformulas")).Take(1).Select(f => f["Item1"] + ":" + f["Item2"] + ":" + f["Item3"]))));
+            Assert.StartsWith("[{\"Item1\":\"YTD\",\"Item2\":\"Year to date\",\"Item3\":\"Period to date\"},{", p.Json("listformulas"));
             Assert.Equal("", p.Raw("addcalcmeasure", "name", "Avg Price", "expr", "[Measures].[Amount] / [Measures].[Units]", "isdefault", "true", "format", "", "dispfolder", "Calc"));
             Assert.Equal("Amount_already_exists.", p.Error("addcalcmeasure", "name", "Amount", "expr", "1", "isdefault", "true", "format", "", "dispfolder", ""));
             Assert.Equal("", p.Raw("editcalcmeasure", "orgname", "Avg Price", "name", "Price", "expr", "[Measures].[Amount] / [Measures].[Units]", "isdefault", "false", "format", "0.00", "dispfolder", "Calc"));
