@@ -24,7 +24,7 @@ namespace RenmeDor.Tests
             Client.Get("/DynamicDefault.css.ashx");
             site.Execute("INSERT INTO DataSources (DataSrcId, DataSrcName, SourceType, ServerName, FolderId, OwnerId) VALUES (30, 'OLAP', 3, 'localhost', 5, 1) ON CONFLICT DO NOTHING");
             File.WriteAllText(System.IO.Path.Combine(site.SitePath, "config", "datapackage.config"),
-                "<DataPackageConfig><AnalysisAdmin><DataSourceId>30</DataSourceId></AnalysisAdmin><TabularAdmin><DataSourceId>30</DataSourceId></TabularAdmin></DataPackageConfig>");
+                "<DataPackageConfig><AnalysisAdmin><DataSourceId>30</DataSourceId></AnalysisAdmin></DataPackageConfig>");
             string cubes = System.IO.Path.Combine(site.SitePath, "cubes.xml");
             if (!File.Exists(cubes))
                 File.Copy(System.IO.Path.Combine(site.SitePath, "bin", "cubes.xml"), cubes);
