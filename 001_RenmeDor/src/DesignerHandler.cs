@@ -960,6 +960,7 @@ public class DesignerHandler : AjaxBaseHandler
             }
 
             UD.AdvancedCalculatedMeasure acm = (UD.AdvancedCalculatedMeasure)Newtonsoft.Json.JsonConvert.DeserializeObject<UD.AdvancedCalculatedMeasure>(this.ClientObject.GetString("json"));
+            acm.Name = name;
             if (string.IsNullOrEmpty(acm.DisplayFolder)) acm.DisplayFolder = acm.Name;
             acm.DisplayFolder = SSASString.GetSafeName(acm.DisplayFolder);
             fv.CalculatedMeasures.Add(acm);
@@ -1590,7 +1591,7 @@ public class DesignerHandler : AjaxBaseHandler
             string n = SSASString.GetSafeName(this.ClientObject.GetString("name"));
 
             UD.HierarchySetting hs = fv.FindHierarchy(old);
-            if (hs == null) throw new Exception(string.Format(Language.GetResource("Cannot_find_{0}."), n));
+            if (hs == null) throw new Exception(string.Format(Language.GetResource("Cannot_find_{0}."), old));
 
             hs.Name = n;
             hs.DisplayFolder = SSASString.GetSafeName(this.ClientObject.GetString("dispfolder"));
@@ -2583,7 +2584,7 @@ public class DesignerHandler : AjaxBaseHandler
                                         {
                                             if (c.MarkedForDelete) continue;
                                             sb.AppendFormat("<column fact=\"{0}\" name=\"{1}\" />",
-                                                (dpdef.FactView.Columns.IndexOf(c) > 0 ?
+                                                (dpdef.FactView.Columns.IndexOf(c) >= 0 ?
                                                     "1" : "0"), 
                                                 c.Name);
                                         }
@@ -2930,11 +2931,12 @@ public class DesignerHandler : AjaxBaseHandler
         {
             UD.FactView fv = this.CurrentFactView;
             UserSession us = UserSession.Current;
+            LanguageProcessor2 language = this.Language;
 
             timeTable.PostCustomRefreshAction = () =>
             {
                 UD.TimeTableBuilder b = new UD.TimeTableBuilder(dpdef, fv, us != null ? us.Profile.PreferedLanguage : 0);
-                b.Language = this.Language;
+                b.Language = language;
                 b.Build();
             };
         }
@@ -3203,13 +3205,14 @@ public class DesignerHandler : AjaxBaseHandler
                     (dpdef.FactView).ResetStatistics();
                     dpdef.CurrentImporter = importer;
                     UserSession us = UserSession.Current;
+                    LanguageProcessor2 language = this.Language;
 
                     importer.OnImportFinished = new UD.ImportFinished(() =>
                     {
                         if (dpdef.FindEntityByName(UD.TimeTableBuilder.TableName) != null)
                         {
                             UD.TimeTableBuilder b = new UD.TimeTableBuilder(dpdef, dpdef.FactView, us != null ? us.Profile.PreferedLanguage : 0);
-                            b.Language = this.Language;
+                            b.Language = language;
                             b.Build();
 
                             importer.Status = UD.ImporterStatus.Finished;

@@ -44,3 +44,4 @@ namespace RenmeDor.Adapter { }
 namespace AnalyzerMobile.Web.Globalization { }
 namespace AnalyzerMobile.Web.Essential { }
 namespace Infragistics.WebUI.UltraWebTab { }
+namespace RenmeDor.SchemaProcessor { }

@@ -102,5 +102,25 @@ namespace RenmeDor
             }
             return field.GetValue(target);
         }
+
+        /// <summary>
+        /// Closes any connection (a staging or an OLAP one); accepts null.
+        /// </summary>
+        public static void CloseConnection(System.Data.IDbConnection cn)
+        {
+            if (cn != null)
+            {
+                cn.Close();
+            }
+        }
+
+        public static void CloseReaderAndConnection(System.Data.IDataReader reader, System.Data.IDbConnection cn)
+        {
+            if (reader != null)
+            {
+                reader.Close();
+            }
+            CloseConnection(cn);
+        }
     }
 }
