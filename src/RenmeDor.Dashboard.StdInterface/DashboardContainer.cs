@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
 
 namespace RenmeDor.Dashboard.StdInterface
 {
@@ -130,6 +131,10 @@ namespace RenmeDor.Dashboard.StdInterface
             {
                 component.Initialize();
             }
+            foreach (Sheet sheet in Sheets)
+            {
+                sheet.Container = this;
+            }
         }
 
         public void Close()
@@ -216,17 +221,87 @@ namespace RenmeDor.Dashboard.StdInterface
         /// </summary>
         public string RenderMobileReport(int sheetId, int width, int height)
         {
-            throw new NotImplementedException();
+            return RenderMobileReport(sheetId, width, height, false);
         }
 
+        /// <summary>
+        /// The HTML of one sheet for a screen of that size (-1: the parts keep their own size): its
+        /// rows one under the other, each part as wide as the screen, the rows sharing its height; a
+        /// zoomed part keeps its zoom. The sheet becomes the current one.
+        /// </summary>
+        public string RenderMobileReport(int sheetId, int width, int height, bool forExport)
+        {
+            Sheet sheet = FindSheetById(sheetId);
+            if (sheet == null)
+            {
+                throw new Exception("Sheet not found.");
+            }
+            CurrentSheetId = sheetId;
+            ClientWidth = width;
+            ClientHeight = height;
+            List<ContainerRow> rows = Rows.Where(r => r.SheetId == sheetId).ToList();
+            StringBuilder html = new StringBuilder();
+            html.AppendFormat("<div class=\"report\" id=\"{0}\" data-sheet=\"{1}\">", Id, sheetId);
+            foreach (ContainerRow row in rows)
+            {
+                html.Append("<div class=\"row\">");
+                foreach (ContainerColumn column in row.Columns.Where(c => c.InnerComponent != null))
+                {
+                    DashboardComponent component = column.InnerComponent;
+                    component.LayoutWidth = component.ClientWidth = Math.Max(width, 0);
+                    component.LayoutHeight = component.ClientHeight = Math.Max(height, 0) / rows.Count;
+                    if (component.Zoom >= 0)
+                    {
+                        component.AdjustToZoomedSize();
+                    }
+                    html.Append(component.Render());
+                }
+                html.Append("</div>");
+            }
+            return html.Append("</div>").ToString();
+        }
+
+        /// <summary>
+        /// Zooms the part of that column id to value times its zoom (1 when not zoomed) and renders
+        /// it at that size, so that its images are in the bag; index: 0 zooms the width and
+        /// height, 1 the width, 2 the height.
+        /// </summary>
         public void ZoomPart(string componentId, int index, double value)
         {
-            throw new NotImplementedException();
+            DashboardComponent component = FindColumnById(componentId).InnerComponent;
+            ZoomPartDirectly(componentId, index, (component.Zoom < 0 ? 1 : component.Zoom) * value);
         }
 
+        /// <summary>
+        /// Sets the zoom of the part of that column id to value (index as for ZoomPart) and renders
+        /// it at that size.
+        /// </summary>
         public void ZoomPartDirectly(string componentId, int index, double value)
         {
-            throw new NotImplementedException();
+            DashboardComponent component = FindColumnById(componentId).InnerComponent;
+            component.Zoom = value;
+            component.ZoomAxis = index;
+            component.AdjustToZoomedSize();
+            component.Render();
+        }
+
+        /// <summary>
+        /// The bag's entries stay after the render handlers have served them.
+        /// </summary>
+        [NonSerialized] public bool KeepBinaryBagAlive;
+
+        /// <summary>
+        /// The size of the client screen the report was last laid out for.
+        /// </summary>
+        [NonSerialized] public int ClientWidth;
+        [NonSerialized] public int ClientHeight;
+
+        /// <summary>
+        /// The component of that id.
+        /// </summary>
+        public DashboardComponent FindComponent(Guid componentId)
+        {
+            return ComponentsInContainer.FirstOrDefault(c => c.Id == componentId);
         }
     }
 }

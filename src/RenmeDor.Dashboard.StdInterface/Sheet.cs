@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace RenmeDor.Dashboard.StdInterface
 {
@@ -10,5 +12,24 @@ namespace RenmeDor.Dashboard.StdInterface
     {
         public int Id;
         public string Name = string.Empty;
+
+        /// <summary>
+        /// The dashboard of the sheet (set when the dashboard is initialized).
+        /// </summary>
+        [NonSerialized] public DashboardContainer Container;
+
+        /// <summary>
+        /// The sheet as JSON for the user service: its id and name, and with includeComponents the
+        /// JSON of its parts.
+        /// </summary>
+        public JToken ToJson(bool includeComponents)
+        {
+            JObject json = new JObject { { "Id", Id }, { "Name", Name } };
+            if (includeComponents)
+            {
+                json.Add("Components", new JArray(Container.GetComponentsInSheet(this).Select(c => c.ToJson())));
+            }
+            return json;
+        }
     }
 }

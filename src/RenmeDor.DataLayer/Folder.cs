@@ -161,5 +161,34 @@ namespace RenmeDor.DataLayer
             child.Connection = Connection;
             return child.FindAll(new[] { "ParentId" }, Id);
         }
+
+        /// <summary>
+        /// The folder as JSON for the user service, with the ids of its subfolders (Children), reports,
+        /// shortcuts and folder shortcuts.
+        /// </summary>
+        public Newtonsoft.Json.Linq.JToken ToJson()
+        {
+            Newtonsoft.Json.Linq.JObject json = new Newtonsoft.Json.Linq.JObject
+            {
+                { "Id", Id },
+                { "Name", Name },
+                { "Description", Description },
+                { "Icon", "Folder" },
+                { "ParentId", ParentId },
+                { "OwnerId", OwnerId }
+            };
+            string[] kinds = { "folder", "report", "shortcut", "foldershortcut" };
+            string[] names = { "Children", "Reports", "Shortcuts", "FolderShortcuts" };
+            for (int i = 0; i < kinds.Length; i++)
+            {
+                Newtonsoft.Json.Linq.JArray ids = new Newtonsoft.Json.Linq.JArray();
+                foreach (SecurityObject child in GetChildren(kinds[i]))
+                {
+                    ids.Add(child.ObjectId);
+                }
+                json.Add(names[i], ids);
+            }
+            return json;
+        }
     }
 }

@@ -164,5 +164,24 @@ namespace RenmeDor.DataLayer
         {
             ReportCDSInfo.Save(Connection, Id, -1, new[] { ComponentDataSource.Empty });
         }
+
+        /// <summary>
+        /// The report as JSON for the user service: id, name, description, folder, owner and dates.
+        /// </summary>
+        public Newtonsoft.Json.Linq.JToken ToJson()
+        {
+            return new Newtonsoft.Json.Linq.JObject
+            {
+                { "Id", Id },
+                { "Name", Name },
+                { "Description", Description },
+                { "Icon", "Report" },
+                { "FolderId", ParentId },
+                { "OwnerId", OwnerId },
+                { "MobileAccessible", MobileAccessible },
+                { "CreateDate", CreateDate },
+                { "LastModifiedDate", LastModifiedDate }
+            };
+        }
     }
 }

@@ -127,5 +127,13 @@ namespace RenmeDor.DataLayer
             this["LastModifiedDate"] = DateTime.Now;
             base.Update();
         }
+
+        /// <summary>
+        /// The user id of the object's owner (the OwnerId column of its type).
+        /// </summary>
+        public int OwnerId
+        {
+            get { return (int)GetType().GetField("OwnerId").GetValue(this); }
+        }
     }
 }

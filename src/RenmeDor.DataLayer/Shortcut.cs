@@ -24,5 +24,21 @@ namespace RenmeDor.DataLayer
         public override int ParentFolderId { get { return ParentId; } }
 
         public override bool IsInherited { get { return Inherited; } }
+
+        /// <summary>
+        /// The shortcut as JSON for the user service, with the report it opens.
+        /// </summary>
+        public Newtonsoft.Json.Linq.JToken ToJson()
+        {
+            return new Newtonsoft.Json.Linq.JObject
+            {
+                { "Id", Id },
+                { "Name", Name },
+                { "Description", Description },
+                { "Icon", "Shortcut" },
+                { "FolderId", ParentId },
+                { "ReportId", ReportId }
+            };
+        }
     }
 }

@@ -123,7 +123,7 @@ namespace RenmeDor.WebUI.WebParts.OLAP
             return parts.Length > 1 ? parts[0] + "]." + parts[1] : member;
         }
 
-        private CellSet Query()
+        protected CellSet Query()
         {
             if (result == null)
             {
@@ -137,15 +137,18 @@ namespace RenmeDor.WebUI.WebParts.OLAP
             return result;
         }
 
-        public override string Render()
+        /// <summary>
+        /// The table (nothing while no cube is set); Render puts it in the part's frame.
+        /// </summary>
+        public override string GetOverridenOutput()
         {
             if (CubeName == string.Empty)
             {
-                return base.Render();
+                return string.Empty;
             }
             CellSet cs = Query();
             StringBuilder html = new StringBuilder();
-            html.AppendFormat("<div id=\"{0}\" class=\"part\"><div class=\"caption\">{1}</div><table class=\"pivot\">", ClientId, HttpUtility.HtmlEncode(Caption));
+            html.Append("<table class=\"pivot\">");
             TupleCollection columns = cs.Axes[0].Set.Tuples;
             bool hasRows = cs.Axes.Count > 1;
             html.Append("<tr>");
@@ -173,12 +176,28 @@ namespace RenmeDor.WebUI.WebParts.OLAP
                 html.Append("</tr>");
             }
             log_cellCount = columns.Count * rowCount;
-            return html.Append("</table></div>").ToString();
+            return html.Append("</table>").ToString();
         }
 
         private static string TupleCaption(Microsoft.AnalysisServices.AdomdClient.Tuple tuple)
         {
             return HttpUtility.HtmlEncode(string.Join(" / ", tuple.Members.Cast<Member>().Select(m => m.Caption)));
+        }
+
+        /// <summary>
+        /// "swap": the row and column hierarchies change places.
+        /// </summary>
+        public override void ConsumeRequest(string command, string parameters)
+        {
+            if (command != "swap")
+            {
+                base.ConsumeRequest(command, parameters);
+                return;
+            }
+            List<string> rows = RowHierarchies;
+            RowHierarchies = ColumnHierarchies;
+            ColumnHierarchies = rows;
+            result = null;
         }
     }
 }

@@ -434,5 +434,25 @@ namespace RenmeDor
                 Utility.CloseConnection(cn);
             }
         }
+
+        /// <summary>
+        /// The folder with that id, read from the repository (Load finds nothing for a missing one);
+        /// its connection is closed again.
+        /// </summary>
+        public Folder GetFolder(int id)
+        {
+            Folder folder = new Folder();
+            folder.Id = id;
+            folder.Connection = GetConnection();
+            try
+            {
+                folder.Load();
+            }
+            finally
+            {
+                folder.Connection.Close();
+            }
+            return folder;
+        }
     }
 }

@@ -24,3 +24,7 @@ namespace RenmeDor.UIFramework.StdInterface.Util { }
 namespace RenmeDor.GlobalOperatingCenter { }
 namespace AnalyzerExportInterface { }
 namespace AnalyzerMobile.Web.OEMServices.Common { }
+namespace RenmeDor.WebUtility { }
+namespace RenmeDor.WebUI.Common { }
+namespace RenmeDor.UniversalData.Adapter.Connector { }
+namespace RenmeDor.UniversalData.Query { }

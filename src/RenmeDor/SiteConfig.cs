@@ -167,5 +167,15 @@ namespace RenmeDor
             }
             doc.Save(path);
         }
+
+        /// <summary>
+        /// The extended permission (Write2) counts as a right to run a report.
+        /// </summary>
+        public bool IsExtendPermission;
+
+        /// <summary>
+        /// The Write permission alone gives full control (read included).
+        /// </summary>
+        public bool IsConfigFullControl;
     }
 }

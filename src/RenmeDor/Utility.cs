@@ -28,5 +28,20 @@ namespace RenmeDor
             CloseReader(reader);
             CloseConnection(cn);
         }
+
+        /// <summary>
+        /// Closes the session's open report of that id: its dashboard is closed and leaves the session.
+        /// </summary>
+        public static void CloseReport(UserSession session, int reportId)
+        {
+            DataLayer.Report report = (DataLayer.Report)session.Reports[reportId];
+            if (report != null)
+            {
+                Dashboard.StdInterface.DashboardContainer container = report.Container;
+                container.Close();
+                session.Designers.Remove(container.Id);
+                session.Reports.Remove(reportId);
+            }
+        }
     }
 }

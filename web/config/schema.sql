@@ -138,6 +138,9 @@ CREATE TABLE IF NOT EXISTS ReportCDSInfos (
     ReportId integer NOT NULL, BookmarkId integer NOT NULL, DataSourceId integer NOT NULL,
     DatabaseName citext NOT NULL DEFAULT '', CubeName citext NOT NULL DEFAULT '');
 
+CREATE TABLE IF NOT EXISTS ReportHistory (
+    ReportId integer NOT NULL, UserId integer NOT NULL, AccessDate timestamp NOT NULL DEFAULT now());
+
 -- Built-in rows.
 INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-TW', 1028, 'Chinese (Traditional)'),
     (2, 'zh-CN', 2052, 'Chinese (Simplified)'), (3, 'ja-JP', 1041, 'Japanese'), (4, 'fr-FR', 1036, 'French'),

@@ -82,7 +82,7 @@ namespace RenmeDor.Mobile
                         || (bool)Session["IsITUser"] == false)
                     {
                         return !UserSession.Current.Profile.IsInRole(
-                            Role.MasterCompanyManagerId);
+                            DataLayer.Role.MasterCompanyManagerId);
                     }
                 }
 
@@ -147,7 +147,7 @@ namespace RenmeDor.Mobile
             int ownerid = CurrentSession.Profile.Id;
             connection = GOC.GetConnection();
             BatchRunner batchJob = 
-                new BatchRunner(BatchJobType.DELETE,connection);
+                new BatchRunner(BatchJobType.Delete,connection);
             // The deletes run in one transaction, so either all listed favourites are removed or
             // none.
             batchJob.TransactionEnabled = true;
@@ -296,7 +296,7 @@ namespace RenmeDor.Mobile
                     // A shortcut opens the report it points to, not its own id.
                     member.ClientScript = string.Format(
                         "new reportClient().viewReport({0},'{1}');",
-                        ((Shortcut)item).ReportId,
+                        ((OEMServices.Shortcut)item).ReportId,
                         secureOut);
                 }
                 else if (item.ItemType == CatalogItemType.FolderShortcut)
@@ -305,7 +305,7 @@ namespace RenmeDor.Mobile
                     member.ClickAction = MemberClickAction.Expand;
                     // The key is replaced with the target folder id so expanding it lists that
                     // folder's children.
-                    member.Key = ((FolderShortcut)item).FolderId.ToString();
+                    member.Key = ((OEMServices.FolderShortcut)item).FolderId.ToString();
                 }
 
                 members.Add(member);

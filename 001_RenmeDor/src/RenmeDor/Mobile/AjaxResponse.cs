@@ -84,7 +84,7 @@ namespace RenmeDor.Mobile
                 writer.WriteStartDocument();
                 writer.WriteStartElement("result");
 
-                if (_contentType == ContentType.Html)
+                if (_contentType == ContentType.HTML)
                 {
                     writer.WriteStartElement("html");
                     if (_attributes.Count > 0)

@@ -275,12 +275,12 @@ namespace RenmeDor.OEMServices
 
             foreach (int shortcutId in fres["Shortcuts"])
             {
-                Shortcut shortcut = new Shortcut();
+                DataLayer.Shortcut shortcut = new DataLayer.Shortcut();
                 shortcut.Id = shortcutId;
                 shortcut.Connection = cn;
                 if (shortcut.Load())
                 {
-                    if (CanRead(shortcut, typeof(Shortcut), cn))
+                    if (CanRead(shortcut, typeof(DataLayer.Shortcut), cn))
                     {
                         if (shortcut.Name.ToLower().Contains(searchQuery) || shortcut.Description.ToLower().Contains(searchQuery))
                         {
@@ -292,12 +292,12 @@ namespace RenmeDor.OEMServices
 
             foreach (int fshortcutId in fres["FolderShortcuts"])
             {
-                FolderShortcut fshortcut = new FolderShortcut();
+                DataLayer.FolderShortcut fshortcut = new DataLayer.FolderShortcut();
                 fshortcut.Id = fshortcutId;
                 fshortcut.Connection = cn;
                 if (fshortcut.Load())
                 {
-                    if (CanRead(fshortcut, typeof(FolderShortcut), cn))
+                    if (CanRead(fshortcut, typeof(DataLayer.FolderShortcut), cn))
                     {
                         if (fshortcut.Name.ToLower().Contains(searchQuery) || fshortcut.Description.ToLower().Contains(searchQuery))
                         {
@@ -348,7 +348,7 @@ namespace RenmeDor.OEMServices
             JArray shortcuts = new JArray();
             if (recurse != 0)
             {
-                foreach (Shortcut s in this.InternalLoadFolderShortcuts(parent, cn))
+                foreach (DataLayer.Shortcut s in this.InternalLoadFolderShortcuts(parent, cn))
                 {
                     shortcuts.Add(s.ToJson());
                 }
@@ -359,7 +359,7 @@ namespace RenmeDor.OEMServices
             JArray fshortcuts = new JArray();
             if (recurse != 0)
             {
-                foreach (FolderShortcut s in this.InternalLoadFolderFolderShortcuts(parent, cn))
+                foreach (DataLayer.FolderShortcut s in this.InternalLoadFolderFolderShortcuts(parent, cn))
                 {
                     fshortcuts.Add(s.ToJson());
                 }
@@ -402,13 +402,13 @@ namespace RenmeDor.OEMServices
             return list;
         }
 
-        private List<Shortcut> InternalLoadFolderShortcuts(Folder parent, OleDbConnection cn)
+        private List<DataLayer.Shortcut> InternalLoadFolderShortcuts(Folder parent, OleDbConnection cn)
         {
-            List<Shortcut> list = new List<Shortcut>();
+            List<DataLayer.Shortcut> list = new List<DataLayer.Shortcut>();
 
-            foreach(Shortcut sh in parent.GetChildren("shortcut"))
+            foreach(DataLayer.Shortcut sh in parent.GetChildren("shortcut"))
             {
-                if (this.CanRead(sh, typeof(Shortcut), cn))
+                if (this.CanRead(sh, typeof(DataLayer.Shortcut), cn))
                 {
                     sh.Connection = cn;
                     list.Add(sh);
@@ -418,13 +418,13 @@ namespace RenmeDor.OEMServices
             return list;
         }
 
-        private List<FolderShortcut> InternalLoadFolderFolderShortcuts(Folder parent, OleDbConnection cn)
+        private List<DataLayer.FolderShortcut> InternalLoadFolderFolderShortcuts(Folder parent, OleDbConnection cn)
         {
-            List<FolderShortcut> list = new List<FolderShortcut>();
+            List<DataLayer.FolderShortcut> list = new List<DataLayer.FolderShortcut>();
 
-            foreach(FolderShortcut sh in parent.GetChildren("foldershortcut"))
+            foreach(DataLayer.FolderShortcut sh in parent.GetChildren("foldershortcut"))
             {
-                if (this.CanRead(sh, typeof(FolderShortcut), cn))
+                if (this.CanRead(sh, typeof(DataLayer.FolderShortcut), cn))
                 {
                     sh.Connection = cn;
                     list.Add(sh);
@@ -604,7 +604,7 @@ namespace RenmeDor.OEMServices
         {
             try
             {
-                UserFavorite fav = new UserFavorite();
+                DataLayer.UserFavorite fav = new DataLayer.UserFavorite();
                 fav.OwnerId = CurrentSession.Profile.Id;
                 fav.ReportId = reportId;
                 fav.Connection = cn;
