@@ -97,7 +97,7 @@ public class AnalyzerMobileWS : Analyzer2005
 		}
 		catch (Exception ex)
 		{
-			BaseStateHelper.InitStateObject(context, ex);
+			BaseStateHelper.InitStateObject(item, ex);
 		}
 
 		return (item);
@@ -115,7 +115,7 @@ public class AnalyzerMobileWS : Analyzer2005
 		}
 		catch (Exception ex)
 		{
-			BaseStateHelper.InitStateObject(context, ex);
+			BaseStateHelper.InitStateObject(state, ex);
 		}
 
 		return (state);

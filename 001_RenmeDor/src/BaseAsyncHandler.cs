@@ -152,6 +152,20 @@ public class BaseAsyncHandler : IHttpAsyncHandler, IRequiresSessionState
 		throw new InvalidOperationException();
 	}
 
+	// A handler that finds nothing returns null; Mono's pipeline then waits for a callback that never
+	// comes, so the request is ended here with an empty reply.
+	IAsyncResult IHttpAsyncHandler.BeginProcessRequest(HttpContext context, AsyncCallback cb, object extraData)
+	{
+		IAsyncResult result = BeginProcessRequest(context, cb, extraData);
+		if (result == null)
+		{
+			SimpleAsyncResponse empty = new SimpleAsyncResponse(cb, context, extraData);
+			empty.StartAsyncWork();
+			result = empty;
+		}
+		return result;
+	}
+
 	public virtual void EndProcessRequest(IAsyncResult result)
 	{
 	}

@@ -78,5 +78,33 @@ namespace RenmeDor.Tests
             config.SL = sl;
             config.TotalConcurrentNumber = total;
         }
+
+        /// <summary>A second sheet "Chart" holding a QuickChart of the report's first pivot table (its cube, rows and measures); saved.</summary>
+        public static void AddChartSheet(int reportId)
+        {
+            using (var cn = GlobalCache.Current.GetConnection())
+            {
+                var report = new DataLayer.Report { Id = reportId, Connection = cn, Binder = new DeserializationBinder() };
+                report.Load();
+                var dc = report.Container;
+                var table = (WebUI.WebParts.OLAP.Analyzer)dc.ComponentsInContainer[0];
+                dc.Sheets.Add(new Dashboard.StdInterface.Sheet { Id = 1, Name = "Chart" });
+                dc.CurrentSheetId = 1;
+                var chart = (WebUI.WebParts.OLAP.QuickChart)dc.GetDefaultComponent("QuickChart", "Chart", "Sales chart");
+                dc.CurrentSheetId = 0;
+                chart.InitializeCube(table.DataSourceId, table.CatalogName, table.CubeName);
+                chart.RowHierarchies = table.RowHierarchies;
+                chart.Measures = table.Measures;
+                report.Save();
+            }
+        }
+
+        /// <summary>Puts a chart string into the bag of an open temp instance's dashboard and sets whether the bag is kept alive.</summary>
+        public static void PutInBag(string instanceId, string key, string value, bool keepAlive)
+        {
+            var dc = ((TempInstance)GlobalCache.Current.TempInstances[instanceId]).Report.Container;
+            dc.BinaryBag[key] = value;
+            dc.KeepBinaryBagAlive = keepAlive;
+        }
     }
 }

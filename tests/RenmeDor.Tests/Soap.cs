@@ -8,15 +8,15 @@ namespace RenmeDor.Tests
     {
         public const string Ns = "http://vendor.example/webservices/";
 
-        /// <summary>Posts a SOAP 1.1 call and returns its result element.</summary>
-        public static XElement Call(SiteClient client, string method, string parameters)
+        /// <summary>Posts a SOAP 1.1 call (to Analyzer2005.asmx unless another service and its namespace are given) and returns its result element.</summary>
+        public static XElement Call(SiteClient client, string method, string parameters, string service = "/OEMServices/Analyzer2005.asmx", string ns = Ns)
         {
             string envelope = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><" + method
-                + " xmlns=\"" + Ns + "\">" + parameters + "</" + method + "></soap:Body></soap:Envelope>";
-            SiteResponse response = client.PostSoap("/OEMServices/Analyzer2005.asmx", Ns + method, envelope);
+                + " xmlns=\"" + ns + "\">" + parameters + "</" + method + "></soap:Body></soap:Envelope>";
+            SiteResponse response = client.PostSoap(service, ns + method, envelope);
             Assert.Equal(200, response.Status);
             return XDocument.Parse(response.Body).Root.Element(XName.Get("Body", "http://schemas.xmlsoap.org/soap/envelope/"))
-                .Element(XName.Get(method + "Response", Ns)).Element(XName.Get(method + "Result", Ns));
+                .Element(XName.Get(method + "Response", ns)).Element(XName.Get(method + "Result", ns));
         }
 
         public static string Logon(string user, string password, string domain = "") =>
@@ -24,6 +24,6 @@ namespace RenmeDor.Tests
 
         public static string Context(string id) => "<context><Success>true</Success><Id>" + id + "</Id></context>";
 
-        public static string Field(XElement result, string name) => (string)result.Element(XName.Get(name, Ns));
+        public static string Field(XElement result, string name) => (string)result.Element(XName.Get(name, result.Name.NamespaceName));
     }
 }

@@ -563,6 +563,13 @@ namespace RenmeDor
 				userName = user.Identity.Name;
 			}
 
+			// The user session of this session and user stays as it is (with its open reports).
+			UserSession cached = cache[GetUserSessionId(user, request)] as UserSession;
+			if (cached != null && !session.IsNewSession && string.Equals(cached.Profile.UserName, userName, StringComparison.OrdinalIgnoreCase))
+			{
+				return cached;
+			}
+
 			GlobalCache goc = (GlobalCache)cache[GlobalCache.Key];
 			OleDbConnection cn = goc.GetConnection();
 			try
