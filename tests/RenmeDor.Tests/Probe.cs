@@ -106,5 +106,8 @@ namespace RenmeDor.Tests
             dc.BinaryBag[key] = value;
             dc.KeepBinaryBagAlive = keepAlive;
         }
+
+        /// <summary>The ids of the reports open in the cached user session under "user@sessionId".</summary>
+        public static string OpenReports(string key) => string.Join(",", ((UserSession)HttpRuntime.Cache[key]).Reports.Keys.Cast<int>().OrderBy(id => id));
     }
 }
