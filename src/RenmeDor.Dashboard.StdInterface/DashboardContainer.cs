@@ -227,7 +227,8 @@ namespace RenmeDor.Dashboard.StdInterface
         /// <summary>
         /// The HTML of one sheet for a screen of that size (-1: the parts keep their own size): its
         /// rows one under the other, each part as wide as the screen, the rows sharing its height; a
-        /// zoomed part keeps its zoom. The sheet becomes the current one.
+        /// zoomed part keeps its zoom. The sheet becomes the current one. An export (forExport) gets
+        /// the same layout; it sets its own export flags on the dashboard.
         /// </summary>
         public string RenderMobileReport(int sheetId, int width, int height, bool forExport)
         {

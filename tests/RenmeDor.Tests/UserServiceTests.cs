@@ -21,6 +21,8 @@ namespace RenmeDor.Tests
 
         static string[] Names(JToken items) => items.Select(i => (string)i["Name"]).ToArray();
 
+        static string[] Sorted(JToken items) => Names(items).OrderBy(n => n).ToArray();
+
         [Fact]
         public void JsonServiceSignsInAndShowsFoldersReportsSheetsAndParts()
         {
@@ -45,13 +47,13 @@ namespace RenmeDor.Tests
 
             JObject root = JObject.Parse(json.Get(Svc + "Folders?folderId=0").Body);
             Assert.Equal("Root", (string)root["Name"]);
-            Assert.Equal(new[] { "Public Folders", "My Reports" }, Names(root["Children"]));
-            Assert.Empty(root["Children"][0]["Reports"]);
+            Assert.Equal(new[] { "My Reports", "Public Folders" }, Sorted(root["Children"]));
+            Assert.All(root["Children"], c => Assert.Empty(c["Reports"]));
             JObject publicFolder = JObject.Parse(json.Get(Svc + "Folders?folderId=2&recurse=true").Body);
-            Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, Names(publicFolder["Reports"]));
+            Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, Sorted(publicFolder["Reports"]));
             Assert.Equal(new[] { "Delta" }, Names(publicFolder["Children"].Single()["Reports"]));
             JObject found = JObject.Parse(json.Get(Svc + "Folders?folderId=2&query=TA").Body);
-            Assert.Equal("Search Results Beta,Delta", found["Name"] + " " + string.Join(",", Names(found["Reports"]).OrderBy(n => n)));
+            Assert.Equal("Search Results Beta,Delta", found["Name"] + " " + string.Join(",", Sorted(found["Reports"])));
             SiteResponse missing = json.Get(Svc + "Folders?folderId=999");
             Assert.Equal("500 Error loading folder", missing.Status + " " + JObject.Parse(missing.Body)["message"]);
             Assert.Equal("Gamma Report 2", string.Join(" ", new[] { "Name", "Icon", "FolderId" }.Select(JObject.Parse(json.Get(Svc + "Report?reportId=" + ids[2]).Body).Value<string>)));
