@@ -1,5 +1,5 @@
 // Stands in for System.ServiceModel.Web (WCF's webHttp programming model): Mono's WCF cannot host
-// the JSON user service (its ServiceHostFactory throws NotImplementedException, its contract builder
+// the JSON user service (its ServiceHostFactory is not implemented, its contract builder
 // overflows the stack on a service class deriving from WebService, and its WebOperationContext has
 // no CreateTextResponse). Compiled into RenmeDor.dll, these types carry the first commit's attributes
 // to WebHttpHandler, which serves the .svc through ASP.NET.

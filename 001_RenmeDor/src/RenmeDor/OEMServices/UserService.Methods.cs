@@ -317,6 +317,7 @@ namespace RenmeDor.OEMServices
 
         private JObject InternalLoadFolder(Folder parent, OleDbConnection cn, int recurse)
         {
+            parent.Connection = cn;
             if (!parent.Load())
             {
                 throw new Exception("Error loading folder");
@@ -446,6 +447,7 @@ namespace RenmeDor.OEMServices
             using(OleDbConnection cn = GOC.GetConnection())
             {
                 Folder parent = GOC.GetFolder(folderId);
+                parent.Connection = cn;
                 if (!parent.Load())
                 {
                     return this.CreateResponse("Error loading folder", HttpStatusCode.InternalServerError);
