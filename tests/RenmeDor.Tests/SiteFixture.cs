@@ -127,7 +127,17 @@ namespace RenmeDor.Tests
             // The hosted AppDomain is left to the process's end: unloading it crashes Mono's test host at times.
             host = null;
             NpgsqlConnection.ClearAllPools();
-            Db.Execute(Server + ";Database=postgres;Pooling=false", "DROP DATABASE IF EXISTS " + DatabaseName + " WITH (FORCE)");
+            // FORCE may not end an autovacuum worker that is busy in the database at that moment: try again.
+            for (int attempt = 1; ; attempt++)
+                try
+                {
+                    Db.Execute(Server + ";Database=postgres;Pooling=false", "DROP DATABASE IF EXISTS " + DatabaseName + " WITH (FORCE)");
+                    break;
+                }
+                catch (PostgresException) when (attempt < 10)
+                {
+                    Thread.Sleep(500);
+                }
             try { Directory.Delete(SitePath, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
     }
