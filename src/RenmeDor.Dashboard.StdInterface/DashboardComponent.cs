@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Reflection;
 using System.Web;
 using Newtonsoft.Json.Linq;
@@ -22,6 +24,14 @@ namespace RenmeDor.Dashboard.StdInterface
         [NonSerialized] public int log_queryTime;
         [NonSerialized] public int log_cellCount;
         public double Zoom = -1;
+        public bool Maximized;
+        public int GroupId;
+        public int ClientWidth;
+        public int ClientHeight;
+        [NonSerialized] public bool IsOverriding;
+        [NonSerialized] public bool IsFallingBack;
+        [NonSerialized] private DashboardComponent monitored;
+        [NonSerialized] private DashboardComponent fallback;
 
         /// <summary>
         /// The dashboard the component is placed in.
@@ -60,11 +70,12 @@ namespace RenmeDor.Dashboard.StdInterface
         }
 
         /// <summary>
-        /// Carries out a command a client sends to the part; a part takes none unless it says so.
+        /// Handles a request the dashboard client sends to the part; false when the part has no
+        /// use for it.
         /// </summary>
-        public virtual void ConsumeRequest(string command, string parameters)
+        public virtual bool ConsumeRequest(string command, string parameters)
         {
-            throw new Exception(string.Format("{0} does not take the command {1}.", GetType().Name, command));
+            return false;
         }
 
         /// <summary>
@@ -124,12 +135,6 @@ namespace RenmeDor.Dashboard.StdInterface
         }
 
         /// <summary>
-        /// The size the part renders at (0: its own).
-        /// </summary>
-        [NonSerialized] public int ClientWidth;
-        [NonSerialized] public int ClientHeight;
-
-        /// <summary>
         /// The size the report's layout gives the part, before zoom.
         /// </summary>
         [NonSerialized] public int LayoutWidth;
@@ -165,6 +170,166 @@ namespace RenmeDor.Dashboard.StdInterface
                 { "Height", JsonComponentHeight },
                 { "Html", Render() }
             };
+        }
+
+        /// <summary>
+        /// The caption alone, as the part shows while the dashboard is laid out.
+        /// </summary>
+        public string RenderCaption()
+        {
+            return string.Format("<div id=\"{0}\" class=\"part\"><div class=\"caption\">{1}</div></div>", ClientId, HttpUtility.HtmlEncode(Caption));
+        }
+
+        public bool SizeIsValid
+        {
+            get { return ClientWidth > 0 && ClientHeight > 0; }
+        }
+
+        /// <summary>
+        /// Whether the part can be drawn again on its own.
+        /// </summary>
+        public virtual bool CanRedraw
+        {
+            get { return true; }
+        }
+
+        /// <summary>
+        /// Prepares a part just placed in a dashboard: it gets a client id of its type unique in
+        /// the dashboard.
+        /// </summary>
+        public virtual void New()
+        {
+            ClientId = Container.AllocClientId(GetType().Name);
+            Name = ClientId;
+        }
+
+        /// <summary>
+        /// A copy of the part, placed nowhere.
+        /// </summary>
+        public virtual object Clone(object context)
+        {
+            ContainerColumn owner = Owner;
+            DashboardComponent kept = monitored, back = fallback;
+            Owner = null;
+            monitored = fallback = null;
+            try
+            {
+                MemoryStream stream = new MemoryStream();
+                BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Serialize(stream, this);
+                stream.Position = 0;
+                return formatter.Deserialize(stream);
+            }
+            finally
+            {
+                Owner = owner;
+                monitored = kept;
+                fallback = back;
+            }
+        }
+
+        /// <summary>
+        /// Prepares a copied part for its new place: it becomes a part of its own.
+        /// </summary>
+        public virtual void PrepareFirstTimeLoad()
+        {
+            Id = Guid.NewGuid();
+            New();
+            Refresh();
+        }
+
+        /// <summary>
+        /// The part leaves its dashboard.
+        /// </summary>
+        public virtual void Delete(bool deleteRelated)
+        {
+            Close();
+        }
+
+        /// <summary>
+        /// Keeps the part's state before a request changes it.
+        /// </summary>
+        public void BeginMonitor()
+        {
+            monitored = (DashboardComponent)Clone(null);
+        }
+
+        /// <summary>
+        /// The request is done: the state kept before it is what Fallback goes back to.
+        /// </summary>
+        public void CommitMonitor()
+        {
+            if (monitored != null)
+            {
+                fallback = monitored;
+                monitored = null;
+            }
+        }
+
+        /// <summary>
+        /// Puts the part back as it was before the last request it handled.
+        /// </summary>
+        public virtual void Fallback()
+        {
+            if (fallback != null && Owner != null)
+            {
+                DashboardComponent back = fallback;
+                fallback = null;
+                Owner.InnerComponent = back;
+                back.Refresh();
+            }
+        }
+
+        public virtual void WriteAdditionalOverriddenResults(System.Xml.XmlTextWriter writer)
+        {
+        }
+
+        /// <summary>
+        /// Whether the part goes to a workbook as a table.
+        /// </summary>
+        public virtual bool ExcelSupported
+        {
+            get { return true; }
+        }
+
+        /// <summary>
+        /// Leaves the snapshot state of an export render; the parts here keep none.
+        /// </summary>
+        public virtual void RecoverFromSnapshot()
+        {
+        }
+
+
+        /// The component's public property or field of that name.
+        /// </summary>
+        public object this[string name]
+        {
+            get { return Utility.GetPropertyValue(this, name); }
+            set { Utility.SetPropertyValue(this, name, value); }
+        }
+
+        /// <summary>
+        /// Answers a request the part's client script sends (the command and its JSON properties);
+        /// null when the part has no answer.
+        /// </summary>
+        public virtual string HandleJSClientRequest(string command, dynamic props)
+        {
+            return null;
+        }
+
+        public virtual void SaveState()
+        {
+            throw new NotImplementedException();
+        }
+
+        public void RegisterFallbackAction(Action action)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void UnregisterFallbackAction(Action action)
+        {
+            throw new NotImplementedException();
         }
     }
 }

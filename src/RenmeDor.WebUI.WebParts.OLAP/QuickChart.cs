@@ -11,6 +11,7 @@ using System.Web;
 using System.Xml.Linq;
 using Microsoft.AnalysisServices.AdomdClient;
 using Newtonsoft.Json.Linq;
+using RenmeDor.Dashboard.StdInterface;
 
 namespace RenmeDor.WebUI.WebParts.OLAP
 {
@@ -18,7 +19,9 @@ namespace RenmeDor.WebUI.WebParts.OLAP
     /// A bar chart of a pivot table's cells: a category for each row, a series for each column.
     /// Rendering puts the chart into the dashboard's bag, under keys of the part: the PNG image
     /// ("I…png", with its image map), and the chart data as XML and JSON for client chart
-    /// libraries ("C…xml", "C…json"), which the render handlers serve.
+    /// libraries ("C…xml", "C…json"), which the render handlers serve; the chart's element holds
+    /// the bars as HTML until a client library draws it. Zoomed out of a scorecard, it charts one
+    /// measure over the members of a hierarchy.
     /// </summary>
     [Serializable]
     public class QuickChart : Analyzer
@@ -55,12 +58,14 @@ namespace RenmeDor.WebUI.WebParts.OLAP
             List<string> categories = hasRows ? cs.Axes[1].Set.Tuples.Cast<Microsoft.AnalysisServices.AdomdClient.Tuple>().Select(TupleText).ToList() : new List<string> { string.Empty };
             List<string> series = columns.Cast<Microsoft.AnalysisServices.AdomdClient.Tuple>().Select(TupleText).ToList();
             double?[,] values = new double?[series.Count, categories.Count];
+            string[,] formatted = new string[series.Count, categories.Count];
             for (int s = 0; s < series.Count; s++)
             {
                 for (int c = 0; c < categories.Count; c++)
                 {
-                    object value = hasRows ? cs.Cells[s, c].Value : cs.Cells[s].Value;
-                    values[s, c] = value == null || value is DBNull ? (double?)null : Convert.ToDouble(value, CultureInfo.InvariantCulture);
+                    Cell cell = hasRows ? cs.Cells[s, c] : cs.Cells[s];
+                    values[s, c] = cell.Value == null || cell.Value is DBNull ? (double?)null : Convert.ToDouble(cell.Value, CultureInfo.InvariantCulture);
+                    formatted[s, c] = cell.FormattedValue;
                 }
             }
 
@@ -74,8 +79,42 @@ namespace RenmeDor.WebUI.WebParts.OLAP
 
             string query = "?containerId=" + Container.Id + "&amp;key=";
             return string.Format("<img src=\"../dashboard/RenderBinary.axd{0}{1}\" width=\"{2}\" height=\"{3}\" usemap=\"#map_{4}\" alt=\"{5}\"/>"
-                + "<div class=\"chart\" data-xml=\"../dashboard/RenderChartXML.axd{0}{6}\" data-json=\"../dashboard/RenderChartJSON.axd{0}{7}\"></div>",
-                query, ImageKey, width, height, ClientId, HttpUtility.HtmlAttributeEncode(Caption), XmlKey, JsonKey);
+                + "<div class=\"chart\" data-xml=\"../dashboard/RenderChartXML.axd{0}{6}\" data-json=\"../dashboard/RenderChartJSON.axd{0}{7}\">{8}</div>",
+                query, ImageKey, width, height, ClientId, HttpUtility.HtmlAttributeEncode(Caption), XmlKey, JsonKey, Bars(categories, values, formatted));
+        }
+
+        /// <summary>
+        /// Charts the measure over the members of the hierarchy, on the scorecard's cube.
+        /// </summary>
+        public void LinkScorecard(DashboardComponent scorecard, string hierarchy, string measure)
+        {
+            CubeBasedComponent source = (CubeBasedComponent)scorecard;
+            DataSourceId = source.DataSourceId;
+            CatalogName = source.CatalogName;
+            CubeName = source.CubeName;
+            RowHierarchies = new List<string> { hierarchy };
+            ColumnHierarchies = new List<string>();
+            Measures = new List<string> { measure.StartsWith("[") ? measure : "[Measures].[" + measure + "]" };
+            Refresh();
+        }
+
+        /// <summary>
+        /// The bars as HTML: a line a category, each series' bar as long as its share of the largest value.
+        /// </summary>
+        private static string Bars(List<string> categories, double?[,] values, string[,] formatted)
+        {
+            double max = values.Cast<double?>().Select(v => v ?? 0).DefaultIfEmpty(0).Max();
+            StringBuilder html = new StringBuilder("<table class=\"bars\">");
+            for (int c = 0; c < categories.Count; c++)
+            {
+                html.AppendFormat("<tr><th>{0}</th>", HttpUtility.HtmlEncode(categories[c]));
+                for (int s = 0; s < values.GetLength(0); s++)
+                {
+                    html.AppendFormat("<td><div class=\"bar\" style=\"width:{0}%\"></div>{1}</td>", max > 0 ? (int)Math.Round(100 * (values[s, c] ?? 0) / max) : 0, HttpUtility.HtmlEncode(formatted[s, c]));
+                }
+                html.Append("</tr>");
+            }
+            return html.Append("</table>").ToString();
         }
 
         private static string TupleText(Microsoft.AnalysisServices.AdomdClient.Tuple tuple)

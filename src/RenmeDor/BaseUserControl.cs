@@ -1,11 +1,9 @@
-using System.Web.UI;
-
 namespace RenmeDor
 {
     /// <summary>
-    /// Base of the product's user controls.
+    /// The base of the application's user controls.
     /// </summary>
-    public class BaseUserControl : UserControl
+    public class BaseUserControl : System.Web.UI.UserControl
     {
     }
 }

@@ -22,7 +22,7 @@ namespace RenmeDor
         /// <summary>
         /// The schema version that web/config/schema.sql creates.
         /// </summary>
-        public const int SchemaVersion = 2;
+        public const int SchemaVersion = 5;
 
         private readonly string _configFolder;
 
@@ -453,6 +453,16 @@ namespace RenmeDor
                 folder.Connection.Close();
             }
             return folder;
+        }
+
+        /// <summary>
+        /// The schema reader of the data source's adapter and its connection settings.
+        /// </summary>
+        public RenmeDor.Adapter.StdInterface.ISchemaReader GetSchemaReader(int dataSourceId, out RenmeDor.Adapter.StdInterface.ConnectionInfo ci)
+        {
+            RenmeDor.Dashboard.StdInterface.SharedConnection sc = new RenmeDor.Dashboard.StdInterface.SharedConnection(dataSourceId, null);
+            ci = sc.ConnectionInfo;
+            return sc.SchemaReader;
         }
     }
 }

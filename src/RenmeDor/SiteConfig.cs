@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Xml;
 using RenmeDor.DataLayer;
@@ -72,6 +73,10 @@ namespace RenmeDor
         public LogController LogPolicy = new LogController();
         public IDictionary RegisteredAdapters = new Hashtable { { "3", new RenmeDor.Adapter.StdInterface.AdapterRegistry("yukon", typeof(RenmeDor.Adapter.StdInterface.AdomdSchemaReader)) } };
         public Hashtable MailConfig = new Hashtable();
+        public bool IsOneDataSource;
+        public string FixedASDBName = string.Empty;
+        public string FixedCubeName = string.Empty;
+        public bool IsConfigFullControl;
 
         public bool Configured
         {
@@ -98,6 +103,11 @@ namespace RenmeDor
             RowsPerPage = int.Parse(Read(root, "RowsPerPage", "15"));
             DefaultHomePage = int.Parse(Read(root, "DefaultHomePage", "0"));
             IsMultiComp = bool.Parse(Read(root, "IsMultiComp", "false"));
+            IsOneDataSource = bool.Parse(Read(root, "IsOneDataSource", "false"));
+            FixedASDBName = Read(root, "FixedASDBName", string.Empty);
+            FixedCubeName = Read(root, "FixedCubeName", string.Empty);
+            Beta = bool.Parse(Read(root, "Beta", "false"));
+            RuntimeBehaviors.AutoSaveRepeat = int.Parse(Read(root, "AutoSaveRepeat", "0"));
             XmlElement policy = root["LogPolicy"];
             foreach (FieldInfo field in LogPolicyFields)
             {
@@ -174,8 +184,69 @@ namespace RenmeDor
         public bool IsExtendPermission;
 
         /// <summary>
-        /// The Write permission alone gives full control (read included).
+        /// The registry of the dashboard component type of that name; null when there is no such type.
         /// </summary>
-        public bool IsConfigFullControl;
+        public RenmeDor.Dashboard.StdInterface.ComponentRegistry FindComponentRegistryByName(string name)
+        {
+            return RenmeDor.Dashboard.StdInterface.ComponentRegistry.Find(name);
+        }
+
+        /// <summary>
+        /// The kinds of data-package source offered, by id: uploaded text files and SQL Server databases.
+        /// </summary>
+        public IDictionary RegisteredUniversalDataAdapters = new SortedList
+        {
+            { "1", new UniversalDataRegistry("1", "Text File", "file", "file.svg", typeof(RenmeDor.UniversalData.Adapter.FileAdapter)) },
+            { "2", new UniversalDataRegistry("2", "SQL Server", "relational", "sqlserver.svg", typeof(RenmeDor.UniversalData.Adapter.RelationalAdapter)) }
+        };
+
+        public UniversalDataRegistry FindUniversalDataRegistryByTypeName(string adapterClassName)
+        {
+            foreach (UniversalDataRegistry registry in RegisteredUniversalDataAdapters.Values)
+            {
+                if (registry.AdapterType.Name == adapterClassName)
+                {
+                    return registry;
+                }
+            }
+            return null;
+        }
+
+        public UniversalDataRegistry GetUniversalDataRegistry(int id)
+        {
+            return (UniversalDataRegistry)RegisteredUniversalDataAdapters[id.ToString()];
+        }
+
+        /// <summary>
+        /// The repository database's server and sign-in.
+        /// </summary>
+        public DBConfig CurrentDatabaseConfig
+        {
+            get { return new DBConfig(ConnectionString); }
+        }
+
+        /// The features of the next version are on (Beta in system.config).
+        /// </summary>
+        public bool Beta;
+
+        /// <summary>
+        /// The number formats users may choose: the specific cultures, one a locale id.
+        /// </summary>
+        public static System.Globalization.CultureInfo[] GetCultures()
+        {
+            return System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.SpecificCultures)
+                .Where(c => c.LCID != 4096).GroupBy(c => c.LCID).Select(g => g.First()).OrderBy(c => c.DisplayName).ToArray();
+        }
+
+        /// <summary>
+        /// How the site behaves at run time: AutoSaveRepeat in system.config, the minutes between the
+        /// prompts to save an open report (0: no prompt).
+        /// </summary>
+        public RuntimeBehaviorSettings RuntimeBehaviors = new RuntimeBehaviorSettings();
+
+        public class RuntimeBehaviorSettings
+        {
+            public int AutoSaveRepeat;
+        }
     }
 }

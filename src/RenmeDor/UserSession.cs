@@ -26,6 +26,7 @@ namespace RenmeDor
         public Hashtable DesignerUIState = Hashtable.Synchronized(new Hashtable());
         public List<string> TempInstances = new List<string>();
         public List<string> UsedNames = new List<string>();
+        public Hashtable TempSnapshots = Hashtable.Synchronized(new Hashtable());
 
         public UserSession(UserProfile profile, string sessionId)
         {
@@ -98,5 +99,67 @@ namespace RenmeDor
             }
             keys.ForEach(key => HttpRuntime.Cache.Remove(key));
         }
+
+        /// <summary>
+        /// Keeps a dashboard snapshot for the session under its hash.
+        /// </summary>
+        public void AddSnapshotToTempCache(int hash, RenmeDor.Dashboard.Snapshot.DashboardSnapshot snapshot)
+        {
+            TempSnapshots[hash] = snapshot;
+        }
+
+        private Dictionary<string, object> _usedPkgName;
+
+        /// <summary>
+        /// The names of the site's data packages (any case), read from the repository on first use;
+        /// the session adds the names it gives and removes the ones it deletes.
+        /// </summary>
+        public Dictionary<string, object> UsedPkgName
+        {
+            get
+            {
+                if (_usedPkgName == null)
+                {
+                    Dictionary<string, object> names = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                    System.Data.OleDb.OleDbConnection cn = GlobalCache.Current.GetConnection();
+                    try
+                    {
+                        DataPackage dp = new DataPackage();
+                        dp.Connection = cn;
+                        using (System.Data.OleDb.OleDbDataReader r = dp.ExecuteReader("PackageName", null))
+                        {
+                            while (r.Read())
+                            {
+                                names[r.GetString(0).Trim()] = null;
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        Utility.CloseConnection(cn);
+                    }
+                    _usedPkgName = names;
+                }
+                return _usedPkgName;
+            }
+        }
+
+        /// <summary>
+        /// A package name not taken yet ("DataPackage" and a number), kept as taken.
+        /// </summary>
+        public string AllocPkgName()
+        {
+            int n = 1;
+            while (UsedPkgName.ContainsKey("DataPackage" + n))
+            {
+                n++;
+            }
+            UsedPkgName.Add("DataPackage" + n, null);
+            return "DataPackage" + n;
+        }
+        /// <summary>
+        /// The locale (LCID) of the session's language.
+        /// </summary>
+        public int CurrentLocaleId;
     }
 }

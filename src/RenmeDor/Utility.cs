@@ -1,4 +1,8 @@
+using System;
 using System.Data.OleDb;
+using System.Linq;
+using System.Reflection;
+using RenmeDor.DataLayer;
 
 namespace RenmeDor
 {
@@ -30,18 +34,73 @@ namespace RenmeDor
         }
 
         /// <summary>
-        /// Closes the session's open report of that id: its dashboard is closed and leaves the session.
+        /// Calls the public method of that name and argument count on the object.
+        /// </summary>
+        public static object InvokeMethod(object target, string methodName, object[] parameters)
+        {
+            parameters = parameters ?? new object[0];
+            MethodInfo method = target.GetType().GetMethods().FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == parameters.Length);
+            if (method == null)
+            {
+                throw new MissingMethodException(target.GetType().Name, methodName);
+            }
+            return method.Invoke(target, parameters);
+        }
+
+        /// <summary>
+        /// Sets the public property (or field) of that name on the object.
+        /// </summary>
+        public static void SetPropertyValue(object target, string propertyName, object value)
+        {
+            PropertyInfo property = target.GetType().GetProperty(propertyName);
+            if (property != null)
+            {
+                property.SetValue(target, value, null);
+                return;
+            }
+            FieldInfo field = target.GetType().GetField(propertyName);
+            if (field == null)
+            {
+                throw new MissingMemberException(target.GetType().Name, propertyName);
+            }
+            field.SetValue(target, value);
+        }
+
+        /// <summary>
+        /// Closes an open report of the session: its dashboard lets go of its data and leaves the
+        /// session's designers, and the report leaves its reports.
         /// </summary>
         public static void CloseReport(UserSession session, int reportId)
         {
-            DataLayer.Report report = (DataLayer.Report)session.Reports[reportId];
-            if (report != null)
+            Report report = (Report)session.Reports[reportId];
+            if (report == null)
             {
-                Dashboard.StdInterface.DashboardContainer container = report.Container;
-                container.Close();
-                session.Designers.Remove(container.Id);
-                session.Reports.Remove(reportId);
+                return;
             }
+            if (report.Container != null)
+            {
+                report.Container.Close();
+                session.Designers.Remove(report.Container.Id);
+            }
+            session.Reports.Remove(reportId);
+        }
+
+        /// <summary>
+        /// The public property (or field) of that name on the object.
+        /// </summary>
+        public static object GetPropertyValue(object target, string propertyName)
+        {
+            PropertyInfo property = target.GetType().GetProperty(propertyName);
+            if (property != null)
+            {
+                return property.GetValue(target, null);
+            }
+            FieldInfo field = target.GetType().GetField(propertyName);
+            if (field == null)
+            {
+                throw new MissingMemberException(target.GetType().Name, propertyName);
+            }
+            return field.GetValue(target);
         }
     }
 }

@@ -73,7 +73,7 @@ namespace RenmeDor.Tests
             Assert.Contains("width=\"150\" height=\"200\"", Field(chart, "HTML"));
             Assert.Equal(150, PngWidth(Data(chart, "IQuickChart2.png")));
             Assert.Contains("<tr><th>Bikes / Sales Amount</th><th>Clothing / Sales Amount</th>", Field(Ok(request("swap", "col_Analyzer1:true")), "HTML"));
-            Assert.Equal("Analyzer does not take the command sort.", Field(request("sort", "col_Analyzer1:true"), "Message"));
+            Assert.Contains("<tr><th>Bikes / Sales Amount</th>", Field(Ok(request("sort", "col_Analyzer1:true")), "HTML"));
 
             site.Execute("UPDATE Profiles SET EMailAddr = 'admin@example.com', PerferedLanguage = 2, CurrentFormat = 1, SendMessage = 'Y' WHERE UserId = 1");
             XElement info = Ok(mobile("GetUserInfo", ""));

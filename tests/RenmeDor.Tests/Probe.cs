@@ -79,6 +79,105 @@ namespace RenmeDor.Tests
             config.TotalConcurrentNumber = total;
         }
 
+        /// <summary>Adds to a saved report a sheet holding an Analyzer part (its rows a hierarchy of the Sales
+        /// cube, one measure), or with multiView a MultiView part on the first sheet that shows the added
+        /// sheets in turn (they are then skipped when all sheets export); letterPaper stores report options.</summary>
+        public static void AddSheets(int reportId, string[] sheets, bool multiView, bool letterPaper)
+        {
+            using (var cn = GlobalCache.Current.GetConnection())
+            {
+                var report = new DataLayer.Report { Connection = cn, Id = reportId, Binder = new DeserializationBinder() };
+                report.Load();
+                var container = report.Container;
+                var shown = new List<int>();
+                foreach (string sheet in sheets)
+                {
+                    string[] parts = sheet.Split('|');
+                    container.SwitchSheet(container.Sheets.Max(s => s.Id) + 1);
+                    container.Sheets.Add(new Dashboard.StdInterface.Sheet { Id = container.CurrentSheetId, Name = parts[0], SkipFromExportAll = multiView });
+                    var part = (WebUI.WebParts.OLAP.Analyzer)container.GetDefaultComponent("Analyzer", parts[1], parts[1]);
+                    part.DataSourceId = 30;
+                    part.CatalogName = "Sales DB";
+                    part.CubeName = "Sales";
+                    part.RowHierarchies.Add(parts[2]);
+                    part.Measures.Add("[Measures].[Sales Amount]");
+                    shown.Add(container.CurrentSheetId);
+                }
+                container.SwitchSheet(0);
+                if (multiView)
+                {
+                    var view = (WebUI.WebParts.MultiView)container.GetDefaultComponent("MultiView", "Views", "Views");
+                    view.VisibleSheets = shown;
+                    view.CurrentSheet = shown[0];
+                }
+                if (letterPaper)
+                    container.ExportSettings = new ExportOptions { PdfPaper = "letter", PdfLayout = 1 };
+                report.Update();
+            }
+        }
+        /// <summary>Makes a wizard state of the session append to a source of the package open there, as the designer's table selector does.</summary>
+        public static void AppendTo(string sessionId, string interObjId, string packageId, int adapterIndex)
+        {
+            var sessions = (List<HttpSessionState>)typeof(SessionTracker).GetField("_sessions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(SessionTracker.GetInstance());
+            HttpSessionState session = sessions.First(s => s.SessionID == sessionId);
+            var inter = (UniversalData.IntermediateDefinition)session[interObjId];
+            inter.Mode = UniversalData.InterMode.Append;
+            inter.Package = (UniversalData.DataPackageDefV2)((DataLayer.DataPackage)session[packageId]).PackageDef;
+            inter.Adapter = inter.Package.Adapters[adapterIndex].Adapter;
+        }
+
+        /// <summary>Processes a package's cube as the designer does after a refresh (its Analysis Services server looked up, then saved).</summary>
+        public static void ProcessPackage(int id)
+        {
+            var cn = GlobalCache.Current.GetConnection();
+            try
+            {
+                var dp = new DataLayer.DataPackage { Connection = cn, Id = id, Binder = new DeserializationBinder() };
+                dp.Load();
+                var def = (UniversalData.DataPackageDefV2)dp.PackageDef;
+                var cfg = DataPackageHandler.GetLocalSqlInfo(def);
+                def.Database.ServerName = UniversalData.DataPackageWorker.GetServerName(cn, cfg.GetSSASAdmin(def.IsTabularMode).DataSourceId);
+                def.ProcessData(cfg, false, false);
+                dp.Save();
+            }
+            finally
+            {
+                cn.Close();
+            }
+        }
+
+        /// <summary>An MDX query's rows through the OLAP stand-in: "caption=cell,cell" joined by "; ".</summary>
+        public static string Mdx(string catalog, string mdx)
+        {
+            using (var cn = new Microsoft.AnalysisServices.AdomdClient.AdomdConnection("Data Source=localhost;Catalog=" + catalog))
+            {
+                cn.Open();
+                var cs = new Microsoft.AnalysisServices.AdomdClient.AdomdCommand(mdx, cn).ExecuteCellSet();
+                int columns = cs.Axes[0].Set.Tuples.Count;
+                return string.Join("; ", cs.Axes[1].Set.Tuples.Select((t, r) => t.Members[0].Caption + "="
+                    + string.Join(",", Enumerable.Range(0, columns).Select(c => Convert.ToString(cs.Cells[c, r].Value, System.Globalization.CultureInfo.InvariantCulture)))));
+            }
+        }
+
+        /// <summary>The servers of a stored package's database sources.</summary>
+        public static string PackageServers(int id)
+        {
+            var cn = GlobalCache.Current.GetConnection();
+            try
+            {
+                var dp = new DataLayer.DataPackage { Connection = cn, Id = id, Binder = new DeserializationBinder() };
+                dp.Load();
+                return string.Join(",", ((UniversalData.DataPackageDefV2)dp.PackageDef).Adapters.Select(g => g.Adapter).OfType<UniversalData.Adapter.RelationalAdapter>().Select(a => a.ServerInfo.ServerName));
+            }
+            finally
+            {
+                cn.Close();
+            }
+        }
+
+        /// <summary>Points the OLAP stand-in at this cube data file.</summary>
+        public static void UseCubeFile(string path) => Microsoft.AnalysisServices.AdomdClient.AdomdServer.DataFile = path;
+
         /// <summary>A second sheet "Chart" holding a QuickChart of the report's first pivot table (its cube, rows and measures); saved.</summary>
         public static void AddChartSheet(int reportId)
         {

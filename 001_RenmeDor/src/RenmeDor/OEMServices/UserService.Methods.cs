@@ -5,6 +5,7 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ServiceModel.Activation;
 using System.ServiceModel.Channels;
+using Message = System.ServiceModel.Channels.Message;
 using System.Net;
 using System.Web;
 using Newtonsoft.Json;
