@@ -136,6 +136,10 @@ namespace RenmeDor.Dashboard.StdInterface
             {
                 component.Initialize();
             }
+            foreach (Sheet sheet in Sheets)
+            {
+                sheet.Container = this;
+            }
         }
 
         public void Close()
@@ -222,17 +226,79 @@ namespace RenmeDor.Dashboard.StdInterface
         /// </summary>
         public string RenderMobileReport(int sheetId, int width, int height)
         {
-            throw new NotImplementedException();
+            return RenderMobileReport(sheetId, width, height, false);
         }
 
+        /// <summary>
+        /// The HTML of one sheet for a screen of that size (-1: the parts keep their own size): its
+        /// rows one under the other, each part as wide as the screen, the rows sharing its height; a
+        /// zoomed part keeps its zoom. An export (forExport) gets the same layout; it sets its own
+        /// export flags on the dashboard.
+        /// </summary>
+        public string RenderMobileReport(int sheetId, int width, int height, bool forExport)
+        {
+            Sheet sheet = FindSheetById(sheetId);
+            if (sheet == null)
+            {
+                throw new Exception("Sheet not found.");
+            }
+            if (width >= 0 && height >= 0)
+            {
+                ClientWidth = width;
+                ClientHeight = height;
+            }
+            List<ContainerRow> rows = Rows.Where(r => r.SheetId == sheetId).ToList();
+            StringBuilder html = new StringBuilder();
+            html.AppendFormat("<div class=\"report\" id=\"{0}\" data-sheet=\"{1}\">", Id, sheetId);
+            foreach (ContainerRow row in rows)
+            {
+                html.Append("<div class=\"row\">");
+                foreach (ContainerColumn column in row.Columns.Where(c => c.InnerComponent != null))
+                {
+                    DashboardComponent component = column.InnerComponent;
+                    component.LayoutWidth = component.ClientWidth = width < 0 ? component.ClientWidth : width;
+                    component.LayoutHeight = component.ClientHeight = height < 0 ? component.ClientHeight : height / rows.Count;
+                    if (component.Zoom >= 0)
+                    {
+                        component.AdjustToZoomedSize();
+                    }
+                    html.Append(component.Render());
+                }
+                html.Append("</div>");
+            }
+            return html.Append("</div>").ToString();
+        }
+
+        /// <summary>
+        /// Zooms the part of that column id to value times its zoom (1 when not zoomed) and renders
+        /// it at that size, so that its images are in the bag; index: 0 zooms the width and
+        /// height, 1 the width, 2 the height.
+        /// </summary>
         public void ZoomPart(string componentId, int index, double value)
         {
-            throw new NotImplementedException();
+            DashboardComponent component = FindColumnById(componentId).InnerComponent;
+            ZoomPartDirectly(componentId, index, (component.Zoom < 0 ? 1 : component.Zoom) * value);
         }
 
+        /// <summary>
+        /// Sets the zoom of the part of that column id to value (index as for ZoomPart) and renders
+        /// it at that size.
+        /// </summary>
         public void ZoomPartDirectly(string componentId, int index, double value)
         {
-            throw new NotImplementedException();
+            DashboardComponent component = FindColumnById(componentId).InnerComponent;
+            component.Zoom = value;
+            component.ZoomAxis = index;
+            component.AdjustToZoomedSize();
+            component.Render();
+        }
+
+        /// <summary>
+        /// The component of that id.
+        /// </summary>
+        public DashboardComponent FindComponent(Guid componentId)
+        {
+            return ComponentsInContainer.FirstOrDefault(c => c.Id == componentId);
         }
 
         /// <summary>
@@ -631,24 +697,6 @@ namespace RenmeDor.Dashboard.StdInterface
         public void NotifyComponentsBeforeExport()
         {
             ReloadData();
-        }
-
-        /// <summary>
-        /// The HTML of one sheet as a whole: its rows one under the other, the parts of a row side by side.
-        /// </summary>
-        public string RenderMobileReport(int sheetId, int width, int height, bool forExport)
-        {
-            StringBuilder html = new StringBuilder("<table class=\"sheet\">");
-            foreach (ContainerRow row in Rows.Where(r => r.SheetId == sheetId))
-            {
-                html.Append("<tr>");
-                foreach (ContainerColumn column in row.Columns.Where(c => c.InnerComponent != null))
-                {
-                    html.Append("<td>").Append(column.InnerComponent.Render()).Append("</td>");
-                }
-                html.Append("</tr>");
-            }
-            return html.Append("</table>").ToString();
         }
 
         public Sheet CurrentSheet

@@ -124,7 +124,7 @@ namespace RenmeDor.WebUI.WebParts.OLAP
             return parts.Length > 1 ? parts[0] + "]." + parts[1] : member;
         }
 
-        private CellSet Query()
+        protected CellSet Query()
         {
             if (result == null)
             {
@@ -138,15 +138,18 @@ namespace RenmeDor.WebUI.WebParts.OLAP
             return result;
         }
 
-        public override string Render()
+        /// <summary>
+        /// The table (nothing while no cube is set); Render puts it in the part's frame.
+        /// </summary>
+        public override string GetOverridenOutput()
         {
             if (CubeName == string.Empty)
             {
-                return base.Render();
+                return string.Empty;
             }
             CellSet cs = Query();
             StringBuilder html = new StringBuilder();
-            html.AppendFormat("<div id=\"{0}\" class=\"part\"><div class=\"caption\">{1}</div>{2}<table class=\"pivot\">", ClientId, HttpUtility.HtmlEncode(Caption), QuickFilter());
+            html.Append(QuickFilter()).Append("<table class=\"pivot\">");
             TupleCollection columns = cs.Axes[0].Set.Tuples;
             bool hasRows = cs.Axes.Count > 1;
             html.Append("<tr>");
@@ -174,7 +177,7 @@ namespace RenmeDor.WebUI.WebParts.OLAP
                 html.Append("</tr>");
             }
             log_cellCount = columns.Count * rowCount;
-            return html.Append("</table></div>").ToString();
+            return html.Append("</table>").ToString();
         }
 
         private static string TupleCaption(Microsoft.AnalysisServices.AdomdClient.Tuple tuple)
@@ -192,13 +195,22 @@ namespace RenmeDor.WebUI.WebParts.OLAP
         }
 
         /// <summary>
-        /// An object dropped on the table: appendrow, appendcolumn or appendfilter with the
+        /// "swap": the row and column hierarchies change places. An object dropped on the table:
+        /// appendrow, appendcolumn or appendfilter with the
         /// parameters "component:container:part:_:dataSourceId:database:cube:type:parent:name"; a
         /// measure joins the measures, a hierarchy (or a level's hierarchy) the rows or columns, a
         /// member the filter. The table moves to the object's cube first.
         /// </summary>
         public override bool ConsumeRequest(string command, string parameters)
         {
+            if (command == "swap")
+            {
+                List<string> rows = RowHierarchies;
+                RowHierarchies = ColumnHierarchies;
+                ColumnHierarchies = rows;
+                result = null;
+                return true;
+            }
             string[] p = parameters.Split(':');
             if (p.Length < 10 || (command != "appendrow" && command != "appendcolumn" && command != "appendfilter"))
             {

@@ -22,7 +22,7 @@ namespace RenmeDor
         /// <summary>
         /// The schema version that web/config/schema.sql creates.
         /// </summary>
-        public const int SchemaVersion = 4;
+        public const int SchemaVersion = 5;
 
         private readonly string _configFolder;
 
@@ -433,6 +433,26 @@ namespace RenmeDor
             {
                 Utility.CloseConnection(cn);
             }
+        }
+
+        /// <summary>
+        /// The folder with that id, read from the repository (Load finds nothing for a missing one);
+        /// its connection is closed again.
+        /// </summary>
+        public Folder GetFolder(int id)
+        {
+            Folder folder = new Folder();
+            folder.Id = id;
+            folder.Connection = GetConnection();
+            try
+            {
+                folder.Load();
+            }
+            finally
+            {
+                folder.Connection.Close();
+            }
+            return folder;
         }
 
         /// <summary>

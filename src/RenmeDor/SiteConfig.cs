@@ -179,6 +179,11 @@ namespace RenmeDor
         }
 
         /// <summary>
+        /// The extended permission (Write2) counts as a right to run a report.
+        /// </summary>
+        public bool IsExtendPermission;
+
+        /// <summary>
         /// The registry of the dashboard component type of that name; null when there is no such type.
         /// </summary>
         public RenmeDor.Dashboard.StdInterface.ComponentRegistry FindComponentRegistryByName(string name)

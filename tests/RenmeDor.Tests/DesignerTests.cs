@@ -134,7 +134,7 @@ namespace RenmeDor.Tests
             Rp(admin, "updatepartsize", cid + ":col_Analyzer1:150:250");
             Assert.Contains("style=\"width:250px;height:150px\"", Html(Rp(admin, "renderdashboard", cid)));
             string part = Html(Rp(admin, "redraw", cid + ":col_Analyzer1:120:240:True"));
-            Assert.StartsWith("<div id=\"Analyzer1\" class=\"part\">", part);
+            Assert.StartsWith("<div id=\"Analyzer1\" class=\"part\" style=\"width:240px;height:120px\">", part);
             Assert.Contains("<th>Bikes</th>", part);
             Assert.Contains("style=\"width:240px;height:120px\"", Html(Rp(admin, "renderdashboard", cid)));
 

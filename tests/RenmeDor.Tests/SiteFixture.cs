@@ -139,7 +139,17 @@ namespace RenmeDor.Tests
             host = null;
             relay?.Dispose();
             NpgsqlConnection.ClearAllPools();
-            Db.Execute(Server + ";Database=postgres;Pooling=false", "DROP DATABASE IF EXISTS " + DatabaseName + " WITH (FORCE)");
+            // FORCE may not end an autovacuum worker that is busy in the database at that moment: try again.
+            for (int attempt = 1; ; attempt++)
+                try
+                {
+                    Db.Execute(Server + ";Database=postgres;Pooling=false", "DROP DATABASE IF EXISTS " + DatabaseName + " WITH (FORCE)");
+                    break;
+                }
+                catch (PostgresException) when (attempt < 10)
+                {
+                    Thread.Sleep(500);
+                }
             try { Directory.Delete(SitePath, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
     }

@@ -24,6 +24,6 @@ namespace RenmeDor.Tests
 
         public static string Context(string id) => "<context><Success>true</Success><Id>" + id + "</Id></context>";
 
-        public static string Field(XElement result, string name) => (string)result.Element(XName.Get(name, Ns));
+        public static string Field(XElement result, string name) => (string)result.Element(XName.Get(name, result.Name.NamespaceName));
     }
 }

@@ -165,6 +165,10 @@ ALTER TABLE Profiles ADD COLUMN IF NOT EXISTS ChartDefaultFont citext NOT NULL D
     ADD COLUMN IF NOT EXISTS CsvDelimeter varchar(4) NOT NULL DEFAULT ',', ADD COLUMN IF NOT EXISTS CsvQualifier varchar(4) NOT NULL DEFAULT '"',
     ADD COLUMN IF NOT EXISTS CsvColumnHeader varchar(1) NOT NULL DEFAULT 'Y', ADD COLUMN IF NOT EXISTS CsvColumnHierarchy varchar(1) NOT NULL DEFAULT 'N',
     ADD COLUMN IF NOT EXISTS CsvRowHierarchy varchar(1) NOT NULL DEFAULT 'N', ADD COLUMN IF NOT EXISTS CsvCellHierarchy varchar(1) NOT NULL DEFAULT 'N';
+
+CREATE TABLE IF NOT EXISTS ReportHistory (
+    ReportId integer NOT NULL, UserId integer NOT NULL, AccessDate timestamp NOT NULL DEFAULT now());
+
 -- Built-in rows.
 INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-TW', 1028, 'Chinese (Traditional)'),
     (2, 'zh-CN', 2052, 'Chinese (Simplified)'), (3, 'ja-JP', 1041, 'Japanese'), (4, 'fr-FR', 1036, 'French'),
@@ -179,4 +183,4 @@ INSERT INTO Folders (FolderId, FolderName, ParentFolderId, OwnerId, Inherited) V
     (5, 'Data Sources', 1, 1, 'N') ON CONFLICT DO NOTHING;
 
 DELETE FROM SchemaInfo;
-INSERT INTO SchemaInfo VALUES (4);
+INSERT INTO SchemaInfo VALUES (5);
