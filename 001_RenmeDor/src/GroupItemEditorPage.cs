@@ -425,7 +425,7 @@ public partial class GroupItemEditorPage : CubePage
         }
 
         // Schema measures are added after the component's own, through a list keyed on "Key".
-        foreach (Measure msr in LoadCubeSchema().MeasureObjects)
+        foreach (RenmeDor.Adapter.StdInterface.Measure msr in LoadCubeSchema().MeasureObjects)
             htMeasures.Add(new KeyValuePair<string, string>(msr.Name, msr.Caption));
         
         MeasureList.Items.Clear();
@@ -514,7 +514,7 @@ public partial class GroupItemEditorPage : CubePage
         {
             sc.Connection.Open();
 
-            ISchemaReader reader = GOC.GetSchemaReader(cbc.DataSourceId, ref ci);
+            ISchemaReader reader = GOC.GetSchemaReader(cbc.DataSourceId, out ci);
 
             // Ignore DSO query whenever called from AM3 
             ci.IgnoreDSOQuery = true;

@@ -22,12 +22,14 @@ namespace RenmeDor.Adapter.StdInterface
         public ArrayList Dimensions = new ArrayList();
         public List<Hierarchy> Hierarchies = new List<Hierarchy>();
         public Hashtable KPIs = new Hashtable();
+        public double VersionNumber;
 
         /// <summary>
         /// Reads the cube's schema rowsets through an open connection on its catalog.
         /// </summary>
         public CubeSchema(AdomdConnection cn, string catalog, string cube)
         {
+            VersionNumber = double.Parse(cn.ServerVersion.Split('.')[0]);
             foreach (DataRow r in Rows(cn, "MDSCHEMA_MEASURES", catalog, null, cube))
             {
                 Measures.Add((string)r["MEASURE_NAME"]);
@@ -60,6 +62,28 @@ namespace RenmeDor.Adapter.StdInterface
         private static IEnumerable<DataRow> Rows(AdomdConnection cn, string schema, params object[] restrictions)
         {
             return cn.GetSchemaDataSet(schema, restrictions).Tables[0].Rows.Cast<DataRow>();
+        }
+
+        /// <summary>
+        /// The hierarchy or attribute named "Dimension.Hierarchy", with or without brackets; null
+        /// when the schema has none.
+        /// </summary>
+        public Dimension GetDimension(string name)
+        {
+            return Dimensions.Cast<Dimension>().FirstOrDefault(d => string.Equals(d.Name, Unbracket(name), StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The cube dimension of that name, with or without brackets, or null.
+        /// </summary>
+        public Hierarchy GetHierarchy(string name)
+        {
+            return Hierarchies.FirstOrDefault(h => string.Equals(h.Name, Unbracket(name), StringComparison.OrdinalIgnoreCase));
+        }
+
+        private static string Unbracket(string name)
+        {
+            return (name ?? string.Empty).Replace("[", string.Empty).Replace("]", string.Empty);
         }
     }
 }

@@ -15,5 +15,19 @@ namespace RenmeDor.Adapter.StdInterface
         string Caption { get; }
         MdxLevelCollection Levels { get; }
         IEnumerable<IMdxCreateMember> CreateMembers { get; }
+
+        /// <summary>
+        /// The bracketed unique name of the hierarchy ("[Product].[Category]").
+        /// </summary>
+        string FullName { get; }
+
+        /// <summary>
+        /// Whether the dimension filters on one member of its level FilteredLevel only.
+        /// </summary>
+        bool IsSingleFilter { get; set; }
+
+        int FilteredLevel { get; set; }
+
+        void ClearFilter();
     }
 }

@@ -1,3 +1,6 @@
+using System.Collections;
+using System.Collections.Generic;
+
 namespace RenmeDor.Adapter.StdInterface
 {
     /// <summary>
@@ -7,5 +10,28 @@ namespace RenmeDor.Adapter.StdInterface
     {
         string Name { get; }
         string Caption { get; }
+
+        /// <summary>
+        /// For a level of the Measures dimension: a measure of the cube or one a calculated member
+        /// defines, rather than a calculation of the query.
+        /// </summary>
+        bool IsRealMeasure { get; }
+
+        /// <summary>
+        /// The calculated member that defines the measure, or null.
+        /// </summary>
+        IMdxCreateMember LinkedCreateMember { get; }
+
+        IMdxDimension Dimension { get; }
+
+        /// <summary>
+        /// The custom groups of members defined on the level, in order.
+        /// </summary>
+        IList<IGroupItem> GroupItems { get; }
+
+        /// <summary>
+        /// The level's custom groups by name.
+        /// </summary>
+        Hashtable GroupHashes { get; }
     }
 }

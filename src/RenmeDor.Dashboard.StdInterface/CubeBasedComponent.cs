@@ -67,5 +67,53 @@ namespace RenmeDor.Dashboard.StdInterface
                 return new CubeSchema(sc.Connection, CatalogName, CubeName);
             }
         }
+
+        /// <summary>
+        /// Whether the part completes its query (with what a request left out) after a request.
+        /// </summary>
+        public bool NeedCompletion = true;
+
+        /// <summary>
+        /// A new, closed connection to the part's cube server on its catalog.
+        /// </summary>
+        public System.Data.IDbConnection GetConnection()
+        {
+            return new SharedConnection(DataSourceId, CatalogName).Connection;
+        }
+
+        /// <summary>
+        /// Points a part that has no cube yet at the cube { data source id, catalog, cube }; true
+        /// when the part reads that cube.
+        /// </summary>
+        public bool UpdateCubeData(string[] cubeData)
+        {
+            int id = int.Parse(cubeData[0]);
+            if (CubeName == string.Empty)
+            {
+                DataSourceId = id;
+                CatalogName = cubeData[1];
+                CubeName = cubeData[2];
+            }
+            return DataSourceId == id && CatalogName == cubeData[1] && CubeName == cubeData[2];
+        }
+
+        /// <summary>
+        /// The query dimension of the part of that name ("Measures", "Product.Category" or
+        /// "[Product].[Category]"), or null.
+        /// </summary>
+        public virtual IMdxDimension FindDimension(string name)
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// A new query dimension, placed nowhere, of the hierarchy of the part's cube of that name
+        /// ("Product.Category"); null when the cube has none.
+        /// </summary>
+        public IMdxDimension CreateDimension(string name)
+        {
+            Dimension d = LoadCubeSchema().GetDimension(name);
+            return d == null ? null : new MdxDimension(d);
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -227,6 +228,10 @@ namespace RenmeDor.Dashboard.StdInterface
         /// </summary>
         public virtual void Fallback()
         {
+            foreach (Action action in fallbackActions == null ? new Action[0] : fallbackActions.ToArray())
+            {
+                action();
+            }
             if (fallback != null && Owner != null)
             {
                 DashboardComponent back = fallback;
@@ -238,6 +243,67 @@ namespace RenmeDor.Dashboard.StdInterface
 
         public virtual void WriteAdditionalOverriddenResults(System.Xml.XmlTextWriter writer)
         {
+        }
+
+        [NonSerialized] private List<Action> fallbackActions;
+
+        /// <summary>
+        /// Keeps the part's state as it is now: a fallback request puts it back.
+        /// </summary>
+        public virtual void SaveState()
+        {
+            fallback = (DashboardComponent)Clone(null);
+        }
+
+        /// <summary>
+        /// An action that a fallback request runs (before it puts the part back), until it is
+        /// unregistered.
+        /// </summary>
+        public void RegisterFallbackAction(Action action)
+        {
+            (fallbackActions ?? (fallbackActions = new List<Action>())).Add(action);
+        }
+
+        public void UnregisterFallbackAction(Action action)
+        {
+            if (fallbackActions != null)
+            {
+                fallbackActions.Remove(action);
+            }
+        }
+
+        /// <summary>
+        /// The part that a drop on this part's drop zone makes, placed nowhere; null when the part
+        /// has no drop zone.
+        /// </summary>
+        public virtual DashboardComponent GetVirtualComponent()
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// The public property or field of that name.
+        /// </summary>
+        public virtual object this[string name]
+        {
+            get { return RenmeDor.Utility.GetPropertyValue(this, name); }
+            set { RenmeDor.Utility.SetPropertyValue(this, name, value); }
+        }
+
+        /// <summary>
+        /// Takes the part back to its state when it was placed.
+        /// </summary>
+        public virtual void Reset()
+        {
+        }
+
+        /// <summary>
+        /// The number format of the current culture; a copy that can be changed when asked.
+        /// </summary>
+        public static System.Globalization.NumberFormatInfo GetCurrentNumberFormat(bool copy)
+        {
+            System.Globalization.NumberFormatInfo nfi = System.Globalization.CultureInfo.CurrentCulture.NumberFormat;
+            return copy ? (System.Globalization.NumberFormatInfo)nfi.Clone() : nfi;
         }
     }
 }

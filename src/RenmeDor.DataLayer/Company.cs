@@ -75,5 +75,38 @@ namespace RenmeDor.DataLayer
             folder.Inherited = false;
             folder.Insert();
         }
+
+        /// <summary>
+        /// The companies other than the master company, by name: name and id.
+        /// </summary>
+        public static System.Web.UI.WebControls.ListItem[] GetComapnyListItems(OleDbConnection cn)
+        {
+            Company c = new Company { Connection = cn };
+            System.Collections.Generic.List<System.Web.UI.WebControls.ListItem> items = new System.Collections.Generic.List<System.Web.UI.WebControls.ListItem>();
+            using (OleDbDataReader r = c.CreateCommand("SELECT CompanyId, CompanyName FROM Companies WHERE CompanyId <> ? ORDER BY CompanyName", MasterId).ExecuteReader())
+            {
+                while (r.Read())
+                {
+                    items.Add(new System.Web.UI.WebControls.ListItem(r.GetString(1), r.GetInt32(0).ToString()));
+                }
+            }
+            return items.ToArray();
+        }
+
+        /// <summary>
+        /// The names of all companies by id.
+        /// </summary>
+        public static Hashtable GetComapnyCache(OleDbConnection cn)
+        {
+            Hashtable names = new Hashtable();
+            using (OleDbDataReader r = new Company { Connection = cn }.ExecuteReader("CompanyId, CompanyName", null))
+            {
+                while (r.Read())
+                {
+                    names[r.GetInt32(0)] = r.GetString(1);
+                }
+            }
+            return names;
+        }
     }
 }

@@ -40,7 +40,7 @@ namespace RenmeDor.DataLayer
             return CreateCommand("SELECT ObjectType, ObjectId, Permission FROM ObjectPolicies WHERE MemberId = ? AND (ObjectType = ? OR ObjectType = 'Folder')", memberId, type.Name).ExecuteReader();
         }
 
-        public static void DecodePermission(int permission, ref PermissionState read, ref PermissionState execute, ref PermissionState export, ref PermissionState write, ref PermissionState write2, ref PermissionState delete)
+        public static void DecodePermission(int permission, out PermissionState read, out PermissionState execute, out PermissionState export, out PermissionState write, out PermissionState write2, out PermissionState delete)
         {
             read = Decode(permission, 1);
             execute = Decode(permission, 2);
@@ -53,6 +53,55 @@ namespace RenmeDor.DataLayer
         private static PermissionState Decode(int permission, int bit)
         {
             return (permission & bit) != 0 ? PermissionState.Yes : PermissionState.No;
+        }
+
+        /// <summary>
+        /// The where clause of the policies a Delete job removes; empty: the policy itself.
+        /// </summary>
+        public string CustomCriteria = string.Empty;
+
+        public override void Delete()
+        {
+            if (string.IsNullOrEmpty(CustomCriteria))
+            {
+                base.Delete();
+            }
+            else
+            {
+                CustomDelete(CustomCriteria);
+            }
+        }
+
+        /// <summary>
+        /// Writes the policy's permission, inserting the policy when it is not stored yet.
+        /// </summary>
+        public override void Update()
+        {
+            if (ExecuteNonQuery("UPDATE ObjectPolicies SET Permission = ? WHERE ObjectId = ? AND MemberId = ? AND MemberType = ?", Permission, ObjectId, MemberId, (int)MemberType) == 0)
+            {
+                Insert();
+            }
+        }
+
+        /// <summary>
+        /// The policies the where clause selects, each with the name of its member: MemberName (a
+        /// user's), RoleName (a role's or group's) and CompanyName (the role's company).
+        /// </summary>
+        public new OleDbDataReader ExecuteReader(string where)
+        {
+            return CreateCommand("SELECT * FROM (SELECT p.ObjectId, p.ObjectType, p.MemberId, p.MemberType, p.Permission, COALESCE(u.UserName, s.MemberName, '') AS MemberName, " +
+                "COALESCE(r.RoleName, s.MemberName, '') AS RoleName, COALESCE(c.CompanyName, '') AS CompanyName FROM ObjectPolicies p " +
+                "LEFT JOIN Profiles u ON p.MemberType = 0 AND u.UserId = p.MemberId LEFT JOIN Roles r ON p.MemberType = 2 AND r.RoleId = p.MemberId " +
+                "LEFT JOIN Companies c ON c.CompanyId = r.CompanyId LEFT JOIN SecurityMembers s ON s.MemberId = p.MemberId AND s.MemberType = p.MemberType) policies WHERE " + where).ExecuteReader();
+        }
+
+        /// <summary>
+        /// The permission bits of the six rights (Yes sets a bit).
+        /// </summary>
+        public void EncodePermission(PermissionState read, PermissionState execute, PermissionState export, PermissionState write, PermissionState write2, PermissionState delete)
+        {
+            Permission = (read == PermissionState.Yes ? 1 : 0) | (execute == PermissionState.Yes ? 2 : 0) | (export == PermissionState.Yes ? 4 : 0)
+                | (write == PermissionState.Yes ? 8 : 0) | (write2 == PermissionState.Yes ? 16 : 0) | (delete == PermissionState.Yes ? 32 : 0);
         }
     }
 }

@@ -58,5 +58,13 @@ namespace RenmeDor.DataLayer
             endUserCount = GetUserCount(sa);
             Id = id;
         }
+
+        /// <summary>
+        /// The name of a role (or member) as shown in the user's language; stored names stay as they are.
+        /// </summary>
+        public static string LocalizeRoleName(int id, string name)
+        {
+            return name;
+        }
     }
 }

@@ -4,8 +4,10 @@ using System.Linq;
 using System.Text;
 using System.Web;
 using Microsoft.AnalysisServices.AdomdClient;
+using RenmeDor.Adapter.StdInterface;
 using RenmeDor.Dashboard.StdInterface;
 using RenmeDor.OEMServices;
+using Dimension = RenmeDor.OEMServices.Dimension;
 
 namespace RenmeDor.WebUI.WebParts.OLAP
 {
@@ -94,7 +96,7 @@ namespace RenmeDor.WebUI.WebParts.OLAP
         /// The MDX of the table: measures crossed with the column hierarchies on columns, the row
         /// hierarchies on rows, the report filter and the slicer in the WHERE clause.
         /// </summary>
-        public string GetMdx()
+        public string GetMdx(string rowSet = null)
         {
             List<string> columns = ColumnHierarchies.Select(h => h + ".Children").ToList();
             if (Measures.Count > 0 || columns.Count == 0)
@@ -105,7 +107,7 @@ namespace RenmeDor.WebUI.WebParts.OLAP
             mdx.Append(string.Join(" * ", columns)).Append(" ON COLUMNS");
             if (RowHierarchies.Count > 0)
             {
-                mdx.Append(", ").Append(string.Join(" * ", RowHierarchies.Select(h => h + ".Children"))).Append(" ON ROWS");
+                mdx.Append(", ").Append(rowSet ?? string.Join(" * ", RowHierarchies.Select(h => h + ".Children"))).Append(" ON ROWS");
             }
             mdx.Append(" FROM [").Append(CubeName).Append("]");
             IEnumerable<string> filter = SlicerMembers.Concat(Container == null || Container.ReportFilter == null ? new string[0] : Container.ReportFilter);
@@ -172,6 +174,7 @@ namespace RenmeDor.WebUI.WebParts.OLAP
                 }
                 html.Append("</tr>");
             }
+            html.Append(GroupRows(columns.Count));
             log_cellCount = columns.Count * rowCount;
             return html.Append("</table></div>").ToString();
         }
@@ -225,10 +228,195 @@ namespace RenmeDor.WebUI.WebParts.OLAP
             }
             else
             {
-                (command == "appendrow" ? RowHierarchies : ColumnHierarchies).Add(type == "hierarchy" ? name : p[8]);
+                (command == "appendrow" ? RowHierarchies : ColumnHierarchies).Add(type == "hierarchy" ? name : type == "dimension" ? Unique(name) : p[8]);
             }
             result = null;
+            if (!ForceIgnoreStep)
+            {
+                LogStep(command);
+            }
             return true;
+        }
+
+        /// <summary>
+        /// The query dimensions of the table's hierarchies that dialogs have asked for, with the
+        /// custom groups defined on their levels.
+        /// </summary>
+        public List<MdxDimension> QueryDimensions = new List<MdxDimension>();
+
+        /// <summary>
+        /// The descriptions of the steps taken on the table, oldest first.
+        /// </summary>
+        public List<string> Steps = new List<string>();
+
+        public bool RefreshCharts;
+        public bool ForceIgnoreStep;
+        public bool PendingCompletion;
+        [NonSerialized] private Analyzer dropZone;
+
+        /// <summary>
+        /// "Measures" (the table's measures, or all the cube's when it names none) or a hierarchy
+        /// of the table's rows, columns or filter.
+        /// </summary>
+        public override IMdxDimension FindDimension(string name)
+        {
+            if (name == "Measures")
+            {
+                MdxDimension measures = new MdxDimension { Name = "Measures", FullName = "[Measures]", Caption = "Measures" };
+                if (CubeName != string.Empty)
+                {
+                    CubeSchema schema = LoadCubeSchema();
+                    IEnumerable<string> names = Measures.Count > 0 ? Measures.Select(m => m.Replace("[Measures].", string.Empty).Trim('[', ']')) : schema.Measures.Cast<string>();
+                    foreach (string m in names)
+                    {
+                        RenmeDor.Adapter.StdInterface.Measure sm = schema.MeasureObjects.Cast<RenmeDor.Adapter.StdInterface.Measure>().FirstOrDefault(x => x.Name == m);
+                        measures.Levels.Add(new MdxLevel { Name = m, Caption = sm == null ? m : sm.Caption, IsRealMeasure = sm != null, Dimension = measures });
+                    }
+                }
+                return measures;
+            }
+            string unique = Unique(name);
+            MdxDimension dim = QueryDimensions.FirstOrDefault(d => d.FullName == unique);
+            if (dim == null && Shows(unique))
+            {
+                dim = (MdxDimension)CreateDimension(unique);
+                if (dim != null)
+                {
+                    QueryDimensions.Add(dim);
+                }
+            }
+            return dim;
+        }
+
+        private bool Shows(string hierarchy)
+        {
+            return RowHierarchies.Contains(hierarchy) || ColumnHierarchies.Contains(hierarchy) || SlicerMembers.Any(m => Hierarchy(m) == hierarchy);
+        }
+
+        private static string Unique(string name)
+        {
+            return "[" + name.Replace("[", string.Empty).Replace("]", string.Empty).Replace(".", "].[") + "]";
+        }
+
+        /// <summary>
+        /// The member of that unique name (as the table shows it) on a hierarchy of the table, or
+        /// null.
+        /// </summary>
+        public IMdxMember GetMemberByRefId(string refId)
+        {
+            IMdxDimension dim = FindDimension(Hierarchy(refId));
+            return dim == null || dim.Levels.Count == 0 ? null : new MdxMember { UniqueName = refId, Level = dim.Levels[0] };
+        }
+
+        /// <summary>
+        /// Lays the query out again after its dimensions changed: the dimensions of hierarchies no
+        /// longer shown are dropped and, when asked, the groups' members are computed again.
+        /// </summary>
+        public void Restructure(bool refreshMembers)
+        {
+            QueryDimensions.RemoveAll(d => !Shows(d.FullName));
+            if (refreshMembers)
+            {
+                QueryDimensions.ForEach(d => d.Levels.ForEach(l => l.GroupItems.ToList().ForEach(g => g.RuntimeMembers.Clear())));
+            }
+            result = null;
+        }
+
+        public void LogStep(string descKey)
+        {
+            Steps.Add(descKey);
+        }
+
+        /// <summary>
+        /// The table a drop on this table's drop zone makes: on the same cube, empty at first.
+        /// </summary>
+        public override DashboardComponent GetVirtualComponent()
+        {
+            if (dropZone == null && CubeName != string.Empty)
+            {
+                dropZone = new Analyzer { DataSourceId = DataSourceId, CatalogName = CatalogName, CubeName = CubeName, Owner = Owner, ClientId = ClientId + "_dropzone" };
+            }
+            return dropZone;
+        }
+
+        /// <summary>
+        /// "Measures" gives the measures dimension (as the query's axis); other names a property or
+        /// field.
+        /// </summary>
+        public override object this[string name]
+        {
+            get { return name == "Measures" ? new MdxCollection(FindDimension("Measures")) : base[name]; }
+            set { base[name] = value; }
+        }
+
+        /// <summary>
+        /// Back to an empty table on no cube.
+        /// </summary>
+        public override void Reset()
+        {
+            DataSourceId = 0;
+            CatalogName = CubeName = string.Empty;
+            RowHierarchies.Clear();
+            ColumnHierarchies.Clear();
+            SlicerMembers.Clear();
+            Measures.Clear();
+            QueryDimensions.Clear();
+            result = null;
+        }
+
+        /// <summary>
+        /// A row for each visible custom group of the row hierarchy: its members' values
+        /// aggregated column by column.
+        /// </summary>
+        private string GroupRows(int columnCount)
+        {
+            MdxDimension dim = RowHierarchies.Count == 1 ? QueryDimensions.FirstOrDefault(d => d.FullName == RowHierarchies[0]) : null;
+            StringBuilder html = new StringBuilder();
+            if (dim == null || dim.Levels.Count == 0)
+            {
+                return string.Empty;
+            }
+            using (SharedConnection sc = new SharedConnection(DataSourceId, CatalogName))
+            {
+                foreach (IGroupItem gi in dim.Levels[0].GroupItems.Where(g => g.Visible))
+                {
+                    List<KeyValuePair<string, string>> members = gi.ListMembers(sc.Connection);
+                    GroupAggregation aggregation = gi is MemberGroupItem ? ((MemberGroupItem)gi).Aggregation : GroupAggregation.Sum;
+                    html.AppendFormat("<tr class=\"group\"><th>{0}</th>", HttpUtility.HtmlEncode(gi.Caption.Length > 0 ? gi.Caption : gi.Name));
+                    CellSet cs = members.Count == 0 ? null : sc.ExecuteCellSet(GetMdx("{" + string.Join(", ", members.Select(m => m.Key)) + "}"));
+                    for (int col = 0; col < columnCount; col++)
+                    {
+                        List<double> values = new List<double>();
+                        for (int row = 0; cs != null && row < cs.Axes[1].Set.Tuples.Count; row++)
+                        {
+                            if (cs.Cells[col, row].Value != null)
+                            {
+                                values.Add(Convert.ToDouble(cs.Cells[col, row].Value));
+                            }
+                        }
+                        html.AppendFormat("<td>{0}</td>", values.Count == 0 ? string.Empty : Aggregate(aggregation, values).ToString("#,##0.##"));
+                    }
+                    html.Append("</tr>");
+                }
+            }
+            return html.ToString();
+        }
+
+        private static double Aggregate(GroupAggregation aggregation, List<double> values)
+        {
+            switch (aggregation)
+            {
+                case GroupAggregation.Average:
+                    return values.Average();
+                case GroupAggregation.Min:
+                    return values.Min();
+                case GroupAggregation.Max:
+                    return values.Max();
+                case GroupAggregation.Count:
+                    return values.Count;
+                default:
+                    return values.Sum();
+            }
         }
     }
 }

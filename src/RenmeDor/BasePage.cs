@@ -199,5 +199,74 @@ namespace RenmeDor
                 Response.End();
             }
         }
+
+        /// <summary>
+        /// Runs a script in the window that opened the page's frame (a dialog's dashboard), after
+        /// setting the document's domain to the site's Domain setting.
+        /// </summary>
+        protected void ExecuteScript(string script)
+        {
+            Response.Write(string.Format("<script language='JavaScript'>try {{ document.domain = '{0}'; }} catch(e) {{}}</script>", GetAppSetting("Domain")));
+            Response.Write(string.Format(IsBrowserIE && !IsBrowserIE11
+                ? "<script>window.frameElement.ownerDocument.parentWindow.execScript(\"{0}\", 'javascript');</script>"
+                : "<script>window.frameElement.ownerDocument.defaultView.setTimeout(\"{0}\", 0);</script>", script));
+        }
+
+        /// <summary>
+        /// Whether the site shows its 2014 interface (the setting UseClassicInterface is not on).
+        /// </summary>
+        public bool NewInterface2014
+        {
+            get { return !AppKeyReader.GetBool("UseClassicInterface"); }
+        }
+
+        /// <summary>
+        /// The query value of that key as a boolean; the default when it is missing or not one.
+        /// </summary>
+        protected bool ParseBool(string key, bool defaultValue)
+        {
+            bool value;
+            return bool.TryParse(Request.QueryString[key], out value) ? value : defaultValue;
+        }
+
+        /// <summary>
+        /// The signed-in user's company; the master company on a site with one company.
+        /// </summary>
+        public int GetCompanyId()
+        {
+            return GOC.SiteConfiguration.IsMultiComp ? CurrentSession.Profile.CompanyId : RenmeDor.DataLayer.Company.MasterId;
+        }
+
+        /// <summary>
+        /// A manager of the site's companies.
+        /// </summary>
+        public bool IsCompanyAdmin
+        {
+            get { return CurrentSession.Profile.IsInRole(RenmeDor.DataLayer.Role.MasterCompanyManagerId); }
+        }
+
+        /// <summary>
+        /// An IT user, as the session noted at sign-in.
+        /// </summary>
+        public bool IsITUser
+        {
+            get { return Session["IsITUser"] is bool && (bool)Session["IsITUser"]; }
+        }
+
+        /// <summary>
+        /// The page to go back to (the query value frompage).
+        /// </summary>
+        public string FromPage
+        {
+            get { return Request.QueryString["frompage"]; }
+        }
+
+        /// <summary>
+        /// The file name of the requested page, as other pages name it in frompage.
+        /// </summary>
+        public string PageName
+        {
+            get { return Path.GetFileName(Request.Path); }
+        }
     }
 }

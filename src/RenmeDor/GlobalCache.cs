@@ -313,7 +313,7 @@ namespace RenmeDor
             {
                 if (!obj.IsInherited || !seen.Add(obj.ParentFolderId))
                 {
-                    ObjectPolicy.DecodePermission(obj.GetPermissionBits(profile.Id, roles), ref p.Read, ref p.Execute, ref p.Export, ref p.Write, ref p.Write2, ref p.Delete);
+                    ObjectPolicy.DecodePermission(obj.GetPermissionBits(profile.Id, roles), out p.Read, out p.Execute, out p.Export, out p.Write, out p.Write2, out p.Delete);
                     break;
                 }
                 obj = SecurityObject.Create("Folder", obj.ParentFolderId, cn);
@@ -433,6 +433,17 @@ namespace RenmeDor
             {
                 Utility.CloseConnection(cn);
             }
+        }
+
+        /// <summary>
+        /// The schema reader of a data source's adapter and the connection information of the
+        /// source's initial catalog.
+        /// </summary>
+        public RenmeDor.Adapter.StdInterface.ISchemaReader GetSchemaReader(int dataSourceId, out RenmeDor.Adapter.StdInterface.ConnectionInfo ci)
+        {
+            RenmeDor.Dashboard.StdInterface.SharedConnection sc = new RenmeDor.Dashboard.StdInterface.SharedConnection(dataSourceId, string.Empty);
+            ci = sc.ConnectionInfo;
+            return sc.SchemaReader;
         }
     }
 }

@@ -28,3 +28,4 @@ namespace RenmeDor.UniversalData.Analytics { }
 namespace RenmeDor.UniversalData.Interface { }
 namespace RenmeDor.OEMObjectModel { }
 namespace RenmeDor.UIFramework.CubeDesigner { }
+namespace RenmeDor.UniversalData.Adapter { }

@@ -107,5 +107,13 @@ namespace RenmeDor
         {
             TempSnapshots[hash] = snapshot;
         }
+
+        /// <summary>
+        /// The locale of the user's preferred language.
+        /// </summary>
+        public int CurrentLocaleId
+        {
+            get { return ((SupportedLanguage)GlobalCache.Current.SiteConfiguration.SupportedLanguages[Profile.PreferedLanguage]).LocaleId; }
+        }
     }
 }

@@ -84,5 +84,50 @@ namespace RenmeDor
             }
             session.Reports.Remove(reportId);
         }
+
+        public static void CloseConnection(System.Data.IDbConnection cn)
+        {
+            if (cn != null)
+            {
+                cn.Close();
+            }
+        }
+
+        /// <summary>
+        /// The public property (or field) of that name of the object.
+        /// </summary>
+        public static object GetPropertyValue(object target, string propertyName)
+        {
+            PropertyInfo property = target.GetType().GetProperty(propertyName);
+            if (property != null)
+            {
+                return property.GetValue(target, null);
+            }
+            FieldInfo field = target.GetType().GetField(propertyName);
+            if (field == null)
+            {
+                throw new MissingMemberException(target.GetType().Name, propertyName);
+            }
+            return field.GetValue(target);
+        }
+
+        /// <summary>
+        /// As the overload without a type; the type the object is taken as is given.
+        /// </summary>
+        public static void SetPropertyValue(object target, Type type, string propertyName, object value)
+        {
+            type.GetProperty(propertyName).SetValue(target, value, null);
+        }
+
+        public static object InvokeMethod(object target, Type type, string methodName, object[] parameters)
+        {
+            parameters = parameters ?? new object[0];
+            MethodInfo method = type.GetMethods().FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == parameters.Length);
+            if (method == null)
+            {
+                throw new MissingMethodException(type.Name, methodName);
+            }
+            return method.Invoke(target, parameters);
+        }
     }
 }

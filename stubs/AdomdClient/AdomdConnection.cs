@@ -65,6 +65,18 @@ namespace Microsoft.AnalysisServices.AdomdClient
             get { return catalog; }
         }
 
+        /// <summary>
+        /// The version of the server (that of Analysis Services 2016).
+        /// </summary>
+        public string ServerVersion
+        {
+            get
+            {
+                CheckOpen();
+                return "13.0.1601.5";
+            }
+        }
+
         public ConnectionState State
         {
             get { return state; }

@@ -233,6 +233,10 @@ namespace RenmeDor.Tests
         public string Caption { get; set; }
         public RenmeDor.Adapter.StdInterface.MdxLevelCollection Levels { get; } = new RenmeDor.Adapter.StdInterface.MdxLevelCollection();
         public IEnumerable<RenmeDor.Adapter.StdInterface.IMdxCreateMember> CreateMembers => new RenmeDor.Adapter.StdInterface.IMdxCreateMember[0];
+        public string FullName => Name;
+        public bool IsSingleFilter { get; set; }
+        public int FilteredLevel { get; set; }
+        public void ClearFilter() { }
     }
 
     /// <summary>Reads and sets state inside the hosted application (called through SiteFixture.Invoke).</summary>

@@ -437,8 +437,8 @@ namespace RenmeDor.Tests
         /// <summary>Stores a measure pattern whose first dimension holds the named measures.</summary>
         public static void SavePattern(int id, string measures)
         {
-            Dimension dim = new Dimension { Name = "Measures" };
-            dim.Levels.AddRange(measures.Split(',').Select(m => new Level { Name = "[Measures].[" + m + "]", Caption = m }));
+            MdxDimension dim = new MdxDimension { Name = "Measures" };
+            dim.Levels.AddRange(measures.Split(',').Select(m => new MdxLevel { Name = "[Measures].[" + m + "]", Caption = m }));
             AnalyticalPattern pattern = new AnalyticalPattern { PatternId = id, Connection = GlobalCache.Current.GetConnection() };
             pattern.Pattern = new Pattern { Dimensions = { dim } };
             pattern.UpdatePartial("Definition");
@@ -464,12 +464,5 @@ namespace RenmeDor.Tests
             GlobalCache.Current.SiteConfiguration.FixedASDBName = database;
             GlobalCache.Current.SiteConfiguration.FixedCubeName = cube;
         }
-    }
-
-    [Serializable]
-    class Level : IMdxLevel
-    {
-        public string Name { get; set; }
-        public string Caption { get; set; }
     }
 }

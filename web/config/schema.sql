@@ -138,6 +138,9 @@ CREATE TABLE IF NOT EXISTS ReportCDSInfos (
     ReportId integer NOT NULL, BookmarkId integer NOT NULL, DataSourceId integer NOT NULL,
     DatabaseName citext NOT NULL DEFAULT '', CubeName citext NOT NULL DEFAULT '');
 
+CREATE TABLE IF NOT EXISTS SecurityMembers (
+    MemberId integer NOT NULL, MemberType integer NOT NULL, MemberName citext NOT NULL DEFAULT '', PRIMARY KEY (MemberId, MemberType));
+
 ALTER TABLE AnalyticalPatterns ADD COLUMN IF NOT EXISTS Definition bytea;
 CREATE TABLE IF NOT EXISTS FavoritePatterns (UserId integer NOT NULL, PatternId integer NOT NULL, PRIMARY KEY (UserId, PatternId));
 -- Built-in rows.

@@ -123,7 +123,7 @@ namespace RenmeDor {
             // Sorts the schema's own measure list in place, so later readers of MeasureObjects see
             // caption order.
             _schema.MeasureObjects.Sort(myComparer);
-            foreach (Measure member in _schema.MeasureObjects) {
+            foreach (RenmeDor.Adapter.StdInterface.Measure member in _schema.MeasureObjects) {
                 Node node = new Node();
                 node.Text = member.Caption;
                 node.Tag = string.Format("M:{0}", member.Name);
@@ -402,8 +402,8 @@ namespace RenmeDor {
                 // A null argument compares as equal rather than throwing. Comparison is by Caption
                 // only.
                 if (x != null && y != null) {
-                    Measure memberX = (Measure)x;
-                    Measure memberY = (Measure)y;
+                    var memberX = (RenmeDor.Adapter.StdInterface.Measure)x;
+                    var memberY = (RenmeDor.Adapter.StdInterface.Measure)y;
                     return memberX.Caption.CompareTo(memberY.Caption);
                 } else {
                     return 0;

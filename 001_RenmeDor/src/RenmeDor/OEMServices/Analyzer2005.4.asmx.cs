@@ -385,7 +385,7 @@ namespace RenmeDor.OEMServices
 							}
 
 							Permission p = Permission.Empty;
-							ObjectPolicy.DecodePermission((int)reader["Permission"], ref p.Read, ref p.Execute, ref p.Export, ref p.Write, ref p.Write2, ref p.Delete);
+							ObjectPolicy.DecodePermission((int)reader["Permission"], out p.Read, out p.Execute, out p.Export, out p.Write, out p.Write2, out p.Delete);
 
 							if (permission.Read != PermissionState.Any && (permission.Read == PermissionState.No && p.Read != PermissionState.No || permission.Read == PermissionState.Yes && p.Read != PermissionState.Yes))
 							{
