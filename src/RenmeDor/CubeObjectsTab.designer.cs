@@ -1,0 +1,10 @@
+using System.Web.UI.WebControls;
+
+namespace RenmeDor
+{
+    public partial class CubeObjectsTab
+    {
+        protected DropDownList MeasureList;
+        protected DropDownList DimensionList;
+    }
+}

@@ -1,0 +1,145 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Web;
+using System.Xml.Linq;
+using RenmeDor.Dashboard.StdInterface;
+using RenmeDor.WebUI.WebParts.OLAP;
+using Xunit;
+using static RenmeDor.Tests.DesignerTests;
+using static RenmeDor.Tests.Soap;
+using static RenmeDor.Tests.WebForm;
+
+namespace RenmeDor.Tests
+{
+    /// <summary>The dashboard dialogs on a report open in the designer, and the pattern, permission, company and editor pages.</summary>
+    public class DialogTests : IClassFixture<SiteFixture>
+    {
+        readonly SiteFixture site;
+
+        public DialogTests(SiteFixture site) => this.site = site;
+
+        /// <summary>A signed-in administrator with a new report open in the designer: a table of the Sales cube by product category.</summary>
+        (SiteClient Client, string Cid) Report()
+        {
+            SiteClient client = site.Client("administrator", "RenmeDor!1");
+            client.Get("/DynamicDefault.css.ashx");
+            site.Execute("INSERT INTO DataSources (DataSrcId, DataSrcName, SourceType, ServerName, InitialCatalog, FolderId, OwnerId) VALUES (30, 'Sales cubes', 3, 'localhost', 'Sales DB', 5, 1) ON CONFLICT DO NOTHING");
+            string cid = Designer(client, "action=create&folderid=3").Cid;
+            Rp(client, "appendrow", $"component:{cid}:col_Analyzer1:_:30:Sales DB:Sales:hierarchy:Product:[Product].[Category]");
+            return (client, cid);
+        }
+
+        static string Render(SiteClient client, string cid) => Rp(client, "renderdashboard", cid);
+
+        /// <summary>The texts of the options, checked boxes' labels or rows of a control (by its id).</summary>
+        static string List(string html, string id) =>
+            string.Join(",", Regex.Matches(Regex.Match(html, $"id=\"{id}\"[^>]*>(.*?)</(select|table)>", RegexOptions.Singleline).Groups[1].Value,
+                "<option[^>]*>([^<]*)</option>|checked=\"checked\"[^>]*/><label[^>]*>([^<]*)<").Cast<Match>().Select(m => HttpUtility.HtmlDecode(m.Groups[1].Value + m.Groups[2].Value)));
+
+        static string Value(string html, string name) => Fields(html).TryGetValue(name, out string v) ? v : null;
+
+        /// <summary>Follows a redirect of a page under folder.</summary>
+        static SiteResponse Follow(SiteClient client, string folder, SiteResponse redirect)
+        {
+            Assert.Equal(302, redirect.Status);
+            string location = redirect.Headers["Location"];
+            return client.Get(location.StartsWith("/") ? location : folder + location);
+        }
+
+        [Fact]
+        public void DialogFindsItsPartMasksOkSavesStateAndActsOnThePart()
+        {
+            var (client, cid) = Report();
+            string path = $"/dashboard/dialogs/analyzer/Measures.aspx?containerId={cid}&partId=col_Analyzer1";
+            string html = client.Get(path).Body;
+            Assert.StartsWith("<style>", html);
+            Assert.Contains($"onclick=\"try{{_gen_showBusyMask(&#39;?v=5.0.0&#39;, &#39;{cid}&#39;, &#39;col_Analyzer1&#39;, true);}}catch(e){{}};\"", html);
+            Assert.Contains("var __isNewInterface2014 = 1;", html);
+            Assert.Equal("Sales Amount,Order Count,Unit Price", List(html, "MeasureBox"));
+
+            string reply = Post(client, path, html, "btnOk", ("MeasureBox$1", null)).Body;
+            Assert.Contains($"setTimeout(\"req_sendRequest('redraw', '{cid}:col_Analyzer1', _dsb_partReloaded);\", 0)", reply);
+            Assert.Contains("setTimeout(\"_dsb_closeDialog();\", 0)", reply);
+            Assert.Contains("<th></th><th>Sales Amount</th><th>Unit Price</th></tr>", Render(client, cid));
+            Assert.Equal("appendrow,_measures", site.Invoke(typeof(DialogProbe), "Steps", "administrator@" + client.Cookies["ASP.NET_SessionId"], cid));
+            Assert.Equal("Sales Amount,Unit Price", List(client.Get($"/dashboard/dialogs/map/popup/MeasureSelector.aspx?containerId={cid}&partId=col_Analyzer1").Body, "Measures"));
+
+            // The drop zone's table is edited instead of the part.
+            string zone = client.Get(path + "&dropzone=true").Body;
+            Assert.Equal("Sales Amount,Order Count,Unit Price", List(zone, "MeasureBox"));
+            Post(client, path + "&dropzone=true", zone, "btnOk", ("MeasureBox$0", null), ("MeasureBox$2", null));
+            Assert.Equal("Order Count", List(client.Get(path + "&dropzone=true").Body, "MeasureBox"));
+            Assert.Contains("<th>Sales Amount</th><th>Unit Price</th>", Render(client, cid));
+
+            // The state saved when the form came back is what a fallback request restores.
+            Post(client, path, client.Get(path).Body, "btnOk", ("MeasureBox$0", null));
+            Assert.Contains("<th></th><th>Unit Price</th></tr>", Render(client, cid));
+            Rp(client, "fallback", $"x:{cid}:col_Analyzer1");
+            Assert.Contains("<th>Sales Amount</th><th>Unit Price</th>", Render(client, cid));
+
+            SiteResponse closed = client.Get($"/dashboard/dialogs/analyzer/Measures.aspx?containerId={Guid.NewGuid()}&partId=col_Analyzer1");
+            Assert.Equal("/dashboard/dialogs/common/ErrPage.aspx?errmsg=The+part+is+not+open.", closed.Headers["Location"]);
+        }
+
+        [Fact]
+        public void GroupsOfMembersAreEvaluatedCreatedEditedAndCopies()
+        {
+            var (client, cid) = Report();
+            const string folder = "/dashboard/dialogs/customgroup/";
+            string query = $"?containerId={cid}&partId=col_Analyzer1&owner=[Product].[Category]", editor = folder + "MemberGroupEditor.aspx" + query;
+            string html = client.Get(editor).Body;
+            Assert.Equal("Group 1", Value(html, "NameField"));
+            Assert.Equal("Product.Category", Value(html, "Attributes"));
+            Assert.Equal("Sum,Average,Min,Max,Count", List(html, "ddlAggregation"));
+            Assert.Contains("<label for=\"Members_0\">Bikes</label>", html);
+
+            string evaluated = Post(client, editor, html, "EvaluateButton", Check(html, "Members$0"), Check(html, "Members$1")).Body;
+            Assert.Contains("<span id=\"CountLabel\">2 Members Selected</span>", evaluated);
+            Assert.Equal("Bikes,Clothing", List(evaluated, "MemberList"));
+            Assert.Contains("_dsb_closeDialog();", Post(client, editor, evaluated, "btnOk").Body);
+            Assert.Contains("<tr class=\"group\"><th>Group 1</th><td>15,335</td><td>26</td><td>1,260.83</td></tr>", Render(client, cid));
+
+            // A new group: its own members and those of Group 1; no member, or a name in use, is refused.
+            html = client.Get(editor).Body;
+            Assert.Equal("Group 2", Value(html, "NameField"));
+            Assert.Contains("<label for=\"Members_0\">Group 1</label>", html);
+            Assert.Contains("3 Members Selected", Post(client, editor, html, "EvaluateButton", Check(html, "Members$0"), Check(html, "Members$3")).Body);
+            Assert.Contains(">[Group 2] holds no member</span>", Post(client, editor, html, "btnOk").Body);
+            Assert.Contains(">[group 1] already exists in current attribute</span>", Post(client, editor, html, "btnOk", ("NameField", "group 1"), Check(html, "Members$3")).Body);
+
+            // Editing Group 1: the last visible group stays visible; renamed, with another aggregation.
+            html = client.Get(editor + "&itemId=1").Body;
+            Assert.Equal("Bikes,Clothing", List(html, "Members"));
+            Assert.Contains(">Must contain at least one visible item</span>", Post(client, editor + "&itemId=1", html, "btnOk", ("VisibleBox", null)).Body);
+            Post(client, editor + "&itemId=1", html, "btnOk", ("NameField", "Big sellers"), ("ddlAggregation", "Max"));
+            Assert.Contains("<tr class=\"group\"><th>Big sellers</th><td>14,600</td><td>14</td><td>1,208.33</td></tr>", Render(client, cid));
+
+            // A copy made in the items editor is dropped when its editor is cancelled.
+            string items = folder + "ItemsEditor.aspx" + query;
+            html = client.Get(items).Body;
+            SiteResponse copy = Follow(client, folder, Post(client, items, html, "CopyButton", ("Items", "1")));
+            Assert.Equal("Copy of Big sellers", Value(copy.Body, "NameField"));
+            Assert.Equal("Big sellers,Copy of Big sellers", List(client.Get(items).Body, "Items"));
+            SiteResponse back = Follow(client, folder, WebForm.Post(client, folder + "MemberGroupEditor.aspx" + query + "&from=items&copy=1&itemId=2", copy.Body, "CancelButton"));
+            Assert.Equal("Big sellers", List(back.Body, "Items"));
+        }
+    }
+
+    /// <summary>Reads and sets dialog state inside the hosted application (called through SiteFixture.Invoke).</summary>
+    public static class DialogProbe
+    {
+        /// <summary>The steps the table of a dashboard open in the user session logged.</summary>
+        public static string Steps(string userKey, string cid)
+        {
+            var container = (DashboardContainer)((UserSession)System.Web.HttpRuntime.Cache[userKey]).Designers[new Guid(cid)];
+            return string.Join(",", ((Analyzer)container.FindColumnById("col_Analyzer1").InnerComponent).Steps);
+        }
+
+        public static void SetSite(int reportAdmin, bool multiCompany)
+        {
+            GlobalCache.Current.SiteConfiguration.ReportAdmin = reportAdmin;
+            GlobalCache.Current.SiteConfiguration.IsMultiComp = multiCompany;
+        }
+    }
+}
