@@ -85,14 +85,14 @@ namespace RenmeDor.DataLayer
 
         /// <summary>
         /// The policies the where clause selects, each with the name of its member: MemberName (a
-        /// user's), RoleName (a role's or group's) and CompanyName (the role's company).
+        /// user's), RoleName (a role's or group's) and CompanyName (the role's company); users first.
         /// </summary>
         public new OleDbDataReader ExecuteReader(string where)
         {
             return CreateCommand("SELECT * FROM (SELECT p.ObjectId, p.ObjectType, p.MemberId, p.MemberType, p.Permission, COALESCE(u.UserName, s.MemberName, '') AS MemberName, " +
                 "COALESCE(r.RoleName, s.MemberName, '') AS RoleName, COALESCE(c.CompanyName, '') AS CompanyName FROM ObjectPolicies p " +
                 "LEFT JOIN Profiles u ON p.MemberType = 0 AND u.UserId = p.MemberId LEFT JOIN Roles r ON p.MemberType = 2 AND r.RoleId = p.MemberId " +
-                "LEFT JOIN Companies c ON c.CompanyId = r.CompanyId LEFT JOIN SecurityMembers s ON s.MemberId = p.MemberId AND s.MemberType = p.MemberType) policies WHERE " + where).ExecuteReader();
+                "LEFT JOIN Companies c ON c.CompanyId = r.CompanyId LEFT JOIN SecurityMembers s ON s.MemberId = p.MemberId AND s.MemberType = p.MemberType) policies WHERE " + where + " ORDER BY MemberType, MemberId").ExecuteReader();
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Web;
 
 namespace RenmeDor
 {
@@ -17,7 +18,7 @@ namespace RenmeDor
             {
                 Companies.Items.AddRange(GetCompanyTable());
                 Hashtable names = GetCompanyHashtable();
-                Current.Text = CompanyId == -1 ? string.Empty : (string)names[CompanyId];
+                Current.Text = CompanyId == -1 ? string.Empty : HttpUtility.HtmlEncode(names[CompanyId]);
             }
         }
 

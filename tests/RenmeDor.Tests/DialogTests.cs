@@ -124,6 +124,128 @@ namespace RenmeDor.Tests
             SiteResponse back = Follow(client, folder, WebForm.Post(client, folder + "MemberGroupEditor.aspx" + query + "&from=items&copy=1&itemId=2", copy.Body, "CancelButton"));
             Assert.Equal("Big sellers", List(back.Body, "Items"));
         }
+
+        [Fact]
+        public void PatternDialogListsFoldersAndSharesAsAllowedExportGoesBack()
+        {
+            var (client, cid) = Report();
+            string path = $"/dashboard/dialogs/pattern/PatternEditor.aspx?containerId={cid}&partId=col_Analyzer1";
+            string html = client.Get(path).Body;
+            Assert.Equal("Default", List(html, "DisplayFolders"));
+            Assert.Contains("disabled=\"disabled\"", Regex.Match(html, "<input id=\"SharedButton\"[^>]*>").Value);
+            Assert.Equal(new object[] { "Default", -1, 0 }, site.Query("SELECT FolderName, ParentId, CompanyId FROM DisplayFolders WHERE OwnerId = 1").Single());
+            site.Execute("INSERT INTO DisplayFolders VALUES (71, 'Archive', -1, 1, 0)");
+            site.Invoke(typeof(DialogProbe), "SetSite", 1, false);
+            html = client.Get(path).Body;
+            Assert.Equal("Archive,Default", List(html, "DisplayFolders"));
+            Assert.DoesNotContain("disabled", Regex.Match(html, "<input id=\"SharedButton\"[^>]*>").Value);
+
+            site.AddAccount("mia", "pw-mia");
+            SiteClient mia = site.Client("mia", "pw-mia");
+            mia.Get("/DynamicDefault.css.ashx");
+            site.Execute("INSERT INTO RoleMembers SELECT 5, UserId, 0 FROM Profiles WHERE UserName = 'mia'");
+            Assert.Contains("disabled=\"disabled\"", Regex.Match(mia.Get(path).Body, "<input id=\"SharedButton\"[^>]*>").Value);
+            site.Invoke(typeof(DialogProbe), "SetSite", -1, true);
+            Assert.DoesNotContain("disabled", Regex.Match(mia.Get(path).Body, "<input id=\"SharedButton\"[^>]*>").Value);
+            site.Invoke(typeof(DialogProbe), "SetSite", -1, false);
+
+            string export = "/dashboard/dialogs/pattern/PatternExport.aspx?datasrcid=30&src=designer";
+            Assert.Equal("/dashboard/dialogs/pattern/PatternBrowser.aspx?datasrcid=30&src=designer", Post(client, export, client.Get(export).Body, "CloseButton").Headers["Location"]);
+        }
+
+        [Fact]
+        public void SeriesMembersAreLoadedIntoTheGeneralTabAndSavedBack()
+        {
+            var (client, cid) = Report();
+            Rp(client, "addpart", $"{cid}:aftercolumn:col_Analyzer1:SeriesChart:" + Uri.EscapeDataString("<Size Width=\"900\" Height=\"700\"/>"));
+            string part = Regex.Match(Render(client, cid), "<div id=\"(\\w+)\" class=\"column\"[^>]*><div id=\"SeriesChart1\"").Groups[1].Value;
+            string drop = $"component:{cid}:{part}:_:30:Sales DB:Sales:";
+            Rp(client, "appendrow", drop + "dimension:Product:Product.Category");
+            Rp(client, "appendrow", drop + "measure:Measures:Sales Amount");
+            Assert.Contains("<div class=\"member large\">Sales Amount: Sales Amount by [Product].[Category]<div id=\"SeriesChart1\" class=\"part chart\">", Render(client, cid));
+
+            string path = $"/dashboard/dialogs/seriesChart/SeriesMember.aspx?containerId={cid}&partId={part}";
+            string html = client.Get(path + "&index=0").Body;
+            Assert.Equal(new[] { "Sales Amount", "[Product].[Category]", "Sales Amount", "rdoMeasure", "rdoValue", "rdoLarge" },
+                new[] { "txtDisplayName", "txtDimension", "txtMeasure", "ValueType", "KPIType", "Size" }.Select(n => Value(html, "General$" + n)));
+            Assert.Contains($"_dlg_register('General_txtMeasure', 'btnMeasure', '../map/popup/MeasureSelector.aspx?containerId={cid}&partId={part}&param=', 0);", HttpUtility.HtmlDecode(html));
+            Assert.Equal("Sales Amount,Order Count,Unit Price", List(html, "CubeObjects_MeasureList"));
+            Assert.Equal("[Time].[Calendar],[Product].[Category],[Region].[Country]", List(html, "CubeObjects_DimensionList"));
+
+            Post(client, path + "&index=0", html, "btnOk", ("General$txtDisplayName", "Margin goal"), ("General$txtDimension", "[Region].[Country]"),
+                ("General$ValueType", "rdoKPI"), ("General$txtKPI", "Margin"), ("General$KPIType", "rdoGoal"), ("General$Size", "rdoSmall"));
+            html = client.Get(path).Body;
+            Assert.Equal("[Region].[Country]", Value(html, "General$txtDimension"));
+            Assert.Contains("setTimeout(\"_dsb_closeDialog();\", 0)", Post(client, path, html, "btnOk", ("General$txtDisplayName", "Doubled"),
+                ("General$txtDimension", "[Time].[Calendar]"), ("General$ValueType", "rdoMDX"), ("General$txtMDX", "[Measures].[Sales Amount] * 2"), ("General$Size", "rdoMedium")).Body);
+            string chart = Render(client, cid);
+            Assert.Contains("<div class=\"member small\">Margin goal: Margin Goal by [Region].[Country]</div><div class=\"member medium\">Doubled: [Measures].[Sales Amount] * 2 by [Time].[Calendar]</div>", chart);
+        }
+
+        [Fact]
+        public void PermissionsLoadIntoTheGridAndSaveInOneBatch()
+        {
+            var call = OemReportTests.OemSignIn(site, "administrator", "RenmeDor!1");
+            SiteClient client = site.Client("administrator", "RenmeDor!1");
+            site.Execute("INSERT INTO Companies (CompanyId, CompanyName) VALUES (7, 'Contoso') ON CONFLICT DO NOTHING; INSERT INTO Roles (RoleId, RoleName, CompanyId) VALUES (21, 'Buyers', 7); "
+                + "INSERT INTO Reports (ReportId, ReportName, FolderId, OwnerId, Inherited) VALUES (801, 'Budget', 2, 1, 'N'); INSERT INTO ObjectPolicies VALUES (801, 'Report', 1, 0, 3), (801, 'Report', 21, 2, 1), (801, 'Report', 3, 2, 7)");
+            site.Invoke(typeof(DialogProbe), "SetSite", -1, true);
+            string path = "/admins/PermissionPage.aspx?objectId=801";
+            string html = client.Get(path).Body;
+            site.Invoke(typeof(DialogProbe), "SetSite", -1, false);
+            string rows(string page) => string.Join("|", Regex.Matches(page, "<tr><td>([^<]*)</td><td>(\\w+)</td>(.*?)</tr>").Cast<Match>()
+                .Select(m => HttpUtility.HtmlDecode(m.Groups[1].Value) + " " + m.Groups[2].Value + " " + Regex.Matches(m.Groups[3].Value, "\\$(\\w+)\" checked").Cast<Match>().Aggregate("", (a, c) => a + c.Groups[1].Value[0])));
+            Assert.Equal("administrator User re|Master\\End Users Role ree|Contoso\\Buyers Role r", rows(html));
+
+            html = Post(client, path, html, "AddButton", ("MemberId", "900"), ("MemberName", "DOMAIN\\sales"), ("MemberType", "Group")).Body;
+            Assert.Equal("administrator User re|Master\\End Users Role ree|Contoso\\Buyers Role r|DOMAIN\\sales Group r", rows(html));
+            Post(client, path, html, "SaveButton", ("Permissions$0$execute", null), ("Permissions$2$write", "on"), ("Permissions$3$delete", "on"));
+            Assert.Equal("1 0 1|3 2 7|21 2 9|900 1 33", string.Join("|", site.Query("SELECT MemberId, MemberType, Permission FROM ObjectPolicies WHERE ObjectId = 801 ORDER BY MemberId").Select(r => string.Join(" ", r))));
+            Assert.Equal("1 administrator|900 DOMAIN\\sales", string.Join("|", site.Query("SELECT MemberId, MemberName FROM SecurityMembers ORDER BY MemberId").Select(r => string.Join(" ", r))));
+            Assert.Equal("1:User:1,3:Role:7,21:Role:9,900:Group:33", string.Join(",", call("GetObjectPermissions", "<item><Id>801</Id><ItemType>Report</ItemType></item>").Elements()
+                .Select(p => Field(p, "MemberId") + ":" + Field(p, "MemberType") + ":" + Field(p, "Permission")).OrderBy(x => int.Parse(x.Split(':')[0]))));
+        }
+
+        [Fact]
+        public void CompanyPagesCarryTheCompanyThere()
+        {
+            SiteClient client = site.Client("administrator", "RenmeDor!1");
+            const string path = "/admins/Companies.aspx";
+            site.Execute("DELETE FROM Companies WHERE CompanyId <> 0");
+            Assert.Equal("", List(client.Get(path).Body, "Companies"));
+            site.Execute("INSERT INTO Companies (CompanyId, CompanyName) VALUES (7, 'Contoso'), (8, 'Fabrikam & Co') ON CONFLICT DO NOTHING");
+            string html = client.Get(path).Body;
+            Assert.Equal("Contoso,Fabrikam & Co", List(html, "Companies"));
+
+            SiteResponse opened = Post(client, path, html, "OpenButton", ("Companies", "8"));
+            Assert.Equal("/admins/Companies.aspx?frompage=Companies.aspx&CompanyId=8&CompanyName=Fabrikam+%26+Co&fromMaster=1", opened.Headers["Location"]);
+            html = Follow(client, "/admins/", opened).Body;
+            Assert.Contains("<span id=\"Current\">Fabrikam &amp; Co</span>", html);
+            Assert.Equal("/admins/Companies.aspx", Post(client, opened.Headers["Location"], html, "BackButton").Headers["Location"]);
+
+            string contoso = path + "?frompage=Users.aspx&CompanyId=7&CompanyName=Contoso";
+            html = client.Get(contoso).Body;
+            Assert.Equal("/admins/Companies.aspx?frompage=Companies.aspx&CompanyId=7&CompanyName=Contoso", Post(client, contoso, html, "NextButton").Headers["Location"]);
+            Assert.Equal("/admins/Users.aspx?CompanyId=7&CompanyName=Contoso", Post(client, contoso, html, "BackButton").Headers["Location"]);
+        }
+
+        [Fact]
+        public void EditorFormLoadsAndSavesTheFolder()
+        {
+            SiteClient client = site.Client("administrator", "RenmeDor!1");
+            site.Execute("INSERT INTO Folders (FolderId, FolderName, Description, ParentFolderId, OwnerId) VALUES (820, 'Q1', 'old', 2, 1)");
+            string path = "/catalog/FolderEditor.aspx?action=Edit&id=820";
+            string html = client.Get(path).Body;
+            Assert.Equal("Q1", Value(html, "Properties$FolderName"));
+            Post(client, path, html, "SaveButton", ("Properties$FolderName", "Q1 2024"), ("Properties$Description", "plans"));
+            Assert.Equal(new object[] { "Q1 2024", "plans", 2 }, site.Query("SELECT FolderName, Description, ParentFolderId FROM Folders WHERE FolderId = 820").Single());
+
+            path = "/catalog/FolderEditor.aspx?action=new&parentid=820";
+            html = client.Get(path).Body;
+            Assert.Equal("", Value(html, "Properties$FolderName"));
+            Post(client, path, html, "SaveButton", ("Properties$FolderName", "Q2"));
+            Assert.Equal(new object[] { "Q2", 1 }, site.Query("SELECT FolderName, OwnerId FROM Folders WHERE ParentFolderId = 820").Single());
+        }
     }
 
     /// <summary>Reads and sets dialog state inside the hosted application (called through SiteFixture.Invoke).</summary>

@@ -1,4 +1,5 @@
-<%@ Page Language="C#" AutoEventWireup="false" Inherits="RenmeDor.SeriesMemberDialog" %>
+<%@ Page Language="C#" AutoEventWireup="false" EnableEventValidation="false" Inherits="RenmeDor.SeriesMemberDialog" %>
+<%-- Mono checks each radio button against what its group posted, even a group left unchecked, and refuses such a postback: this page does without event validation. --%>
 <%@ Register TagPrefix="igtab" Namespace="Infragistics.WebUI.UltraWebTab" Assembly="RenmeDor" %>
 <%@ Register TagPrefix="uc" TagName="General" Src="SeriesChartGeneralTab.ascx" %>
 <%@ Register TagPrefix="uc" TagName="CubeObjects" Src="CubeObjectsTab.ascx" %>
