@@ -56,8 +56,8 @@ namespace RenmeDor
         }
 
         /// <summary>
-        /// A copy of the selected group, named "Copy of …" with the lowest free number, joins the
-        /// attribute; the editor opens it as a copy (its Cancel drops it).
+        /// A copy of the selected group, named "Copy of …" (again while the name is taken), joins
+        /// the attribute; the editor opens it as a copy (its Cancel drops it).
         /// </summary>
         protected void CopyClick(object sender, EventArgs e)
         {
@@ -66,9 +66,9 @@ namespace RenmeDor
             IGroupItem copy = (IGroupItem)((ICloneable)origin).Clone();
             copy.Id = level.GroupItems.Max(g => g.Id) + 1;
             copy.Name = "Copy of " + origin.Name;
-            for (int n = 2; level.GroupHashes.ContainsKey(copy.Name); n++)
+            while (level.GroupHashes.ContainsKey(copy.Name))
             {
-                copy.Name = string.Format("Copy ({0}) of {1}", n, origin.Name);
+                copy.Name = "Copy of " + copy.Name;
             }
             level.GroupItems.Add(copy);
             level.GroupHashes[copy.Name] = copy;

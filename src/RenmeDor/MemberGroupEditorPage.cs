@@ -30,6 +30,14 @@ namespace RenmeDor
                 {
                     ListChildren(null, null, Members);
                 }
+                // An attribute dropped from the schema tree that the table does not show yet.
+                if (Members.Items.Count == 0 && Attributes.SelectedValue != string.Empty)
+                {
+                    foreach (SchemaMember m in ListMembers())
+                    {
+                        Members.Items.Add(new ListItem(m.Name, "1$$$" + HttpUtility.HtmlAttributeEncode(m.Description)));
+                    }
+                }
             }
         }
 

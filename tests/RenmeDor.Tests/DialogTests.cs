@@ -123,6 +123,15 @@ namespace RenmeDor.Tests
             Assert.Equal("Big sellers,Copy of Big sellers", List(client.Get(items).Body, "Items"));
             SiteResponse back = Follow(client, folder, WebForm.Post(client, folder + "MemberGroupEditor.aspx" + query + "&from=items&copy=1&itemId=2", copy.Body, "CancelButton"));
             Assert.Equal("Big sellers", List(back.Body, "Items"));
+
+            // From a member of the table, and from an attribute dropped from the schema tree (the table then shows it).
+            Assert.Equal("Product.Category", Value(client.Get(folder + $"MemberGroupEditor.aspx?containerId={cid}&partId=col_Analyzer1&refId=" + Uri.EscapeDataString("[Product].[Category].&[Bikes]")).Body, "Attributes"));
+            string dropped = folder + $"MemberGroupEditor.aspx?containerId={cid}&partId=col_Analyzer1&cmd=appendcolumn&param=" + Uri.EscapeDataString($"component:{cid}:col_Analyzer1:_:30:Sales DB:Sales:hierarchy:Region:[Region].[Country]");
+            html = client.Get(dropped).Body;
+            Assert.Equal("Region.Country", Value(html, "Attributes"));
+            Assert.Contains("_dsb_closeDialog();", Post(client, dropped, html, "btnOk", Check(html, "Members$0"), Check(html, "Members$2")).Body);
+            Assert.Contains("<tr><th></th><th>USA</th><th>Canada</th><th>France</th></tr>", Render(client, cid));
+            Assert.Equal("Group 1", List(client.Get(folder + $"ItemsEditor.aspx?containerId={cid}&partId=col_Analyzer1&owner=[Region].[Country]").Body, "Items"));
         }
 
         [Fact]
