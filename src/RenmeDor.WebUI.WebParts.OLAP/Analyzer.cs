@@ -196,8 +196,9 @@ namespace RenmeDor.WebUI.WebParts.OLAP
         /// <summary>
         /// An object dropped on the table: appendrow, appendcolumn or appendfilter with the
         /// parameters "component:container:part:_:dataSourceId:database:cube:type:parent:name"; a
-        /// measure joins the measures, a hierarchy (or a level's hierarchy) the rows or columns, a
-        /// member the filter. The table moves to the object's cube first.
+        /// measure joins the measures, a hierarchy (an attribute "Dim.Attr", or a level's hierarchy)
+        /// the rows or columns, a member the filter. The table moves to the object's cube first; the
+        /// command is logged as a step unless ForceIgnoreStep.
         /// </summary>
         public override bool ConsumeRequest(string command, string parameters)
         {

@@ -52,18 +52,7 @@ namespace RenmeDor
         /// </summary>
         public static void SetPropertyValue(object target, string propertyName, object value)
         {
-            PropertyInfo property = target.GetType().GetProperty(propertyName);
-            if (property != null)
-            {
-                property.SetValue(target, value, null);
-                return;
-            }
-            FieldInfo field = target.GetType().GetField(propertyName);
-            if (field == null)
-            {
-                throw new MissingMemberException(target.GetType().Name, propertyName);
-            }
-            field.SetValue(target, value);
+            SetPropertyValue(target, target.GetType(), propertyName, value);
         }
 
         /// <summary>
@@ -112,11 +101,22 @@ namespace RenmeDor
         }
 
         /// <summary>
-        /// As the overload without a type; the type the object is taken as is given.
+        /// Sets the public property (or field) of that name of the type on the object.
         /// </summary>
         public static void SetPropertyValue(object target, Type type, string propertyName, object value)
         {
-            type.GetProperty(propertyName).SetValue(target, value, null);
+            PropertyInfo property = type.GetProperty(propertyName);
+            if (property != null)
+            {
+                property.SetValue(target, value, null);
+                return;
+            }
+            FieldInfo field = type.GetField(propertyName);
+            if (field == null)
+            {
+                throw new MissingMemberException(type.Name, propertyName);
+            }
+            field.SetValue(target, value);
         }
 
         public static object InvokeMethod(object target, Type type, string methodName, object[] parameters)

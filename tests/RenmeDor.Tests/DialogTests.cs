@@ -245,7 +245,7 @@ namespace RenmeDor.Tests
             site.Execute("INSERT INTO Folders (FolderId, FolderName, Description, ParentFolderId, OwnerId) VALUES (820, 'Q1', 'old', 2, 1)");
             string path = "/catalog/FolderEditor.aspx?action=Edit&id=820";
             string html = client.Get(path).Body;
-            Assert.Equal("Q1", Value(html, "Properties$FolderName"));
+            Assert.Equal(new[] { "Q1", "old" }, new[] { "FolderName", "Description" }.Select(n => Value(html, "Properties$" + n)));
             Post(client, path, html, "SaveButton", ("Properties$FolderName", "Q1 2024"), ("Properties$Description", "plans"));
             Assert.Equal(new object[] { "Q1 2024", "plans", 2 }, site.Query("SELECT FolderName, Description, ParentFolderId FROM Folders WHERE FolderId = 820").Single());
 

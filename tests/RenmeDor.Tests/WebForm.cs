@@ -8,7 +8,7 @@ namespace RenmeDor.Tests
     /// <summary>Posts a served page's form back as a browser would (__VIEWSTATE, __EVENTVALIDATION and the fields as the page shows them).</summary>
     public static class WebForm
     {
-        /// <summary>What a browser posts for the form as it stands: hidden and text inputs, checked boxes, the selected options of the lists.</summary>
+        /// <summary>What a browser posts for the form as it stands: hidden and text inputs, text areas (without the newline that starts them), checked boxes, the selected options of the lists.</summary>
         public static Dictionary<string, string> Fields(string html)
         {
             Dictionary<string, string> fields = new Dictionary<string, string>();
@@ -19,7 +19,7 @@ namespace RenmeDor.Tests
                     fields[name] = Attr(m.Value, "value") ?? (type == "checkbox" ? "on" : "");
             }
             foreach (Match m in Regex.Matches(html, "<textarea [^>]*name=\"([^\"]+)\"[^>]*>([^<]*)</textarea>"))
-                fields[m.Groups[1].Value] = HttpUtility.HtmlDecode(m.Groups[2].Value);
+                fields[m.Groups[1].Value] = HttpUtility.HtmlDecode(Regex.Replace(m.Groups[2].Value, "^\r?\n", ""));
             foreach (Match m in Regex.Matches(html, "(<select [^>]*>)(.*?)</select>", RegexOptions.Singleline))
             {
                 string[] options = Regex.Matches(m.Groups[2].Value, "<option[^>]*>").Cast<Match>().Select(o => o.Value).ToArray();
