@@ -57,10 +57,14 @@ namespace RenmeDor.Dashboard.StdInterface
         }
 
         /// <summary>
-        /// The schema of the part's cube.
+        /// The schema of the part's cube; null when the part has no cube yet.
         /// </summary>
         public CubeSchema LoadCubeSchema()
         {
+            if (CubeName == string.Empty)
+            {
+                return null;
+            }
             using (SharedConnection sc = new SharedConnection(DataSourceId, CatalogName))
             {
                 sc.Connection.Open();
@@ -112,7 +116,8 @@ namespace RenmeDor.Dashboard.StdInterface
         /// </summary>
         public IMdxDimension CreateDimension(string name)
         {
-            Dimension d = LoadCubeSchema().GetDimension(name);
+            CubeSchema schema = LoadCubeSchema();
+            Dimension d = schema == null ? null : schema.GetDimension(name);
             return d == null ? null : new MdxDimension(d);
         }
     }
