@@ -33,5 +33,10 @@ namespace RenmeDor.Adapter.StdInterface
         /// The level's custom groups by name.
         /// </summary>
         Hashtable GroupHashes { get; }
+
+        /// <summary>
+        /// The unique name ([Measures].[Sales Amount] …).
+        /// </summary>
+        string FullName { get; }
     }
 }

@@ -118,6 +118,8 @@ namespace RenmeDor.Adapter.StdInterface
         {
             get { return groupHashes; }
         }
+
+        public string FullName { get; set; }
     }
 
     /// <summary>

@@ -125,6 +125,7 @@ namespace RenmeDor.Dashboard.StdInterface
                 }
             }
         }
+        public int Height;
     }
 
     /// <summary>
@@ -205,5 +206,6 @@ namespace RenmeDor.Dashboard.StdInterface
                 InnerComponent = inner.InnerComponent;
             }
         }
+        public int Width;
     }
 }

@@ -282,6 +282,30 @@ namespace RenmeDor.Dashboard.StdInterface
         }
 
         /// <summary>
+        /// Whether the part goes to a workbook as a table.
+        /// </summary>
+        public virtual bool ExcelSupported
+        {
+            get { return true; }
+        }
+
+        /// <summary>
+        /// Leaves the snapshot state of an export render; the parts here keep none.
+        /// </summary>
+        public virtual void RecoverFromSnapshot()
+        {
+        }
+
+        /// <summary>
+        /// Answers a request the part's client script sends (the command and its JSON properties);
+        /// null when the part has no answer.
+        /// </summary>
+        public virtual string HandleJSClientRequest(string command, dynamic props)
+        {
+            return null;
+        }
+
+        /// <summary>
         /// The public property or field of that name.
         /// </summary>
         public virtual object this[string name]

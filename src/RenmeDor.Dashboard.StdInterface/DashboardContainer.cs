@@ -152,7 +152,7 @@ namespace RenmeDor.Dashboard.StdInterface
 
         public ContainerColumn FindColumnById(string id)
         {
-            return ColumnsInContainer.FirstOrDefault(c => c.Id == id);
+            return ColumnsInContainer.FirstOrDefault(c => c.Id == id || "part" + c.Id == id);
         }
 
         public ContainerColumn FindByInnerComponentClientId(string clientId)
@@ -465,16 +465,20 @@ namespace RenmeDor.Dashboard.StdInterface
         }
 
         /// <summary>
-        /// Inserts a sheet at the index with the component as its part, and shows it.
+        /// Inserts a sheet at the index (at the end for -1) with the component as its part (an
+        /// empty sheet for none), and shows it.
         /// </summary>
         public void InsertNewSheet(int index, DashboardComponent component)
         {
             Sheet sheet = new Sheet { Id = Sheets.Max(s => s.Id) + 1 };
             sheet.Name = "Sheet" + (sheet.Id + 1);
-            Sheets.Insert(Math.Max(0, Math.Min(index, Sheets.Count)), sheet);
+            Sheets.Insert(index < 0 ? Sheets.Count : Math.Min(index, Sheets.Count), sheet);
             CurrentSheetId = sheet.Id;
-            NewRow(true).Columns[0].InnerComponent = component;
-            component.New();
+            if (component != null)
+            {
+                NewRow(true).Columns[0].InnerComponent = component;
+                component.New();
+            }
         }
 
         /// <summary>
@@ -514,9 +518,16 @@ namespace RenmeDor.Dashboard.StdInterface
             Sheets[index].Color = color;
         }
 
-        public void SwitchSheet(int index)
+        /// <summary>
+        /// Makes the sheet of that id the current one.
+        /// </summary>
+        public void SwitchSheet(int sheetId)
         {
-            CurrentSheetId = Sheets[index].Id;
+            CurrentSheetId = sheetId;
+            foreach (Sheet sheet in Sheets)
+            {
+                sheet.Active = sheet.Id == sheetId;
+            }
         }
 
         /// <summary>
@@ -588,6 +599,69 @@ namespace RenmeDor.Dashboard.StdInterface
                 number++;
             }
             return typeName + number;
+        }
+
+        // The export state (ExportAgent): the stored export options, the kind of export running and
+        // the view settings it changes.
+        public ExportOptions ExportSettings;
+        [NonSerialized] public bool IsExportFromUI;
+        [NonSerialized] public bool ExportPDF;
+        [NonSerialized] public bool ExportEXCEL;
+        [NonSerialized] public bool ExportSinglePart;
+        [NonSerialized] public bool ExportDashboard;
+        [NonSerialized] public bool ExportFormatCellAsNumber;
+        [NonSerialized] public bool ExportExcelMHTML;
+        [NonSerialized] public bool ExportExpandAllRow;
+        [NonSerialized] public bool ExportExpandAllColumn;
+        [NonSerialized] public bool IncludeFilter;
+        [NonSerialized] public bool IsRuntime;
+        [NonSerialized] public float ViewFontScale;
+        [NonSerialized] public int FusionChartCount;
+
+        /// <summary>
+        /// Prepares the current sheet's parts before they query; the parts here query when they render.
+        /// </summary>
+        public void PreExecute()
+        {
+        }
+
+        /// <summary>
+        /// Tells the parts an export begins: their data is read again for it.
+        /// </summary>
+        public void NotifyComponentsBeforeExport()
+        {
+            ReloadData();
+        }
+
+        /// <summary>
+        /// The HTML of one sheet as a whole: its rows one under the other, the parts of a row side by side.
+        /// </summary>
+        public string RenderMobileReport(int sheetId, int width, int height, bool forExport)
+        {
+            StringBuilder html = new StringBuilder("<table class=\"sheet\">");
+            foreach (ContainerRow row in Rows.Where(r => r.SheetId == sheetId))
+            {
+                html.Append("<tr>");
+                foreach (ContainerColumn column in row.Columns.Where(c => c.InnerComponent != null))
+                {
+                    html.Append("<td>").Append(column.InnerComponent.Render()).Append("</td>");
+                }
+                html.Append("</tr>");
+            }
+            return html.Append("</table>").ToString();
+        }
+
+        public Sheet CurrentSheet
+        {
+            get { return FindSheetById(CurrentSheetId); }
+        }
+
+        /// <summary>
+        /// Deletes the last sheet with its parts (a report keeps its last sheet).
+        /// </summary>
+        public void DeleteLastSheet()
+        {
+            DeleteSheet(Sheets.Count - 1);
         }
     }
 }

@@ -246,11 +246,11 @@ namespace RenmeDor
         }
 
         /// <summary>
-        /// An IT user, as the session noted at sign-in.
+        /// An IT user.
         /// </summary>
         public bool IsITUser
         {
-            get { return Session["IsITUser"] is bool && (bool)Session["IsITUser"]; }
+            get { return CurrentSession.Profile.IsITUser; }
         }
 
         /// <summary>
@@ -267,6 +267,37 @@ namespace RenmeDor
         public string PageName
         {
             get { return Path.GetFileName(Request.Path); }
+        }
+
+        /// <summary>
+        /// What the page is asked to do (query value action).
+        /// </summary>
+        public string Action
+        {
+            get { return Request.QueryString["action"]; }
+        }
+
+        /// <summary>
+        /// The features of the site's next version are on (Beta in system.config).
+        /// </summary>
+        public bool Beta
+        {
+            get { return GOC.SiteConfiguration.Beta; }
+        }
+
+        /// <summary>
+        /// Labels the page's controls in the session's language: the resource set named by the
+        /// language processor, else the one named after the page's path (dashboard.dialogs.chart.Catalog …).
+        /// </summary>
+        protected void LoadLanguage(global::UIControls.LanguageProcessor2 language)
+        {
+            language.RuntimePage = this;
+            language.CurrentLanguage = CurrentLanguage;
+            if (string.IsNullOrEmpty(language.UserControlName))
+            {
+                language.UserControlName = AppRelativeVirtualPath.Substring(2).Replace(".aspx", string.Empty).Replace('/', '.');
+            }
+            language.LoadLanguageProfile();
         }
     }
 }

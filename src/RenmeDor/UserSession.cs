@@ -108,12 +108,66 @@ namespace RenmeDor
             TempSnapshots[hash] = snapshot;
         }
 
+        private Dictionary<string, object> _usedPkgName;
+
         /// <summary>
-        /// The locale of the user's preferred language.
+        /// The names of the site's data packages (any case), read from the repository on first use;
+        /// the session adds the names it gives and removes the ones it deletes.
+        /// </summary>
+        public Dictionary<string, object> UsedPkgName
+        {
+            get
+            {
+                if (_usedPkgName == null)
+                {
+                    Dictionary<string, object> names = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                    System.Data.OleDb.OleDbConnection cn = GlobalCache.Current.GetConnection();
+                    try
+                    {
+                        DataPackage dp = new DataPackage();
+                        dp.Connection = cn;
+                        using (System.Data.OleDb.OleDbDataReader r = dp.ExecuteReader("PackageName", null))
+                        {
+                            while (r.Read())
+                            {
+                                names[r.GetString(0).Trim()] = null;
+                            }
+                        }
+                    }
+                    finally
+                    {
+                        Utility.CloseConnection(cn);
+                    }
+                    _usedPkgName = names;
+                }
+                return _usedPkgName;
+            }
+        }
+
+        /// <summary>
+        /// A package name not taken yet ("DataPackage" and a number), kept as taken.
+        /// </summary>
+        public string AllocPkgName()
+        {
+            int n = 1;
+            while (UsedPkgName.ContainsKey("DataPackage" + n))
+            {
+                n++;
+            }
+            UsedPkgName.Add("DataPackage" + n, null);
+            return "DataPackage" + n;
+        }
+
+        private int currentLocaleId;
+
+        /// <summary>
+        /// The locale of the session's language: the one set when the user changed it, else that
+        /// of the user's preferred language.
         /// </summary>
         public int CurrentLocaleId
         {
-            get { return ((SupportedLanguage)GlobalCache.Current.SiteConfiguration.SupportedLanguages[Profile.PreferedLanguage]).LocaleId; }
+            get { return currentLocaleId != 0 ? currentLocaleId : ((SupportedLanguage)GlobalCache.Current.SiteConfiguration.SupportedLanguages[Profile.PreferedLanguage]).LocaleId; }
+            set { currentLocaleId = value; }
         }
     }
 }

@@ -1,42 +1,59 @@
-using System.IO;
+using System.ComponentModel;
 using System.Web.UI;
 
 namespace UIControls
 {
     /// <summary>
-    /// Translates a page: each control whose id is a resource key of the page's language file
-    /// (~/language/{CurrentLanguage}/{page name}.xml, as LanguageProcessor2 reads it) shows that text.
+    /// The designer-made language component of a page or user control: it loads a resource set
+    /// (by default the one named after the page) and labels the page's controls.
     /// </summary>
-    public class LanguageProcessor
+    public class LanguageProcessor : Component, ILanguageResource
     {
-        public Page RuntimePage { get; set; }
+        private readonly LanguageProcessor2 _resources = new LanguageProcessor2();
+
+        public LanguageProcessor()
+        {
+        }
+
+        public LanguageProcessor(IContainer container)
+        {
+            container.Add(this);
+        }
 
         public string CurrentLanguage { get; set; }
 
+        public string UserControlName { get; set; }
+
+        public Page RuntimePage { get; set; }
+
+        public UserControl RuntimeUserControl { get; set; }
+
+        /// <summary>
+        /// Loads the texts and labels the controls of the runtime page.
+        /// </summary>
         public void LoadLanguageProfile()
         {
-            LanguageProcessor2 texts = new LanguageProcessor2();
-            texts.UserControlName = Path.GetFileNameWithoutExtension(RuntimePage.Request.Path);
-            texts.CurrentLanguage = CurrentLanguage;
-            texts.BindResource();
-            Translate(RuntimePage, texts);
+            Prepare();
+            _resources.RuntimePage = RuntimePage;
+            _resources.LoadLanguageProfile();
         }
 
-        private static void Translate(Control control, LanguageProcessor2 texts)
+        public void BindResource()
         {
-            foreach (Control child in control.Controls)
-            {
-                string text = child.ID == null ? null : texts.GetResource(child.ID);
-                if (text != null && text != child.ID && child is ITextControl)
-                {
-                    ((ITextControl)child).Text = text;
-                }
-                else if (text != null && text != child.ID && child is System.Web.UI.WebControls.IButtonControl)
-                {
-                    ((System.Web.UI.WebControls.IButtonControl)child).Text = text;
-                }
-                Translate(child, texts);
-            }
+            Prepare();
+            _resources.BindResource();
+        }
+
+        public string GetResource(string key)
+        {
+            return _resources.GetResource(key);
+        }
+
+        private void Prepare()
+        {
+            TemplateControl owner = (TemplateControl)RuntimeUserControl ?? RuntimePage;
+            _resources.CurrentLanguage = CurrentLanguage;
+            _resources.UserControlName = UserControlName ?? (owner == null ? null : System.IO.Path.GetFileNameWithoutExtension(owner.AppRelativeVirtualPath));
         }
     }
 }

@@ -143,6 +143,31 @@ CREATE TABLE IF NOT EXISTS SecurityMembers (
 
 ALTER TABLE AnalyticalPatterns ADD COLUMN IF NOT EXISTS Definition bytea;
 CREATE TABLE IF NOT EXISTS FavoritePatterns (UserId integer NOT NULL, PatternId integer NOT NULL, PRIMARY KEY (UserId, PatternId));
+CREATE TABLE IF NOT EXISTS ExportLogs (
+    LogDate timestamp NOT NULL, Duration double precision NOT NULL, ReportId integer NOT NULL,
+    ReportName citext NOT NULL DEFAULT '', OwnerId integer NOT NULL, OwnerName citext NOT NULL DEFAULT '',
+    Type citext NOT NULL DEFAULT '', Server citext NOT NULL DEFAULT '', Message citext NOT NULL DEFAULT '');
+CREATE TABLE IF NOT EXISTS JobLogs (
+    SubscriptionId integer NOT NULL, Description citext NOT NULL DEFAULT '', ReportId integer NOT NULL,
+    OwnerId integer NOT NULL, ReportName citext NOT NULL DEFAULT '', OwnerName citext NOT NULL DEFAULT '',
+    LogDate timestamp NOT NULL, Duration double precision NOT NULL, Message citext NOT NULL DEFAULT '');
+ALTER TABLE DataPackages ADD COLUMN IF NOT EXISTS Version integer NOT NULL DEFAULT 0;
+ALTER TABLE DataPackages ADD COLUMN IF NOT EXISTS PrimaryAdapter integer;
+ALTER TABLE DataPackages ADD COLUMN IF NOT EXISTS PackageDef bytea;
+
+CREATE TABLE IF NOT EXISTS ProcessLog (
+    PackageId integer NOT NULL, Date timestamp NOT NULL DEFAULT LOCALTIMESTAMP, Message citext NOT NULL DEFAULT '',
+    Duration double precision NOT NULL DEFAULT 0);
+
+CREATE TABLE IF NOT EXISTS ChartTemplateFolders (
+    FolderId integer PRIMARY KEY, FolderName citext NOT NULL, ParentId integer NOT NULL DEFAULT -1,
+    OwnerId integer NOT NULL, CompanyId integer NOT NULL DEFAULT 0);
+ALTER TABLE Profiles ADD COLUMN IF NOT EXISTS ChartDefaultFont citext NOT NULL DEFAULT '',
+    ADD COLUMN IF NOT EXISTS ReportFontSize integer NOT NULL DEFAULT 0, ADD COLUMN IF NOT EXISTS MobileSwitchSheet integer NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS ExportOptions text NOT NULL DEFAULT '', ADD COLUMN IF NOT EXISTS AutoSaveRepeat integer NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS CsvDelimeter varchar(4) NOT NULL DEFAULT ',', ADD COLUMN IF NOT EXISTS CsvQualifier varchar(4) NOT NULL DEFAULT '"',
+    ADD COLUMN IF NOT EXISTS CsvColumnHeader varchar(1) NOT NULL DEFAULT 'Y', ADD COLUMN IF NOT EXISTS CsvColumnHierarchy varchar(1) NOT NULL DEFAULT 'N',
+    ADD COLUMN IF NOT EXISTS CsvRowHierarchy varchar(1) NOT NULL DEFAULT 'N', ADD COLUMN IF NOT EXISTS CsvCellHierarchy varchar(1) NOT NULL DEFAULT 'N';
 -- Built-in rows.
 INSERT INTO Languages VALUES (0, 'en-US', 1033, 'English'), (1, 'zh-TW', 1028, 'Chinese (Traditional)'),
     (2, 'zh-CN', 2052, 'Chinese (Simplified)'), (3, 'ja-JP', 1041, 'Japanese'), (4, 'fr-FR', 1036, 'French'),
@@ -157,4 +182,4 @@ INSERT INTO Folders (FolderId, FolderName, ParentFolderId, OwnerId, Inherited) V
     (5, 'Data Sources', 1, 1, 'N') ON CONFLICT DO NOTHING;
 
 DELETE FROM SchemaInfo;
-INSERT INTO SchemaInfo VALUES (2);
+INSERT INTO SchemaInfo VALUES (5);
