@@ -201,11 +201,72 @@ namespace RenmeDor
         }
 
         /// <summary>
-        /// The page that opened this one (query value frompage).
+        /// Runs a script in the window that opened the page's frame (a dialog's dashboard), after
+        /// setting the document's domain to the site's Domain setting.
+        /// </summary>
+        protected void ExecuteScript(string script)
+        {
+            Response.Write(string.Format("<script language='JavaScript'>try {{ document.domain = '{0}'; }} catch(e) {{}}</script>", GetAppSetting("Domain")));
+            Response.Write(string.Format(IsBrowserIE && !IsBrowserIE11
+                ? "<script>window.frameElement.ownerDocument.parentWindow.execScript(\"{0}\", 'javascript');</script>"
+                : "<script>window.frameElement.ownerDocument.defaultView.setTimeout(\"{0}\", 0);</script>", script));
+        }
+
+        /// <summary>
+        /// Whether the site shows its 2014 interface (the setting UseClassicInterface is not on).
+        /// </summary>
+        public bool NewInterface2014
+        {
+            get { return !AppKeyReader.GetBool("UseClassicInterface"); }
+        }
+
+        /// <summary>
+        /// The query value of that key as a boolean; the default when it is missing or not one.
+        /// </summary>
+        protected bool ParseBool(string key, bool defaultValue)
+        {
+            bool value;
+            return bool.TryParse(Request.QueryString[key], out value) ? value : defaultValue;
+        }
+
+        /// <summary>
+        /// The signed-in user's company; the master company on a site with one company.
+        /// </summary>
+        public int GetCompanyId()
+        {
+            return GOC.SiteConfiguration.IsMultiComp ? CurrentSession.Profile.CompanyId : RenmeDor.DataLayer.Company.MasterId;
+        }
+
+        /// <summary>
+        /// A manager of the site's companies.
+        /// </summary>
+        public bool IsCompanyAdmin
+        {
+            get { return CurrentSession.Profile.IsInRole(RenmeDor.DataLayer.Role.MasterCompanyManagerId); }
+        }
+
+        /// <summary>
+        /// An IT user.
+        /// </summary>
+        public bool IsITUser
+        {
+            get { return CurrentSession.Profile.IsITUser; }
+        }
+
+        /// <summary>
+        /// The page to go back to (the query value frompage).
         /// </summary>
         public string FromPage
         {
             get { return Request.QueryString["frompage"]; }
+        }
+
+        /// <summary>
+        /// The file name of the requested page, as other pages name it in frompage.
+        /// </summary>
+        public string PageName
+        {
+            get { return Path.GetFileName(Request.Path); }
         }
 
         /// <summary>
@@ -217,33 +278,11 @@ namespace RenmeDor
         }
 
         /// <summary>
-        public bool IsITUser
-        {
-            get { return CurrentSession.Profile.IsITUser; }
-        }
-
-        /// <summary>
-        /// The company new objects belong to: the user's on a multi-company site, else the master.
-        /// </summary>
-        public int GetCompanyId()
-        {
-            return GOC.SiteConfiguration.IsMultiComp ? CurrentSession.Profile.CompanyId : RenmeDor.DataLayer.Company.MasterId;
-        }
-
-        /// <summary>
         /// The features of the site's next version are on (Beta in system.config).
         /// </summary>
         public bool Beta
         {
             get { return GOC.SiteConfiguration.Beta; }
-        }
-
-        /// <summary>
-        /// The modern (2014) look, unless the site asks for the classic one (UseClassicInterface).
-        /// </summary>
-        public bool NewInterface2014
-        {
-            get { return !AppKeyReader.GetBool("UseClassicInterface"); }
         }
 
         /// <summary>
@@ -259,17 +298,6 @@ namespace RenmeDor
                 language.UserControlName = AppRelativeVirtualPath.Substring(2).Replace(".aspx", string.Empty).Replace('/', '.');
             }
             language.LoadLanguageProfile();
-        }
-
-        /// <summary>
-        /// Runs a script in the window that opened the page's dialog (its frame's owner).
-        /// </summary>
-        protected void ExecuteScript(string script)
-        {
-            Response.Write(string.Format("<script language='JavaScript'>try {{ document.domain = '{0}'; }} catch(e) {{}}</script>", GetAppSetting("Domain")));
-            Response.Write(string.Format(IsBrowserIE && !IsBrowserIE11
-                ? @"<script>window.frameElement.ownerDocument.parentWindow.execScript(""{0}"", 'javascript');</script>"
-                : @"<script>window.frameElement.ownerDocument.defaultView.setTimeout(""{0}"", 0);</script>", script));
         }
     }
 }

@@ -32,6 +32,7 @@ namespace RenmeDor.UniversalData.Analytics { }
 namespace RenmeDor.UniversalData.Interface { }
 namespace RenmeDor.OEMObjectModel { }
 namespace RenmeDor.UIFramework.CubeDesigner { }
+namespace RenmeDor.UniversalData.Adapter { }
 namespace ComponentArt.Web.UI { }
 namespace Infragistics.WebUI.UltraWebNavigator { }
 namespace RenmeDor.UniversalData.Adapter.AnalysisServices { }

@@ -29,9 +29,14 @@ namespace RenmeDor
             return folder.Load();
         }
 
+        /// <summary>
+        /// True when an object of that data-layer type with the name key and the owner ownerId exists.
+        /// </summary>
         public static bool ObjectExists(OleDbConnection cn, Type objectType, object key, int ownerId)
         {
-            throw new NotImplementedException();
+            DataObject obj = (DataObject)Activator.CreateInstance(objectType);
+            obj.Connection = cn;
+            return obj.FindAll(new[] { "Name", "OwnerId" }, key, ownerId).Count > 0;
         }
 
         /// <summary>

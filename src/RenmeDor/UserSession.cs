@@ -157,9 +157,17 @@ namespace RenmeDor
             UsedPkgName.Add("DataPackage" + n, null);
             return "DataPackage" + n;
         }
+
+        private int currentLocaleId;
+
         /// <summary>
-        /// The locale (LCID) of the session's language.
+        /// The locale of the session's language: the one set when the user changed it, else that
+        /// of the user's preferred language.
         /// </summary>
-        public int CurrentLocaleId;
+        public int CurrentLocaleId
+        {
+            get { return currentLocaleId != 0 ? currentLocaleId : ((SupportedLanguage)GlobalCache.Current.SiteConfiguration.SupportedLanguages[Profile.PreferedLanguage]).LocaleId; }
+            set { currentLocaleId = value; }
+        }
     }
 }

@@ -52,18 +52,7 @@ namespace RenmeDor
         /// </summary>
         public static void SetPropertyValue(object target, string propertyName, object value)
         {
-            PropertyInfo property = target.GetType().GetProperty(propertyName);
-            if (property != null)
-            {
-                property.SetValue(target, value, null);
-                return;
-            }
-            FieldInfo field = target.GetType().GetField(propertyName);
-            if (field == null)
-            {
-                throw new MissingMemberException(target.GetType().Name, propertyName);
-            }
-            field.SetValue(target, value);
+            SetPropertyValue(target, target.GetType(), propertyName, value);
         }
 
         /// <summary>
@@ -86,7 +75,7 @@ namespace RenmeDor
         }
 
         /// <summary>
-        /// The public property (or field) of that name on the object.
+        /// The public property (or field) of that name of the object.
         /// </summary>
         public static object GetPropertyValue(object target, string propertyName)
         {
@@ -121,6 +110,36 @@ namespace RenmeDor
                 reader.Close();
             }
             CloseConnection(cn);
+        }
+
+        /// <summary>
+        /// Sets the public property (or field) of that name of the type on the object.
+        /// </summary>
+        public static void SetPropertyValue(object target, Type type, string propertyName, object value)
+        {
+            PropertyInfo property = type.GetProperty(propertyName);
+            if (property != null)
+            {
+                property.SetValue(target, value, null);
+                return;
+            }
+            FieldInfo field = type.GetField(propertyName);
+            if (field == null)
+            {
+                throw new MissingMemberException(type.Name, propertyName);
+            }
+            field.SetValue(target, value);
+        }
+
+        public static object InvokeMethod(object target, Type type, string methodName, object[] parameters)
+        {
+            parameters = parameters ?? new object[0];
+            MethodInfo method = type.GetMethods().FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == parameters.Length);
+            if (method == null)
+            {
+                throw new MissingMethodException(type.Name, methodName);
+            }
+            return method.Invoke(target, parameters);
         }
     }
 }

@@ -13,16 +13,6 @@ namespace RenmeDor.Template.Dashboard
     /// </summary>
     public class PivotTable
     {
-        /// <summary>
-        /// A measure of the cube as a level of the Measures dimension.
-        /// </summary>
-        private sealed class MeasureLevel : IMdxLevel
-        {
-            public string Name { get; set; }
-            public string Caption { get; set; }
-            public string FullName { get; set; }
-        }
-
         public PivotTable(CubeBasedComponent instance)
         {
             Instance = instance;
@@ -73,8 +63,8 @@ namespace RenmeDor.Template.Dashboard
         /// </summary>
         public IMdxLevel GetMeasureByName(string name)
         {
-            Measure measure = Instance.LoadCubeSchema().MeasureObjects.Cast<Measure>().FirstOrDefault(m => m.Name == name);
-            return measure == null ? null : new MeasureLevel { Name = measure.Name, Caption = measure.Caption, FullName = "[Measures].[" + measure.Name.Replace("]", "]]") + "]" };
+            RenmeDor.Adapter.StdInterface.Measure measure = Instance.LoadCubeSchema().MeasureObjects.Cast<RenmeDor.Adapter.StdInterface.Measure>().FirstOrDefault(m => m.Name == name);
+            return measure == null ? null : new MdxLevel { Name = measure.Name, Caption = measure.Caption, IsRealMeasure = true, FullName = "[Measures].[" + measure.Name.Replace("]", "]]") + "]" };
         }
 
         /// <summary>
