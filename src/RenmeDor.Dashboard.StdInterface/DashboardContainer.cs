@@ -685,10 +685,14 @@ namespace RenmeDor.Dashboard.StdInterface
         [NonSerialized] public int FusionChartCount;
 
         /// <summary>
-        /// Prepares the current sheet's parts before they query; the parts here query when they render.
+        /// Prepares the current sheet's parts before they query: each starts from its stored state.
         /// </summary>
         public void PreExecute()
         {
+            foreach (DashboardComponent component in ComponentsInCurrentSheet)
+            {
+                component.Initialize();
+            }
         }
 
         /// <summary>

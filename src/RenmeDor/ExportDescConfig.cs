@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Specialized;
 using System.IO;
 using System.Web;
 using System.Xml;
@@ -17,6 +18,8 @@ namespace RenmeDor
         public bool FirstColumnAutoWidth;
         /// <summary>Seconds an export may take.</summary>
         public int Timeout = 300;
+        /// <summary>The site's default export options (query fields as ExportOptions.toURL writes them).</summary>
+        public NameValueCollection DefaultOptions = new NameValueCollection();
 
         /// <summary>
         /// The settings of the site, read once; without the file no service is listed.
@@ -36,6 +39,7 @@ namespace RenmeDor
                         XmlElement root = doc.DocumentElement;
                         config.Timeout = root.HasAttribute("Timeout") ? int.Parse(root.GetAttribute("Timeout")) : config.Timeout;
                         config.FirstColumnAutoWidth = root.GetAttribute("FirstColumnAutoWidth") == "true";
+                        config.DefaultOptions = HttpUtility.ParseQueryString(root.GetAttribute("DefaultOptions"));
                         foreach (XmlElement desc in root.SelectNodes("ExportDesc"))
                         {
                             config.Descriptions.Add(new ExportDesc { Server = desc.GetAttribute("Server"), Port = int.Parse(desc.GetAttribute("Port")) });

@@ -45,9 +45,10 @@ namespace RenmeDor
         }
 
         /// <summary>
-        /// The site's default options (the export settings hold no defaults of their own).
+        /// The site's default options, as the export settings file gives them.
         /// </summary>
         public ExportOptions(ExportDescConfig config)
+            : this(config.DefaultOptions)
         {
         }
 
