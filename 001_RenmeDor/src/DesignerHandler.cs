@@ -221,6 +221,11 @@ public class DesignerHandler : AjaxBaseHandler
                     GetProcessingStatus();
                     break;
 
+                case "process":
+                    new UD.DataPackageProcessor(HttpContext.Current).Process(this.CurrentPackage);
+                    _resp = new AjaxResponse(ContentType.RAW);
+                    break;
+
                 case "setpackage":
                     UpdatePackageProps();
                     break;

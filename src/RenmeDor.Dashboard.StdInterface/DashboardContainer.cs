@@ -610,8 +610,8 @@ namespace RenmeDor.Dashboard.StdInterface
                 html.Append("<ul class=\"sheets\">");
                 for (int i = 0; i < Sheets.Count; i++)
                 {
-                    html.AppendFormat("<li data-index=\"{0}\" class=\"sheet{1}\" style=\"background:#{2:x6}\">{3}</li>", i, Sheets[i].Id == CurrentSheetId ? " current" : string.Empty,
-                        Sheets[i].Color, HttpUtility.HtmlEncode(Sheets[i].Name));
+                    html.AppendFormat("<li data-index=\"{0}\" data-id=\"{4}\" class=\"sheet{1}\" style=\"background:#{2:x6}\">{3}</li>", i, Sheets[i].Id == CurrentSheetId ? " current" : string.Empty,
+                        Sheets[i].Color, HttpUtility.HtmlEncode(Sheets[i].Name), Sheets[i].Id);
                 }
                 html.Append("</ul>");
             }

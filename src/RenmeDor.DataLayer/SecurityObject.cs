@@ -108,12 +108,12 @@ namespace RenmeDor.DataLayer
 
         /// <summary>
         /// Renames the object ("Name (2)", "Name (3)", ...) when its folder already holds one of the
-        /// same name and owner.
+        /// same name.
         /// </summary>
         public void PreventDuplicateName()
         {
             string name = (string)this["Name"];
-            for (int i = 2; FindAll(new[] { "Name", "ParentId", "OwnerId" }, this["Name"], this["ParentId"], this["OwnerId"]).Count > 0; i++)
+            for (int i = 2; FindAll(new[] { "Name", "ParentId" }, this["Name"], this["ParentId"]).Count > 0; i++)
             {
                 this["Name"] = string.Format("{0} ({1})", name, i);
             }

@@ -142,21 +142,7 @@ namespace RenmeDor.UniversalData
         /// </summary>
         private List<int> Processing()
         {
-            HttpApplicationState app = _context.Application;
-            app.Lock();
-            try
-            {
-                List<int> list = (List<int>)app[DataPackageProcessor.ProcessingListKey];
-                if (list == null)
-                {
-                    app[DataPackageProcessor.ProcessingListKey] = list = new List<int>();
-                }
-                return list;
-            }
-            finally
-            {
-                app.UnLock();
-            }
+            return DataPackageProcessor.ProcessingList(_context.Application);
         }
 
         private static string Csv(string value)

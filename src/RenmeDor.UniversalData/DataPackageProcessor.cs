@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Data.OleDb;
+using System.Threading;
 using System.Web;
 using RenmeDor.DataLayer;
 
@@ -34,6 +37,74 @@ namespace RenmeDor.UniversalData
             finally
             {
                 Utility.CloseConnection(cn);
+            }
+        }
+
+        /// <summary>
+        /// Processes the package's cube on a worker thread, on the server of the Analysis Services
+        /// administration data source, then saves the package. Its id is in the processing list
+        /// meanwhile; an error is left in the definition's LastErrorMessage.
+        /// </summary>
+        public void Process(DataPackage dp)
+        {
+            DataPackageDefV2 def = (DataPackageDefV2)dp.PackageDef;
+            List<int> processing = ProcessingList(_context.Application);
+            lock (processing)
+            {
+                if (processing.Contains(dp.Id))
+                {
+                    return;
+                }
+                processing.Add(dp.Id);
+            }
+            def.LastErrorMessage = null;
+            Thread worker = new Thread(() =>
+            {
+                OleDbConnection cn = null;
+                try
+                {
+                    cn = GlobalCache.Current.GetConnection();
+                    DataPackageConfig cfg = DataPackageHandler.GetLocalSqlInfo(def);
+                    def.Database.ServerName = DataPackageWorker.GetServerName(cn, cfg.GetSSASAdmin(def.IsTabularMode).DataSourceId);
+                    def.ProcessData(cfg, false, false);
+                    dp.Connection = cn;
+                    dp.Save();
+                }
+                catch (Exception ex)
+                {
+                    def.LastErrorMessage = ex.Message;
+                }
+                finally
+                {
+                    Utility.CloseConnection(cn);
+                    lock (processing)
+                    {
+                        processing.Remove(dp.Id);
+                    }
+                }
+            });
+            worker.IsBackground = true;
+            worker.Start();
+        }
+
+        /// <summary>
+        /// The application's list of the packages being processed.
+        /// </summary>
+        internal static List<int> ProcessingList(HttpApplicationState app)
+        {
+            app.Lock();
+            try
+            {
+                List<int> list = (List<int>)app[ProcessingListKey];
+                if (list == null)
+                {
+                    app[ProcessingListKey] = list = new List<int>();
+                }
+                return list;
+            }
+            finally
+            {
+                app.UnLock();
             }
         }
     }

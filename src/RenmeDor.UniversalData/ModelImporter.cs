@@ -120,14 +120,18 @@ namespace RenmeDor.UniversalData
             List<XElement> packages = _file.Root.Elements("DataPackage").ToList();
             foreach (int id in ids)
             {
-                ImportingPackage item = Items[id];
+                ImportingPackage item = null;
                 try
                 {
+                    item = Items[id];
                     item.Status = ImportPackage(packages[id]);
                 }
                 catch (Exception ex)
                 {
-                    item.Status = ex.Message;
+                    if (item != null)
+                    {
+                        item.Status = ex.Message;
+                    }
                     ErrorMessage = ex.Message;
                 }
             }

@@ -444,7 +444,7 @@ namespace RenmeDor.WebUI.WebParts.OLAP
             CellSet cs = Query();
             TupleCollection columns = cs.Axes[0].Set.Tuples;
             TupleCollection rows = cs.Axes.Count > 1 ? cs.Axes[1].Set.Tuples : null;
-            Func<string, string> text = t => options.Qualifier + (t ?? string.Empty).Replace(options.Qualifier, options.Qualifier + options.Qualifier) + options.Qualifier;
+            Func<string, string> text = t => string.IsNullOrEmpty(options.Qualifier) ? t ?? string.Empty : options.Qualifier + (t ?? string.Empty).Replace(options.Qualifier, options.Qualifier + options.Qualifier) + options.Qualifier;
             Func<Microsoft.AnalysisServices.AdomdClient.Tuple, IEnumerable<string>> labels = t => options.CellHierarchical
                 ? t.Members.Cast<Member>().Select(m => text(m.Caption)) : new[] { text(string.Join(" / ", t.Members.Cast<Member>().Select(m => m.Caption))) };
             int labelCount = rows == null || rows.Count == 0 ? 0 : labels(rows[0]).Count();

@@ -278,10 +278,10 @@ namespace RenmeDor.Tests
         [Fact]
         public void ProcessedCubeAnswersMdxAndDeletesAsAsked()
         {
-            DpClient dp = new DpClient(site);
-            int id = dp.CsvPackage();
+            var p = new DesignedPackage(site, processed: true);
+            DpClient dp = p.Dp;
+            int id = p.Id;
             string name = Name(id), schema = "administrator_" + name.ToLower();
-            site.Invoke(typeof(Probe), "ProcessPackage", id);
             Assert.Equal("All=819,78; North=504,48; South=315,30", site.Invoke(typeof(Probe), "Mdx", name,
                 $"SELECT {{[Measures].[Amount], [Measures].[Units]}} ON 0, [Region].[Region].MEMBERS ON 1 FROM [{name}]"));
             Assert.Equal("Bikes=252", site.Invoke(typeof(Probe), "Mdx", name, $"SELECT [Measures].[Amount] ON 0, {{[Product].[Product].&[Bikes]}} ON 1 FROM [{name}] WHERE [Region].[Region].&[North]"));
@@ -328,6 +328,11 @@ namespace RenmeDor.Tests
                         state = other.Call("getpkgimports");
                     return state.Element("Items").Elements().Single().Element("Status").Value;
                 };
+                Assert.Equal("deployment/ImportPackages.aspx", other.Redirect("importpackages", "owner", "0", "decrypted", "true", "ignoredup", "false", "ids", new[] { "7" }));
+                XElement failed = other.Call("getpkgimports");
+                for (int i = 0; i < 100 && failed.Element("Status").Value != "Finished"; i++, Thread.Sleep(100))
+                    failed = other.Call("getpkgimports");
+                Assert.StartsWith("Index was out of range.", failed.Element("ErrorMessage").Value);
                 Assert.Equal("Imported", import(false));
                 int copy = (int)fresh.Scalar("SELECT PackageId FROM DataPackages WHERE PackageName = @p0", Name(id));
                 Assert.Equal("localhost", fresh.Invoke(typeof(Probe), "PackageServers", copy));

@@ -18,9 +18,20 @@ namespace RenmeDor.Tests
         {
             Dp = dp ?? new DpClient(site);
             Id = Dp.CsvPackage(csv: csv);
-            if (processed)
-                site.Invoke(typeof(Probe), "ProcessPackage", Id);
             Dp.Client.Get($"/datapackage2/designer/Designer.aspx?datapkgid={Id}");
+            if (processed)
+                Assert.Equal("", Process());
+        }
+
+        /// <summary>Processes the package (the process command), waits for getstatus to say it is done; its message.</summary>
+        public string Process()
+        {
+            Assert.Equal("", Raw("process"));
+            XElement status = Call("getstatus");
+            for (int i = 0; i < 300 && status.Element("Done").Value == "0"; i++, Thread.Sleep(100))
+                status = Call("getstatus");
+            Assert.Equal("1", status.Element("Done").Value);
+            return status.Element("Msg").Value;
         }
 
         public string Name => (string)Dp.Site.Scalar("SELECT PackageName FROM DataPackages WHERE PackageId = @p0", Id);
@@ -359,6 +370,27 @@ namespace RenmeDor.Tests
             Assert.All(log, l => Assert.Contains($"Processed the cube {p.Name} of", l));
             Assert.Equal("", p.Raw("deletelog"));
             Assert.Empty(DesignedPackage.Rows(p.Call("getlog")));
+        }
+
+        [Fact]
+        public void ProcessCommandProcessesThePackageOnAWorkerAndReportsItsStatus()
+        {
+            var p = new DesignedPackage(site);
+            using (var cn = new Npgsql.NpgsqlConnection(site.ConnectionString))
+            {
+                cn.Open();
+                var tx = cn.BeginTransaction();
+                new Npgsql.NpgsqlCommand($"LOCK TABLE \"administrator_{p.Name.ToLower()}\".sales", cn, tx).ExecuteNonQuery();
+                Assert.Equal("", p.Raw("process"));
+                Assert.Equal("<Processor><Done>0</Done><Msg><![CDATA[]]></Msg></Processor>", p.Raw("getstatus"));
+                tx.Commit();
+            }
+            Assert.Equal("", p.Process());
+            Assert.Equal("All=819,78; North=504,48; South=315,30", site.Invoke(typeof(Probe), "Mdx", p.Name, $"SELECT {{[Measures].[Amount], [Measures].[Units]}} ON 0, [Region].[Region].MEMBERS ON 1 FROM [{p.Name}]"));
+            Assert.Contains($"Processed the cube {p.Name} of 12 rows.", DesignedPackage.Rows(p.Call("getlog")).Single());
+
+            File.WriteAllText(Path.Combine(site.SitePath, "config", "datapackage.config"), "<DataPackageConfig><AnalysisAdmin><DataSourceId>999</DataSourceId></AnalysisAdmin></DataPackageConfig>");
+            Assert.Equal("Unable to load Data Source.", p.Process());
         }
 
         [Fact]

@@ -188,17 +188,19 @@ namespace RenmeDor.Tests
         {
             SiteClient admin = Client();
             var (_, cid, _) = SalesReport(admin);
-            string sheets(string reply) => string.Join(",", Regex.Matches(Html(reply), "<li data-index=\"\\d\" class=\"sheet( current)?\" style=\"background:#(\\w+)\">([^<]*)").Cast<Match>()
+            string sheets(string reply) => string.Join(",", Regex.Matches(Html(reply), "<li data-index=\"\\d\" data-id=\"\\d+\" class=\"sheet( current)?\" style=\"background:#(\\w+)\">([^<]*)").Cast<Match>()
                 .Select(m => m.Groups[3].Value + (m.Groups[1].Length > 0 ? "*" : "") + (m.Groups[2].Value == "ffffff" ? "" : "#" + m.Groups[2].Value)));
             string reply = Rp(admin, "insertsheet", $"{cid}:{Size(900, 700)}:_:1:MetricsViewer");
             Assert.Equal("Sheet1,Sheet2*", sheets(reply));
             Assert.Equal("MetricsViewer1", Parts(Html(reply)));
+            string id = Regex.Match(Html(reply), "data-id=\"(\\d+)\" class=\"sheet current\"").Groups[1].Value;
             Rp(admin, "renamesheet", $"{cid}:_:1:" + Uri.EscapeDataString("Key figures"));
             Rp(admin, "changesheetcolor", $"{cid}:_:1:16711680");
             Rp(admin, "movesheet", $"{cid}:_:1:0");
-            reply = Rp(admin, "switchsheet", $"{cid}:undefined:0");
-            Assert.Equal("Key figures#ff0000,Sheet1*", sheets(reply));
-            Assert.Equal("Analyzer1", Parts(Html(reply)));
+            Assert.Equal("Analyzer1", Parts(Html(Rp(admin, "switchsheet", $"{cid}:undefined:0"))));
+            reply = Rp(admin, "switchsheet", $"{cid}:undefined:{id}");
+            Assert.Equal("Key figures*#ff0000,Sheet1", sheets(reply));
+            Assert.Equal("MetricsViewer1", Parts(Html(reply)));
             reply = Rp(admin, "deletesheet", $"{cid}:_:1");
             Assert.Equal("Key figures*#ff0000", sheets(reply));
             Assert.Equal("MetricsViewer1", Parts(Html(reply)));

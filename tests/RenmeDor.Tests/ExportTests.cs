@@ -100,6 +100,8 @@ namespace RenmeDor.Tests
                 Csv(call("ExportReportCSV", $"<reportId>{reportId}</reportId><partId>partcol_Analyzer2</partId><language>English</language>" + options)));
             XElement plain = Call(site.Client("administrator", "RenmeDor!1"), "ExportCSV", Admin + $"<reportId>{reportId}</reportId><partId>partcol_Analyzer1</partId><language>en-US</language><options/>", "/services/services.asmx", Tempuri);
             Assert.Equal("\"Bikes\",14600\r\n\"Clothing\",735\r\n\"Accessories\",278\r\n", Csv(plain));
+            Assert.Equal("USA,5318\r\nCanada,5080\r\nFrance,5215\r\n", Csv(call("ExportReportCSV", $"<reportId>{reportId}</reportId><partId>partcol_Analyzer2</partId><language>English</language>"
+                + "<options><IncludeRowHierarchy>true</IncludeRowHierarchy><Delimeter>,</Delimeter><Qualifier></Qualifier></options>")));
             Assert.Equal("Part not found: part9", Field(call("ExportReportCSV", $"<reportId>{reportId}</reportId><partId>part9</partId><language>English</language><options/>"), "Message"));
         }
 

@@ -75,10 +75,12 @@ namespace RenmeDor.Tests
             foreach (string chunk in new[] { base64.Substring(0, 100), base64.Substring(100) })
                 call("AppendDefinition64", $"<handle>{handle}</handle><definition64>{chunk}</definition64>");
 
-            Ok(call("ImportFolder", $"<id>2</id><name>Imported</name><description></description><ownerId>1</ownerId><parentId>2</parentId><inherited>true</inherited>"));
-            int folder = (int)site.Scalar("SELECT FolderId FROM Folders WHERE FolderName = 'Imported'");
-            Ok(call("ImportReport", $"<id>{source}</id><name>Source</name><description>d</description><ownerId>1</ownerId><parentId>2</parentId><inherited>true</inherited><handle>{handle}</handle>"));
-            Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM Reports WHERE FolderId = @p0 AND ReportName = 'Source'", folder));
+            foreach (int id in new[] { 701, 2 })
+                Ok(call("ImportFolder", $"<id>{id}</id><name>Imported</name><description></description><ownerId>1</ownerId><parentId>2</parentId><inherited>true</inherited>"));
+            int folder = (int)site.Scalar("SELECT FolderId FROM Folders WHERE FolderName = 'Imported (2)' AND ParentFolderId = 2");
+            for (int i = 0; i < 2; i++)
+                Ok(call("ImportReport", $"<id>{source}</id><name>Source</name><description>d</description><ownerId>1</ownerId><parentId>2</parentId><inherited>true</inherited><handle>{handle}</handle>"));
+            Assert.Equal(new object[] { "Source", "Source (2)" }, site.Query("SELECT ReportName FROM Reports WHERE FolderId = @p0 ORDER BY 1", folder).Select(r => r[0]));
             Ok(call("ImportBookmark", $"<id>9</id><name>Mark</name><description></description><ownerId>1</ownerId><reportId>{source}</reportId><isPublic>true</isPublic><handle>{handle}</handle>"));
             Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM Bookmarks WHERE BookmarkId = 9 AND ReportId <> @p0 AND IsPublic = 'Y'", source));
             Ok(call("ImportDataSource", "<id>32</id><name>Old cubes</name><description></description><dataSourceType>3</dataSourceType><serverName>localhost</serverName><initialCatalog>HR DB</initialCatalog><certType>0</certType><ownerId>1</ownerId><parentId>5</parentId><inherited>true</inherited>"));

@@ -126,26 +126,6 @@ namespace RenmeDor.Tests
             inter.Adapter = inter.Package.Adapters[adapterIndex].Adapter;
         }
 
-        /// <summary>Processes a package's cube as the designer does after a refresh (its Analysis Services server looked up, then saved).</summary>
-        public static void ProcessPackage(int id)
-        {
-            var cn = GlobalCache.Current.GetConnection();
-            try
-            {
-                var dp = new DataLayer.DataPackage { Connection = cn, Id = id, Binder = new DeserializationBinder() };
-                dp.Load();
-                var def = (UniversalData.DataPackageDefV2)dp.PackageDef;
-                var cfg = DataPackageHandler.GetLocalSqlInfo(def);
-                def.Database.ServerName = UniversalData.DataPackageWorker.GetServerName(cn, cfg.GetSSASAdmin(def.IsTabularMode).DataSourceId);
-                def.ProcessData(cfg, false, false);
-                dp.Save();
-            }
-            finally
-            {
-                cn.Close();
-            }
-        }
-
         /// <summary>An MDX query's rows through the OLAP stand-in: "caption=cell,cell" joined by "; ".</summary>
         public static string Mdx(string catalog, string mdx)
         {
