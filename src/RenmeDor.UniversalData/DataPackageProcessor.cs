@@ -51,13 +51,8 @@ namespace RenmeDor.UniversalData
             List<int> processing = ProcessingList(_context.Application);
             lock (processing)
             {
-                if (processing.Contains(dp.Id))
-                {
-                    return;
-                }
                 processing.Add(dp.Id);
             }
-            def.LastErrorMessage = null;
             Thread worker = new Thread(() =>
             {
                 OleDbConnection cn = null;

@@ -27,6 +27,12 @@ namespace RenmeDor.Tests
         public string Process()
         {
             Assert.Equal("", Raw("process"));
+            return Processed();
+        }
+
+        /// <summary>Waits for getstatus to say that processing is done; its message.</summary>
+        public string Processed()
+        {
             XElement status = Call("getstatus");
             for (int i = 0; i < 300 && status.Element("Done").Value == "0"; i++, Thread.Sleep(100))
                 status = Call("getstatus");
@@ -385,7 +391,7 @@ namespace RenmeDor.Tests
                 Assert.Equal("<Processor><Done>0</Done><Msg><![CDATA[]]></Msg></Processor>", p.Raw("getstatus"));
                 tx.Commit();
             }
-            Assert.Equal("", p.Process());
+            Assert.Equal("", p.Processed());
             Assert.Equal("All=819,78; North=504,48; South=315,30", site.Invoke(typeof(Probe), "Mdx", p.Name, $"SELECT {{[Measures].[Amount], [Measures].[Units]}} ON 0, [Region].[Region].MEMBERS ON 1 FROM [{p.Name}]"));
             Assert.Contains($"Processed the cube {p.Name} of 12 rows.", DesignedPackage.Rows(p.Call("getlog")).Single());
 
