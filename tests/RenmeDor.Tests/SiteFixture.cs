@@ -150,7 +150,15 @@ namespace RenmeDor.Tests
                 {
                     Thread.Sleep(500);
                 }
-            try { Directory.Delete(SitePath, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            // The site folder stays: deleting it makes the hosted runtime unload its AppDomain, and Mono may then
+            // abort a test thread that called into it. Folders of earlier runs go when a later run starts.
+        }
+
+        static SiteFixture()
+        {
+            foreach (string old in Directory.GetDirectories(Path.GetTempPath(), "renmedor_test_*"))
+                if (Directory.GetLastWriteTimeUtc(old) < DateTime.UtcNow.AddHours(-1))
+                    try { Directory.Delete(old, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
     }
 
