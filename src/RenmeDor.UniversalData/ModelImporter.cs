@@ -109,6 +109,7 @@ namespace RenmeDor.UniversalData
         {
             _session = UserSession.Current;
             Status = ImporterStatus.Inititializing;
+            ErrorMessage = null;
             Thread worker = new Thread(() => Run(ids));
             worker.IsBackground = true;
             worker.Start();

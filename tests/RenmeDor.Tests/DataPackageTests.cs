@@ -326,6 +326,7 @@ namespace RenmeDor.Tests
                     XElement state = other.Call("getpkgimports");
                     for (int i = 0; i < 100 && state.Element("Status").Value != "Finished"; i++, Thread.Sleep(100))
                         state = other.Call("getpkgimports");
+                    Assert.Null(state.Element("ErrorMessage"));
                     return state.Element("Items").Elements().Single().Element("Status").Value;
                 };
                 Assert.Equal("deployment/ImportPackages.aspx", other.Redirect("importpackages", "owner", "0", "decrypted", "true", "ignoredup", "false", "ids", new[] { "7" }));
