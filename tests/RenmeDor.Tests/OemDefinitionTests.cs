@@ -26,7 +26,7 @@ namespace RenmeDor.Tests
             int north = OemReportTests.SavedSalesReport(call, "North", 2), south = OemReportTests.SavedSalesReport(call, "South", 2);
             site.Execute("INSERT INTO Folders (FolderId, FolderName, ParentFolderId, OwnerId) VALUES (60, 'Archive', 2, 1)");
             site.Execute("INSERT INTO Bookmarks (BookmarkId, BookmarkName, ReportId, OwnerId, Definition) SELECT 8, 'Q1', ReportId, 1, Definition FROM Reports WHERE ReportId = @p0", north);
-            string file = Path.Combine(site.SitePath, "reports.xml"), json = Path.Combine(site.SitePath, "north.json.xml"), trace = Path.Combine(site.SitePath, "north.trace.xml");
+            string file = Path.Combine(site.SitePath, "temporary", "reports.xml"), json = Path.Combine(site.SitePath, "temporary", "north.json.xml"), trace = Path.Combine(site.SitePath, "temporary", "north.trace.xml");
             Ok(call("ExportReportsToFile", $"<folderId>2</folderId><fileName>{file}</fileName><includeBookmark>true</includeBookmark>"));
             Ok(call("ExportReportToFileJSON", $"<reportId>{north}</reportId><fileName>{json}</fileName><includeBookmark>false</includeBookmark>"));
             Ok(call("ExportReportToFileTrace", $"<reportId>{north}</reportId><fileName>{trace}</fileName><includeBookmark>true</includeBookmark>"));
@@ -36,6 +36,11 @@ namespace RenmeDor.Tests
             Assert.Contains("\"Type\":\"Analyzer\",\"ClientId\":\"Analyzer1\",\"Caption\":\"North\",\"Sources\":[\"30/Sales DB/Sales\"]", File.ReadAllText(json));
             Assert.Contains("Analyzer Analyzer1 \"North\" 30/Sales DB/Sales", File.ReadAllText(trace));
             Assert.Single(XElement.Load(trace).Elements("Bookmark"));
+            string outside = Path.Combine(site.SitePath, "reports.xml");
+            Assert.Equal("false", Field(call("ExportReportToFile", $"<reportId>{north}</reportId><fileName>{outside}</fileName><includeBookmark>false</includeBookmark>"), "Success"));
+            Assert.False(File.Exists(outside));
+            File.Copy(file, outside);
+            Assert.Equal("false", Field(call("ImportReportsFromFile", $"<fileName>{outside}</fileName><ownerId>-1</ownerId><folderId>60</folderId><dataSourceId>-1</dataSourceId><asDatabaseName></asDatabaseName><asCubeName></asCubeName>"), "Success"));
 
             Ok(call("ImportReportsFromFile", $"<fileName>{file}</fileName><ownerId>-1</ownerId><folderId>60</folderId><dataSourceId>31</dataSourceId><asDatabaseName>HR DB</asDatabaseName><asCubeName>Staff</asCubeName>"));
             Assert.Equal(2L, site.Scalar("SELECT COUNT(*) FROM Reports WHERE FolderId = 60 AND OwnerId = 1"));

@@ -68,6 +68,21 @@ namespace RenmeDor.OEMServices
 
         #region Report Schema Operations
 
+        /// <summary>
+        /// The path of a report file of the export and import methods: a name in the site's folder
+        /// temporary, where it must stay.
+        /// </summary>
+        string TemporaryFile(string fileName)
+        {
+            string folder = Path.GetFullPath(Server.MapPath("~/temporary")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string path = Path.GetFullPath(Path.Combine(folder, fileName));
+            if (!path.StartsWith(folder, StringComparison.Ordinal))
+            {
+                throw new SecurityException("The file must be in the folder temporary of the site: " + fileName);
+            }
+            return path;
+        }
+
         [WebMethod(true)]
         public BaseState ExportReportToFile(SecurityContext context, int reportId, string fileName, bool includeBookmark)
         {
@@ -77,6 +92,7 @@ namespace RenmeDor.OEMServices
 
                 PreCheck();
                 CheckLicense();
+                fileName = TemporaryFile(fileName);
 
                 XmlDocument schemaDoc = new XmlDocument();
                 if (File.Exists(fileName))
@@ -107,6 +123,7 @@ namespace RenmeDor.OEMServices
 
                 PreCheck();
                 CheckLicense();
+                fileName = TemporaryFile(fileName);
 
                 XmlDocument schemaDoc = new XmlDocument();
                 if (File.Exists(fileName))
@@ -137,6 +154,7 @@ namespace RenmeDor.OEMServices
 
                 PreCheck();
                 CheckLicense();
+                fileName = TemporaryFile(fileName);
 
                 XmlDocument schemaDoc = new XmlDocument();
                 if (File.Exists(fileName))
@@ -167,6 +185,7 @@ namespace RenmeDor.OEMServices
 
                 PreCheck();
                 CheckLicense();
+                fileName = TemporaryFile(fileName);
 
                 XmlDocument schemaDoc = new XmlDocument();
                 if (File.Exists(fileName))
@@ -212,6 +231,7 @@ namespace RenmeDor.OEMServices
 
                 PreCheck();
                 CheckLicense();
+                fileName = TemporaryFile(fileName);
 
                 XmlDocument schemaDoc = new XmlDocument();
                 if (File.Exists(fileName))
@@ -257,6 +277,7 @@ namespace RenmeDor.OEMServices
 
                 PreCheck();
                 CheckLicense();
+                fileName = TemporaryFile(fileName);
 
                 XmlDocument schemaDoc = new XmlDocument();
                 if (File.Exists(fileName))
@@ -346,6 +367,7 @@ namespace RenmeDor.OEMServices
 
                 PreCheck();
                 CheckLicense();
+                fileName = TemporaryFile(fileName);
 
                 XmlDocument schemaDoc = new XmlDocument();
                 schemaDoc.Load(fileName);
@@ -375,6 +397,7 @@ namespace RenmeDor.OEMServices
 
                 PreCheck();
                 CheckLicense();
+                fileName = TemporaryFile(fileName);
 
                 XmlDocument schemaDoc = new XmlDocument();
                 schemaDoc.Load(fileName);
