@@ -74,7 +74,8 @@ namespace RenmeDor.Tests
             Ok(call("HideToolbarButtons", Instance(ri) + "<buttons/>"));
             Ok(call("AddCustomToolbarButtons", Instance(ri) + "<buttons><CustomButton><Id>b1</Id><Caption>Go</Caption></CustomButton></buttons>"));
             Ok(call("HideSchemaTreePanel", Instance(ri) + "<dataSourceOnly>false</dataSourceOnly>"));
-            Assert.Equal("true", Field(Call(site.Client(), "LimitReportInstanceScope", "<ri><Id>" + Field(ri, "Id") + "</Id></ri>"), "Success"));
+            Assert.Equal("false", Field(Call(site.Client(), "LimitReportInstanceScope", "<ri><Id>" + Field(ri, "Id") + "</Id></ri>"), "Success"));
+            Ok(call("LimitReportInstanceScope", "<ri><Id>" + Field(ri, "Id") + "</Id></ri>"));
             Assert.Equal("None|||1|False,False|__will_be_assigned_on_first_call|[Time].[Calendar].&[2024],[Region].[Country].&[USA]",
                 (string)site.Invoke(typeof(Probe), "InstanceSettings", Field(ri, "Id")));
             Ok(call("ClearCustomToolbarButtons", Instance(ri)));

@@ -508,6 +508,10 @@ namespace RenmeDor.OEMServices
 		{
 			try
 			{
+				SecurityContext.Validate(context);
+				PreCheck();
+				CheckLicense();
+
 				TempInstance tempInstance = (TempInstance)GOC.TempInstances[ri.Id];
 				tempInstance.ValidSessionId = "__will_be_assigned_on_first_call";
 				return new BaseState(true);
