@@ -105,6 +105,22 @@ namespace RenmeDor.Tests
             Assert.Equal("Part not found: part9", Field(call("ExportReportCSV", $"<reportId>{reportId}</reportId><partId>part9</partId><language>English</language><options/>"), "Message"));
         }
 
+        [Fact]
+        public void DomainAccountsExportAsOftenAsTheyAsk()
+        {
+            OemReportTests.OemSignIn(site, "administrator", "RenmeDor!1");
+            site.AddAccount("ACME\\dora", "pw-dora");
+            SiteClient client = site.Client();
+            string context = Context(Field(Call(client, "LogonUser", Logon("dora", "pw-dora", "ACME") + "<expiration>20</expiration>"), "Id"));
+            int reportId = OemReportTests.SavedSalesReport((method, args) => Call(client, method, context + args), "Dora's", 2);
+            string report = context + $"<reportId>{reportId}</reportId><language>English</language>";
+            foreach (string export in new[] { "ExportReportSnapshotEffective", "ExportReportSnapshotEffective", "ExportReportCSV", "ExportReportCSV" })
+            {
+                XElement result = Call(client, export, report + (export == "ExportReportCSV" ? "<partId>partcol_Analyzer1</partId>" : "<format>PDF</format><effectiveUserName/>"));
+                Assert.True("true" == Field(result, "Success"), export + ": " + Field(result, "Message"));
+            }
+        }
+
         /// <summary>The attachment of that file name in a mail as the SMTP listener received it.</summary>
         internal static string Attachment(string mail, string name) =>
             Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Match(mail, "filename=\"?" + Regex.Escape(name) + "\"?\n\n([A-Za-z0-9+/=\n]+)").Groups[1].Value));

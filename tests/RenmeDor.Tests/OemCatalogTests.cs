@@ -59,6 +59,8 @@ namespace RenmeDor.Tests
             Assert.Equal("false", call("IsDescendFrom", item + "3</ascendantId>").Value);
             Assert.Equal(new[] { "alpha", "Mine", "Zeta" }, list("ListAccessibleReportsForUser", user));
             Assert.Equal(new[] { "To alpha" }, list("ListAccessibleShortcutsForUser", user));
+            Assert.Equal("Querying other users is allowed only for System Administrators.", Field(call("ListAccessibleReportsForUser", "<userId>1</userId>").Elements().Single(), "Message"));
+            Assert.Equal(new[] { "alpha", "Mine", "Zeta" }, Names(Call(admin, "ListAccessibleReportsForUser", adminContext + user)));
             Assert.Equal(new[] { "Cube" }, list("ListCatalogItemsForUserByPermission", "<itemType>DataSource</itemType>" + user
                 + "<permission><Read>Yes</Read></permission><includeMyReports>true</includeMyReports><includeRecycleBin>false</includeRecycleBin>"));
 

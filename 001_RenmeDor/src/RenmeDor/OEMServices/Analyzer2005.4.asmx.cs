@@ -154,7 +154,6 @@ namespace RenmeDor.OEMServices
 				if (impersonationContext.Domain != null && impersonationContext.Domain.Length > 0)
 				{
 					username = string.Format("{0}\\{1}", impersonationContext.Domain, impersonationContext.Username);
-					impersonationContext.Domain = string.Empty;
 				}
 				else
 				{
@@ -271,7 +270,6 @@ namespace RenmeDor.OEMServices
 				if (impersonationContext.Domain != null && impersonationContext.Domain.Length > 0)
 				{
 					username = string.Format("{0}\\{1}", impersonationContext.Domain, impersonationContext.Username);
-					impersonationContext.Domain = string.Empty;
 				}
 				else
 				{
@@ -330,6 +328,7 @@ namespace RenmeDor.OEMServices
 				SecurityContext.Validate(context);
 				PreCheck();
 				CheckLicense();
+				CheckQueryUser(userId);
 
 				Type type = GetDataLayerType(itemType);
 
@@ -438,6 +437,7 @@ namespace RenmeDor.OEMServices
 								folderIds.Add(objId);
 							}
 						}
+						reader.Close();
 					}
 
 					List<int> rmIds = new List<int>();
