@@ -45,6 +45,7 @@ namespace RenmeDor.Subscription
         public bool loadPdfMarginRight;
         public bool loadPdfMarginBottom;
         public bool loadAddLeadingSpace;
+        public bool loadIncludeFilter;
         public bool loadIsHierarchical;
         public bool loadIsDashboard;
         public bool loadIsCurrentPage;

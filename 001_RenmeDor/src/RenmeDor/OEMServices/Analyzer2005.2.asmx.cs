@@ -184,7 +184,7 @@ namespace RenmeDor.OEMServices
 				throw new Exception("Report instance not found.");
 
 			tempInstance.HiddenButtons.Clear();
-			foreach(ToolbarButton button in buttons)
+			foreach(ToolbarButton button in buttons ?? new ToolbarButton[0])
 			{
 				if(button == ToolbarButton.All)
 				{
@@ -884,6 +884,8 @@ namespace RenmeDor.OEMServices
 				orgOwnerId	= rep.OwnerId;
 				orgParentId	= rep.ParentId;
 				orgGuid		= dc.Id;
+				if(parentId == -1 && MetaHelper.ObjectExists(cn, typeof(Report), newName, orgParentId, CurrentSession.Profile.Id))
+					throw new Exception("Duplicated object already exists in the specified folder.");
 
 				// modify and save
 				rep.Id = System.Guid.NewGuid().ToString().GetHashCode();

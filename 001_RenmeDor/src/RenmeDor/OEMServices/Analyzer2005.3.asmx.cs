@@ -710,7 +710,7 @@ namespace RenmeDor.OEMServices {
 			if (!def.loadAddLeadingSpace) {
 				sb.Append("&loadAddLeadingSpace=1");
 			}
-			if (!def.IncludeFilter) {
+			if (!def.loadIncludeFilter) {
 				sb.Append("&loadIncludeFilter=1");
 			}
 			if (!def.loadIsHierarchical) {

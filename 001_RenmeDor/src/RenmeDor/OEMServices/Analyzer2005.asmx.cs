@@ -164,6 +164,8 @@ namespace RenmeDor.OEMServices
 			}
 			catch( Exception ex )
 			{
+				if( context == null )
+					return new SecurityContext( ex );
 				context.InformException( ex );
 				return context;
 			}
