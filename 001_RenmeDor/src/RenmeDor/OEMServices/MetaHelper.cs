@@ -113,7 +113,7 @@ namespace RenmeDor.OEMServices
 				{
 					string folderName = key.ToString().Trim();
 					folderName = folderName.Replace("'", "''");
-					if (folderName[0] == '%' || folderName[folderName.Length - 1] == '%')
+					if (folderName.StartsWith("%") || folderName.EndsWith("%"))
 						clause = string.Format("FolderName LIKE '{0}'", folderName);
 					else
 						clause = string.Format("FolderName = '{0}'", folderName);
@@ -240,8 +240,8 @@ namespace RenmeDor.OEMServices
 				{
 					sb.Append("(");
 					string reportName = key.ToString().Trim();
-					reportName = reportName.Replace("'", "").Replace("\"","");
-					if (reportName[0] == '%' || reportName[reportName.Length - 1] == '%')
+					reportName = reportName.Replace("'", "''").Replace("\"","");
+					if (reportName.StartsWith("%") || reportName.EndsWith("%"))
 					{
 						sb.Append(string.Format("ReportName LIKE '{0}'", reportName));
 						if (includesDesc)
@@ -345,8 +345,8 @@ namespace RenmeDor.OEMServices
 				{
 					sb.Append("(");
 					string shortcutName = key.ToString().Trim();
-					shortcutName = shortcutName.Replace("'","").Replace("\"","");
-					if (shortcutName[0] == '%' || shortcutName[shortcutName.Length - 1] == '%')
+					shortcutName = shortcutName.Replace("'","''").Replace("\"","");
+					if (shortcutName.StartsWith("%") || shortcutName.EndsWith("%"))
 					{
 						sb.Append(string.Format("ShortcutName LIKE '{0}'", shortcutName));
 						if (includesDesc)
@@ -450,8 +450,8 @@ namespace RenmeDor.OEMServices
 				{
 					sb.Append("(");
 					string folderShortcutName = key.ToString().Trim();
-					folderShortcutName = folderShortcutName.Replace("'","").Replace("\"","");
-					if (folderShortcutName[0] == '%' || folderShortcutName[folderShortcutName.Length - 1] == '%')
+					folderShortcutName = folderShortcutName.Replace("'","''").Replace("\"","");
+					if (folderShortcutName.StartsWith("%") || folderShortcutName.EndsWith("%"))
 					{
 						sb.Append(string.Format( "FolderShortcutName LIKE '{0}'", folderShortcutName));
 						if (includesDesc)
@@ -517,7 +517,7 @@ namespace RenmeDor.OEMServices
 
 				//Compose conditions
 				string condition = string.Empty;
-				if (name[0] == '%' || name[name.Length - 1] == '%')
+				if (name.StartsWith("%") || name.EndsWith("%"))
 					condition = string.Format("DataSrcName LIKE '{0}'", name.Replace("'", "''"));
 				else
 					condition = string.Format("DataSrcName = '{0}'", name.Replace("'", "''"));
@@ -828,7 +828,7 @@ namespace RenmeDor.OEMServices
             {
                 while (reader.Read())
                 {
-                    if (!checkPermission || IsGrant(reader, type, 0))
+                    if (!checkPermission || IsGrant(reader, obj.GetType(), 0))
                     {
                         CatalogItem item = (CatalogItem)Activator.CreateInstance(type, new object[] {
 							reader.GetInt32(0),										//Id
