@@ -41,7 +41,7 @@ namespace RenmeDor.Tests
         [Fact]
         public void MobileUsersOpenRenderAndDriveReports()
         {
-            var (_, _, mobile, reportId) = MobileReport("Sales on the go");
+            var (client, _, mobile, reportId) = MobileReport("Sales on the go");
             OemReportTests.SavedSalesReport(mobile, "Desk only", 2);
             site.AddAccount("mary", "pw-mary");
             Assert.Equal("mary is not a member of Mobile Users(Role)!", Field(OemReportTests.OemSignIn(site, "mary", "pw-mary")("OpenReportPackage", $"<reportId>{reportId}</reportId><clientUserAgent>iPhone</clientUserAgent>"), "Message"));
@@ -81,8 +81,11 @@ namespace RenmeDor.Tests
             Assert.Equal(new[] { "Sales on the go" }, OemCatalogTests.Names(mobile("ListMobileChildren", "<parentId>2</parentId>")));
             Assert.Equal(new[] { "Sales on the go" }, OemCatalogTests.Names(mobile("SearchReports", "<name>%o%</name>")));
 
+            string other = Field(Ok(mobile("OpenReportPackage", $"<reportId>{reportId}</reportId><clientUserAgent>iPhone</clientUserAgent>")), "InstanceId");
+            Ok(OemReportTests.OemSignIn(site, "administrator", "RenmeDor!1")("CloseReport", $"<instance><Id>{other}</Id></instance><saveBeforeClose>false</saveBeforeClose>"));
             mobile("SignOut", "");
             Assert.Null(site.Invoke(typeof(Probe), "RenderInstance", inst));
+            Assert.Null(site.Invoke(typeof(Probe), "CachedUser", "administrator@" + client.Cookies["ASP.NET_SessionId"]));
         }
 
         [Fact]

@@ -83,7 +83,9 @@ namespace RenmeDor.Tests
             Assert.Equal(new object[] { "Source", "Source (2)" }, site.Query("SELECT ReportName FROM Reports WHERE FolderId = @p0 ORDER BY 1", folder).Select(r => r[0]));
             Ok(call("ImportBookmark", $"<id>9</id><name>Mark</name><description></description><ownerId>1</ownerId><reportId>{source}</reportId><isPublic>true</isPublic><handle>{handle}</handle>"));
             Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM Bookmarks WHERE BookmarkId = 9 AND ReportId <> @p0 AND IsPublic = 'Y'", source));
-            Ok(call("ImportDataSource", "<id>32</id><name>Old cubes</name><description></description><dataSourceType>3</dataSourceType><serverName>localhost</serverName><initialCatalog>HR DB</initialCatalog><certType>0</certType><ownerId>1</ownerId><parentId>5</parentId><inherited>true</inherited>"));
+            foreach (var (id, parent) in new[] { (32, 5), (34, 2) })
+                Ok(call("ImportDataSource", $"<id>{id}</id><name>Old cubes</name><description></description><dataSourceType>3</dataSourceType><serverName>localhost</serverName><initialCatalog>HR DB</initialCatalog><certType>0</certType><ownerId>1</ownerId><parentId>{parent}</parentId><inherited>true</inherited>"));
+            Assert.Equal(new object[] { 5, folder }, site.Query("SELECT FolderId FROM DataSources WHERE DataSrcId IN (32, 34) ORDER BY DataSrcId").Select(r => r[0]));
             Ok(call("ImportReportWithDataSourceInfo", $"<id>77</id><name>Lost</name><description></description><ownerId>1</ownerId><parentId>2</parentId><inherited>true</inherited><handle>{handle}</handle><dataSourceId>33</dataSourceId><asDatabaseName></asDatabaseName><asCubeName></asCubeName>"));
             Assert.Equal(new[] { "33" }, call("ListReportNullRefDataSources", "<reportId>77</reportId>").Elements().Select(e => Field(e, "Id")));
             Assert.Empty(call("ListReportNullRefDataSources", $"<reportId>{source}</reportId>").Elements());

@@ -125,7 +125,7 @@ namespace RenmeDor.OEMServices
 			}
 			finally
 			{
-				RenmeDor.Utility.CloseConnection(report.Connection);
+				RenmeDor.Utility.CloseConnection(connection);
 			}
 		}
 
@@ -171,7 +171,7 @@ namespace RenmeDor.OEMServices
 			}
 			finally
 			{
-				RenmeDor.Utility.CloseConnection(report.Connection);
+				RenmeDor.Utility.CloseConnection(connection);
 			}
 		}
 
@@ -251,7 +251,7 @@ namespace RenmeDor.OEMServices
 				dataSource.CertType = (CertificationType)certType;
 				dataSource.UserId = "";
 				dataSource.Password = "";
-				dataSource.ParentId = parentId;
+				dataSource.ParentId = ReviseParentId(parentId);
 				dataSource.Inherited = inherited;
 				dataSource.OwnerId = ownerId;
 				dataSource.ModifiedId = 0;
@@ -612,6 +612,10 @@ namespace RenmeDor.OEMServices
 				{
 
 					TempInstance instance = (TempInstance)GOC.TempInstances[instanceId];
+					if (instance == null)
+					{
+						continue;
+					}
 					CurrentSession.Designers.Remove(((DashboardContainer)instance.Report.Container).Id);
 					CurrentSession.Reports.Remove(instance.Report.Id);
 					GOC.TempInstances.Remove(instanceId);
@@ -784,7 +788,7 @@ namespace RenmeDor.OEMServices
 							DashboardComponent sender = DashboardHelper.RedirectToComponent(container, componentId, command, parameters);
 							if (command.Equals("redraw"))
 							{
-								if (sender.Zoom >= 0)
+								if (sender != null && sender.Zoom >= 0)
 								{
 									sender.AdjustToZoomedSize();
 								}
@@ -793,7 +797,7 @@ namespace RenmeDor.OEMServices
 							{
 								package.HTML = sender.GetOverridenOutput().TrimEnd(new char[] { ';' });
 							}
-							else
+							else if (sender != null)
 							{
 								package.HTML = sender.Render();
 							}
