@@ -173,6 +173,11 @@ namespace RenmeDor.OEMServices
             }
             catch (Exception e)
             {
+                if (context == null)
+                {
+                    return new SecurityContext(e);
+                }
+
                 context.InformException(e);
                 return context;
             }
