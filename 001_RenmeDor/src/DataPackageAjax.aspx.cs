@@ -315,7 +315,7 @@ public class DataPackageHandler : AjaxBaseHandler
         IntermediateDefinition interObj = CurrentInterObj;
         if (interObj != null && interObj.Adapter != null)
         {
-            string key = ClientObject.GetString("table");
+            string key = ClientObject.GetString("database") + "." + ClientObject.GetString("table");
             string preview = (string)interObj.Cache[key];
             if (string.IsNullOrEmpty(preview))
             {
@@ -467,6 +467,10 @@ public class DataPackageHandler : AjaxBaseHandler
         IntermediateDefinition interObj = CurrentInterObj;
         if (interObj != null)
         {
+            if (interObj.Adapter is RelationalAdapter && !SQLSafe.IsSafe(ClientObject.GetString("sql"), true, true))
+            {
+                throw new Exception(Language.GetResource("InvalidExpression"));
+            }
             interObj.Tables.Clear();
             DbEntity entity = new DbEntity();
             entity.Type = DbEntityType.Query;
@@ -1096,7 +1100,7 @@ public class DataPackageHandler : AjaxBaseHandler
 
     void ExportPackages()
     {
-        ModelExporter me = new ModelExporter(GOC.GetConnection(), ClientObject.GetIntArray("indices"), true, _language);
+        ModelExporter me = new ModelExporter(GOC.GetConnection(), ClientObject.GetIntArray("indices"), true, Language);
         me.Settings.DecryptedPassword = ClientObject.GetBool("decrypted");
         Redirect redirect = new Redirect("deployment/ExportRunner.aspx");
         _resp = new AjaxResponse(ContentType.Json, Serialize(redirect));

@@ -174,6 +174,7 @@ namespace RenmeDor.Tests
                 Assert.Equal("North:20.50 South:7.25 North:12.00 North:30.00", string.Join(" ", dp.Call("previewsql", "interobjid", id, "database", src.Name, "sql", sql)
                     .Element("data").Elements().Select(r => string.Join(":", r.Elements().Select(c => c.Value)))));
                 Assert.Equal("InvalidExpression", dp.Error("previewsql", "interobjid", id, "database", src.Name, "sql", "DELETE FROM orders"));
+                Assert.Equal("InvalidExpression", dp.Error("confirmsql", "interobjid", id, "database", src.Name, "sql", "DELETE FROM orders"));
 
                 Assert.Equal($"DataLoader.aspx?interobjid={id}&current=0", dp.Redirect("confirmsql", "interobjid", id, "database", src.Name, "sql", sql));
                 XElement state = dp.Imported("interobjid", id);
