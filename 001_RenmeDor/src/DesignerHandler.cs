@@ -2153,6 +2153,8 @@ public class DesignerHandler : AjaxBaseHandler
                 throw new Exception(Language.GetResource("InvalidExpression"));
             }
 
+            Type oldType = column.DataType;
+            string oldName = column.Name, oldAlias = column.Alias;
             column.DataType = dataType;
             column.Name = newName ;
             column.Alias = newName;
@@ -2166,6 +2168,9 @@ public class DesignerHandler : AjaxBaseHandler
             catch
             {
                 column.Expression = oldExpr;
+                column.DataType = oldType;
+                column.Name = oldName;
+                column.Alias = oldAlias;
                 throw new Exception(Language.GetResource("InvalidExpression"));
             }
             _resp = new AjaxResponse(ContentType.RAW);
@@ -3046,7 +3051,7 @@ public class DesignerHandler : AjaxBaseHandler
                         , RenmeDor.Security.StdInterface.CryptoService.Decrypt(curr.Password)
                     );
 
-                if (!ic.Impersonate() && !curr.Exists)
+                if (!ic.Impersonate() || !curr.Exists)
                 {
                     throw new Exception(Language.GetResource("Invalid_credentials_or_file_does_not_exist."));
                 }

@@ -325,6 +325,8 @@ namespace RenmeDor.Tests
 
             Assert.Equal("", p.Raw("updateadapter", "adindex", 0, "fileloc", p.Upload, "defaultcr", "true", "username", "", "password", ""));
             Assert.Equal("Invalid_credentials_or_file_does_not_exist.", p.Error("updateadapter", "adindex", 0, "fileloc", "/nowhere/sales.csv", "defaultcr", "false", "username", "administrator", "password", "wrong"));
+            Assert.Equal("Invalid_credentials_or_file_does_not_exist.", p.Error("updateadapter", "adindex", 0, "fileloc", p.Upload, "defaultcr", "false", "username", "administrator", "password", "wrong"));
+            Assert.Equal("", p.Raw("updateadapter", "adindex", 0, "fileloc", p.Upload, "defaultcr", "false", "username", "administrator", "password", "RenmeDor!1"));
             Assert.Equal($"ValidateSchema.aspx?datapkgid={p.Id}&group=0", p.Call("confirmtables", "adindex", 0, "entities", new[] { DesignedPackage.Item("fullname", "sales") }).Element("Url").Value);
         }
 
