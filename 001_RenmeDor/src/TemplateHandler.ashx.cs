@@ -355,12 +355,17 @@ public class TemplateHandler : AjaxBaseHandler, System.Web.SessionState.IReadOnl
         System.Reflection.Assembly asm = System.Reflection.Assembly.LoadFrom(fullPath);
 
         string nameSpace = "{0}.TemplateServer";
-        // Looks up "{id}.TemplateServer"; the template name is not used in the type name.
+        // Looks up "{id}.TemplateServer", then the legacy "{id}.{template}TemplateServer".
         Type type = asm.GetType(string.Format(nameSpace, clientData.id, clientData.template));
 
         if (type == null)
         {
             nameSpace = "{0}.{1}TemplateServer"; // Legacy namespace
+            type = asm.GetType(string.Format(nameSpace, clientData.id, clientData.template));
+        }
+
+        if (type == null)
+        {
             throw new Exception(string.Format("Unable to find {0}{1} or {2} is not defined in the assembly.",
                 appRoot, dllPath, string.Format(nameSpace, clientData.id, clientData.template)));
         }
