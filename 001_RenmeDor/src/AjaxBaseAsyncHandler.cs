@@ -19,6 +19,14 @@ public class AjaxBaseAsyncHandler : BaseAsyncHandler
 	}
 
 	/// <summary>
+	/// An instance holds one request's client object, so it serves one request only.
+	/// </summary>
+	public override bool IsReusable
+	{
+		get { return false; }
+	}
+
+	/// <summary>
 	/// Load client object when the request is Ajax request
 	/// </summary>
 	protected void ParseClientObject()

@@ -168,6 +168,11 @@ public class BaseAsyncHandler : IHttpAsyncHandler, IRequiresSessionState
 
 	public virtual void EndProcessRequest(IAsyncResult result)
 	{
+		SimpleAsyncResponse response = result as SimpleAsyncResponse;
+		if (response != null && response.Error != null)
+		{
+			throw new HttpException(500, response.Error.Message, response.Error);
+		}
 	}
 
 	public virtual void ProcessRequest(HttpContext context)

@@ -14,6 +14,7 @@ public class SimpleAsyncResponse : IAsyncResult
 	private string					_contentType = string.Empty;
 	private int						_expires = -1;
 	private List<KeyValuePair<string, string>>	_headers = null;
+	private Exception				_error = null;
 	#endregion
 
 	#region IAsyncResult
@@ -41,6 +42,14 @@ public class SimpleAsyncResponse : IAsyncResult
 	{
 		get { return (_expires); }
 		set { _expires = value; }
+	}
+
+	/// <summary>
+	/// What writing the response threw, for EndProcessRequest to raise on the request.
+	/// </summary>
+	public Exception Error
+	{
+		get { return (_error); }
 	}
 	#endregion
 
@@ -75,31 +84,38 @@ public class SimpleAsyncResponse : IAsyncResult
 
 	protected virtual void StartAsyncTask(Object workItemState)
 	{
-		if (_data != null)
+		try
 		{
-			if (_headers != null && _headers.Count > 0)
+			if (_data != null)
 			{
-				foreach (KeyValuePair<string, string> item in _headers)
+				if (_headers != null && _headers.Count > 0)
 				{
-					_context.Response.AddHeader(item.Key, item.Value);
+					foreach (KeyValuePair<string, string> item in _headers)
+					{
+						_context.Response.AddHeader(item.Key, item.Value);
+					}
+				}
+
+				_context.Response.ContentType = _contentType;			
+			
+				if (_expires != -1)
+				{
+					_context.Response.Expires = _expires;
+				}
+
+				if (_data is string)
+				{
+					_context.Response.Write((string)_data);
+				}
+				else if (_data is byte[])
+				{
+					_context.Response.BinaryWrite((byte[])_data);
 				}
 			}
-
-			_context.Response.ContentType = _contentType;			
-			
-			if (_expires != -1)
-			{
-				_context.Response.Expires = _expires;
-			}
-
-			if (_data is string)
-			{
-				_context.Response.Write((string)_data);
-			}
-			else if (_data is byte[])
-			{
-				_context.Response.BinaryWrite((byte[])_data);
-			}
+		}
+		catch (Exception ex)
+		{
+			_error = ex;
 		}
 
 		_completed = true;
