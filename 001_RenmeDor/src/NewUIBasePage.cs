@@ -144,10 +144,14 @@ public class NewUIBasePage : BasePage
 
 	protected override void IncludeGeneralJS()
 	{
-		// calc the relative path from Request.Path
-		int levels = Request.Path.Count(c => c == '/') - 2;
+		// calc the relative path from the page's path inside the application
+		int levels = Request.AppRelativeCurrentExecutionFilePath.Count(c => c == '/') - 1;
 		var relativePath = string.Concat(string.Concat(Enumerable.Repeat("../", levels)), "scripts/general.js");
-		IncludeScript(relativePath);
+		// A page at the application root has no "../" in the path: the script is in its own folder.
+		if (levels > 0)
+			IncludeScript(relativePath);
+		else
+			IncludeScript("scripts/general", true);
 	}
 
 	protected override void OnLoad(EventArgs e)

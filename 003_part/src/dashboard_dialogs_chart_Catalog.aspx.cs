@@ -43,7 +43,7 @@ public partial class dashboard_dialogs_chart_Catalog : TemplateBasePage
 
         // The decoded dialog arguments are kept in view state, because on postback UpdateSize
         // needs them and the query string may no longer carry them.
-        SizeXml = DecodedArgs;
+        if (Args != null) SizeXml = DecodedArgs;
     }
 
     private void InitOptions()

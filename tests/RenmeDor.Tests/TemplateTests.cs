@@ -153,12 +153,13 @@ namespace RenmeDor.Tests
             string url = $"/dashboard/dialogs/chart/Catalog.aspx?containerId={cid}&partId=col_Analyzer1&mode=create&args={args}", page = admin.Get(url).Body;
             Assert.Contains("<option selected=\"selected\" value=\"0\">Sheet1</option>", page);
             Assert.Contains("var dialogCaption = 'Create New Chart';", page);
+            Assert.Contains("src=\"../../../scripts/general.js?v=", page);
             string create(string position, string chart, string sheet = "0") =>
                 admin.PostForm(url, Form(page, "__EVENTARGUMENT", "Select", "PostBackData", chart, "position", position, "ddlSheets", sheet)).Body;
             foreach (string position in new[] { "rdoBottom", "rdoTop", "rdoLeft", "rdoRight" })
                 Assert.Contains("req_sendRequest('renderDashboard', '" + cid + "', dashboardReloaded);", create(position, "chart_column"));
             site.Run(() => { GlobalCache.Current.SiteConfiguration.Beta = true; });
-            try { create("rdoRight", "chart_3DColumn", "-1"); }
+            try { Assert.Equal("<option value=\"0\">Sheet1</option>,<option selected=\"selected\" value=\"-1\">New Sheet</option>", string.Join(",", Regex.Matches(create("rdoRight", "chart_3DColumn", "-1"), "<option.*</option>").Cast<Match>())); }
             finally { site.Run(() => { GlobalCache.Current.SiteConfiguration.Beta = false; }); }
 
             string html = DesignerTests.Html(DesignerTests.Rp(admin, "renderdashboard", cid));
