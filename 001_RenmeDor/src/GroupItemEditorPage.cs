@@ -456,9 +456,9 @@ public partial class GroupItemEditorPage : CubePage
                         li = new ListItem(member.Caption);
                         li.Value = String.Format("0$$${0}", member.Name);
 
-                        // Tracks captions already listed so the same groups are not added twice
-                        // from the level; a repeated caption or name in the input throws on Add.
-                        htGroups.Add(member.Caption, null);
+                        // Tracks names already listed so the same groups are not added twice
+                        // from the level; a repeated name in the input throws on Add.
+                        htGroups.Add(member.Name, null);
                     }
                     else
                     {
@@ -853,9 +853,9 @@ public partial class GroupItemEditorPage : CubePage
             // If no item could be created gi is null here, and the resulting exception is shown as
             // the error message.
             List<KeyValuePair<string, string>> lstMembers = gi.ListMembers(conn);
-            // The plural test gives "0 Members Selected", "1 Members Selected" and "2 Members
+            // The plural test gives "0 Members Selected", "1 Member Selected" and "2 Members
             // Selected".
-            CountLabel.Text = String.Format("{0} Member{1} Selected", lstMembers.Count, ((lstMembers.Count > 0) ? "s" : ""));
+            CountLabel.Text = String.Format("{0} Member{1} Selected", lstMembers.Count, ((lstMembers.Count != 1) ? "s" : ""));
 
             MemberList.Items.Clear();
 

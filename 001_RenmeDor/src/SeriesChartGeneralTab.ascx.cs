@@ -110,7 +110,7 @@ public class SeriesChartGeneralTab : ScorecardUserControl
 			rdoSmall.Checked = (_member.Size == ElementSize.Small);
 
 			// Note: Dimension is for display purpose which have to be re-assigned before saving
-			this.Dimension = (IMdxDimension)((ICloneable)(_member.SeriesDimension)).Clone();
+			this.Dimension = (_member.SeriesDimension != null) ? (IMdxDimension)((ICloneable)(_member.SeriesDimension)).Clone() : null;
 		}
 		else
 		{

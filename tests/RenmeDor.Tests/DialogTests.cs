@@ -132,6 +132,14 @@ namespace RenmeDor.Tests
             Assert.Contains("_dsb_closeDialog();", Post(client, dropped, html, "btnOk", Check(html, "Members$0"), Check(html, "Members$2")).Body);
             Assert.Contains("<tr><th></th><th>USA</th><th>Canada</th><th>France</th></tr>", Render(client, cid));
             Assert.Equal("Group 1", List(client.Get(folder + $"ItemsEditor.aspx?containerId={cid}&partId=col_Analyzer1&owner=[Region].[Country]").Body, "Items"));
+
+            // A group holding another group lists it once, by the caption its entry keeps.
+            html = client.Get(editor).Body;
+            Post(client, editor, html, "btnOk", Check(html, "Members$0"), Check(html, "Members$1"));
+            site.Invoke(typeof(DialogProbe), "CaptionGroupEntries", "administrator@" + client.Cookies["ASP.NET_SessionId"], cid, "Top sellers");
+            html = client.Get(editor + "&itemId=2").Body;
+            Assert.Equal("Top sellers,Bikes", List(html, "Members"));
+            Assert.DoesNotContain(">Big sellers</label>", html);
         }
 
         [Fact]
@@ -189,6 +197,17 @@ namespace RenmeDor.Tests
                 ("General$txtDimension", "[Time].[Calendar]"), ("General$ValueType", "rdoMDX"), ("General$txtMDX", "[Measures].[Sales Amount] * 2"), ("General$Size", "rdoMedium")).Body);
             string chart = Render(client, cid);
             Assert.Contains("<div class=\"member small\">Margin goal: Margin Goal by [Region].[Country]</div><div class=\"member medium\">Doubled: [Measures].[Sales Amount] * 2 by [Time].[Calendar]</div>", chart);
+        }
+
+        [Fact]
+        public void SeriesMemberWithoutADimensionLoads()
+        {
+            var (client, cid) = Report();
+            Rp(client, "addpart", $"{cid}:aftercolumn:col_Analyzer1:SeriesChart:" + Uri.EscapeDataString("<Size Width=\"900\" Height=\"700\"/>"));
+            string part = Regex.Match(Render(client, cid), "<div id=\"(\\w+)\" class=\"column\"[^>]*><div id=\"SeriesChart1\"").Groups[1].Value;
+            Rp(client, "appendrow", $"component:{cid}:{part}:_:30:Sales DB:Sales:measure:Measures:Order Count");
+            string html = client.Get($"/dashboard/dialogs/seriesChart/SeriesMember.aspx?containerId={cid}&partId={part}&index=0").Body;
+            Assert.Equal(new[] { "Order Count", "" }, new[] { "txtMeasure", "txtDimension" }.Select(n => Value(html, "General$" + n)));
         }
 
         [Fact]
@@ -265,6 +284,15 @@ namespace RenmeDor.Tests
         {
             var container = (DashboardContainer)((UserSession)System.Web.HttpRuntime.Cache[userKey]).Designers[new Guid(cid)];
             return string.Join(",", ((Analyzer)container.FindColumnById("col_Analyzer1").InnerComponent).Steps);
+        }
+
+        /// <summary>Gives the group entries of the groups on the table's product categories this caption.</summary>
+        public static void CaptionGroupEntries(string userKey, string cid, string caption)
+        {
+            var container = (DashboardContainer)((UserSession)System.Web.HttpRuntime.Cache[userKey]).Designers[new Guid(cid)];
+            var level = (RenmeDor.Adapter.StdInterface.IMdxLevel)((CubeBasedComponent)container.FindColumnById("col_Analyzer1").InnerComponent).FindDimension("Product.Category").Levels[0];
+            foreach (RenmeDor.Adapter.StdInterface.MemberGroupItem g in level.GroupItems)
+                g.Members.ForEach(m => m.Caption = m.MemberType == RenmeDor.Adapter.StdInterface.SpecializedMemberType.Group ? caption : m.Caption);
         }
 
         public static void SetSite(int reportAdmin, bool multiCompany)
