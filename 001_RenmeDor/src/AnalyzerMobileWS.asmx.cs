@@ -26,7 +26,10 @@ public class AnalyzerMobileWS : Analyzer2005
 		{
 			if (Application["OEM_Session_Store"] == null)
 			{
-				Application["OEM_Session_Store"] = new Hashtable();
+				Application.Lock();
+				if (Application["OEM_Session_Store"] == null)
+					Application["OEM_Session_Store"] = Hashtable.Synchronized(new Hashtable());
+				Application.UnLock();
 			}
 			return (Application["OEM_Session_Store"] as Hashtable);
 		}

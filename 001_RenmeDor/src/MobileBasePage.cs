@@ -269,9 +269,9 @@ public class MobileBasePage : System.Web.UI.Page,AnalyzerMobile.Web.IBasePage
 
     protected string GetSafeScriptString(string str)
     {
-        // Escapes single quotes and drops newlines so the text fits in a single-quoted script
-        // literal; backslashes and carriage returns are left as they are.
-        return str.Replace("'", @"\'").Replace("\n", "");
+        // Escapes backslashes and single quotes and drops line breaks so the text fits in a
+        // single-quoted script literal.
+        return str.Replace(@"\", @"\\").Replace("'", @"\'").Replace("\r", "").Replace("\n", "");
     }
 
     public string Translate(string key)

@@ -45,7 +45,7 @@ public class RenderBinary : BaseAsyncHandler {
         }
 
         SimpleAsyncResponse _response = null;
-        if(_snapshots != null) {
+        if(_snapshots != null && _key != null) {
             // Values in the bag must be byte arrays; an entry of another type makes this cast
             // throw.
             byte[] _rendered = (byte[])_snapshots[_key];

@@ -37,7 +37,7 @@ public class RenderChartJSON : BaseAsyncHandler
         }
             
         SimpleAsyncResponse response = null;
-        if (snapshotsCache != null)
+        if (snapshotsCache != null && key != null)
         {
             string chartSnapshot = (string)snapshotsCache[key];
             if (!string.IsNullOrEmpty(chartSnapshot))

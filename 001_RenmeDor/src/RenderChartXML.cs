@@ -43,7 +43,7 @@ public class RenderChartXML : BaseAsyncHandler {
         }
 
         SimpleAsyncResponse _response = null;
-        if(_snapshots != null) {
+        if(_snapshots != null && _key != null) {
             // The value must be a string; a byte-array entry in the same bag makes this cast
             // throw.
             string xmlCode = (string)_snapshots[_key];

@@ -22,7 +22,7 @@ public class RenderInterface : BaseHandler
             Hashtable bag = (Hashtable)Cache["__partImgBag"];
             if (bag == null)
             {
-                bag = new Hashtable();
+                bag = Hashtable.Synchronized(new Hashtable());
                 Cache["__partImgBag"] = bag;
             }
 
@@ -37,7 +37,7 @@ public class RenderInterface : BaseHandler
             Hashtable bag = (Hashtable)Cache["__tlbImgBag"];
             if (bag == null)
             {
-                bag = new Hashtable();
+                bag = Hashtable.Synchronized(new Hashtable());
                 Cache["__tlbImgBag"] = bag;
             }
 
@@ -61,7 +61,7 @@ public class RenderInterface : BaseHandler
         if (image == null)
         {
             image = LoadImageFromFile(_filename);
-            bag.Add(_filekey, image);
+            bag[_filekey] = image;
         }
 
         return image;

@@ -164,7 +164,7 @@ public class UnidataPage : BasePage
 
             if (_batchMode)
             {
-                foreach (int pkgId in this.PackageIds)
+                foreach (int pkgId in this.PackageIds ?? new List<int>())
                 {
                     pkgs.Add(this.LoadPackage(cn, pkgId));
                 }

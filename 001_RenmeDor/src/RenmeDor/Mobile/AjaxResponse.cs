@@ -93,19 +93,21 @@ namespace RenmeDor.Mobile
                             writer.WriteAttributeString(pair.Key, pair.Value);
                     }
 
-                    writer.WriteCData(_data);
+                    // A CDATA section cannot hold "]]>": it is split over two sections, which read
+                    // back as the same text.
+                    writer.WriteRaw("<![CDATA[" + _data.Replace("]]>", "]]]]><![CDATA[>") + "]]>");
                     writer.WriteEndElement();
                 }
                 else if (_contentType == ContentType.Exception)
                 {
                     writer.WriteStartElement("error");
-                    writer.WriteCData(_data);
+                    writer.WriteRaw("<![CDATA[" + _data.Replace("]]>", "]]]]><![CDATA[>") + "]]>");
                     writer.WriteEndElement();
                 }
                 else if (_contentType == ContentType.XML)
                 {
                     writer.WriteStartElement("xmldata");
-                    writer.WriteCData(_data);
+                    writer.WriteRaw("<![CDATA[" + _data.Replace("]]>", "]]]]><![CDATA[>") + "]]>");
                     writer.WriteEndElement();
                 }
 
