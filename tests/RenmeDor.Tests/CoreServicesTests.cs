@@ -29,7 +29,7 @@ namespace RenmeDor.Tests
         }
     }
 
-    /// <summary>What a page of the site would call: ?dump (MemoryDump), ?recalc or ?ids=1,2 (LBNotifier), then its messages.</summary>
+    /// <summary>What a page of the site would call: ?dump (MemoryDump), ?logpass (a usage-log pass), ?recalc or ?ids=1,2 (LBNotifier), then its messages.</summary>
     public class CorePage : Page
     {
         protected override void OnLoad(EventArgs e)
@@ -39,6 +39,8 @@ namespace RenmeDor.Tests
                 Response.Write(new MemoryDump().Export());
                 return;
             }
+            if (Request["logpass"] != null)
+                new PerformanceLog(GlobalCache.Current.GetConnectionString() + ";Application Name=logpass", 1, Context).Log();
             if (Request["recalc"] != null)
                 LBNotifier.NotifyEveryAnalyzerRecalc(GlobalCache.Current, this);
             if (Request["ids"] != null)
@@ -195,6 +197,24 @@ namespace RenmeDor.Tests
             List<object[]> user = site.Query("SELECT u.ProfileId, u.Device, u.Browser, u.Company, r.ReportName, r.ComponentCount, c.Name, c.Type, c.CellCount " +
                 "FROM log_users u JOIN log_reports r ON r.UserId = u.Id JOIN log_components c ON c.ReportId = r.Id WHERE u.ProfileName = 'ann'");
             Assert.Equal(new object[] { UserId("ann"), "Desktop", "Chrome", "Master", "Sales", 1, "Chart", "CubeBasedComponent", 42 }, Assert.Single(user));
+        }
+
+        [Fact]
+        public void UsageLogPassSurvivesADroppedConnection()
+        {
+            SiteClient admin = site.Client(Admin, Password);
+            admin.Get("/DynamicDefault.css.ashx");
+            using (var locker = new Npgsql.NpgsqlConnection(site.ConnectionString))
+            {
+                locker.Open();
+                new Npgsql.NpgsqlCommand("LOCK TABLE log_servers", locker, locker.BeginTransaction()).ExecuteNonQuery();
+                var pass = System.Threading.Tasks.Task.Run(() => admin.Get("/core.aspx?logpass=1"));
+                const string waiting = "FROM pg_stat_activity WHERE application_name = 'logpass' AND wait_event_type = 'Lock'";
+                for (int i = 0; i < 300 && (long)site.Scalar("SELECT COUNT(*) " + waiting) == 0; i++)
+                    Thread.Sleep(100);
+                Assert.Single(site.Query("SELECT pg_terminate_backend(pid) " + waiting));   // the pass's connection drops
+                Assert.Equal("|", pass.Result.Body);
+            }
         }
 
         [Fact]

@@ -99,7 +99,14 @@ namespace RenmeDor
              {
                  if (trans != null)
                  {
-                     trans.Rollback();
+                     // A dropped connection cannot roll back; the server discards the pass itself.
+                     try
+                     {
+                         trans.Rollback();
+                     }
+                     catch (Exception)
+                     {
+                     }
                  }
              }
              finally 
