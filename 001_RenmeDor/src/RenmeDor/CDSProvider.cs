@@ -246,10 +246,14 @@ namespace RenmeDor
                 }
             }
 
-            // If every source failed, only the last error is rethrown. If there were no failures
-            // to record, the result is simply returned.
+            // If every source failed, the last shared connection is closed and only the last error
+            // is rethrown. If there were no failures to record, the result is simply returned.
             if (!success && exLast != null)
             {
+                if (cnAdp != null)
+                {
+                    cnAdp.Close();
+                }
                 throw exLast;
             }
 

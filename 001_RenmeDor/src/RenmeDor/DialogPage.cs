@@ -94,7 +94,7 @@ namespace RenmeDor
             return null;
         }
 
-        protected virtual void InitLanguageProcessor(LanguageProcessor lp)
+        protected virtual void InitLanguageProcessor(ref LanguageProcessor lp)
         {
             if (lp == null)
             {

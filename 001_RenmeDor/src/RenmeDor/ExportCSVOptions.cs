@@ -25,9 +25,9 @@ namespace RenmeDor
 			// A key that is absent keeps the field's default. A key that is present but not "1"
 			// sets the flag to false.
 			if (q["d"]!=null)
-				Delimeter = HttpUtility.UrlDecode(q["d"]);
+				Delimeter = q["d"];
 			if (q["q"]!=null)
-				Qualifier = HttpUtility.UrlDecode(q["q"]);
+				Qualifier = q["q"];
             if (q["ich"] != null)
 				IncludeColumnHeader = q["ich"]=="1";
             if (q["chy"] != null)
@@ -37,7 +37,7 @@ namespace RenmeDor
 			if (q["ch"]!=null)
 				CellHierarchical = q["ch"] == "1";
             if (q["eu"] != null)
-                EffectiveUserName = HttpUtility.UrlDecode(q["eu"]);
+                EffectiveUserName = q["eu"];
         }
 
         public string toURL() 

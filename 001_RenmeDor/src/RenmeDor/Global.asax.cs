@@ -808,7 +808,7 @@ namespace RenmeDor
 			try
 			{
 				// Make sure the system only started once upon plural concurrent session start.
-				lock (_sessionStartLock)
+				lock (_systemStartupLock)
 				{
 					if (GOC == null)
 					{

@@ -101,16 +101,28 @@ namespace RenmeDor
 			req.ContentType = "application/x-www-form-urlencoded";
 			req.UserAgent = "Analyzer Job Engine"; // this prevents login page from redirecting
 			System.IO.StreamWriter wrt = new System.IO.StreamWriter( req.GetRequestStream() );
-			wrt.Write( postData );
-			wrt.Close();
+			try
+			{
+				wrt.Write( postData );
+			}
+			finally
+			{
+				wrt.Close();
+			}
 
 			WebResponse res = req.GetResponse();
 			if ( res != null )
 			{
 				System.IO.Stream ons = res.GetResponseStream();
 				System.IO.StreamReader ors = new System.IO.StreamReader( ons );
-				result = ors.ReadToEnd();
-				res.Close();
+				try
+				{
+					result = ors.ReadToEnd();
+				}
+				finally
+				{
+					res.Close();
+				}
 			}
 			else
 			{

@@ -34,7 +34,7 @@ namespace RenmeDor
 
         // style
         public string FontName;
-        public int FontSize;
+        public FontUnit FontSize;
         public bool Bold;
         public bool Italic;
         public string ForeColor;
@@ -72,7 +72,7 @@ namespace RenmeDor
             }
 
             FontName = style.Font.Name;
-            FontSize = Convert.ToInt32(style.Font.Size.Unit.Value);
+            FontSize = style.Font.Size;
             Bold = style.Font.Bold;
             Italic = style.Font.Italic;
             ForeColor = System.Drawing.ColorTranslator.ToHtml(style.ForeColor);

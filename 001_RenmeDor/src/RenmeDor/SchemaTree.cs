@@ -46,10 +46,10 @@ namespace RenmeDor {
         /// Adds one flat node per measure name, tagged "M", with no folder grouping or sorting.
         /// </summary>
         private void EnumMeasures(Node parentNode, string imageDir) {
-            // With a non-empty imageDir the icon comes from imageDir's parent, unlike the other
+            // With a non-empty imageDir the icon sits directly under imageDir, unlike the other
             // icons, which sit under imageDir/designer. For example, "img/x" gives
-            // "img/x/../measure.svg".
-            string imgUrl = imageDir.Equals(string.Empty) ? "../../../images/measure.svg" : imageDir + "/../measure.svg";
+            // "img/x/measure.svg".
+            string imgUrl = imageDir.Equals(string.Empty) ? "../../../images/measure.svg" : imageDir + "/measure.svg";
 
             foreach (string memberName in _schema.Measures) {
                 Node node = new Node();
