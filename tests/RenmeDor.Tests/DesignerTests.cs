@@ -67,6 +67,15 @@ namespace RenmeDor.Tests
             XElement.Parse(xml).Elements(element).Select(e => (string)e.Attribute(attribute)).ToArray();
 
         [Fact]
+        public void TokenSourcesReadTheCatalogAsked()
+        {
+            Client();
+            site.Execute("INSERT INTO DataSources (DataSrcId, DataSrcName, SourceType, ServerName, InitialCatalog, FolderId, OwnerId, RefreshToken) VALUES (33, 'Token', 3, 'localhost', 'Sales DB', 4, 1, 't') ON CONFLICT DO NOTHING");
+            Assert.Equal("Headcount|Department", site.Run(() => string.Join(",", DataCenter.QueryMeasures(new BasePage(), 33, "HR DB", "Staff"))
+                + "|" + string.Join(",", DataCenter.QueryLevels(new BasePage(), 33, "HR DB", "Staff", "Department"))));
+        }
+
+        [Fact]
         public void SchemaIsBrowsedFromTheCatalogAndTheCubeFile()
         {
             site.AddAccount("bob", "pw-bob");

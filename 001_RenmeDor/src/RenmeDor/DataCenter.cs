@@ -210,7 +210,7 @@ namespace RenmeDor
             }
             else
             {
-                ci = sr.CreateConnectionInfo(ds.ServerName, ds.InitialCatalog, ds.RefreshToken, ds.CertType == CertificationType.CustomAssertion);
+                ci = sr.CreateConnectionInfo(ds.ServerName, catalogName, ds.RefreshToken, ds.CertType == CertificationType.CustomAssertion);
             }
             SchemaMemberCollection members = sr.QueryChildren(ci, cubeName, SchemaMemberType.Other, "Measures", "");
             string[] items = new string[members.Count];
@@ -240,7 +240,7 @@ namespace RenmeDor
             }
             else
             {
-                ci = sr.CreateConnectionInfo(ds.ServerName, ds.InitialCatalog, ds.RefreshToken, ds.CertType == CertificationType.CustomAssertion);
+                ci = sr.CreateConnectionInfo(ds.ServerName, catalogName, ds.RefreshToken, ds.CertType == CertificationType.CustomAssertion);
             }
             SchemaMemberCollection members = sr.QueryChildren(ci, cubeName, SchemaMemberType.Other, "cubeprops", "");
             Pair[] items = new Pair[members.Count];
@@ -267,7 +267,7 @@ namespace RenmeDor
             }
             else
             {
-                ci = sr.CreateConnectionInfo(ds.ServerName, ds.InitialCatalog, ds.RefreshToken, ds.CertType == CertificationType.CustomAssertion);
+                ci = sr.CreateConnectionInfo(ds.ServerName, catalogName, ds.RefreshToken, ds.CertType == CertificationType.CustomAssertion);
             }
             SchemaMemberCollection members = sr.QueryChildren(ci, cubeName, SchemaMemberType.Other, "dimensions", "");
             string[] items = new string[members.Count];
@@ -288,7 +288,7 @@ namespace RenmeDor
             }
             else
             {
-                ci = sr.CreateConnectionInfo(ds.ServerName, ds.InitialCatalog, ds.RefreshToken, ds.CertType == CertificationType.CustomAssertion);
+                ci = sr.CreateConnectionInfo(ds.ServerName, catalogName, ds.RefreshToken, ds.CertType == CertificationType.CustomAssertion);
             }
             SchemaMemberCollection members = sr.QueryChildren(ci, cubeName, SchemaMemberType.Other, "hierarchies", "");
             string[] items = new string[members.Count];
@@ -313,7 +313,7 @@ namespace RenmeDor
             }
             else
             {
-                ci = sr.CreateConnectionInfo(ds.ServerName, ds.InitialCatalog, ds.RefreshToken, ds.CertType == CertificationType.CustomAssertion);
+                ci = sr.CreateConnectionInfo(ds.ServerName, catalogName, ds.RefreshToken, ds.CertType == CertificationType.CustomAssertion);
             }
             ci.IgnoreDSOQuery = true;
 
@@ -340,7 +340,7 @@ namespace RenmeDor
             }
             else
             {
-                ci = sr.CreateConnectionInfo(ds.ServerName, ds.InitialCatalog, ds.RefreshToken, ds.CertType == CertificationType.CustomAssertion);
+                ci = sr.CreateConnectionInfo(ds.ServerName, catalogName, ds.RefreshToken, ds.CertType == CertificationType.CustomAssertion);
             }
             ci.IgnoreDSOQuery = true;
 
