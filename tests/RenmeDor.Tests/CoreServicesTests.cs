@@ -221,6 +221,10 @@ namespace RenmeDor.Tests
             Assert.Equal(new[] { "Contoso", "12", "0", "SN-1", "" }, new[] { "CompanyName", "EmployeeNum", "PUNumFuture", "SerialNumber", "RequestCode" }.Select(k => values[k]));
             Assert.Equal(new[] { "ClientInfo", "SerialNumber", "RequestCode" }, reg.Elements().Select(e => e.Name.LocalName));
         }
+
+        [Fact]
+        public void ProxiesInvokeTheOverloadTheArgumentsName() =>
+            Assert.Equal("007|7", new ObjectProxy(7).InvokeAncestor("ToString", new object[] { "D3" }) + "|" + new ObjectProxy(7).InvokeAncestor("ToString", null));
     }
 
     [Serializable]

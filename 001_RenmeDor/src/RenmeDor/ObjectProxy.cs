@@ -71,7 +71,7 @@ namespace RenmeDor
 
         public object InvokeAncestor(string methodName, object[] parameters)
         {
-            MethodInfo md = _target.GetType().GetMethod(methodName, new Type[] { });
+            MethodInfo md = _target.GetType().GetMethod(methodName, parameters == null ? new Type[] { } : Type.GetTypeArray(parameters));
             return md == null ? null : md.Invoke(_target, parameters);
         }
     }
