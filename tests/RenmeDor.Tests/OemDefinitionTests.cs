@@ -89,5 +89,29 @@ namespace RenmeDor.Tests
             Assert.Empty(call("ListReportNullRefDataSources", $"<reportId>{source}</reportId>").Elements());
             Assert.Equal(1L, site.Scalar("SELECT COUNT(*) FROM DataSources WHERE DataSrcId = 32"));
         }
+
+        /// <summary>Empties the catalog of a saved report's parts (in the hosted application).</summary>
+        public static void ClearCatalog(int reportId)
+        {
+            using (var cn = GlobalCache.Current.GetConnection())
+            {
+                var report = new DataLayer.Report { Connection = cn, Id = reportId, Binder = new DeserializationBinder() };
+                report.Load();
+                foreach (Dashboard.StdInterface.CubeBasedComponent c in report.Container.ComponentsInContainer)
+                    c.CatalogName = "";
+                report.Update();
+            }
+        }
+
+        [Fact]
+        public void PartsWithNoCatalogChangeTheirCube()
+        {
+            var call = OemReportTests.OemSignIn(site, "administrator", "RenmeDor!1");
+            int report = OemReportTests.SavedSalesReport(call, "No catalog", 2);
+            site.Invoke(typeof(OemDefinitionTests), "ClearCatalog", report);
+            Ok(call("ChangeReportComponentDataSource", $"<reportId>{report}</reportId><filter><DataSourceId>30</DataSourceId></filter><newCds><CubeName>Budget</CubeName></newCds>"));
+            Assert.Equal("30  Budget", string.Join("|", call("GetReportComponentDataSources", $"<reportId>{report}</reportId>").Elements()
+                .Select(e => Field(e, "DataSourceId") + " " + Field(e, "DatabaseName") + " " + Field(e, "CubeName"))));
+        }
     }
 }

@@ -229,11 +229,10 @@ namespace RenmeDor {
                     ArrayList toModify = new ArrayList();
 
                     foreach (ComponentDataSource compCds in compCdss) {
-                        // An empty database matches any database, but only an empty cube is
-                        // handled; a partial match with a non-empty cube changes nothing.
+                        // An empty database or cube matches any database or cube.
                         if (oldDataSrcId == compCds.DataSourceId)
                             if (oldDatabase == "" || oldDatabase == compCds.CatalogName)
-                                if (oldCube == "")
+                                if (oldCube == "" || oldCube == compCds.DataObjectName)
                                     toModify.Add(new ComponentDataSource(compCds.DataSourceId, compCds.CatalogName, compCds.DataObjectName));
                     }
 
