@@ -205,6 +205,9 @@ namespace RenmeDor.Tests
             Assert.Equal("XLS", string.Join(",", site.Query("SELECT Type FROM ExportLogs").Select(r => r[0])));
             string backup = Directory.GetFiles(Path.Combine(site.SitePath, "log"), "Export*.log").Single();
             Assert.Equal(2, XDocument.Load(backup).Root.Elements("ExportLogs").Count());
+
+            string views = Encoding.ASCII.GetString(Post("/services/FileExporter.aspx", reportId, "pdf", "partcol_MultiView4").Bytes);
+            Assert.True(views.Contains("/Count 2") && views.Contains("(USA) Tj") && views.Contains("(2024) Tj"), views);
         }
     }
 }

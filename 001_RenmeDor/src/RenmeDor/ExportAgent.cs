@@ -52,8 +52,8 @@ namespace RenmeDor
                 if (toPng)
                 {
                     using (MemoryStream ms2 = new MemoryStream())
+                    using (System.Drawing.Image img = System.Drawing.Image.FromStream(ms))
                     {
-                        System.Drawing.Image img = System.Drawing.Image.FromStream(ms);
                         img.Save(ms2, System.Drawing.Imaging.ImageFormat.Png);
                         byte[] bytes2 = ms2.ToArray();
                         if(toUrl)
@@ -1395,7 +1395,7 @@ namespace RenmeDor
             foreach (ContainerColumn column in container.ColumnsInContainer)
             {
                 Sheet sheet = FindSheetById(column.Row.SheetId);
-                if (isPartNeedRender(partId, column, sheet, currentOptions))
+                if (isPartNeedRender(partId, column, sheet, currentOptions) && !column.InnerComponent.GetType().Name.Equals("ReportFilter"))
                 {
                     System.Collections.Hashtable backups = SaveAnalyzerParam(container, type, sheet, currentOptions);
                     prefetchSheet(sheet, true);
@@ -1407,18 +1407,21 @@ namespace RenmeDor
                             ObjectProxy op1 = new ObjectProxy(c);
                             List<int> visibleSheets = (List<int>)op1["VisibleSheets"];
                             int currentSheetId = (int)op1["CurrentSheet"];
+                            // Each visible sub-sheet takes its own page (the count++ below passes the last one).
+                            Array.Resize(ref result, result.Length + visibleSheets.Count - 1);
                             try
                             {
                                 foreach (int id in visibleSheets)
                                 {
                                     op1["CurrentSheet"] = id;
-                                    result[count] = RenderPartHTML(sheet, sheet.Name, c, currentOptions);
+                                    result[count++] = RenderPartHTML(sheet, sheet.Name, c, currentOptions);
                                 }
                             }
                             finally
                             {
                                 op1["CurrentSheet"] = currentSheetId;
                             }
+                            count--;
                         }
                         else
                         {
