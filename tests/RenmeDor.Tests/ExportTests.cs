@@ -208,6 +208,7 @@ namespace RenmeDor.Tests
 
             string views = Encoding.ASCII.GetString(Post("/services/FileExporter.aspx", reportId, "pdf", "partcol_MultiView4").Bytes);
             Assert.True(views.Contains("/Count 2") && views.Contains("(USA) Tj") && views.Contains("(2024) Tj"), views);
+            call("ChangeSystemLogPolicy", "<policy><MaxRecords>0</MaxRecords></policy>");
         }
     }
 }
