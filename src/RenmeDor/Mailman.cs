@@ -6,8 +6,8 @@ namespace RenmeDor
 {
     /// <summary>
     /// services/Mailman.aspx: mails the posted report (its sheet sheetIndex, or all sheets for -1) to
-    /// the recipients, attached as the format FMT asks (an AttachmentType), and answers "OK" or the
-    /// error text.
+    /// the recipients, attached as the format FMT asks (an AttachmentType) unless isAttachReport is
+    /// False, its parts in the body when isPartsInLine is True, and answers "OK" or the error text.
     /// </summary>
     public class Mailman : ServicePage
     {
@@ -27,18 +27,26 @@ namespace RenmeDor
                 using (MailMessage message = ReportMail.Message(Request.Form["fromEmail"], Request.Form["fromDisplay"], Request.Form["recipients"], Request.Form["subject"], Request.Form["body"]))
                 {
                     ReportMail mail = new ReportMail(this, container, options);
+                    if (Request.Form["isPartsInLine"] == bool.TrueString)
+                    {
+                        message.Body = mail.Html();
+                        message.IsBodyHtml = true;
+                    }
                     AttachmentType type = (AttachmentType)int.Parse(Request.Form["FMT"] ?? "0");
-                    if (type == AttachmentType.MHT)
+                    if (Request.Form["isAttachReport"] != bool.FalseString)
                     {
-                        mail.AttachMht(message, name);
-                    }
-                    if (type == AttachmentType.Excel || type == AttachmentType.ExcelPDF)
-                    {
-                        mail.Attach(message, ExportAgent.Type.EXCEL, null, name);
-                    }
-                    if (type == AttachmentType.PDF || type == AttachmentType.ExcelPDF)
-                    {
-                        mail.Attach(message, ExportAgent.Type.PDF, null, name);
+                        if (type == AttachmentType.MHT)
+                        {
+                            mail.AttachMht(message, name);
+                        }
+                        if (type == AttachmentType.Excel || type == AttachmentType.ExcelPDF)
+                        {
+                            mail.Attach(message, ExportAgent.Type.EXCEL, null, name);
+                        }
+                        if (type == AttachmentType.PDF || type == AttachmentType.ExcelPDF)
+                        {
+                            mail.Attach(message, ExportAgent.Type.PDF, null, name);
+                        }
                     }
                     ReportMail.Send(message);
                 }

@@ -128,9 +128,10 @@ namespace RenmeDor.Tests
             Assert.DoesNotContain("Bikes", mht);
 
             mail = site.ReceiveAsync();
-            Assert.Equal("OK", Send("SendMail3Options", "ann@acme.example", -1, "<isAttachReport>true</isAttachReport><isPartsInLine>false</isPartsInLine><attachmentType>PDF</attachmentType>"));
+            Assert.Equal("OK", Send("SendMail3Options", "ann@acme.example", -1, "<isAttachReport>true</isAttachReport><isPartsInLine>true</isPartsInLine><attachmentType>PDF</attachmentType>"));
             Assert.True(mail.Wait(20000));
-            Assert.Contains("<th>Bikes</th><td>14,600.00</td>", Attachment(mail.Result, "Sales.mht"));
+            Assert.Contains("<th>Bikes</th><td>14,600.00</td>", mail.Result);
+            Assert.Contains("(Bikes) Tj", Attachment(mail.Result, "Sales.pdf"));
 
             mail = site.ReceiveAsync();
             Assert.Equal("OK", Send("SendMailAdvance", "ann@acme.example", -1, "<format>3</format><LeadingSpace>false</LeadingSpace><IncludeFilter>true</IncludeFilter><IsExportExcel2007>true</IsExportExcel2007>"

@@ -61,6 +61,9 @@ namespace RenmeDor
             }
         }
 
+        // The attach-report and inline-parts choices of SendMail3Options, posted after the export options.
+        private string mailOptions = string.Empty;
+
         [WebMethod(MessageName = "SendMail")]
         public string SendMail(string username, string password, int reportId, string language, string recipients, string subject, string body, string fromDisplay, string fromEmail, int sheetIndex, string attachFileName)
         {
@@ -72,8 +75,9 @@ namespace RenmeDor
         public string SendMail(string username, string password, int reportId, string language, string recipients, string subject, string body, string fromDisplay, string fromEmail, int sheetIndex, string attachFileName,
                                 bool isAttachReport, bool isPartsInLine, AttachmentType attachmentType)
         {
+            mailOptions = "&isAttachReport=" + isAttachReport + "&isPartsInLine=" + isPartsInLine;
             return SendMailAdvance(username, password, reportId, language, recipients, subject, body, fromDisplay, fromEmail, sheetIndex, attachFileName,
-                0, true, true, true, true, 95, true, true, true, "A4", -1, 0.75f, 0.5f, 0.5f, 0.5f);
+                (int)attachmentType, true, true, true, true, 95, true, true, true, "A4", -1, 0.75f, 0.5f, 0.5f, 0.5f);
         }
 
         [WebMethod(MessageName = "SendMailAdvance")]
@@ -120,7 +124,7 @@ namespace RenmeDor
                 sb.Append("&PML=" + PdfMarginLeft.ToString());
                 sb.Append("&PMB=" + PdfMarginBottom.ToString());
                 sb.Append("&PMR=" + PdfMarginRight.ToString());
-                postData += sb.ToString();
+                postData += sb.ToString() + mailOptions;
 
                 HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(serviceUrl);
 
