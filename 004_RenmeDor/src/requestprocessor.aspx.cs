@@ -303,7 +303,7 @@ namespace RenmeDor
 				}
 			}
 			
-			Hashtable colls = new Hashtable ();
+			System.Collections.Specialized.OrderedDictionary colls = new System.Collections.Specialized.OrderedDictionary ();
 
 			foreach (SchemaMember member in list) {
 				List<SchemaMember> temp = (List<SchemaMember>)colls [member.Icon];
@@ -1146,7 +1146,7 @@ namespace RenmeDor
 					ContainerColumn viewColumn = null;
 					foreach (ContainerColumn col in designer.ColumnsInCurrentSheet)
 					{
-						if (col.InnerComponent.GetType().Name.Equals("MetricsViewer"))
+						if (col.InnerComponent != null && col.InnerComponent.GetType().Name.Equals("MetricsViewer"))
 						{
 							viewColumn = col.Row.NewColumn (col, false);
 							break;
@@ -1259,8 +1259,8 @@ namespace RenmeDor
 					else
 						Utility.SetPropertyValue (viewColumn.InnerComponent, "ContentHtml",
 							HttpUtility.UrlDecode(parameters[4]));
+					this.GetComponentXml (viewColumn.InnerComponent);
 				}
-				this.GetComponentXml (viewColumn.InnerComponent);
 			}
 		}
 
@@ -1596,7 +1596,7 @@ namespace RenmeDor
 			{
 				DashboardContainer designer = (DashboardContainer)container;
 				ContainerColumn column = designer.FindColumnById (parameters[1]);
-				if (column != null && column.InnerComponent.CanRedraw)
+				if (column != null && column.InnerComponent != null && column.InnerComponent.CanRedraw)
 				{
 					column.InnerComponent.ClientHeight = int.Parse (parameters[2]);
 					column.InnerComponent.ClientWidth = int.Parse (parameters[3]);
@@ -1616,7 +1616,7 @@ namespace RenmeDor
 				designer.ActivePage = this;
 
 				ContainerColumn column = designer.FindColumnById (parameters[1]);
-				if (column != null && column.InnerComponent.CanRedraw)
+				if (column != null && column.InnerComponent != null && column.InnerComponent.CanRedraw)
 				{
 					if ( parameters.Length > 2 )
 					{
@@ -2383,11 +2383,12 @@ namespace RenmeDor
 			if (this.RequestParams != null)
 			{
 				string[] parameters = this.RequestParams.Split(':');
-				if (parameters.Length > 0)
+				// Most commands carry the dashboard id first; component, web-link and save requests carry it second.
+				for (int i = 0; i < parameters.Length && i < 2 && lockTarget == this.CurrentSession; i++)
 				{
 					try
 					{
-						Guid dashboardId = new Guid (parameters[0]);
+						Guid dashboardId = new Guid (parameters[i]);
 						object container = this.CurrentSession.Designers[dashboardId];
 						if (container != null)
 						{
