@@ -144,9 +144,10 @@ namespace RenmeDor.Tests
             Assert.DoesNotContain("Bikes", mht);
 
             mail = site.ReceiveAsync();
-            Assert.Equal("OK", Send("SendMail3Options", "ann@acme.example", -1, "<isAttachReport>true</isAttachReport><isPartsInLine>false</isPartsInLine><attachmentType>PDF</attachmentType>"));
+            Assert.Equal("OK", Send("SendMail3Options", "ann@acme.example", -1, "<isAttachReport>true</isAttachReport><isPartsInLine>true</isPartsInLine><attachmentType>PDF</attachmentType>"));
             Assert.True(mail.Wait(20000));
-            Assert.Contains("<th>Bikes</th><td>14,600.00</td>", Attachment(mail.Result, "Sales.mht"));
+            Assert.Contains("<th>Bikes</th><td>14,600.00</td>", mail.Result);
+            Assert.Contains("(Bikes) Tj", Attachment(mail.Result, "Sales.pdf"));
 
             mail = site.ReceiveAsync();
             Assert.Equal("OK", Send("SendMailAdvance", "ann@acme.example", -1, "<format>3</format><LeadingSpace>false</LeadingSpace><IncludeFilter>true</IncludeFilter><IsExportExcel2007>true</IsExportExcel2007>"
@@ -221,6 +222,10 @@ namespace RenmeDor.Tests
             Assert.Equal("XLS", string.Join(",", site.Query("SELECT Type FROM ExportLogs").Select(r => r[0])));
             string backup = Directory.GetFiles(Path.Combine(site.SitePath, "log"), "Export*.log").Single();
             Assert.Equal(2, XDocument.Load(backup).Root.Elements("ExportLogs").Count());
+
+            string views = Encoding.ASCII.GetString(Post("/services/FileExporter.aspx", reportId, "pdf", "partcol_MultiView4").Bytes);
+            Assert.True(views.Contains("/Count 2") && views.Contains("(USA) Tj") && views.Contains("(2024) Tj"), views);
+            call("ChangeSystemLogPolicy", "<policy><MaxRecords>0</MaxRecords></policy>");
         }
     }
 }
