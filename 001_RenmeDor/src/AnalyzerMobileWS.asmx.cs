@@ -114,7 +114,10 @@ public class AnalyzerMobileWS : Analyzer2005
 		try
 		{
 			ReportInstance instance = new ReportInstance(item.InstanceId, item.ReportId);
-			this.CloseReport(context, instance, saveBeforeClose);
+			// CloseReport reports a failure in the instance it returns, not by throwing.
+			ReportInstance closed = this.CloseReport(context, instance, saveBeforeClose);
+			if (!closed.Success)
+				throw new Exception(closed.Message);
 		}
 		catch (Exception ex)
 		{

@@ -100,6 +100,8 @@ namespace RenmeDor.Tests
             Assert.NotNull(site.Invoke(typeof(Probe), "RenderInstance", inst));
             Ok(Call(client, "CloseReportMobile", context + $"<item><InstanceId>{inst}</InstanceId><ReportId>{reportId}</ReportId></item><saveBeforeClose>false</saveBeforeClose>", MobileWS, MobileNs));
             Assert.Null(site.Invoke(typeof(Probe), "RenderInstance", inst));
+            XElement again = Call(client, "CloseReportMobile", context + $"<item><InstanceId>{inst}</InstanceId><ReportId>{reportId}</ReportId></item><saveBeforeClose>false</saveBeforeClose>", MobileWS, MobileNs);
+            Assert.Equal("false|Report instance not found.", Field(again, "Success") + "|" + Field(again, "Message"));
             Assert.Equal("false", Field(Call(client, "CloseReportMobile", context + "<saveBeforeClose>false</saveBeforeClose>", MobileWS, MobileNs), "Success"));
         }
 
