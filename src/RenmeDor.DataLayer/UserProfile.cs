@@ -99,26 +99,37 @@ namespace RenmeDor.DataLayer
             ArrayList roles = new ArrayList();
             ArrayList pending = new ArrayList { Id };
             RoleMemberType memberType = RoleMemberType.User;
-            while (pending.Count > 0)
+            // A cached profile is shared by its user's sessions, which each set Connection to their own:
+            // the roles are read on a connection of this call's own.
+            using (OleDbConnection cn = new OleDbConnection(Connection.ConnectionString))
             {
-                ArrayList next = new ArrayList();
-                foreach (int memberId in pending)
+                cn.Open();
+                while (pending.Count > 0)
                 {
-                    using (OleDbDataReader r = CreateCommand("SELECT RoleId FROM RoleMembers WHERE MemberId = ? AND MemberType = ?", memberId, (int)memberType).ExecuteReader())
+                    ArrayList next = new ArrayList();
+                    foreach (int memberId in pending)
                     {
-                        while (r.Read())
+                        using (OleDbCommand cmd = new OleDbCommand("SELECT RoleId FROM RoleMembers WHERE MemberId = ? AND MemberType = ?", cn))
                         {
-                            int roleId = r.GetInt32(0);
-                            if (!roles.Contains(roleId))
+                            cmd.Parameters.AddWithValue("?", memberId);
+                            cmd.Parameters.AddWithValue("?", (int)memberType);
+                            using (OleDbDataReader r = cmd.ExecuteReader())
                             {
-                                roles.Add(roleId);
-                                next.Add(roleId);
+                                while (r.Read())
+                                {
+                                    int roleId = r.GetInt32(0);
+                                    if (!roles.Contains(roleId))
+                                    {
+                                        roles.Add(roleId);
+                                        next.Add(roleId);
+                                    }
+                                }
                             }
                         }
                     }
+                    pending = inherited ? next : new ArrayList();
+                    memberType = RoleMemberType.Role;
                 }
-                pending = inherited ? next : new ArrayList();
-                memberType = RoleMemberType.Role;
             }
             return roles;
         }
