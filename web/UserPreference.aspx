@@ -1,4 +1,4 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="userpreference.2.aspx.cs" Inherits="RenmeDor.UserPreference" %>
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="UserPreference.aspx.cs" Inherits="RenmeDor.UserPreference" %>
 <%@ Register Src="~/dashboard/dialogs/report/ExportOptionCtrl.ascx" TagName="ExportOptionCtrl" TagPrefix="uc1" %>
 
 <!DOCTYPE HTML PUBLIC "-//W3C//DTD HTML 4.0 Transitional//EN" >

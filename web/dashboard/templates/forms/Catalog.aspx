@@ -1,4 +1,4 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="Catalog.aspx.cs" Inherits="dashboard_templates_forms_Catalog" %>
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="dashboard_templates_forms_Catalog.aspx.cs" Inherits="dashboard_templates_forms_Catalog" %>
 <%@ Register Assembly="UIControls" Namespace="UIControls" TagPrefix="ui" %>
 
 <!DOCTYPE html>

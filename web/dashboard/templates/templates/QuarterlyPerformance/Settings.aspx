@@ -1,4 +1,4 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="Settings.aspx.cs" Inherits="dashboard_templates_templates_QuarterlyPerformance_Settings" %>
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="dashboard_templates_templates_QuarterlyPerformance_Settings.aspx.cs" Inherits="dashboard_templates_templates_QuarterlyPerformance_Settings" %>
 <%@ Register Assembly="UIControls" Namespace="UIControls" TagPrefix="cc1" %>
 
 <!DOCTYPE html PUBLIC "-//W3C//DTD XHTML 1.0 Transitional//EN" "http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd">
