@@ -176,7 +176,7 @@ public class dashboard_templates_templates_QuarterlyPerformance_Settings : Templ
 
             pivotTable.Caption = Translation["_tableTitle"];
             // Axes are set before the merge and before the measures that follow depend on them.
-            pivotTable.InitializeAxes((object[])pt.ToParameter());
+            pivotTable.InitializeAxes(pt.ToParameter());
 
             if (merger != null)
                 merger.Merge();
@@ -207,11 +207,11 @@ public class dashboard_templates_templates_QuarterlyPerformance_Settings : Templ
                 // Quarter length counts both ends, hence the + 1: 1 April to 30 June is 90 days.
                 IMdxFormulaMember totalDays = pivotTable.AddSimpleCalculation(Translation["_totalDays"], lastDay.Name, firstDay.Name, "-", false, true, 1, "+");
                 // Days passed also counts the first day: data up to 1 April gives 1 day.
-                IMdxFormulaMember haveDays = pivotTable.AddSimpleCalculation(Translation["_daysPassed"], lastDataDay.Name, firstDay.Name, "-", false, true, 1, "+");
+                IMdxFormulaMember daysPassed = pivotTable.AddSimpleCalculation(Translation["_daysPassed"], lastDataDay.Name, firstDay.Name, "-", false, true, 1, "+");
 
                 // Expected achievement by now is the part of the quarter gone by; each actual rate
                 // is compared with it.
-                IMdxFormulaMember achTarget = pivotTable.AddSimpleCalculation(Translation["_achTarget"], haveDays.Name, totalDays.Name, "/", true, false, 0, "");
+                IMdxFormulaMember achTarget = pivotTable.AddSimpleCalculation(Translation["_achTarget"], daysPassed.Name, totalDays.Name, "/", true, false, 0, "");
 
                 IMdxUserDefinedMember sply = pivotTable.AddMdxCalculation(Translation["_sply"], String.Format(_spLastYear, time, timeYear.Caption, measureComponent.FullName), "", "", 10, true);
                 IMdxFormulaMember achRateLastYear = pivotTable.AddSimpleCalculation(Translation["_achRateLY"], measureComponent.Name, sply.Name, "/", true, false, 0, "");
@@ -220,11 +220,11 @@ public class dashboard_templates_templates_QuarterlyPerformance_Settings : Templ
                 IMdxFormulaMember prevRate = pivotTable.AddSimpleCalculation(Translation["_prevAchRate"], measureComponent.Name, prev.Name, "/", true, false, 0, "");
 
                 // Day counts are styled with 0 decimals and the four rates with 2.
-                pivotTable.SetStyle("", false, 0, totalDays, haveDays);
+                pivotTable.SetStyle("", false, 0, totalDays, daysPassed);
                 pivotTable.SetStyle("", true, 2, ach, achTarget, achRateLastYear, prevRate);
 
                 // Measure order in the table; every created member is listed.
-                pivotTable.ReorderMeasures(lastYear, measureComponent, target, ach, achTarget, sply, achRateLastYear, prev, prevRate, firstDay, lastDataDay, lastDay, totalDays, haveDays);
+                pivotTable.ReorderMeasures(lastYear, measureComponent, target, ach, achTarget, sply, achRateLastYear, prev, prevRate, firstDay, lastDataDay, lastDay, totalDays, daysPassed);
 
                 // Red marks a rate that falls behind the share of the quarter already passed.
                 pivotTable.AddSimpleAlert("Neg1", ach.Name, "<", achTarget.Name, Color.FromArgb(255, 0, 0));
