@@ -78,27 +78,27 @@ namespace RenmeDor
             XmlNodeList homePages = doc.SelectNodes("//HomePages/HomePage");
             foreach(XmlNode node in homePages)
             {
-                string selectStr = node.Attributes["Id"].Value;
+                string homePageId = node.Attributes["Id"].Value;
                 // The home page with Id "0" is offered only to IT users. Id "4" also requires a
                 // power user and a data-package site, with RemoveDataPackageLink off.
-                if( (!selectStr.Equals("0")) || IsITUser )
+                if( (!homePageId.Equals("0")) || IsITUser )
                 {
-                    if (selectStr.Equals("4"))
+                    if (homePageId.Equals("4"))
                         if ((!IsPowerUser) || 
                             (!GOC.SiteConfiguration.IsDataPackage) ||
                             AppKeyReader.GetBool("RemoveDataPackageLink"))
                             continue;
                     // Each HomePage needs a DisplayName for the current profile language;
-                    // otherwise node1 is null and the next line throws.
-                    XmlNode node1 = node.SelectSingleNode(string.Format("DisplayName[@LangId=\"{0}\"]", CurrentSession.Profile.PreferedLanguage));
-                    ddlDefaultHomePage.Items.Add(new ListItem(node1.Attributes["Text"].Value, node.Attributes["Id"].Value));
+                    // otherwise displayName is null and the next line throws.
+                    XmlNode displayName = node.SelectSingleNode(string.Format("DisplayName[@LangId=\"{0}\"]", CurrentSession.Profile.PreferedLanguage));
+                    ddlDefaultHomePage.Items.Add(new ListItem(displayName.Attributes["Text"].Value, node.Attributes["Id"].Value));
                 }
             }
 
-            CultureInfo[] cult = SiteConfig.GetCultures();
-            foreach(CultureInfo op in cult)
+            CultureInfo[] cultures = SiteConfig.GetCultures();
+            foreach(CultureInfo culture in cultures)
             {
-                ddlCurrentFormat.Items.Add(new ListItem(op.DisplayName, op.LCID.ToString()));
+                ddlCurrentFormat.Items.Add(new ListItem(culture.DisplayName, culture.LCID.ToString()));
             }
         }
 
@@ -118,13 +118,13 @@ namespace RenmeDor
             // no branch and keeps the stored size.
             switch( profile.ReportFontSize )
             {
-                case 0:
+                case (int)ReportFont.FontSize.Default:
                     rdoFontDefault.Checked = true;
                     break;
-                case 1:
+                case (int)ReportFont.FontSize.Medium:
                     rdoFontMedium.Checked = true;
                     break;
-                case 2:
+                case (int)ReportFont.FontSize.Large:
                     rdoFontLarge.Checked = true;
                     break;
             }
@@ -217,15 +217,15 @@ namespace RenmeDor
             profile.ChartDefaultFont = txtChartDefaultFont.SelectedValue;
             if( rdoFontDefault.Checked )
             {
-                profile.ReportFontSize = 0;
+                profile.ReportFontSize = (int)ReportFont.FontSize.Default;
             }
             else if( rdoFontMedium.Checked )
             {
-                profile.ReportFontSize = 1;
+                profile.ReportFontSize = (int)ReportFont.FontSize.Medium;
             }
             else if( rdoFontLarge.Checked )
             {
-                profile.ReportFontSize = 2;
+                profile.ReportFontSize = (int)ReportFont.FontSize.Large;
             }
 
             // Stored as an int flag: 1 for checked, 0 for unchecked.
@@ -365,8 +365,8 @@ namespace RenmeDor
                 this.txtChartDefaultFont.Items.Add(new ListItem(string.Empty, string.Empty));
                 // AvailableFonts is a comma-separated list; each entry serves as both display text
                 // and value.
-                string[] tmp = RenmeDor.Dashboard.StdInterface.FusionAttributeDefinitions.Current.AvailableFonts.Split(',');
-                foreach (string s in tmp)
+                string[] fonts = RenmeDor.Dashboard.StdInterface.FusionAttributeDefinitions.Current.AvailableFonts.Split(',');
+                foreach (string s in fonts)
                 {
                     this.txtChartDefaultFont.Items.Add(new ListItem(s, s));
                 }
@@ -406,11 +406,11 @@ namespace RenmeDor
             // Computed before SaveConfig, because SaveConfig overwrites
             // CurrentSession.Profile.PreferedLanguage; compared afterwards, this would always be
             // false.
-            bool lang = CurrentSession.Profile.PreferedLanguage != Convert.ToInt16 (ddlPreferedLanguage.SelectedValue);
+            bool languageChanged = CurrentSession.Profile.PreferedLanguage != Convert.ToInt16 (ddlPreferedLanguage.SelectedValue);
             SaveConfig();
             
             
-            if (lang)
+            if (languageChanged)
             {
                 // change confirmation message show on code behind due to language selection has just changed
                 LanguageProcessor lp = new LanguageProcessor () { UserControlName = "Notification", CurrentLanguage = this.CurrentLanguage };
