@@ -92,7 +92,7 @@ namespace RenmeDor.OEMServices
 						throw new Exception("Access denied: Incorrect permission.");
 				}
 
-				DashboardContainer container = (DashboardContainer)r.Container;
+				DashboardContainer container = r.Container;
 				container.Report = r;
 
 				// assign report filter
@@ -203,7 +203,7 @@ namespace RenmeDor.OEMServices
 			if(tempInstance == null)
 				throw new Exception("Report instance not found.");
 
-			DashboardContainer container = (DashboardContainer)tempInstance.Report.Container;
+			DashboardContainer container = tempInstance.Report.Container;
 			if(dataSourceOnly)
 			{
 				tempInstance.Visibilities.First = false;
@@ -788,7 +788,7 @@ namespace RenmeDor.OEMServices
 				tempInstance.ReportFilter = members;
 				if(tempInstance.Report != null && tempInstance.Report.Container != null)
 				{
-					DashboardContainer container = (DashboardContainer)tempInstance.Report.Container;
+					DashboardContainer container = tempInstance.Report.Container;
 					if(MetaHelper.ContainsCubeBasedComponent(container))
 					{
 						container.ReportFilter = members;
@@ -876,7 +876,7 @@ namespace RenmeDor.OEMServices
 
 				// retrieve relative report instance
 				rep = tempInstance.Report;
-				DashboardContainer dc = (DashboardContainer)rep.Container;
+				DashboardContainer dc = rep.Container;
 		
 				// record original settings
 				orgRid		= rep.Id;
@@ -927,7 +927,7 @@ namespace RenmeDor.OEMServices
 					rep.Name = orgName;
 					rep.ParentId = orgParentId;
 					rep.OwnerId = orgOwnerId;
-					((DashboardContainer)rep.Container).Id = orgGuid;
+					rep.Container.Id = orgGuid;
 				}
 			}
 		}

@@ -39,7 +39,7 @@ namespace RenmeDor.OEMServices
 
 				string base64 = (string)Session["Definition64:" + handle];
 				parent.Definition = new MemoryStream(Convert.FromBase64String(base64));
-				((DashboardContainer)parent.Container).Id = Guid.NewGuid();
+				parent.Container.Id = Guid.NewGuid();
 				parent.Insert();
 
 				return new BaseState(true);
@@ -92,7 +92,7 @@ namespace RenmeDor.OEMServices
 				string base64 = (string)Session["Definition64:" + handle];
 				report.Definition = new MemoryStream(Convert.FromBase64String(base64));
 
-				DashboardContainer container = (DashboardContainer)report.Container;
+				DashboardContainer container = report.Container;
 				container.Id = Guid.NewGuid();
 
 				if (dataSourceId != -1
@@ -616,7 +616,7 @@ namespace RenmeDor.OEMServices
 					{
 						continue;
 					}
-					CurrentSession.Designers.Remove(((DashboardContainer)instance.Report.Container).Id);
+					CurrentSession.Designers.Remove(instance.Report.Container.Id);
 					CurrentSession.Reports.Remove(instance.Report.Id);
 					GOC.TempInstances.Remove(instanceId);
 				}
@@ -687,14 +687,14 @@ namespace RenmeDor.OEMServices
 					package.InstanceId = r.Id;
 					package.IsFavorite = ti.IsFavorite;
 
-					DashboardContainer container = (DashboardContainer)ti.Report.Container;
+					DashboardContainer container = ti.Report.Container;
 					package.ActiveSheetId = container.CurrentSheetId;
 					package.Description = ti.Report.Description;
 
 					container.Device.UserAgent = clientUserAgent;
 					container.ReloadData();
 
-					foreach (Sheet sheet in (List<Sheet>)container.Sheets)
+					foreach (Sheet sheet in container.Sheets)
 					{
 						package.Sheets.Add(new ReportSheet(sheet.Id, sheet.Name));
 					}
@@ -729,7 +729,7 @@ namespace RenmeDor.OEMServices
 				{
 					throw new Exception("session expired");
 				}
-				DashboardContainer container = (DashboardContainer)ti.Report.Container;
+				DashboardContainer container = ti.Report.Container;
 				package.InstanceId = instanceId;
 				package.HTML = container.RenderMobileReport(sheetId, clientWidth, clientHeight);
 				DashboardHelper.CollectBinaryData(container, package.BinaryData);
@@ -762,7 +762,7 @@ namespace RenmeDor.OEMServices
 				{
 					throw new Exception("session expired");
 				}
-				DashboardContainer container = (DashboardContainer)instance.Report.Container;
+				DashboardContainer container = instance.Report.Container;
 				if (container != null)
 				{
 					try
