@@ -150,8 +150,8 @@ namespace RenmeDor.OEMServices
 
 		private ReportInstance InternalInitializeCube(ReportInstance instance, string componentName, int dataSourceId, string databaseName, string cubeName)
 		{
-			DashboardComponent reportInstance = MetaHelper.FindComponentByClientId(instance.Id, componentName);
-			ObjectProxy p = new ObjectProxy(reportInstance);
+			DashboardComponent component = MetaHelper.FindComponentByClientId(instance.Id, componentName);
+			ObjectProxy p = new ObjectProxy(component);
 			if(!(bool)p.Invoke("InitializeCube", new object[]{dataSourceId, databaseName, cubeName}))
 				throw new Exception("Can not assign cube.");
 
@@ -161,8 +161,8 @@ namespace RenmeDor.OEMServices
 
 		private ReportInstance InternalInitializePivotTable(ReportInstance instance, string componentName, PivotTable pivotTable)
 		{
-			DashboardComponent reportInstance = MetaHelper.FindComponentByClientId(instance.Id, componentName);
-			ObjectProxy p = new ObjectProxy(reportInstance);
+			DashboardComponent component = MetaHelper.FindComponentByClientId(instance.Id, componentName);
+			ObjectProxy p = new ObjectProxy(component);
 			p.Invoke("InitializeAxes", pivotTable.ToParameter());
 			instance.Success = true;
 			return instance;

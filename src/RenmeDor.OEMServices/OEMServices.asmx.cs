@@ -20,27 +20,27 @@ namespace RenmeDor.OEMServices
 		[WebMethod(true)]
 		public BaseState ImportBookmark(SecurityContext context, int id, string name, string description, int ownerId, int reportId, bool isPublic, int handle)
 		{
-			DataLayer.Bookmark parent = new DataLayer.Bookmark();
+			DataLayer.Bookmark bookmark = new DataLayer.Bookmark();
 			try
 			{
 				SecurityContext.Validate(context);
 				PreCheck();
 				CheckLicense();
 
-				parent.Connection = GOC.GetConnection();
-				parent.Binder = new RenmeDor.DeserializationBinder();
+				bookmark.Connection = GOC.GetConnection();
+				bookmark.Binder = new RenmeDor.DeserializationBinder();
 
-				parent.BookmarkId = id;
-				parent.BookmarkName = name;
-				parent.Description = description;
-				parent.ReportId = ReviseParentId(reportId);
-				parent.OwnerId = ownerId;
-				parent.IsPublic = isPublic;
+				bookmark.BookmarkId = id;
+				bookmark.BookmarkName = name;
+				bookmark.Description = description;
+				bookmark.ReportId = ReviseParentId(reportId);
+				bookmark.OwnerId = ownerId;
+				bookmark.IsPublic = isPublic;
 
 				string base64 = (string)Session["Definition64:" + handle];
-				parent.Definition = new MemoryStream(Convert.FromBase64String(base64));
-				parent.Container.Id = Guid.NewGuid();
-				parent.Insert();
+				bookmark.Definition = new MemoryStream(Convert.FromBase64String(base64));
+				bookmark.Container.Id = Guid.NewGuid();
+				bookmark.Insert();
 
 				return new BaseState(true);
 			}
@@ -50,7 +50,7 @@ namespace RenmeDor.OEMServices
 			}
 			finally
 			{
-				RenmeDor.Utility.CloseConnection(parent.Connection);
+				RenmeDor.Utility.CloseConnection(bookmark.Connection);
 			}
 		}
 
