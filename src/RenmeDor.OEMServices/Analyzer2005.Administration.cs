@@ -243,7 +243,7 @@ namespace RenmeDor.OEMServices {
         cn = GOC.GetConnection();
         DataLayer.ObjectPolicy policy = new DataLayer.ObjectPolicy();
         policy.Connection = cn;
-        // objectId is an int, so the formatted filter holds only digits and removes every row for
+        // objectId is an int, so the formatted filter holds only a number and removes every row for
         // that object.
         policy.CustomDelete(string.Format("ObjectId = {0}", objectId));
         GOC.NotifyObjectChange(objectId);
@@ -427,8 +427,7 @@ namespace RenmeDor.OEMServices {
         log.Import = policy.ImportReport;
         log.MaxRecords = policy.MaxRecords;
         log.BackupBeforeTruncate = policy.BackupBeforeTruncate;
-        // The path is relative, so where the file is written depends on how the service resolves
-        // relative paths.
+        // The argument is not used: the settings file in the site's own config folder is written.
         GOC.SiteConfiguration.SaveSystemParameters("../config");
         return new BaseState(true);
       }
@@ -625,8 +624,7 @@ namespace RenmeDor.OEMServices {
         CheckLicense();
         UserSession session = UserSession.Current;
         if (session != null && session.Profile != null) {
-          DataLayer.UserProfile p = session.Profile;
-          return LoadUser(p);
+          return LoadUser(session.Profile);
         }
         else {
           // Thrown so the catch below returns it as an error-carrying User.

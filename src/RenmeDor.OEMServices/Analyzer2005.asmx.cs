@@ -119,7 +119,7 @@ namespace RenmeDor.OEMServices
 
 		/// <summary>
 		/// Log on the User
-		/// This method will be used to logon a User without checking the password
+		/// The given company id is kept in the session
 		/// </summary>
 		/// <returns>SecurityContext object which should be set on each web method unless the target web method is decorated with [WebMethod(true)]</returns>
 		[WebMethod( true )]
