@@ -107,7 +107,7 @@ namespace RenmeDor.OEMServices
 					}
 				}
 
-				var dc = (DashboardContainer)report.Container;
+				var dc = report.Container;
 				RenmeDor.ExportOptions result = null;
 
 				if (dc != null)
@@ -221,7 +221,7 @@ namespace RenmeDor.OEMServices
 
 					try
 					{
-						var dc = (DashboardContainer)report.Container;
+						var dc = report.Container;
 
 						var ret = new List<ReportComponent>();						
 							
@@ -242,7 +242,7 @@ namespace RenmeDor.OEMServices
 					}
 					finally
 					{
-						CurrentSession.Designers.Remove(((DashboardContainer)report.Container).Id);
+						CurrentSession.Designers.Remove(report.Container.Id);
 						CurrentSession.Reports.Remove(report.Id);
 					}
 				}
@@ -550,7 +550,7 @@ namespace RenmeDor.OEMServices
 					{
 						throw new Exception("Failed to load Report! Report Id: " + reportId);
 					}
-					DashboardContainer sdcReport = (DashboardContainer)report.Container;
+					DashboardContainer sdcReport = report.Container;
 					sdcReport.Report = report;
 					sdcReport.Initialize();
 
@@ -589,7 +589,7 @@ namespace RenmeDor.OEMServices
 						{
 							throw new Exception(string.Format("Failed to load Report Bookmark! Report Id: {0}, Bookmark Id: {1}.", reportId, bookmarkId));
 						}
-						DashboardContainer sdc = (DashboardContainer)bookmark.Container;
+						DashboardContainer sdc = bookmark.Container;
 						sdc.OpenAsBookmark = true;
 						sdc.Report = report;
 						sdc.Initialize();

@@ -562,7 +562,7 @@ namespace RenmeDor.OEMServices
                     }
                 }
 
-                DashboardContainer dc = (DashboardContainer)r.Container;
+                DashboardContainer dc = r.Container;
                 dc.Report = r;
                 if (reportFilter != null && reportFilter.Length > 0 && MetaHelper.ContainsCubeBasedComponent(dc))
                 {
@@ -631,7 +631,7 @@ namespace RenmeDor.OEMServices
             try
             {
                 Report r = this.InternalOpenReport(reportId, null);
-                DashboardContainer dc = (DashboardContainer)r.Container;
+                DashboardContainer dc = r.Container;
                 dc.Initialize();
 
                 DashboardComponent dcom = dc.FindComponent(componentId);
@@ -654,7 +654,7 @@ namespace RenmeDor.OEMServices
             try
             {
                 Report r = this.InternalOpenReport(reportId, null);
-                DashboardContainer dc = (DashboardContainer)r.Container;
+                DashboardContainer dc = r.Container;
                 dc.Initialize();
 
                 Sheet sh = dc.FindSheetById(sheetId);
