@@ -297,21 +297,21 @@ namespace RenmeDor.OEMServices
 
 		[global::System.Web.Services.WebMethod(true)]
 		public CatalogItem[] ListAccessibleReportsForUser(SecurityContext context, int userId) {
-			PermissionInfo journeyPermission = new PermissionInfo();
-			journeyPermission.Read = PermissionState.Yes;
-			journeyPermission.Execute = PermissionState.Yes;
+			PermissionInfo permission = new PermissionInfo();
+			permission.Read = PermissionState.Yes;
+			permission.Execute = PermissionState.Yes;
 
-			return ListCatalogItemsForUserByPermission(context, CatalogItemType.Report, userId, journeyPermission, true, false);
+			return ListCatalogItemsForUserByPermission(context, CatalogItemType.Report, userId, permission, true, false);
 		}
 
 		[global::System.Web.Services.WebMethod(true)]
 		public Shortcut[] ListAccessibleShortcutsForUser(SecurityContext context, int userId)
 		{
-			PermissionInfo journeyPermission = new PermissionInfo();
-			journeyPermission.Read = PermissionState.Yes;
-			journeyPermission.Execute = PermissionState.Yes;
+			PermissionInfo permission = new PermissionInfo();
+			permission.Read = PermissionState.Yes;
+			permission.Execute = PermissionState.Yes;
 
-			return Array.ConvertAll<CatalogItem, Shortcut>(ListCatalogItemsForUserByPermission(context, CatalogItemType.Shortcut, userId, journeyPermission, true, false),
+			return Array.ConvertAll<CatalogItem, Shortcut>(ListCatalogItemsForUserByPermission(context, CatalogItemType.Shortcut, userId, permission, true, false),
 				(CatalogItem item) => (Shortcut)item); // If use as in here, can't rely "(Shortcut[])"!!! Because of null object!
 		}
 
@@ -350,20 +350,20 @@ namespace RenmeDor.OEMServices
 				}
 				else
 				{
-					ArrayList objIds = new ArrayList();
-					objIds.Add(userId);
-					objIds.AddRange(roleIds);
+					ArrayList memberIds = new ArrayList();
+					memberIds.Add(userId);
+					memberIds.AddRange(roleIds);
 
-					int companyId = Folder.GetCompanyFolderId(user.CompanyId, conn);
+					int companyFolderId = Folder.GetCompanyFolderId(user.CompanyId, conn);
 					List<int> folderIds = new List<int>();
 					ObjectPolicy op = new ObjectPolicy();
 					op.Connection = conn;
 					string objType = string.Empty;
 					int objId = -1;
 
-					foreach (int tmpObjId in objIds)
+					foreach (int memberId in memberIds)
 					{
-						reader = op.GetMemberPermissionsByType(tmpObjId, type);
+						reader = op.GetMemberPermissionsByType(memberId, type);
 						while (reader.Read())
 						{
 							objType = (string)reader["ObjectType"];
@@ -426,7 +426,7 @@ namespace RenmeDor.OEMServices
 
 									if (IsSkipCompanyFolderForUser(user))
 									{
-										objId = companyId;
+										objId = companyFolderId;
 									}
 									else
 									{
