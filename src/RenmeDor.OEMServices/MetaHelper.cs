@@ -753,10 +753,10 @@ namespace RenmeDor.OEMServices
         public static List<DataPackage> LoadDataPackage(string condition, OleDbConnection cn)
         {
             List<DataPackage> pl = new List<DataPackage>();
-            DataLayer.DataPackage ap = new RenmeDor.DataLayer.DataPackage();
-            ap.Connection = cn;
+            DataLayer.DataPackage dp = new RenmeDor.DataLayer.DataPackage();
+            dp.Connection = cn;
             string cols = "[PackageId],[PackageName],[Description],[PackageType],[StorageType],[RealtimeMode],[LastProcessedDate],[CreateDate],[LastModifiedDate],[OwnerId],[ModifiedId]";
-            using (OleDbDataReader reader = ap.ExecuteReader(cols, condition))
+            using (OleDbDataReader reader = dp.ExecuteReader(cols, condition))
             {
                 while (reader.Read())
                 {
@@ -895,9 +895,9 @@ namespace RenmeDor.OEMServices
             else return;
 
             string where = (itemType == CatalogItemType.Folder ? "ParentFolderId=" : "FolderId=") + parentId;
-            bool addCompanyId = (parentId == DataLayer.Folder.PersonalRootId ||
+            bool addOwnerId = (parentId == DataLayer.Folder.PersonalRootId ||
                             parentId == DataLayer.Folder.RecycleBinId) || isOwnerOnly;
-            if(addCompanyId)
+            if(addOwnerId)
                 where += " AND OwnerId=" + profile.Id;
             List<CatalogItem> items = LoadCatalogItem(itemType, where, cn, false);
             foreach (CatalogItem item in items)
@@ -927,7 +927,7 @@ namespace RenmeDor.OEMServices
             if (itemType != CatalogItemType.Folder)
             {
                 where = "ParentFolderId=" + parentId;
-                if(addCompanyId)
+                if(addOwnerId)
                     where += " AND OwnerId=" + profile.Id;
                 items = LoadCatalogItem(CatalogItemType.Folder, where, cn, false);
             }
