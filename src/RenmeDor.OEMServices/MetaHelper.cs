@@ -913,13 +913,13 @@ namespace RenmeDor.OEMServices
                 {
                     Permission p = GOC.GetUserPermissions(profile, item.Id, objectType, cn);
 
-                    if (permission.Read == PermissionState.deny || 
+                    if (permission.Read == PermissionState.Any || 
                         (permission.Read == PermissionState.enable && p.Read == DataLayer.PermissionState.enable))
-                        if (permission.Execute == PermissionState.deny || 
+                        if (permission.Execute == PermissionState.Any || 
                             (permission.Execute == PermissionState.enable && p.Execute == DataLayer.PermissionState.enable))
-                            if (permission.Write == PermissionState.deny || 
+                            if (permission.Write == PermissionState.Any || 
                                 (permission.Write == PermissionState.enable && p.Write == DataLayer.PermissionState.enable))
-                                if (permission.Export == PermissionState.deny || 
+                                if (permission.Export == PermissionState.Any || 
                                     (permission.Export == PermissionState.enable && p.Export == DataLayer.PermissionState.enable))
                                     foundItems.Add(item.Id, item);
                 }
