@@ -421,10 +421,10 @@ namespace RenmeDor.OEMServices
 
             BatchRunner br = new BatchRunner(BatchJobType.Sync, null);
 
-            Report loadClean = new Report();
-            loadClean.Id = reportId;
-            loadClean.JobType = BatchJobType.Cleanup;
-            br.Add(loadClean);
+            Report cleanup = new Report();
+            cleanup.Id = reportId;
+            cleanup.JobType = BatchJobType.Cleanup;
+            br.Add(cleanup);
 
             Report cr = new Report();
             cr.Binder = new DeserializationBinder();
@@ -543,22 +543,22 @@ namespace RenmeDor.OEMServices
                 CheckLicense();
                 CheckAdmin();
 
-                string sqlForBookmark = "SELECT ReportId FROM ReportCDSInfos WHERE BookmarkId = -1";
+                string reportIdQuery = "SELECT ReportId FROM ReportCDSInfos WHERE BookmarkId = -1";
 
                 if (cds.DataSourceId != -1 && cds.DataSourceId != 0)
                 {
-                    sqlForBookmark += String.Format(" AND DataSourceId = '{0}'", cds.DataSourceId);
+                    reportIdQuery += String.Format(" AND DataSourceId = '{0}'", cds.DataSourceId);
                 }
                 if (!string.IsNullOrEmpty(cds.DatabaseName))
                 {
-                    sqlForBookmark += String.Format(" AND DatabaseName = '{0}'", cds.DatabaseName.Replace("'", "''"));
+                    reportIdQuery += String.Format(" AND DatabaseName = '{0}'", cds.DatabaseName.Replace("'", "''"));
                 }
                 if (!string.IsNullOrEmpty(cds.CubeName))
                 {
-                    sqlForBookmark += String.Format(" AND CubeName = '{0}'", cds.CubeName.Replace("'", "''"));
+                    reportIdQuery += String.Format(" AND CubeName = '{0}'", cds.CubeName.Replace("'", "''"));
                 }
 
-                string whereCond = String.Format("ReportId in ({0})", sqlForBookmark);
+                string whereCond = String.Format("ReportId in ({0})", reportIdQuery);
 
                 using (OleDbConnection conn = GOC.GetConnection())
                 {
