@@ -156,9 +156,9 @@ namespace RenmeDor.OEMServices {
                 List<RoleMember> members = new List<RoleMember>();
                 using (OleDbConnection conn = GOC.GetConnection())
                 {
-                    RenmeDor.DataLayer.RoleMember role = new RenmeDor.DataLayer.RoleMember();
-                    role.Connection = conn;
-                    using (OleDbDataReader r = role.ExecuteReader("RoleId = " + roleId))
+                    RenmeDor.DataLayer.RoleMember rm = new RenmeDor.DataLayer.RoleMember();
+                    rm.Connection = conn;
+                    using (OleDbDataReader r = rm.ExecuteReader("RoleId = " + roleId))
                     {
                         while (r.Read())
                         {

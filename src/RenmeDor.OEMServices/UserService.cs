@@ -583,7 +583,7 @@ namespace RenmeDor.OEMServices
                 ti.IsFavorite = this.IsFavorite(cn, reportId);
                 GOC.TempInstances.Add(ti.Id, ti);
                 ti.OriginalSessionId = this.Session.SessionID;
-                string[] tsk = new string[]
+                string[] sessKeys = new string[]
                 {
                     "___SSASRoles",
                     "___SSASTimeout",
@@ -591,7 +591,7 @@ namespace RenmeDor.OEMServices
                     "___SSASCustomData"
                 };
 
-                foreach (string k in tsk)
+                foreach (string k in sessKeys)
                 {
                     if (this.Session[k] != null)
                     {
