@@ -466,8 +466,7 @@ namespace RenmeDor.OEMServices
                     {
                         if (!string.IsNullOrEmpty(query))
                         {
-                            JObject json = InternalObjectSearch(folderId, query.ToLower(), recurse, cn);
-                            return this.CreateResponse(json);
+                            return this.CreateResponse(InternalObjectSearch(folderId, query.ToLower(), recurse, cn));
                         }
                         else
                         {
@@ -519,9 +518,8 @@ namespace RenmeDor.OEMServices
             try
             {
                 Report r = this.InternalOpenReport(reportId, null, true);
-                JToken json = r.ToJson();
 
-                return this.CreateResponse(json);
+                return this.CreateResponse(r.ToJson());
             }
             catch (Exception e)
             {
@@ -637,9 +635,8 @@ namespace RenmeDor.OEMServices
                 DashboardComponent dcom = dc.FindComponent(componentId);
                 dcom.JsonComponentWidth = width;
                 dcom.JsonComponentHeight = height;
-                JToken json = dcom.ToJson();
 
-                return this.CreateResponse(json);
+                return this.CreateResponse(dcom.ToJson());
             }
             catch (Exception e)
             {
@@ -663,8 +660,7 @@ namespace RenmeDor.OEMServices
                     dcom.JsonComponentWidth = width;
                     dcom.JsonComponentHeight = height;
                 }
-                JToken json = sh.ToJson(true);
-                return this.CreateResponse(json);
+                return this.CreateResponse(sh.ToJson(true));
             }
             catch (Exception e)
             {
