@@ -964,7 +964,7 @@ public class DesignerHandler : AjaxBaseHandler
                 throw new Exception(string.Format(Language.GetResource("{0}_already_exists."), name));
             }
 
-            UD.AdvancedCalculatedMeasure acm = (UD.AdvancedCalculatedMeasure)Newtonsoft.Json.JsonConvert.DeserializeObject<UD.AdvancedCalculatedMeasure>(this.ClientObject.GetString("json"));
+            UD.AdvancedCalculatedMeasure acm = Newtonsoft.Json.JsonConvert.DeserializeObject<UD.AdvancedCalculatedMeasure>(this.ClientObject.GetString("json"));
             acm.Name = name;
             if (string.IsNullOrEmpty(acm.DisplayFolder)) acm.DisplayFolder = acm.Name;
             acm.DisplayFolder = SSASString.GetSafeName(acm.DisplayFolder);
@@ -1275,7 +1275,7 @@ public class DesignerHandler : AjaxBaseHandler
         UDAdap.GenericEntity entity = this.GetEntity();
         if (entity != null)
         {
-            bool visible = (bool)this.ClientObject.GetBool("visible");
+            bool visible = this.ClientObject.GetBool("visible");
 
             string[] columns = this.ClientObject.GetStringArray("columns");
             foreach (string c in columns)
@@ -1722,7 +1722,7 @@ public class DesignerHandler : AjaxBaseHandler
             pd.Database.Cube.OriginalName = pd.Database.Cube.Name;
         }
 
-        pd.Database.DefaultDimensionType = (UD.ASDimensionType)Enum.Parse(typeof(UD.ASDimensionType), (string)this.ClientObject.GetString("dimtype"));
+        pd.Database.DefaultDimensionType = (UD.ASDimensionType)Enum.Parse(typeof(UD.ASDimensionType), this.ClientObject.GetString("dimtype"));
         pd.ProcessAllData = !this.ClientObject.GetBool("filtered");
         pd.DateLanguage = this.ClientObject.GetInt("datelang");
         pd.IsTabularMode = this.ClientObject.GetBool("tabularMode");
@@ -1740,8 +1740,8 @@ public class DesignerHandler : AjaxBaseHandler
             }
 
             bool dbNameConflicted = false;
-            string newDbName = SSASString.GetSafeName((string)this.ClientObject.GetString("database"));
-            string newCubeName = SSASString.GetSafeName((string)this.ClientObject.GetString("cube"));
+            string newDbName = SSASString.GetSafeName(this.ClientObject.GetString("database"));
+            string newCubeName = SSASString.GetSafeName(this.ClientObject.GetString("cube"));
 
             UD.AnalysisDatabase dpdbdef = new UD.AnalysisDatabase();
             if (!newDbName.ToLower().Equals(pd.Database.Name.ToLower())
@@ -2187,8 +2187,8 @@ public class DesignerHandler : AjaxBaseHandler
             if (column == null)
                 throw new Exception(Language.GetResource("Unable_to_find_column."));
 
-            column.MultiSelect.Name = (string)this.ClientObject.GetString("name");
-            column.MultiSelect.Delimiter = (string)this.ClientObject.GetString("delimiter");
+            column.MultiSelect.Name = this.ClientObject.GetString("name");
+            column.MultiSelect.Delimiter = this.ClientObject.GetString("delimiter");
 
             _resp = new AjaxResponse(ContentType.RAW);
         }
@@ -2646,7 +2646,7 @@ public class DesignerHandler : AjaxBaseHandler
                 string[] mappings = this.ClientObject.GetStringArray("mappings");
                 for (int i = 0; i < mappings.Length; i += 2)
                 {
-                    UD.Adapter.ColumnMapping mapping = (UD.Adapter.ColumnMapping)er.Mappings[i / 2];
+                    UD.Adapter.ColumnMapping mapping = er.Mappings[i / 2];
                     string destination = mappings[i + 1];
                     if (!mapping.Destination.Name.Equals(destination))
                     {
@@ -2727,7 +2727,7 @@ public class DesignerHandler : AjaxBaseHandler
                     {
                         colIndex += 1;
 
-                        UDAdap.EntityColumn newCol = (UDAdap.EntityColumn)c.Clone();
+                        UDAdap.EntityColumn newCol = c.Clone();
 
                         er.Columns.Add(newCol);
                         newCol.Alias = fv.GetValidColumnAlias(newCol.Name);
@@ -2871,7 +2871,7 @@ public class DesignerHandler : AjaxBaseHandler
 
                 if (col.DataType == typeof(DateTime))
                 {
-                    col.Buckets.DateType = (UDAdap.DateDiscretion)Enum.Parse(typeof(UDAdap.DateDiscretion), (string)this.ClientObject.GetString("datetype"), true);
+                    col.Buckets.DateType = (UDAdap.DateDiscretion)Enum.Parse(typeof(UDAdap.DateDiscretion), this.ClientObject.GetString("datetype"), true);
 
                     if (col.Buckets.DateType == UDAdap.DateDiscretion.Beginning)
                     {
@@ -3083,8 +3083,8 @@ public class DesignerHandler : AjaxBaseHandler
         old.CopyFrom(adap.ServerInfo);
 
         UD.SqlInfo curr = adap.ServerInfo;
-        curr.ServerName = (string)this.ClientObject.GetString("server");
-        curr.ConnectionTimeout = (int)this.ClientObject.GetInt("timeout");
+        curr.ServerName = this.ClientObject.GetString("server");
+        curr.ConnectionTimeout = this.ClientObject.GetInt("timeout");
         curr.AdditionalProperties = this.ClientObject.GetString("properties");
         curr.IntegratedAuthentication = !this.ClientObject.GetBool("authentication");
         curr.Username = this.ClientObject.GetString("username");
