@@ -176,9 +176,8 @@ namespace RenmeDor
         public static SchemaMemberCollection QueryMembers(BasePage page, int datasrcId)
         {
             // The "dp" flag passes the site's data-package setting to the reader.
-            SchemaMemberCollection members = AllocSchemaReader(page, datasrcId)
+            return AllocSchemaReader(page, datasrcId)
                 .QueryMembers(new KeyValuePair<string, bool>("dp", GlobalCache.Current.SiteConfiguration.IsDataPackage));
-            return members;
         }
         public static SchemaMemberCollection QueryChildren(BasePage page, int datasrcId, string catalogName, string cubeName, SchemaMemberType memberType, string memberName, string path)
         {

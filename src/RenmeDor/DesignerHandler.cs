@@ -87,8 +87,7 @@ public class DesignerHandler : AjaxBaseHandler
         {
             UD.DataPackageDefV2 pd = this.CurrentPackageDef;
             if (pd == null || pd.FactView == null) throw new Exception(Language.GetResource("Factview_error"));
-            UD.FactView fv = pd.FactView;
-            return fv;
+            return pd.FactView;
         }
     }
     private List<int> ProcessingList { get { return (List<int>)HttpContext.Current.Application[UD.DataPackageProcessor.ProcessingListKey]; } }
@@ -2210,8 +2209,7 @@ public class DesignerHandler : AjaxBaseHandler
             UDAdap.DbEntity entity = dpdef.FindEntityByRuntimeIndex(t);
             if (entity != null)
             {
-                var str = entity.Adapter.PreviewSqlStatement(sql);
-                _resp = new AjaxResponse(ContentType.XML, str);
+                _resp = new AjaxResponse(ContentType.XML, entity.Adapter.PreviewSqlStatement(sql));
             }
         }
     }
