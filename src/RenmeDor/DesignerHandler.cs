@@ -481,11 +481,11 @@ public class DesignerHandler : AjaxBaseHandler
 
     private void GetTablePermission()
     {
-        string rm = this.ClientObject.GetString("tablename");
+        string tableName = this.ClientObject.GetString("tablename");
         int roleId = this.ClientObject.GetInt("roleid");
         UD.DataPackageDefV2 dpdef = this.CurrentPackageDef;
 
-        UD.TableDataPermission perm = dpdef.Database.FindTablePermission(roleId, rm);
+        UD.TableDataPermission perm = dpdef.Database.FindTablePermission(roleId, tableName);
         _resp = new AjaxResponse(ContentType.XML, this.ToJson(perm));
     }
 
@@ -1288,7 +1288,7 @@ public class DesignerHandler : AjaxBaseHandler
 
     private void DeleteColumns()
     {
-        bool changeMeter = false;
+        bool refresh = false;
         var entity = this.GetEntity();
         var fv = this.CurrentFactView;
         var pkgdef = this.CurrentPackageDef;
@@ -1314,10 +1314,10 @@ public class DesignerHandler : AjaxBaseHandler
 
             foreach (var column in toDelete)
             {
-                changeMeter |= entity.RemoveColumn(column);
+                refresh |= entity.RemoveColumn(column);
             }
 
-            _resp = new AjaxResponse(ContentType.XML, string.Format("<refresh>{0}</refresh>", (changeMeter ? 1 : 0)));
+            _resp = new AjaxResponse(ContentType.XML, string.Format("<refresh>{0}</refresh>", (refresh ? 1 : 0)));
         }
     }
 
@@ -1408,9 +1408,9 @@ public class DesignerHandler : AjaxBaseHandler
         if (entity != null)
         {
             UDAdap.EntityColumnType setting = "m" == this.ClientObject.GetString("newtype") ? UDAdap.EntityColumnType.Measure : UDAdap.EntityColumnType.Attribute;
-            string[] cn = this.ClientObject.GetStringArray("columns");
+            string[] columns = this.ClientObject.GetStringArray("columns");
 
-            foreach (string c in cn)
+            foreach (string c in columns)
             {
                 UDAdap.EntityColumn column = entity.FindColumn(c);
                 if (column != null)
@@ -1433,9 +1433,9 @@ public class DesignerHandler : AjaxBaseHandler
         if (entity != null)
         {
             bool setting = this.ClientObject.GetBool("status");
-            string[] cn = this.ClientObject.GetStringArray("columns");
+            string[] columns = this.ClientObject.GetStringArray("columns");
 
-            foreach (string c in cn)
+            foreach (string c in columns)
             {
                 UDAdap.EntityColumn column = entity.FindColumn(c);
                 if (column != null)
@@ -1451,9 +1451,9 @@ public class DesignerHandler : AjaxBaseHandler
         UD.FactView fv = this.CurrentFactView;
         if (fv != null)
         {
-            string[] cn = this.ClientObject.GetStringArray("columns");
+            string[] columns = this.ClientObject.GetStringArray("columns");
 
-            foreach (string c in cn)
+            foreach (string c in columns)
             {
                 UDAdap.EntityColumn column = fv.FindColumn(c);
                 if (column != null)
@@ -2288,14 +2288,14 @@ public class DesignerHandler : AjaxBaseHandler
         if (dpdef != null)
         {
             int t = this.ClientObject.GetInt("entity");
-            int r = this.ClientObject.GetInt("group");
+            int groupIndex = this.ClientObject.GetInt("group");
 
             List<UDAdap.DbEntity> entities = new List<UDAdap.DbEntity>();
             try
             {
-                if (r >= 0)
+                if (groupIndex >= 0)
                 {
-                    UD.AdapterGroup ag = dpdef.Adapters[r];
+                    UD.AdapterGroup ag = dpdef.Adapters[groupIndex];
                     entities.AddRange(ag.Entities);
                 }
                 else if (t >= 0)
@@ -2308,7 +2308,7 @@ public class DesignerHandler : AjaxBaseHandler
                 }
 
                 UDAdap.GroupSchemaChanges gsc = new UDAdap.GroupSchemaChanges();
-                gsc.GroupIndex = r;
+                gsc.GroupIndex = groupIndex;
                 foreach (UDAdap.DbEntity e in entities)
                 {
                     gsc.Changes.Add(e.ValidateSchemaChanges());
@@ -2332,12 +2332,12 @@ public class DesignerHandler : AjaxBaseHandler
         if (dpdef != null)
         {
             int t = this.ClientObject.GetInt("entity");
-            int r = this.ClientObject.GetInt("group");
+            int groupIndex = this.ClientObject.GetInt("group");
 
             List<UDAdap.DbEntity> entities = new List<UDAdap.DbEntity>();
-            if (r >= 0)
+            if (groupIndex >= 0)
             {
-                UD.AdapterGroup ag = dpdef.Adapters[r];
+                UD.AdapterGroup ag = dpdef.Adapters[groupIndex];
                 entities.AddRange(ag.Entities);
             }
             else
