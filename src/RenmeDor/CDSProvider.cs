@@ -121,7 +121,7 @@ namespace RenmeDor
         /// <summary>
         /// Load data sources in drop down list.
         /// </summary>
-        /// <returns>Drop down list is empty.</returns>
+        /// <returns>False if the drop down list is empty.</returns>
         protected bool LoadDataSources()
         {
             OleDbConnection cn = null;

@@ -40,7 +40,7 @@ namespace RenmeDor
             finally
             {
                 // The reader is closed on success and on failure, together with the connection
-                // that was passed in, so callers cannot use that connection again after this call.
+                // that was passed in, so a caller that goes on using that connection finds it closed.
                 Utility.CloseReaderAndConnection(reader, ds.Connection);
             }
 
