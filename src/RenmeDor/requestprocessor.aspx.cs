@@ -95,11 +95,11 @@ namespace RenmeDor
 		/// </summary>
 		private void GetDataSources()
 		{
-			OleDbConnection dataSource = null;
+			OleDbConnection conn = null;
 			try
 			{
-				dataSource = this.AllocConnection();
-				ArrayList dataSourceInfos = DataCenter.GetDataSources(dataSource,
+				conn = this.AllocConnection();
+				ArrayList dataSourceInfos = DataCenter.GetDataSources(conn,
 					int.Parse(this.RequestParams));
 
 				XmlTextWriter xmlWriter;
@@ -112,19 +112,19 @@ namespace RenmeDor
 
 					// Ignore the deleted folder
 					if (this.GOC.IsDescendFrom(id, typeof(DataSource), Folder.RecycleBinId,
-						dataSource))
+						conn))
 					{
 						continue;
 					}
 
 					// Exclude / delete if permission is not suitable
 					if (ownerId != 
-						((RenmeDor.UserSession)this.CurrentSession).Profile.Id
+						this.CurrentSession.Profile.Id
 						&& ! this.IsFullControl)
 					{
 						Permission permission = this.GOC.GetUserPermissions(
-							((RenmeDor.UserSession)this.CurrentSession).Profile,
-							id, typeof(DataSource), dataSource);
+							this.CurrentSession.Profile,
+							id, typeof(DataSource), conn);
 						if (permission.Execute != PermissionState.Grant &&
 							! (permission.Write == PermissionState.Grant &&
 							this.IsConfigFullControl))
@@ -146,7 +146,7 @@ namespace RenmeDor
 			}
 			finally
 			{
-				Utility.CloseConnection(dataSource);
+				Utility.CloseConnection(conn);
 			}	
 		}
 
