@@ -1281,7 +1281,7 @@ namespace RenmeDor
 		{
 			string[] parameters = this.RequestParams.Split (':');
 			Guid dashboardId = new Guid (parameters[0]);
-			string compName = (string)parameters[3];
+			string compName = parameters[3];
 			object container = this.CurrentSession.Designers[dashboardId];
 			if (container != null)
 			{
@@ -1322,7 +1322,7 @@ namespace RenmeDor
 					// Move a row into the holding column
 					else if (isChildRowMoving)
 					{
-						string targetColumnId = (string)parameters [2];
+						string targetColumnId = parameters [2];
 
 						ContainerColumn baseColumn = designer.FindColumnById (targetColumnId);
 
@@ -1334,7 +1334,7 @@ namespace RenmeDor
 					// Move a row
 					else
 					{
-						string targetRowId = (string)parameters [2];
+						string targetRowId = parameters [2];
 
 						ContainerRow baseRow = designer.FindRowById (targetRowId);
 
