@@ -1801,8 +1801,7 @@ namespace RenmeDor
 
 					Snapshot.DashboardSnapshot snapshot = MakeMailmessage(designer, partId);
 
-					Guid guid = Guid.NewGuid();
-					int ret = guid.ToString().GetHashCode();
+					int ret = Guid.NewGuid().ToString().GetHashCode();
 					currentSession.AddSnapshotToTempCache(ret, snapshot);
 
 					return ret;
