@@ -337,9 +337,9 @@ namespace RenmeDor
 			table.Add ("dispfolder.gif", new List<SchemaMember> ());
 
 			foreach (SchemaMember member in list) {
-				List<SchemaMember> handler = (List<SchemaMember>)table [member.Icon];
-				if (handler != null) {
-					handler.Add (member);
+				List<SchemaMember> group = (List<SchemaMember>)table [member.Icon];
+				if (group != null) {
+					group.Add (member);
 				}
 			}
 
