@@ -113,11 +113,11 @@ namespace RenmeDor
 			WebResponse res = req.GetResponse();
 			if ( res != null )
 			{
-				System.IO.Stream ons = res.GetResponseStream();
-				System.IO.StreamReader ors = new System.IO.StreamReader( ons );
+				System.IO.Stream responseStream = res.GetResponseStream();
+				System.IO.StreamReader reader = new System.IO.StreamReader( responseStream );
 				try
 				{
-					result = ors.ReadToEnd();
+					result = reader.ReadToEnd();
 				}
 				finally
 				{
