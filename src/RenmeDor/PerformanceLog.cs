@@ -134,7 +134,7 @@ namespace RenmeDor
             return serverId;
         }
 
-        private UserSession IsUserSession(object obj)
+        private UserSession AsUserSession(object obj)
         {
             if (obj is DictionaryEntry)
             {
@@ -157,7 +157,7 @@ namespace RenmeDor
                 // discards the partial list and returns null so the caller can retry.
                 foreach (Object obj in cache) 
                 {
-                    UserSession session = IsUserSession(obj); 
+                    UserSession session = AsUserSession(obj); 
                     if (session != null)
                     {
                         userSessions.Add(session);
