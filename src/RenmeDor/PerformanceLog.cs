@@ -124,8 +124,8 @@ namespace RenmeDor
             }
             else
             {
-                // Keeps the last 64 characters of a longer machine name, for a column presumably
-                // 64 wide.
+                // Keeps the last 64 characters of a longer machine name, the width of the server id
+                // columns.
                 if (serverId.Length > 64)
                 {
                     serverId = serverId.Substring(serverId.Length - 64, 64);
