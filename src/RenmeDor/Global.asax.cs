@@ -1015,10 +1015,10 @@ namespace RenmeDor
 					errPath = "link=customsupport&";
 				}
 
-				int num = GOC.SiteConfiguration.IsExtAuth ? 1000 : 1900;
-				if (errDesc.Length > num)
+				int maxLength = GOC.SiteConfiguration.IsExtAuth ? 1000 : 1900;
+				if (errDesc.Length > maxLength)
 				{
-					errDesc = errDesc.Substring(0, num);
+					errDesc = errDesc.Substring(0, maxLength);
 				}
 			}
 
