@@ -369,7 +369,7 @@ public partial class GroupItemEditorPage : CubePage
 
             if ((dim != null) && (dim.Levels.Count > 0))
             {
-                IMdxLevel level = (IMdxLevel)dim.Levels[0];
+                IMdxLevel level = dim.Levels[0];
 
                 gi = CreateItem(level);
 
@@ -410,7 +410,7 @@ public partial class GroupItemEditorPage : CubePage
 
         if ((cmdMeasures != null) && (cmdMeasures.Count > 0))
         {
-            IMdxDimension dim = (IMdxDimension)cmdMeasures.Dimensions[0];
+            IMdxDimension dim = cmdMeasures.Dimensions[0];
             foreach (IMdxLevel level in dim.Levels)
             {
                 if (level.IsRealMeasure == true)
@@ -748,7 +748,7 @@ public partial class GroupItemEditorPage : CubePage
         IMdxDimension dim = ((CubeBasedComponent)Component).FindDimension(Attributes.SelectedValue);
 
         if ((dim != null) && (dim.Levels.Count > 0))
-            return (IMdxLevel)dim.Levels[0];
+            return dim.Levels[0];
 
         return null;
     }
@@ -770,7 +770,7 @@ public partial class GroupItemEditorPage : CubePage
         {
             Attributes.Items.Add(new ListItem(d.Caption, key));
             // The last owner segment names the level.
-            IMdxLevel level = (IMdxLevel)d.Levels[pair[pair.Length - 1]];
+            IMdxLevel level = d.Levels[pair[pair.Length - 1]];
             if (level != null)
             {
                 foreach (IGroupItem gi in level.GroupItems)
@@ -806,7 +806,7 @@ public partial class GroupItemEditorPage : CubePage
         if (dim == null)
             return "Group 1";
 
-        IMdxLevel level = (IMdxLevel)dim.Levels[0];
+        IMdxLevel level = dim.Levels[0];
 
         int i = 1;
         string newName = String.Format("Group {0}", i);
@@ -829,7 +829,7 @@ public partial class GroupItemEditorPage : CubePage
         if ((dim != null) && (dim.Levels.Count > 0))
         {
             // A detached instance is used so previewing never changes the level's items.
-            gi = CreateItemInstance((IMdxLevel)dim.Levels[0]);
+            gi = CreateItemInstance(dim.Levels[0]);
         }
 
         return gi;
