@@ -214,8 +214,8 @@ public partial class GroupItemEditorPage : CubePage
 
         if (NewTable == false)
         {
-            itemId = Request.QueryString["newTable"];
-            NewTable = (String.IsNullOrEmpty(itemId) == false && bool.Parse(itemId));
+            string newTable = Request.QueryString["newTable"];
+            NewTable = (String.IsNullOrEmpty(newTable) == false && bool.Parse(newTable));
         }
 
         if ((_itemId == -1) && String.IsNullOrEmpty(_owner))
@@ -701,25 +701,25 @@ public partial class GroupItemEditorPage : CubePage
                     throw new DuplicateNameException(String.Format("[{0}] already exists in current attribute", NameField.Text));
             }
 
-            IGroupItem gi2 = (_itemId == -1) ? CreateNewGroupItem(true) : UpdateItem();
-            if (gi2 != null)
+            IGroupItem item = (_itemId == -1) ? CreateNewGroupItem(true) : UpdateItem();
+            if (item != null)
             {
                 // Runtime members are cleared so the saved definition is evaluated again.
-                gi2.RuntimeMembers.Clear();
-                string newName2 = gi2.Name;
+                item.RuntimeMembers.Clear();
+                string itemName = item.Name;
                 string oldName = OldName;
 
                 // On a rename the level's name lookup is moved from the old key to the new one so
                 // lookups by name keep finding the item.
-                if (newName2 != oldName)
+                if (itemName != oldName)
                 {
-                    Hashtable ht = gi2.Level.GroupHashes;
+                    Hashtable ht = item.Level.GroupHashes;
 
                     if (ht.ContainsKey(oldName))
                         ht.Remove(oldName);
 
-                    if (!ht.ContainsKey(newName2))
-                        ht.Add(newName2, gi2);
+                    if (!ht.ContainsKey(itemName))
+                        ht.Add(itemName, item);
                 }
             }
 
