@@ -696,7 +696,7 @@ public partial class GroupItemEditorPage : CubePage
             if (ItemExists(level, NameField.Text))
             {
                 // An existing name is allowed only when editing and the name is unchanged; the
-                // comparison is case-insensitive.
+                // lookup ignores case but the unchanged test does not.
                 if (_itemId == -1 || newName != OldName)
                     throw new DuplicateNameException(String.Format("[{0}] already exists in current attribute", NameField.Text));
             }
