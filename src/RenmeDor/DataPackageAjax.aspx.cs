@@ -782,8 +782,8 @@ public class DataPackageHandler : AjaxBaseHandler
             datapkg.Connection = conn;
 
             PackageSortBy sortby = (PackageSortBy)Enum.Parse(typeof(PackageSortBy), ClientObject.GetString("sortby"));
-            bool order = ClientObject.GetBool("ascending");
-            DataTable data = datapkg.QueryDataPackage(GetFilteredOwnerId(),2,sortby, order);
+            bool ascending = ClientObject.GetBool("ascending");
+            DataTable data = datapkg.QueryDataPackage(GetFilteredOwnerId(),2,sortby, ascending);
             if (data != null)
             {
                 List<DynamicObject> objs = new List<DynamicObject>();
@@ -996,9 +996,9 @@ public class DataPackageHandler : AjaxBaseHandler
             dps.Connection = conn;
 
             PackageSortBy sortby = (PackageSortBy)Enum.Parse(typeof(PackageSortBy), ClientObject.GetString("sortby"));
-            bool order = ClientObject.GetBool("ascending");
+            bool ascending = ClientObject.GetBool("ascending");
 
-            reader = dps.GetDataPackageReader(conn, GetFilteredOwnerId(), 2, sortby, order);
+            reader = dps.GetDataPackageReader(conn, GetFilteredOwnerId(), 2, sortby, ascending);
             if (reader != null)
             {
                 SiteConfig sc = GOC.SiteConfiguration;
