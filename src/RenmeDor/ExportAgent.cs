@@ -301,8 +301,7 @@ namespace RenmeDor
                 string path = GetDebugOutputPath();
                 if (path.Length > 0)
                 {
-                    string name = reportName;
-                    string filepath = path + name + "." + type;
+                    string filepath = path + reportName + "." + type;
                     try
                     {
                         if (System.IO.File.Exists(filepath))
