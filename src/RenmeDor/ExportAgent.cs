@@ -1153,7 +1153,7 @@ namespace RenmeDor
 
 
         /// <summary>
-        /// writeBag is false only for the placeholder page, whose text has nothing to inline.
+        /// writeBag is false only for the "No Data to Export" page, whose text has nothing to inline.
         /// </summary>
         private HtmlPage createDashboardHtmlPage(string html, string sheetName, string partName, bool writeBag, ExportOptions currentOptions)
         {
