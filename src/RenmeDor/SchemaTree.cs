@@ -73,7 +73,7 @@ namespace RenmeDor {
 
                 for (int i = 0; i < dim.Levels.Count; i++) {
                     Node lvlNode = new Node();
-                    lvlNode.Text = ((Level)dim.Levels[i]).Name;
+                    lvlNode.Text = dim.Levels[i].Name;
                     // Level icons are numbered by position from 1, so the third level gets l3.gif.
                     lvlNode.ImageUrl = string.Format("../../../images/designer/l{0}.gif", i + 1);
                     lvlNode.Tag = "L";
@@ -88,16 +88,16 @@ namespace RenmeDor {
         /// </summary>
         private void EnumYukonMeasures(Node parentNode, string imageDir) {
             System.Collections.Hashtable ht = new System.Collections.Hashtable();
-            foreach (String memberGroupName in _schema.MeasureDisplayFolders) {
-                if (!memberGroupName.Equals(string.Empty)) {
+            foreach (String folderName in _schema.MeasureDisplayFolders) {
+                if (!folderName.Equals(string.Empty)) {
                     Node node = new Node();
-                    node.Text = memberGroupName;
+                    node.Text = folderName;
                     node.ImageUrl = (imageDir.Equals(string.Empty) ? "../../../images/designer/dispfolder.gif" : imageDir + "/designer/dispfolder.gif");
                     parentNode.Nodes.Add(node);
                     // Hashtable.Add throws on a duplicate key, so display folder names must be
                     // unique. Empty names are never keys, so measures with an empty folder never
                     // match one.
-                    ht.Add(memberGroupName, node);
+                    ht.Add(folderName, node);
                 }
             }
 
@@ -158,14 +158,14 @@ namespace RenmeDor {
         }
 
         private void EnumYukonDimensions(Node parentNode, bool attrOnly = false) {
-            foreach (Hierarchy member in _schema.Hierarchies) {
+            foreach (Hierarchy hierarchy in _schema.Hierarchies) {
                 Node node = new Node();
-                node.Text = member.Caption;
-                node.Tag = string.Format("D:{0}", member.Name);
+                node.Text = hierarchy.Caption;
+                node.Tag = string.Format("D:{0}", hierarchy.Name);
                 node.ImageUrl = "../../../images/dimension.svg";
                 parentNode.Nodes.Add(node);
 
-                string[] displayFolders = member.DisplayFolders;
+                string[] displayFolders = hierarchy.DisplayFolders;
                 System.Collections.Hashtable ht = new System.Collections.Hashtable();
                 foreach (string folder in displayFolders) {
                     Node folderNode = new Node();
@@ -176,7 +176,7 @@ namespace RenmeDor {
                     ht.Add(folder, folderNode);
                 }
 
-                foreach (Dimension dim in member.Dimensions) {
+                foreach (Dimension dim in hierarchy.Dimensions) {
                     if (attrOnly && !dim.IsAttribute) {
                         continue;
                     }
@@ -218,21 +218,21 @@ namespace RenmeDor {
         /// when they have a KeyAttribute and a time dimension with a level other than TimeYears.
         /// </summary>
         private void EnumYukonTimeDimensions(Node parentNode) {
-            foreach (Hierarchy member in _schema.Hierarchies) {
+            foreach (Hierarchy hierarchy in _schema.Hierarchies) {
                 //Display only time hierarchy with keyattribute
-                if (String.IsNullOrEmpty(member.KeyAttribute))
+                if (String.IsNullOrEmpty(hierarchy.KeyAttribute))
                     continue;
 
-                if (!ContainsTimeChildren(member))
+                if (!ContainsTimeChildren(hierarchy))
                     continue;
 
                 Node node = new Node();
-                node.Text = member.Caption;
-                node.Tag = string.Format("D:{0}", member.Name);
+                node.Text = hierarchy.Caption;
+                node.Tag = string.Format("D:{0}", hierarchy.Name);
                 node.ImageUrl = "../../../images/dimension.svg";
                 parentNode.Nodes.Add(node);
 
-                string[] displayFolders = member.DisplayFolders;
+                string[] displayFolders = hierarchy.DisplayFolders;
                 System.Collections.Hashtable ht = new System.Collections.Hashtable();
                 foreach (string folder in displayFolders) {
                     Node folderNode = new Node();
@@ -242,7 +242,7 @@ namespace RenmeDor {
                     ht.Add(folder, folderNode);
                 }
 
-                foreach (Dimension dim in member.Dimensions) {
+                foreach (Dimension dim in hierarchy.Dimensions) {
                     if (dim.DimensionType != MdxDimentionType.Time)
                         continue;
 
@@ -290,10 +290,10 @@ namespace RenmeDor {
         }
 
         private void EnumCustomMeasures(Node parentNode) {
-            ObjectProxy _source_prx = new ObjectProxy(_source);
+            ObjectProxy sourceProxy = new ObjectProxy(_source);
             // FindDimension is called by name through the proxy. A null result adds no
             // user-defined members.
-            IMdxDimension measuresDim = (IMdxDimension)_source_prx.Invoke("FindDimension", new object[] { "Measures" });
+            IMdxDimension measuresDim = (IMdxDimension)sourceProxy.Invoke("FindDimension", new object[] { "Measures" });
             if (measuresDim != null) {
                 foreach (IMdxCreateMember member in measuresDim.CreateMembers) {
                     Node node = new Node();
