@@ -375,8 +375,8 @@ public class TemplateBasePage : NewUIBasePage, ITemplate
         var att = attrs.Find(d => d.Levels[0].LevelType == Level.LevelTypes.MonthOfYear && d.Name.StartsWith(dimName));
         if (att == null)
         {
-            var dimAnsc = string.Format("{0}.Month of Year", dimName);
-            att = attrs.Find(d => d.Name == dimAnsc);
+            var monthName = string.Format("{0}.Month of Year", dimName);
+            att = attrs.Find(d => d.Name == monthName);
         }
         return att;
     }
