@@ -362,7 +362,7 @@ public class MobileBasePage : System.Web.UI.Page,AnalyzerMobile.Web.IBasePage
             var clientLang = new ClientLanguage(_clientLanguage);
 
             // Register the control
-            System.Web.UI.Control body = (System.Web.UI.Control)FindControl("PageBody");
+            System.Web.UI.Control body = FindControl("PageBody");
             if (body != null)
                 body.Controls.Add(clientLang);
             else
@@ -373,10 +373,8 @@ public class MobileBasePage : System.Web.UI.Page,AnalyzerMobile.Web.IBasePage
         if (ClientRequiresStylesheet)
         {
             // Only one stylesheet is chosen: an MSIE device gets "msie" even if it also reports
-            // Firefox, and every other device gets "mobile".
-            string msie = device.MSIE ? "msie" : (device.Firefox ? "firefox" : "mobile");
-
-            _clientResource.RegisterStyleInclude(msie);
+            // Firefox, a Firefox device "firefox" and every other device "mobile".
+            _clientResource.RegisterStyleInclude(device.MSIE ? "msie" : (device.Firefox ? "firefox" : "mobile"));
         }
 
         // Called last, so subclass OnLoad code after base.OnLoad and Load handlers already see the
