@@ -138,9 +138,9 @@ namespace RenmeDor.Mobile
         internal static void RemoveFavorites(List<string>keys)
         {
             List<int> favorites = new List<int>();
-            foreach (string newkey in keys)
+            foreach (string key in keys)
             {
-                favorites.Add(int.Parse(newkey));    
+                favorites.Add(int.Parse(key));    
             }
 
             OleDbConnection connection = null;
@@ -324,9 +324,9 @@ namespace RenmeDor.Mobile
             try
             {
                 connection = GOC.GetConnection();
-                string newkey = "%" + criteria.Replace("%", "") + "%";
+                string pattern = "%" + criteria.Replace("%", "") + "%";
 
-                ArrayList subItems = MetaHelper.ListReports(connection, newkey, true, true, mobileAccessOnly);
+                ArrayList subItems = MetaHelper.ListReports(connection, pattern, true, true, mobileAccessOnly);
                 CatalogItem[] items = (CatalogItem[])subItems.ToArray(typeof(CatalogItem));
 
                 foreach (CatalogItem item in items)

@@ -235,8 +235,7 @@ namespace RenmeDor.Mobile
                             #endregion
                             case "isfavorite":
                                 // Answers "1" or "0" as the whole body.
-                                string favstr = this.IsFavorite(request.Parameters) ? "1" : "0";
-                                this._response = new AjaxResponse(ContentType.XML, favstr);
+                                this._response = new AjaxResponse(ContentType.XML, this.IsFavorite(request.Parameters) ? "1" : "0");
                                 break;
                         }
                         break;
