@@ -244,7 +244,6 @@ namespace RenmeDor
 
         private JArray ExportCache()
         {
-            JArray objs = new JArray();
             List<DictionaryEntry> cache = MemoryDumpTool.GetCache();
             // Sorting with MemoryDumpTool's comparer gives the cache section a stable order, which
             // makes dumps easier to compare.

@@ -44,7 +44,7 @@ namespace RenmeDor
         /// Unfortunately cannot retry in the helper class. Downside is 
         /// the retry code needs to be added to anywhere the Cache/Hastable is being read.
         /// </summary>
-        /// <returns>An ArrayList of DictionaryEntry objects.</returns>
+        /// <returns>A list of DictionaryEntry objects, or null when the enumeration failed.</returns>
         private static List<DictionaryEntry> SafeGetCache()
         {
             List<DictionaryEntry> cacheEntries = new List<DictionaryEntry>();
@@ -107,7 +107,7 @@ namespace RenmeDor
         /// the retry code needs to be added to anywhere the Cache/Hastable is being read.
         /// </summary>
         /// <param name="h">The Hashtable to enumerate.</param>
-        /// <returns>An ArrayList of DictionaryEntry objects.</returns>
+        /// <returns>A list of DictionaryEntry objects, or null when the enumeration failed.</returns>
         private static List<DictionaryEntry> SafeGetHashtable(Hashtable h)
             {
             List<DictionaryEntry> entries = new List<DictionaryEntry>();
