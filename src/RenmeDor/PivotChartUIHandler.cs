@@ -159,8 +159,7 @@ public class PivotChartUIHandler : AjaxBaseHandler
                         request.GetString("templateName"));
             // The template type needs a public parameterless constructor and must derive from
             // BaseTemplateProcessor, or the cast throws.
-            Object p  = Activator.CreateInstance(asm.GetType(typeName, true, true));
-            tmpltInstance = (BaseTemplateProcessor)p;
+            tmpltInstance = (BaseTemplateProcessor)Activator.CreateInstance(asm.GetType(typeName, true, true));
 
             // Ask template instance to process the command and provide (or not) the response
             return tmpltInstance.Dispatch(request);
