@@ -89,7 +89,7 @@ namespace RenmeDor
             {
                 HttpRequest req = System.Web.HttpContext.Current.Request;
 
-                //Fixed the problem that service can not be consumed with virtual directory or port other than 80. 
+                // Built from the request's URL and application path, so a virtual directory or a port other than 80 also works.
                 String serviceUrl = String.Format("{0}://{1}:{2}{3}/services/Mailman.aspx",
                                                        req.Url.Scheme, req.Url.Host, req.Url.Port, req.ApplicationPath);
                 string postData;
@@ -193,7 +193,7 @@ namespace RenmeDor
             {
                 HttpRequest req = System.Web.HttpContext.Current.Request;
 
-                //Fixed the problem that service can not be consumed with virtual directory or port other than 80.
+                // Built from the request's URL and application path, so a virtual directory or a port other than 80 also works.
                 String serviceUrl = String.Format("{0}://{1}:{2}{3}/services/FileExporter.aspx",
                                                        req.Url.Scheme, req.Url.Host, req.Url.Port, req.ApplicationPath);
                 string postData;
@@ -290,7 +290,7 @@ namespace RenmeDor
             {
                 HttpRequest req = System.Web.HttpContext.Current.Request;
 
-                //Fixed the problem that service can not be consumed with virtual directory or port other than 80.
+                // Built from the request's URL and application path, so a virtual directory or a port other than 80 also works.
                 String serviceUrl = String.Format("{0}://{1}:{2}{3}/services/CSVExporter.aspx",
                                                        req.Url.Scheme, req.Url.Host, req.Url.Port, req.ApplicationPath);
                 string postData;
