@@ -227,7 +227,7 @@ namespace RenmeDor
                 return null;
             }
 
-            return this.GetComponent(containerId, partId); ;
+            return this.GetComponent(containerId, partId);
         }
 
         private void RegisterFallbackAction(Action action)

@@ -104,8 +104,7 @@ namespace RenmeDor
                     if( component.GetType().Name.Equals( "MultiView" ) )
                     {
                         ObjectProxy proxy = new ObjectProxy( component );
-                        int sheetIndex = FindCurrentSheetById( component.Id );
-                        proxy[ "CurrentSheet" ] = sheetIndex;
+                        proxy[ "CurrentSheet" ] = FindCurrentSheetById( component.Id );
                     }
                 }
             }
@@ -127,8 +126,7 @@ namespace RenmeDor
                         List<int> visibleSheets = (List<int>)proxy["VisibleSheets"];
                         // Maps the position to a real sheet. Example: VisibleSheets {0,2,5} with
                         // sheetIndex 1 gives CurrentSheet 2.
-                        int CurrentSheet = visibleSheets[sheetIndex];
-                        proxy[ "CurrentSheet" ] = CurrentSheet;
+                        proxy[ "CurrentSheet" ] = visibleSheets[sheetIndex];
                         RewriteParam( proxy,type,currentOption );
                     }
                 }
