@@ -236,8 +236,8 @@ namespace RenmeDor {
                                     toModify.Add(new ComponentDataSource(compCds.DataSourceId, compCds.CatalogName, compCds.DataObjectName));
                     }
 
-                    foreach (ComponentDataSource comptCds in toModify)
-                        comp.SetSources(comptCds, newCds);
+                    foreach (ComponentDataSource cds in toModify)
+                        comp.SetSources(cds, newCds);
                 }
 
                 // Scorecards are resynced after the change; any failure in that step is ignored.

@@ -43,10 +43,10 @@ public class RangeHelper
 
         RenmeDor.Adapter.StdInterface.ConnectionInfo ci = null;
         var component = this._component;
-        var connInfo = new RenmeDor.Dashboard.StdInterface.SharedConnection(component.DataSourceId, component.CatalogName);
+        var sc = new RenmeDor.Dashboard.StdInterface.SharedConnection(component.DataSourceId, component.CatalogName);
         try
         {
-            connInfo.Connection.Open();
+            sc.Connection.Open();
             var reader = _globalCache.GetSchemaReader(component.DataSourceId, out ci);
             // Members come from the schema reader without calculated members, so the lists hold
             // only stored cube members.
@@ -54,12 +54,12 @@ public class RangeHelper
             ci.AddCalculatedMembers = false;
 
             string attribute = this.Attribute;
-            var members = reader.QueryChildren(connInfo.Connection, ci, component.CubeName, RenmeDor.Adapter.StdInterface.SchemaMemberType.Level, "member", string.Format("Dimension/{0}/Members/", attribute), null);
+            var members = reader.QueryChildren(sc.Connection, ci, component.CubeName, RenmeDor.Adapter.StdInterface.SchemaMemberType.Level, "member", string.Format("Dimension/{0}/Members/", attribute), null);
             // Only a single top member that has children is treated as the root to expand; any
             // other shape leaves the drop-downs untouched but still marks the interface loaded.
             if (members.Count == 1 && members[0].HasChildren)
             {
-                members = reader.QueryChildren(connInfo.Connection, ci, component.CubeName, RenmeDor.Adapter.StdInterface.SchemaMemberType.Level, "member", string.Format("Dimension/{0}/Members/{1}", attribute, members[0].Description), null);
+                members = reader.QueryChildren(sc.Connection, ci, component.CubeName, RenmeDor.Adapter.StdInterface.SchemaMemberType.Level, "member", string.Format("Dimension/{0}/Members/{1}", attribute, members[0].Description), null);
 
                 // All three lists are cleared together and later receive the same members in the
                 // same order, so an index in one list matches the same member in the others.
@@ -119,7 +119,7 @@ public class RangeHelper
         finally
         {
             // Closes the shared connection even when a query throws.
-            if (connInfo != null) connInfo.Close();
+            if (sc != null) sc.Close();
         }
         this.UserInterface.IsLoaded = true;
     }
