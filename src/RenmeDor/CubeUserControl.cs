@@ -129,8 +129,7 @@ namespace RenmeDor
 			if ( string.IsNullOrEmpty(name) )
 				return string.Empty;
 
-			// Only fully unqualified names are wrapped. A partly bracketed name comes back
-			// unchanged only if every part was bracketed, so "[Time].Year" becomes
+			// Every part of a name not bracketed in full is wrapped, so "[Time].Year" becomes
 			// "[[Time]].[Year]".
 			if ( !IsQualifiedName( name ) )
 			{

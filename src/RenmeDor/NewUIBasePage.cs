@@ -54,8 +54,7 @@ public class NewUIBasePage : BasePage
 		get
 		{
 			var name = PageName;
-			var first = name[0];
-			return first.ToString().ToLower()[0] + name.Substring(1);
+			return name[0].ToString().ToLower()[0] + name.Substring(1);
 		}
 	}
 
