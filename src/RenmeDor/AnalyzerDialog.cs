@@ -25,7 +25,7 @@ namespace RenmeDor
         protected IMdxLevel FindMeasure(DashboardComponent component, string name)
         {
             IMdxDimension m_dim = FindDimension(component, "Measures");
-            return m_dim == null ? null : (IMdxLevel)m_dim.Levels[name];
+            return m_dim == null ? null : m_dim.Levels[name];
         }
 
         protected string[] GetMeasureNames(DashboardComponent component)

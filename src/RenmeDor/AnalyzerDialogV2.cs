@@ -49,7 +49,7 @@ namespace RenmeDor
         protected IMdxLevel FindMeasure(string name)
         {
             IMdxDimension m_dim = FindDimension("Measures");
-            return m_dim == null ? null : (IMdxLevel)m_dim.Levels[name];
+            return m_dim == null ? null : m_dim.Levels[name];
         }
 
         protected void Restructure(bool refreshMembers)

@@ -69,7 +69,7 @@ public class NewDPBasePage : NewUIBasePage {
         if (string.IsNullOrEmpty(entity)) return null;
         DataPackageDefV2 pkgDef = CurrentPackageDef;
         if (pkgDef != null) {
-            if (entity.ToString().Equals("fact"))
+            if (entity.Equals("fact"))
                 return pkgDef.FactView;
             else {
                 int idx = -1;

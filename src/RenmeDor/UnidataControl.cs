@@ -46,7 +46,7 @@ public class UnidataControl : BaseUserControlV2
                 return null;
             }
 
-            return (DataPackageDef)(object)this.Package.PackageDef;
+            return (DataPackageDef)this.Package.PackageDef;
         }
     }
 
