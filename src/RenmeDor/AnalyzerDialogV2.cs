@@ -27,9 +27,9 @@ namespace RenmeDor
 
         void CheckVirtual()
         {
-            bool dorpzone = ParseBool("dropzone", false);
+            bool dropzone = ParseBool("dropzone", false);
 
-            if (dorpzone)
+            if (dropzone)
             {
                 DashboardComponent component = Component.GetVirtualComponent();
 
