@@ -97,7 +97,7 @@ namespace RenmeDor
         {
             // Appends to an existing query string when the page already has one. For example,
             // "a.aspx?x=1" becomes "a.aspx?x=1&frompage=...".
-            string uri = page.IndexOf('?') >= 0 ? "&" : "?";
+            string separator = page.IndexOf('?') >= 0 ? "&" : "?";
             string urlPattern = "{0}{1}frompage={2}";
             if (cid != -1)
             {
@@ -106,19 +106,19 @@ namespace RenmeDor
                 // company parameters.
                 urlPattern += "&CompanyId={3}&CompanyName={4}&fromMaster=1";
             }
-            string url = string.Format(urlPattern, page, uri, PageName, cid, HttpUtility.UrlEncode(cname));
+            string url = string.Format(urlPattern, page, separator, PageName, cid, HttpUtility.UrlEncode(cname));
             Response.Redirect(url, true);
         }
 
 		public void GoTarget(string page )
 		{
-			string uri = page.IndexOf('?') >= 0 ? "&" : "?";
+			string separator = page.IndexOf('?') >= 0 ? "&" : "?";
 			string urlPattern = "{0}{1}frompage={2}";
             if (CompanyId != -1)
             {
                 urlPattern += "&CompanyId={3}&CompanyName={4}";
             }
-			string url = string.Format(urlPattern, page, uri, PageName, CompanyId, HttpUtility.UrlEncode(CompanyName));
+			string url = string.Format(urlPattern, page, separator, PageName, CompanyId, HttpUtility.UrlEncode(CompanyName));
 			Response.Redirect( url, true);
 		}
 	}
