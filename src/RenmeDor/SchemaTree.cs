@@ -215,7 +215,7 @@ namespace RenmeDor {
 
         /// <summary>
         /// Builds a time-only view with no level nodes and no sorting. Hierarchies are kept only
-        /// when they have a KeyAttribute and a time dimension with a level other than TimeYears.
+        /// when they have a KeyAttribute and a time dimension with a level other than TimeYear.
         /// </summary>
         private void EnumYukonTimeDimensions(Node parentNode) {
             foreach (Hierarchy hierarchy in _schema.Hierarchies) {
@@ -243,14 +243,14 @@ namespace RenmeDor {
                 }
 
                 foreach (Dimension dim in hierarchy.Dimensions) {
-                    if (dim.DimensionType != MdxDimentionType.Time)
+                    if (dim.DimensionType != Dimension.DimensionTypes.Time)
                         continue;
 
-                    // Counts non-year levels, so a time dimension whose levels are all TimeYears
+                    // Counts non-year levels, so a time dimension whose levels are all TimeYear
                     // is left out.
                     int timeLevelCount = 0;
                     foreach (Level lvlObj in dim.Levels) {
-                        if (lvlObj.LevelType != MdxLevelType.TimeYears) {
+                        if (lvlObj.LevelType != Level.LevelTypes.TimeYear) {
                             timeLevelCount++;
                         }
                     }
@@ -272,16 +272,16 @@ namespace RenmeDor {
         }
 
         /// <summary>
-        /// Returns true on the first time-typed dimension that has any level other than TimeYears,
+        /// Returns true on the first time-typed dimension that has any level other than TimeYear,
         /// and false for a hierarchy with no dimensions.
         /// </summary>
         private bool ContainsTimeChildren(Hierarchy hierarchy) {
             foreach (Dimension dim in hierarchy.Dimensions) {
-                if (dim.DimensionType != MdxDimentionType.Time)
+                if (dim.DimensionType != Dimension.DimensionTypes.Time)
                     continue;
 
                 foreach (Level lvlObj in dim.Levels) {
-                    if (lvlObj.LevelType != MdxLevelType.TimeYears) {
+                    if (lvlObj.LevelType != Level.LevelTypes.TimeYear) {
                         return true;
                     }
                 }
