@@ -11,9 +11,9 @@ namespace RenmeDor.DataLayer
     public enum RoleMemberType { User = 0, Group = 1, Role = 2 }
 
     /// <summary>
-    /// The state of one right; Grant, Allow, Yes and enable are one granted value.
+    /// The state of one right: granted (Yes) or denied (No); a filter that asks for neither says Any.
     /// </summary>
-    public enum PermissionState { Any = 0, deny = 0, No = 1, Yes = 2, Grant = 2, Allow = 2, enable = 2 }
+    public enum PermissionState { Any = 0, No = 1, Yes = 2 }
 
     public enum SortOrder { Ascending, Descending }
 

@@ -88,7 +88,7 @@ namespace RenmeDor.OEMServices
 					if(GOC.IsDescendFrom(reportId, typeof(Report), Folder.PersonalRootId, cn))
 						throw new Exception("Access denied: Incorrect permission.");
 
-					if(GOC.GetUserPermissions(CurrentSession.Profile, reportId, typeof(Report), cn).Execute != PermissionState.Grant)
+					if(GOC.GetUserPermissions(CurrentSession.Profile, reportId, typeof(Report), cn).Execute != PermissionState.Yes)
 						throw new Exception("Access denied: Incorrect permission.");
 				}
 

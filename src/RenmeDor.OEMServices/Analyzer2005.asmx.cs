@@ -832,7 +832,7 @@ namespace RenmeDor.OEMServices
 				if( obj.Load() )
 				{
 					if( CurrentSession.Profile.Id != obj.OwnerId && CurrentSession.Profile.Id != GOC.SiteConfiguration.ReportAdmin &&
-						PermissionState.Allow != GOC.GetUserPermissions( CurrentSession.Profile, folder.Id, typeof( Folder ), cn ).Write )
+						PermissionState.Yes != GOC.GetUserPermissions( CurrentSession.Profile, folder.Id, typeof( Folder ), cn ).Write )
 					{
 						throw new Exception( "Current User has no Write permission on this object." );
 					}

@@ -578,7 +578,7 @@ namespace RenmeDor.OEMServices
                     //permissions (The check with the item owner is already done
                     //at this point)
                     return new DataLayer.PermissionState[] { p.Read, p.Execute, p.Write }[level] 
-                        == DataLayer.PermissionState.enable ? true : false;
+                        == DataLayer.PermissionState.Yes ? true : false;
                 }
             }
             finally
@@ -914,13 +914,13 @@ namespace RenmeDor.OEMServices
                     Permission p = GOC.GetUserPermissions(profile, item.Id, objectType, cn);
 
                     if (permission.Read == PermissionState.Any || 
-                        (permission.Read == PermissionState.enable && p.Read == DataLayer.PermissionState.enable))
+                        (permission.Read == PermissionState.Yes && p.Read == DataLayer.PermissionState.Yes))
                         if (permission.Execute == PermissionState.Any || 
-                            (permission.Execute == PermissionState.enable && p.Execute == DataLayer.PermissionState.enable))
+                            (permission.Execute == PermissionState.Yes && p.Execute == DataLayer.PermissionState.Yes))
                             if (permission.Write == PermissionState.Any || 
-                                (permission.Write == PermissionState.enable && p.Write == DataLayer.PermissionState.enable))
+                                (permission.Write == PermissionState.Yes && p.Write == DataLayer.PermissionState.Yes))
                                 if (permission.Export == PermissionState.Any || 
-                                    (permission.Export == PermissionState.enable && p.Export == DataLayer.PermissionState.enable))
+                                    (permission.Export == PermissionState.Yes && p.Export == DataLayer.PermissionState.Yes))
                                     foundItems.Add(item.Id, item);
                 }
             }
@@ -937,7 +937,7 @@ namespace RenmeDor.OEMServices
                 if (item.CreatedBy == profile.Id)
                     isToggleToCheck = true;
                 else if (GOC.IsDescendFrom(item.Id, typeof(DataLayer.Folder), DataLayer.Folder.PublicRootId, cn))
-                    if (GOC.GetUserPermissions(profile, item.Id, typeof(DataLayer.Folder), cn).Read == DataLayer.PermissionState.enable)
+                    if (GOC.GetUserPermissions(profile, item.Id, typeof(DataLayer.Folder), cn).Read == DataLayer.PermissionState.Yes)
                         isToggleToCheck = true;
                 if (isToggleToCheck)
                     ListCatalogItemsForUserByPermission(itemType, permission, foundItems, cn,

@@ -201,7 +201,7 @@ namespace RenmeDor
                         type,
                         conn);
                     PermissionState[] ps = { p.Read, p.Execute, p.Write };
-                    return (ps[level] == PermissionState.Allow);
+                    return (ps[level] == PermissionState.Yes);
                 }
             }
             finally

@@ -147,8 +147,8 @@ namespace RenmeDor
                     if (!this.IsReportAdmin && dataSourceOwner != this.CurrentSession.Profile.Id && !this.IsFullControl)
                     {
                         Permission p = GOC.GetUserPermissions(this.CurrentSession.Profile, dataSourceId, typeof(DataSource), cn);
-                        if (p.Execute != PermissionState.Allow 
-                            && ( p.Write != PermissionState.Allow || this.IsConfigFullControl == false ) )
+                        if (p.Execute != PermissionState.Yes 
+                            && ( p.Write != PermissionState.Yes || this.IsConfigFullControl == false ) )
                         {
                             continue;
                         }

@@ -118,7 +118,7 @@ namespace RenmeDor
                     throw new Exception("The report does not exist.");
                 }
                 if (report.OwnerId != CurrentSession.Profile.Id && !IsFullControl
-                    && GOC.GetUserPermissions(CurrentSession.Profile, report.Id, typeof(Report), cn).Execute != PermissionState.Grant)
+                    && GOC.GetUserPermissions(CurrentSession.Profile, report.Id, typeof(Report), cn).Execute != PermissionState.Yes)
                 {
                     throw new Exception("Access denied: Incorrect permission.");
                 }

@@ -66,7 +66,7 @@ namespace RenmeDor {
                 
                 if (!canCopy) {
                     p = goc.GetUserPermissions(newOwner, aFolder.Id, typeof(Folder), folder.Connection);
-                    canCopy = (p.Read == PermissionState.Grant);//All folders need Read instead of other permission
+                    canCopy = (p.Read == PermissionState.Yes);//All folders need Read instead of other permission
                 }
                 //Folders is owned by anyone, so recursive call
                 if (canCopy) {
@@ -82,7 +82,7 @@ namespace RenmeDor {
                 if (!canCopy) {
                     p = goc.GetUserPermissions(newOwner, r.Id, typeof(Report), folder.Connection);                    
                     // PowerUser should be allow to copy the Public report
-                    canCopy = ((p.Execute == PermissionState.Grant && isPowerUser == true) || p.Write == PermissionState.Grant);//Reports need Execute|Write
+                    canCopy = ((p.Execute == PermissionState.Yes && isPowerUser == true) || p.Write == PermissionState.Yes);//Reports need Execute|Write
                 }
                 if (canCopy) {
                     r.Binder = binder;
@@ -96,7 +96,7 @@ namespace RenmeDor {
                 canCopy = (ds.OwnerId == newOwner.Id);
                 if (!canCopy) {
                     p = goc.GetUserPermissions(newOwner, ds.Id, typeof(DataSource), folder.Connection);
-                    canCopy = (p.Write == PermissionState.Grant);//DataSources need Write
+                    canCopy = (p.Write == PermissionState.Yes);//DataSources need Write
                 }
                 if (canCopy) {
                     ds.Connection = folder.Connection;
@@ -109,7 +109,7 @@ namespace RenmeDor {
                 canCopy = (c.OwnerId == newOwner.Id);
                 if (!canCopy) {
                     p = goc.GetUserPermissions(newOwner, c.Id, typeof(Shortcut), folder.Connection);
-                    canCopy = (p.Execute == PermissionState.Grant);//Shortcuts need Execute
+                    canCopy = (p.Execute == PermissionState.Yes);//Shortcuts need Execute
                 }
                 if (canCopy) {
                     c.Connection = folder.Connection;
@@ -122,7 +122,7 @@ namespace RenmeDor {
                 canCopy = (fc.OwnerId == newOwner.Id);
                 if (!canCopy) {
                     p = goc.GetUserPermissions(newOwner, fc.Id, typeof(FolderShortcut), folder.Connection);
-                    canCopy = (p.Execute == PermissionState.Grant);//Shortcuts need Execute
+                    canCopy = (p.Execute == PermissionState.Yes);//Shortcuts need Execute
                 }
                 if (canCopy) {
                     fc.Connection = folder.Connection;

@@ -125,8 +125,8 @@ namespace RenmeDor
 						Permission permission = this.GOC.GetUserPermissions(
 							this.CurrentSession.Profile,
 							id, typeof(DataSource), conn);
-						if (permission.Execute != PermissionState.Grant &&
-							! (permission.Write == PermissionState.Grant &&
+						if (permission.Execute != PermissionState.Yes &&
+							! (permission.Write == PermissionState.Yes &&
 							this.IsConfigFullControl))
 						{
 							continue;
