@@ -79,7 +79,7 @@ namespace RenmeDor.DataLayer
         /// <summary>
         /// The companies other than the master company, by name: name and id.
         /// </summary>
-        public static System.Web.UI.WebControls.ListItem[] GetComapnyListItems(OleDbConnection cn)
+        public static System.Web.UI.WebControls.ListItem[] GetCompanyListItems(OleDbConnection cn)
         {
             Company c = new Company { Connection = cn };
             System.Collections.Generic.List<System.Web.UI.WebControls.ListItem> items = new System.Collections.Generic.List<System.Web.UI.WebControls.ListItem>();
@@ -96,7 +96,7 @@ namespace RenmeDor.DataLayer
         /// <summary>
         /// The names of all companies by id.
         /// </summary>
-        public static Hashtable GetComapnyCache(OleDbConnection cn)
+        public static Hashtable GetCompanyCache(OleDbConnection cn)
         {
             Hashtable names = new Hashtable();
             using (OleDbDataReader r = new Company { Connection = cn }.ExecuteReader("CompanyId, CompanyName", null))

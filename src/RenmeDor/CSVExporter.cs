@@ -24,7 +24,7 @@ namespace RenmeDor
                 {
                     throw new Exception("Part not found: " + partId);
                 }
-                ExportAgent.PrefechCSVComponent(container, partId);
+                ExportAgent.PrefetchCSVComponent(container, partId);
                 string csv = (string)part.InnerComponent.Invoke("GetCSV", new ExportCSVOptions(Request.Form));
                 AnswerFile(Encoding.UTF8.GetBytes(csv));
             }

@@ -23,7 +23,7 @@ namespace RenmeDor
 			OleDbConnection conn = AllocConnection();
 			try 
             {
-				return Company.GetComapnyListItems(conn);
+				return Company.GetCompanyListItems(conn);
 			} 
             catch
             {
@@ -45,7 +45,7 @@ namespace RenmeDor
 			OleDbConnection conn = AllocConnection();
 			try 
             {
-				return Company.GetComapnyCache(conn);
+				return Company.GetCompanyCache(conn);
 			} 
 			finally 
             {

@@ -918,7 +918,7 @@ namespace RenmeDor
             container.FusionChartCount = 0;
             string html = container.RenderMobileReport(sheet.Id, -1, -1, true);
             HtmlPage page = createDashboardHtmlPage(html, sheetName, sheet.Name, true, currentOptions);
-            page.PDFFitSiglePage = true;
+            page.PDFFitSinglePage = true;
             htmlPages.Add(page);
             return false;
         }
@@ -1377,7 +1377,7 @@ namespace RenmeDor
             }
         }
 
-        public static void PrefechCSVComponent(DashboardContainer container, string partId)
+        public static void PrefetchCSVComponent(DashboardContainer container, string partId)
         {
             ContainerColumn column = container.FindColumnById(partId);
             Sheet sheet = GetSheetById(container, column.Row.SheetId);
@@ -1621,7 +1621,7 @@ namespace RenmeDor
                 }
                 else
                 {
-                    hp.PDFFitSiglePage = true;
+                    hp.PDFFitSinglePage = true;
                     RenderPartMax(dc, sb, hp);
                 }
                 hp.fusionChartCount = container.FusionChartCount;

@@ -12,7 +12,7 @@ namespace RenmeDor
         public string sheetName;
         public string partName;
         public string html;
-        public bool PDFFitSiglePage;
+        public bool PDFFitSinglePage;
         public bool convertToImage;
         public int fusionChartCount;
         public int clientWidth;
