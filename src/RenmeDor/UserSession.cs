@@ -108,19 +108,33 @@ namespace RenmeDor
             TempSnapshots[hash] = snapshot;
         }
 
-        private Dictionary<string, object> _usedPkgName;
+        /// <summary>
+        /// Package names (any case). Adding a name already held keeps it: the list may be read after the
+        /// session inserted the package, or still hold a name that another session has freed.
+        /// </summary>
+        public class PackageNames : Dictionary<string, object>
+        {
+            public PackageNames() : base(StringComparer.OrdinalIgnoreCase) { }
+
+            public new void Add(string name, object value)
+            {
+                this[name] = value;
+            }
+        }
+
+        private PackageNames _usedPkgName;
 
         /// <summary>
-        /// The names of the site's data packages (any case), read from the repository on first use;
+        /// The names of the site's data packages, read from the repository on first use;
         /// the session adds the names it gives and removes the ones it deletes.
         /// </summary>
-        public Dictionary<string, object> UsedPkgName
+        public PackageNames UsedPkgName
         {
             get
             {
                 if (_usedPkgName == null)
                 {
-                    Dictionary<string, object> names = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                    PackageNames names = new PackageNames();
                     System.Data.OleDb.OleDbConnection cn = GlobalCache.Current.GetConnection();
                     try
                     {

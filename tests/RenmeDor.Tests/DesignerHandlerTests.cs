@@ -305,6 +305,15 @@ namespace RenmeDor.Tests
             Assert.Equal("", p.Raw("addusercolumn", "name", "Twice", "expr", "units * 2"));
             Assert.Equal("", p.Raw("save"));
             Assert.Equal("Region Product Amount Units OrderDate Twice", string.Join(" ", dp.Call("listattributes", "datapkgid", copy).Elements().Select(a => a.Element("Alias").Value)));
+
+            // Save as in a session that did not run the wizard, whose package names are first read after the insert.
+            var fresh = new DpClient(site);
+            fresh.Client.Get($"/datapackage2/designer/Designer.aspx?datapkgid={p.Id}");
+            XElement saved = XElement.Parse(fresh.Post(DesignedPackage.Path, "saveas", "datapkgid", p.Id.ToString(), "name", "Fresh Copy"));
+            Assert.True(saved.Name == "saveas", saved.ToString());
+            int other = int.Parse(saved.Element("id").Value);
+            Assert.Equal("Fresh Copy", site.Scalar("SELECT PackageName FROM DataPackages WHERE PackageId = @p0", other));
+            Assert.Equal(12L, site.Scalar("SELECT COUNT(*) FROM administrator_fresh_copy.sales"));
         }
 
         [Fact]
